@@ -1,0 +1,9 @@
+namespace BillingApp.Reports;
+
+public enum StickerPrinterType
+{
+    Auto,
+    Tspl,
+    EscPos,
+    WindowsDriver
+}

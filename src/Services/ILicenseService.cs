@@ -1,0 +1,11 @@
+namespace BillingApp.Services;
+
+using System.Threading.Tasks;
+using BillingApp.Models;
+
+public interface ILicenseService
+{
+    Task<(bool IsValid, string Message, int? DaysRemaining)> ValidateLicenseAsync();
+    Task<AppLicense?> GetCurrentLicenseAsync();
+    Task UpdateLicenseAsync(AppLicense license);
+}

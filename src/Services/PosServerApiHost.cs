@@ -1,0 +1,6 @@
+namespace BillingApp.Services.MultiSystem;  
+public static class SystemRoles  
+{  
+   public const string Server = "server";  
+   public const string Client = "client";  
+}  
