@@ -110,8 +110,6 @@ public sealed class MySqlCompatCommand : DbCommand
                 null => DBNull.Value,
                 DateTime value => value.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture),
                 DateTimeOffset value => value.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFFzzz", CultureInfo.InvariantCulture),
-                DateOnly value => value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-                TimeOnly value => value.ToString("HH:mm:ss.fffffff", CultureInfo.InvariantCulture),
                 TimeSpan value => value.ToString("c", CultureInfo.InvariantCulture),
                 bool value => value ? 1L : 0L,
                 char value => value.ToString(),
@@ -128,10 +126,10 @@ public sealed class MySqlCompatCommand : DbCommand
         base.Dispose(disposing);
     }
 
-    public override async ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
         await Inner.DisposeAsync().ConfigureAwait(false);
-        await base.DisposeAsync().ConfigureAwait(false);
+        base.Dispose();
     }
 
 }

@@ -58,7 +58,7 @@ public sealed class MySqlCompatConnection : DbConnection
             ? new MySqlCompatTransaction(this, _inner.BeginTransaction(isolationLevel))
             : new MySqlCompatTransaction(this, Ambient.Inner, nested: true);
 
-    protected override async ValueTask<DbTransaction> BeginDbTransactionAsync(IsolationLevel isolationLevel, CancellationToken cancellationToken) =>
+    public async ValueTask<DbTransaction> BeginTransactionAsync(IsolationLevel isolationLevel, CancellationToken cancellationToken = default) =>
         Ambient is null
             ? new MySqlCompatTransaction(this, await _inner.BeginTransactionAsync(isolationLevel, cancellationToken).ConfigureAwait(false))
             : new MySqlCompatTransaction(this, Ambient.Inner, nested: true);
@@ -78,10 +78,10 @@ public sealed class MySqlCompatConnection : DbConnection
         base.Dispose(disposing);
     }
 
-    public override async ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
         if (Ambient is null) await _inner.DisposeAsync().ConfigureAwait(false);
-        await base.DisposeAsync().ConfigureAwait(false);
+        base.Dispose();
     }
 
 

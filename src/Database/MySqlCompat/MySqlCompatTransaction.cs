@@ -23,9 +23,9 @@ public sealed class MySqlCompatTransaction : DbTransaction
 
     public override void Commit() { if (!_nested) Inner.Commit(); }
     public override void Rollback() { if (_nested) DbUnitOfWork.MarkRollbackOnly(); else Inner.Rollback(); }
-    public override Task CommitAsync(CancellationToken cancellationToken = default) =>
+    public Task CommitAsync(CancellationToken cancellationToken = default) =>
         _nested ? Task.CompletedTask : Inner.CommitAsync(cancellationToken);
-    public override Task RollbackAsync(CancellationToken cancellationToken = default)
+    public Task RollbackAsync(CancellationToken cancellationToken = default)
     {
         if (!_nested) return Inner.RollbackAsync(cancellationToken);
         DbUnitOfWork.MarkRollbackOnly();
@@ -38,9 +38,9 @@ public sealed class MySqlCompatTransaction : DbTransaction
         base.Dispose(disposing);
     }
 
-    public override async ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
         if (!_nested) await Inner.DisposeAsync().ConfigureAwait(false);
-        await base.DisposeAsync().ConfigureAwait(false);
+        base.Dispose();
     }
 }

@@ -1,0 +1,41 @@
+using BillingApp.Database;
+using MySqlConnector;
+
+namespace BillingApp.Tests;
+
+/// <summary>
+/// A fresh shop database on the MariaDB that .ci/run (or the README) starts on this machine;
+/// BILLINGAPP_TEST_DB_PORT points at it. Every test in the collection shares it, as the program's PCs do.
+/// </summary>
+public sealed class ShopDatabase
+{
+    public ShopDatabase()
+    {
+        var port = int.Parse(Environment.GetEnvironmentVariable("BILLINGAPP_TEST_DB_PORT") ?? "3306");
+        var server = new MariaDbConnectionInfo("127.0.0.1", port, "", "root", "");
+        using (var conn = new MySqlConnection(DbProvider.BuildConnectionString(server)))
+        {
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "DROP DATABASE IF EXISTS billing_test; CREATE DATABASE billing_test CHARACTER SET utf8mb4";
+            cmd.ExecuteNonQuery();
+        }
+        DbProvider.UseMariaDb(server with { Database = "billing_test" });
+    }
+
+    /// <summary>Runs plain MariaDB SQL, bypassing the app's translator (test set-up only).</summary>
+    public static void Exec(string sql)
+    {
+        using var conn = new MySqlConnection(DbProvider.BuildConnectionString(DbProvider.MariaDb!));
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = sql;
+        cmd.ExecuteNonQuery();
+    }
+}
+
+[CollectionDefinition(Name)]
+public sealed class ShopDatabaseCollection : ICollectionFixture<ShopDatabase>
+{
+    public const string Name = "Shop database";
+}
