@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Text;
 using BillingApp.Helpers.Tanglish;
-using BillingApp.Services.AppServices;
+using BillingApp.Services;
 
 namespace BillingApp.Helpers;
 
@@ -37,8 +37,8 @@ public static class TanglishTextBoxBinder
 
     public static void Attach(TextBox textBox, CheckBox toggle, string? persistSettingKey = null)
     {
-        ArgumentNullException.ThrowIfNull(textBox);
-        ArgumentNullException.ThrowIfNull(toggle);
+        if (textBox is null) throw new ArgumentNullException(nameof(textBox));
+        if (toggle is null) throw new ArgumentNullException(nameof(toggle));
 
         TryApplyTamilFont(textBox);
         var state = States.GetOrCreateValue(textBox);
@@ -558,7 +558,7 @@ public static class TanglishTextBoxBinder
 
         var roman = state.Roman.ToString();
         var items = OfflineTamilTransliterator.GetWordSuggestions(roman, 8)
-            .Select(w => new SuggestionItem { Roman = w.Roman, Tamil = w.Tamil })
+            .Select(w => new SuggestionItem { Roman = w.Tanglish, Tamil = w.Tamil })
             .ToList();
 
         if (!toggle.Checked || !state.Active)

@@ -8,7 +8,7 @@ namespace BillingApp.Repositories
 {
     public class BarcodeProductRepository : IBarcodeProductRepository
     {
-        public async Task<BarcodeProduct> GetByBarcodeIdAsync(string barcodeId)
+        public async Task<BarcodeProduct?> GetByBarcodeIdAsync(string barcodeId)
         {
             if (string.IsNullOrWhiteSpace(barcodeId)) return null;
 

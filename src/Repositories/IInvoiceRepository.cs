@@ -14,7 +14,7 @@ public interface IInvoiceRepository
     Task<Invoice?> GetByInvoiceNumberAsync(string invoiceNumber);
     Task<List<Invoice>> GetFilteredAsync(DateTime? fromDate, DateTime? toDate, int? customerId, bool? isCredit, string? invoiceNumber, bool hideEditedOriginalBills = false);
     Task<List<InvoiceItem>> GetItemsByInvoiceIdAsync(int invoiceId);
-    Task<(List<Invoice> Rows, int TotalCount, decimal TotalAmount)> GetFilteredPagedAsync(DateTime? fromDate, DateTime? toDate, int? customerId, bool? isCredit, string? invoiceNumber, int pageIndex, int pageSize, bool hideEditedOriginalBills = false, int? paymentModeId = null);
+    Task<(List<Invoice> Items, int TotalCount, decimal TotalAmount)> GetFilteredPagedAsync(DateTime? fromDate, DateTime? toDate, int? customerId, bool? isCredit, string? invoiceNumber, int pageIndex, int pageSize, bool hideEditedOriginalBills = false, int? paymentModeId = null);
     Task<List<Invoice>> GetFilteredForCustomerIdsAsync(IReadOnlyList<int> customerIds, DateTime fromDate, DateTime toDate, bool hideEditedOriginalBills = false);
     Task<int> MarkInvoiceAsEditedAsync(int invoiceId, string supersededByInvoiceNumber, string editRemarks);
     Task<int> MarkInvoiceAsCancelledAsync(int invoiceId, string cancelNoteNumber, string cancelRemarks);

@@ -9,9 +9,9 @@ public class MilkCouponDeliveryRepository : IMilkCouponDeliveryRepository
 {
     public async Task<bool> DeliveryExistsAsync(int couponId, DateTime deliveryDate)
     {
-        await using var conn = CreateConnection();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"SELECT 1 FROM MilkCouponDeliveries
 WHERE CouponId=@Id AND date(DeliveryDate)=date(@Dt)
 LIMIT 1";
@@ -24,9 +24,9 @@ LIMIT 1";
     public async Task<List<MilkCouponDueDelivery>> GetDueDeliveriesAsync(DateTime date)
     {
         var list = new List<MilkCouponDueDelivery>();
-        await using var conn = CreateConnection();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"SELECT c.CouponId, c.CouponTypeId, c.CustomerId, cu.Name, c.StartDate, c.EndDate,
 t.FrequencyDays, t.MilkProductId, t.MilkPricePerPacket
 FROM MilkCoupons c
@@ -41,7 +41,7 @@ AND NOT EXISTS (
 )
 ";
         cmd.Parameters.AddWithValue("@Dt", date.ToString("yyyy-MM-dd"));
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             var start = DateTime.Parse(r.GetString(4));
@@ -68,9 +68,9 @@ AND NOT EXISTS (
 
     public async Task<int> InsertDeliveryAsync(MilkCouponDelivery delivery)
     {
-        await using var conn = CreateConnection();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"INSERT INTO MilkCouponDeliveries (CouponId, DeliveryDate, MilkProductId, PriceCharged, CreatedDate, SystemName)
 VALUES (@CouponId, @Dt, @ProdId, @Price, @Created, @SystemName)";
         cmd.Parameters.AddWithValue("@CouponId", delivery.CouponId);
@@ -87,7 +87,7 @@ VALUES (@CouponId, @Dt, @ProdId, @Price, @Created, @SystemName)";
         int customerId, DateTime fromDate, DateTime toDate, int? couponTypeId)
     {
         var list = new List<MilkCouponDelivery>();
-        await using var conn = CreateConnection();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
         var sql = @"SELECT d.DeliveryId, d.CouponId, d.DeliveryDate, d.MilkProductId, d.PriceCharged, d.CreatedDate
 FROM MilkCouponDeliveries d
@@ -100,7 +100,7 @@ AND date(d.DeliveryDate) <= date(@To)";
             sql += " AND c.CouponTypeId=@TypeId";
         }
         sql += " ORDER BY d.DeliveryDate DESC";
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = sql;
         cmd.Parameters.AddWithValue("@CustId", customerId);
         cmd.Parameters.AddWithValue("@From", fromDate.ToString("yyyy-MM-dd"));
@@ -109,7 +109,7 @@ AND date(d.DeliveryDate) <= date(@To)";
         {
             cmd.Parameters.AddWithValue("@TypeId", couponTypeId.Value);
         }
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             list.Add(new MilkCouponDelivery
@@ -128,7 +128,7 @@ AND date(d.DeliveryDate) <= date(@To)";
     public async Task<List<MilkCouponDelivery>> GetDeliveriesByDateAsync(DateTime date, int? couponTypeId)
     {
         var list = new List<MilkCouponDelivery>();
-        await using var conn = CreateConnection();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
         var sql = @"SELECT d.DeliveryId, d.CouponId, d.DeliveryDate, d.MilkProductId, d.PriceCharged, d.CreatedDate
 FROM MilkCouponDeliveries d
@@ -137,14 +137,14 @@ WHERE date(d.DeliveryDate)=date(@Dt)";
         if (couponTypeId.HasValue)
             sql += " AND c.CouponTypeId=@TypeId";
         sql += " ORDER BY d.CouponId DESC";
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = sql;
         cmd.Parameters.AddWithValue("@Dt", date.ToString("yyyy-MM-dd"));
         if (couponTypeId.HasValue)
         {
             cmd.Parameters.AddWithValue("@TypeId", couponTypeId.Value);
         }
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             list.Add(new MilkCouponDelivery
@@ -162,9 +162,9 @@ WHERE date(d.DeliveryDate)=date(@Dt)";
 
     public async Task UpdateDeliveryAsync(MilkCouponDelivery delivery)
     {
-        await using var conn = CreateConnection();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"UPDATE MilkCouponDeliveries SET CouponId=@C, DeliveryDate=@Dt, MilkProductId=@P, PriceCharged=@Price WHERE DeliveryId=@Id";
         cmd.Parameters.AddWithValue("@C", delivery.CouponId);
         cmd.Parameters.AddWithValue("@Dt", delivery.DeliveryDate.ToString("yyyy-MM-dd"));
@@ -176,9 +176,9 @@ WHERE date(d.DeliveryDate)=date(@Dt)";
 
     public async Task DeleteDeliveryAsync(int deliveryId)
     {
-        await using var conn = CreateConnection();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "DELETE FROM MilkCouponDeliveries WHERE DeliveryId=@Id";
         cmd.Parameters.AddWithValue("@Id", deliveryId);
         await cmd.ExecuteNonQueryAsync();
@@ -188,7 +188,7 @@ WHERE date(d.DeliveryDate)=date(@Dt)";
         DateTime? fromDate, DateTime? toDate, int? customerId, int? couponTypeId, string? searchText)
     {
         var list = new List<MilkCouponDeliveryListRow>();
-        await using var conn = CreateConnection();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
         var sql = @"SELECT d.DeliveryId, d.CouponId, mc.CustomerId, cu.Name, mc.CouponTypeId, t.Name, d.DeliveryDate, d.MilkProductId,
 COALESCE(p.ProductName,''), d.PriceCharged, d.CreatedDate
@@ -209,7 +209,7 @@ WHERE 1=1";
         if (!string.IsNullOrWhiteSpace(searchText))
             sql += " AND (cu.Name LIKE @Q OR t.Name LIKE @Q OR t.Code LIKE @Q OR COALESCE(p.ProductName,'') LIKE @Q OR CAST(d.DeliveryId AS TEXT) LIKE @Q)";
         sql += " ORDER BY d.DeliveryDate DESC, d.DeliveryId DESC";
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = sql;
         if (fromDate.HasValue)
             cmd.Parameters.AddWithValue("@From", fromDate.Value.ToString("yyyy-MM-dd"));
@@ -221,7 +221,7 @@ WHERE 1=1";
             cmd.Parameters.AddWithValue("@TypeId", couponTypeId.Value);
         if (!string.IsNullOrWhiteSpace(searchText))
             cmd.Parameters.AddWithValue("@Q", "%" + searchText.Trim() + "%");
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             list.Add(new MilkCouponDeliveryListRow

@@ -10,12 +10,12 @@ public class MilkMembershipRepository : IMilkMembershipRepository
 {
     public async Task<MilkMembership?> GetByCustomerIdAsync(int customerId)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT MembershipId, CustomerId, StartDate, EndDate, FreeMilkPacketsGiven, PurchasesMade, TotalPurchaseAmount FROM MilkMembership WHERE CustomerId=@Id ORDER BY EndDate DESC LIMIT 1";
         cmd.Parameters.AddWithValue("@Id", customerId);
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         if (await r.ReadAsync())
         {
             return new MilkMembership
@@ -35,11 +35,11 @@ public class MilkMembershipRepository : IMilkMembershipRepository
     public async Task<List<MilkMembership>> GetAllAsync()
     {
         var list = new List<MilkMembership>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT MembershipId, CustomerId, StartDate, EndDate, FreeMilkPacketsGiven, PurchasesMade, TotalPurchaseAmount FROM MilkMembership ORDER BY EndDate DESC";
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             list.Add(new MilkMembership
@@ -58,9 +58,9 @@ public class MilkMembershipRepository : IMilkMembershipRepository
 
     public async Task<int> InsertAsync(MilkMembership membership)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "INSERT INTO MilkMembership (CustomerId, StartDate, EndDate, FreeMilkPacketsGiven, PurchasesMade, TotalPurchaseAmount) VALUES (@CustId, @Start, @End, @Given, @Purchases, @Total)";
         cmd.Parameters.AddWithValue("@CustId", membership.CustomerId);
         cmd.Parameters.AddWithValue("@Start", membership.StartDate.ToString("yyyy-MM-dd"));
@@ -74,9 +74,9 @@ public class MilkMembershipRepository : IMilkMembershipRepository
 
     public async Task<int> UpdateAsync(MilkMembership membership)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "UPDATE MilkMembership SET FreeMilkPacketsGiven=@Given, PurchasesMade=@Purchases, TotalPurchaseAmount=@Total WHERE MembershipId=@Id";
         cmd.Parameters.AddWithValue("@Id", membership.MembershipId);
         cmd.Parameters.AddWithValue("@Given", membership.FreeMilkPacketsGiven);

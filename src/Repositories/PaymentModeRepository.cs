@@ -12,11 +12,11 @@ public class PaymentModeRepository : IPaymentModeRepository
     public async Task<List<PaymentMode>> GetActiveOrderedAsync()
     {
         var list = new List<PaymentMode>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT PaymentModeId, Name, FeePercent, SortOrder, IsActive, CreatedDate, LastUpdated\r\nFROM PaymentModes WHERE IsActive = 1 ORDER BY SortOrder, Name";
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync()) list.Add(Map(r));
         return list;
     }
@@ -24,32 +24,32 @@ public class PaymentModeRepository : IPaymentModeRepository
     public async Task<List<PaymentMode>> GetAllOrderedAsync()
     {
         var list = new List<PaymentMode>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT PaymentModeId, Name, FeePercent, SortOrder, IsActive, CreatedDate, LastUpdated\r\nFROM PaymentModes ORDER BY SortOrder, Name";
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync()) list.Add(Map(r));
         return list;
     }
 
     public async Task<PaymentMode?> GetByIdAsync(int id)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT PaymentModeId, Name, FeePercent, SortOrder, IsActive, CreatedDate, LastUpdated\r\nFROM PaymentModes WHERE PaymentModeId = @Id";
         cmd.Parameters.AddWithValue("@Id", id);
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         return await r.ReadAsync() ? Map(r) : null;
     }
 
     public async Task<int> InsertAsync(PaymentMode mode)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
         var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "INSERT INTO PaymentModes (Name, FeePercent, SortOrder, IsActive, CreatedDate, LastUpdated)\r\nVALUES (@Name, @Fee, @Sort, @Active, @Created, @Updated)";
         cmd.Parameters.AddWithValue("@Name", mode.Name.Trim());
         cmd.Parameters.AddWithValue("@Fee", (double)mode.FeePercent);
@@ -63,10 +63,10 @@ public class PaymentModeRepository : IPaymentModeRepository
 
     public async Task UpdateAsync(PaymentMode mode)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
         var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "UPDATE PaymentModes SET Name=@Name, FeePercent=@Fee, SortOrder=@Sort, IsActive=@Active, LastUpdated=@Updated\r\nWHERE PaymentModeId=@Id";
         cmd.Parameters.AddWithValue("@Id", mode.PaymentModeId);
         cmd.Parameters.AddWithValue("@Name", mode.Name.Trim());
@@ -79,9 +79,9 @@ public class PaymentModeRepository : IPaymentModeRepository
 
     public async Task SetActiveAsync(int id, bool active)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "UPDATE PaymentModes SET IsActive=@A, LastUpdated=@U WHERE PaymentModeId=@Id";
         cmd.Parameters.AddWithValue("@Id", id);
         cmd.Parameters.AddWithValue("@A", active ? 1 : 0);

@@ -104,7 +104,7 @@ public sealed partial class CatalogSyncService
 
 public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationToken ct = default)
     {
-        await using DbConnection connection = DbConnectionFactory.CreateConnection();
+        using DbConnection connection = DbConnectionFactory.CreateConnection();
         await connection.OpenAsync(ct);
 
         return new LocalCatalogSummary
@@ -121,7 +121,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
 
     private static async Task<int> CountActiveAsync(DbConnection connection, string table, CancellationToken ct)
     {
-        await using DbCommand cmd = connection.CreateCommand();
+        using DbCommand cmd = connection.CreateCommand();
         cmd.CommandText = $"SELECT COUNT(*) FROM {table} WHERE COALESCE(is_deleted,0)=0";
         object? v = await cmd.ExecuteScalarAsync(ct);
         return v is null or DBNull ? 0 : Convert.ToInt32(v);
@@ -174,8 +174,8 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
 
         // Step 1: Mandatory backup before sync
         progress?.Report(new CatalogSyncProgress { Percent = 8, Message = "For safety, backing up local database to server..." });
-        var backupResult = await BackupService.RunScheduledBackupAsync("server", isMandatoryBeforeSync: true, ct).ConfigureAwait(false);
-        report.BackupMessage = backupResult.Ok ? "Local database backup uploaded to server." : $"Backup warning: {backupResult.Message}";
+        var backupResult = await BackupService.RunScheduledBackupAsync("server", manualUpload: true, ct).ConfigureAwait(false);
+        report.BackupMessage = backupResult.ok ? "Local database backup uploaded to server." : $"Backup warning: {backupResult.message}";
 
         progress?.Report(new CatalogSyncProgress { Percent = 15, Message = "Checking local products for barcodes..." });
         await ScanMissingLocalBarcodesAsync(report, ct).ConfigureAwait(false);
@@ -270,10 +270,10 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
         ClearServerSnapshots();
 
         progress?.Report(new CatalogSyncProgress { Percent = 8, Message = "Backing up local database before force replicate..." });
-        var backupResult = await BackupService.RunScheduledBackupAsync("server", isMandatoryBeforeSync: true, ct).ConfigureAwait(false);
-        report.BackupMessage = backupResult.Ok
+        var backupResult = await BackupService.RunScheduledBackupAsync("server", manualUpload: true, ct).ConfigureAwait(false);
+        report.BackupMessage = backupResult.ok
             ? $"{report.BackupMessage} Backup uploaded."
-            : $"{report.BackupMessage} Backup warning: {backupResult.Message}";
+            : $"{report.BackupMessage} Backup warning: {backupResult.message}";
 
         progress?.Report(new CatalogSyncProgress { Percent = 28, Message = "Checking local products for barcodes..." });
         await ScanMissingLocalBarcodesAsync(report, ct).ConfigureAwait(false);
@@ -360,9 +360,9 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
     private async Task RefreshLocalCatalogForForceUploadAsync(CancellationToken ct)
     {
         string now = SyncTimeHelper.UtcNowString();
-        await using DbConnection connection = DbConnectionFactory.CreateConnection();
+        using DbConnection connection = DbConnectionFactory.CreateConnection();
         await connection.OpenAsync(ct);
-        await using DbTransaction tx = await connection.BeginTransactionAsync(ct);
+        using DbTransaction tx = connection.BeginTransaction();
 
         string[] statements =
         {
@@ -374,14 +374,14 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
 
         foreach (string sql in statements)
         {
-            await using DbCommand cmd = connection.CreateCommand();
+            using DbCommand cmd = connection.CreateCommand();
             cmd.Transaction = tx;
             cmd.CommandText = sql;
             cmd.Parameters.AddWithValue("@Now", now);
             await cmd.ExecuteNonQueryAsync(ct);
         }
 
-        await tx.CommitAsync(ct);
+        tx.Commit();
     }
 
     private async Task MarkAllActiveCatalogSyncedAsync(
@@ -399,7 +399,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
 
         foreach (string table in tables)
         {
-            await using DbCommand cmd = connection.CreateCommand();
+            using DbCommand cmd = connection.CreateCommand();
             cmd.Transaction = tx;
             cmd.CommandText = $"UPDATE {table} SET sync_status='synced' WHERE COALESCE(is_deleted,0)=0";
             await cmd.ExecuteNonQueryAsync(ct);
@@ -459,7 +459,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
         bool uploadAllLocalRows,
         CancellationToken ct)
     {
-        await using DbConnection connection = DbConnectionFactory.CreateConnection();
+        using DbConnection connection = DbConnectionFactory.CreateConnection();
         await connection.OpenAsync(ct);
 
         List<Dictionary<string, object?>> categories =
@@ -533,13 +533,13 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
         bool uploadAllLocalRows,
         CancellationToken ct)
     {
-        await using DbTransaction tx = await connection.BeginTransactionAsync(ct);
+        using DbTransaction tx = connection.BeginTransaction();
         if (uploadAllLocalRows)
             await MarkAllActiveCatalogSyncedAsync(connection, tx, ct);
         else
             await MarkAllPendingSyncedAsync(connection, tx, ct);
         await AlignLocalCatalogTimestampsAsync(connection, tx, serverTimeUtc, ct);
-        await tx.CommitAsync(ct);
+        tx.Commit();
     }
 
     private async Task MarkAllPendingSyncedAsync(DbConnection connection, DbTransaction tx, CancellationToken ct)
@@ -554,7 +554,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
 
         foreach (string table in tables)
         {
-            await using DbCommand cmd = connection.CreateCommand();
+            using DbCommand cmd = connection.CreateCommand();
             cmd.Transaction = tx;
             cmd.CommandText = $"UPDATE {table} SET sync_status = 'synced' WHERE COALESCE(sync_status, 'pending') = 'pending'";
             await cmd.ExecuteNonQueryAsync(ct);
@@ -581,7 +581,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
 
         foreach (string sql in statements)
         {
-            await using DbCommand cmd = connection.CreateCommand();
+            using DbCommand cmd = connection.CreateCommand();
             cmd.Transaction = tx;
             cmd.CommandText = sql;
             cmd.Parameters.AddWithValue("@T", serverTimeUtc);
@@ -618,9 +618,9 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
         if (resp.Root is null)
             return (0, null!);
 
-        await using DbConnection connection = DbConnectionFactory.CreateConnection();
+        using DbConnection connection = DbConnectionFactory.CreateConnection();
         await connection.OpenAsync(ct);
-        await using DbTransaction tx = await connection.BeginTransactionAsync(ct);
+        using DbTransaction tx = connection.BeginTransaction();
 
         int total = 0;
         var categoryIdMap = new Dictionary<int, int>();
@@ -628,7 +628,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
         total += await ApplyProductsAsync(connection, tx, resp.Root.Value, categoryIdMap, report, ct);
         total += await ApplySpecialPriceTypesAsync(connection, tx, resp.Root.Value, report, ct);
         total += await ApplyProductSpecialPricesAsync(connection, tx, resp.Root.Value, report, ct);
-        await tx.CommitAsync(ct);
+        tx.Commit();
 
         string? serverTime = ExtractString(resp.Root.Value, "server_time");
         return (total, string.IsNullOrWhiteSpace(serverTime) ? SyncTimeHelper.UtcNowString() : serverTime!);
@@ -879,9 +879,9 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
         CancellationToken ct)
     {
         var list = new List<Dictionary<string, object?>>();
-        await using DbCommand cmd = conn.CreateCommand();
+        using DbCommand cmd = conn.CreateCommand();
         cmd.CommandText = sql;
-        await using DbDataReader r = await cmd.ExecuteReaderAsync(ct);
+        using DbDataReader r = await cmd.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct)) list.Add(map(r));
         return list;
     }
@@ -919,7 +919,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
                     continue;
                 }
 
-                await using DbCommand mergeCmd = conn.CreateCommand();
+                using DbCommand mergeCmd = conn.CreateCommand();
                 mergeCmd.Transaction = tx;
                 mergeCmd.CommandText = """
                     UPDATE Categories
@@ -950,7 +950,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
             }
 
             bool existed = await RowExistsAsync(conn, tx, "Categories", "CategoryId", id, ct);
-            await using DbCommand cmd = conn.CreateCommand();
+            using DbCommand cmd = conn.CreateCommand();
             cmd.Transaction = tx;
             cmd.CommandText = """
                 INSERT INTO Categories (CategoryId, CategoryName, CreatedDate, last_updated, is_deleted, sync_status)
@@ -1048,7 +1048,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
             else if (serverCategoryId > 0)
                 categoryId = serverCategoryId;
 
-            await using (DbCommand ensureCat = conn.CreateCommand())
+            using (DbCommand ensureCat = conn.CreateCommand())
             {
                 ensureCat.Transaction = tx;
                 ensureCat.CommandText = """
@@ -1067,7 +1067,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
             {
                 if (existingId > 0)
                 {
-                    await using DbCommand ensureCat = conn.CreateCommand();
+                    using DbCommand ensureCat = conn.CreateCommand();
                     ensureCat.Transaction = tx;
                     ensureCat.CommandText = """
                         UPDATE Products SET
@@ -1102,7 +1102,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
                 }
                 else
                 {
-                    await using DbCommand ensureCat = conn.CreateCommand();
+                    using DbCommand ensureCat = conn.CreateCommand();
                     ensureCat.Transaction = tx;
                     ensureCat.CommandText = """
                         INSERT INTO Products (
@@ -1155,7 +1155,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
         string name,
         CancellationToken ct)
     {
-        await using DbCommand cmd = conn.CreateCommand();
+        using DbCommand cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = """
             SELECT CategoryId
@@ -1200,7 +1200,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
 
             bool isDeleteApply = ExtractInt(item, "is_deleted") > 0;
             bool existed = localId > 0 || await RowExistsAsync(conn, tx, "SpecialPriceTypes", "Id", id, ct);
-            await using DbCommand cmd = conn.CreateCommand();
+            using DbCommand cmd = conn.CreateCommand();
             cmd.Transaction = tx;
             cmd.CommandText = """
                 INSERT INTO SpecialPriceTypes (Id, Code, Name, Description, IsActive, CreatedAt, UpdatedAt, last_updated, is_deleted, sync_status)
@@ -1280,7 +1280,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
             bool isDeleted = ExtractInt(item, "is_deleted") > 0;
             decimal price = ExtractDecimal(item, "price");
             bool existed = await ProductSpecialPriceExistsAsync(conn, tx, productId, typeId, ct);
-            await using DbCommand cmd = conn.CreateCommand();
+            using DbCommand cmd = conn.CreateCommand();
             cmd.Transaction = tx;
             cmd.CommandText = """
                 INSERT INTO ProductSpecialPrices (ProductId, SpecialPriceTypeId, Price, CreatedAt, UpdatedAt, last_updated, is_deleted, sync_status)
@@ -1322,7 +1322,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
         string incomingLast,
         CancellationToken ct)
     {
-        await using DbCommand cmd = conn.CreateCommand();
+        using DbCommand cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = $"""
             SELECT COALESCE(last_updated, '1970-01-01 00:00:00')
@@ -1348,7 +1348,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
         if (parts.Length != 2) return true;
         if (!int.TryParse(parts[0], out int productId) || !int.TryParse(parts[1], out int typeId)) return true;
 
-        await using DbCommand cmd = conn.CreateCommand();
+        using DbCommand cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = """
             SELECT COALESCE(last_updated, '1970-01-01 00:00:00')
@@ -1615,7 +1615,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
     private static Dictionary<string, string> ParseSnapshotFields(string snapshot)
     {
         var dict = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (string part in snapshot.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (string part in snapshot.Split(';', StringSplitOptions.RemoveEmptyEntries))
         {
             int idx = part.IndexOf('=');
             if (idx <= 0) continue;
@@ -1672,10 +1672,10 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
 
     private async Task ScanMissingLocalBarcodesAsync(CatalogSyncReport report, CancellationToken ct)
     {
-        await using DbConnection connection = DbConnectionFactory.CreateConnection();
+        using DbConnection connection = DbConnectionFactory.CreateConnection();
         await connection.OpenAsync(ct);
 
-        await using DbCommand cmd = connection.CreateCommand();
+        using DbCommand cmd = connection.CreateCommand();
         cmd.CommandText = """
             SELECT p.ProductId, p.BarcodeId, p.ProductName, c.CategoryName
             FROM Products p
@@ -1683,7 +1683,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
             WHERE COALESCE(p.is_deleted, 0) = 0
             """;
 
-        await using DbDataReader r = await cmd.ExecuteReaderAsync(ct);
+        using DbDataReader r = await cmd.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct))
         {
             string barcode = r.IsDBNull(1) ? "" : r.GetString(1);
@@ -1706,7 +1706,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
 
     private static async Task<int> GetProductIdByBarcodeAsync(DbConnection conn, DbTransaction tx, string barcode, CancellationToken ct)
     {
-        await using DbCommand cmd = conn.CreateCommand();
+        using DbCommand cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = "SELECT ProductId FROM Products WHERE BarcodeId = @B LIMIT 1";
         cmd.Parameters.AddWithValue("@B", barcode.Trim());
@@ -1716,7 +1716,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
 
     private static async Task<int> GetSpecialPriceTypeIdByCodeAsync(DbConnection conn, DbTransaction tx, string code, CancellationToken ct)
     {
-        await using DbCommand cmd = conn.CreateCommand();
+        using DbCommand cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = "SELECT Id FROM SpecialPriceTypes WHERE lower(trim(Code)) = lower(trim(@C)) LIMIT 1";
         cmd.Parameters.AddWithValue("@C", code);
@@ -1726,7 +1726,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
 
     private static async Task<bool> RowExistsAsync(DbConnection conn, DbTransaction tx, string table, string keyCol, int key, CancellationToken ct)
     {
-        await using DbCommand cmd = conn.CreateCommand();
+        using DbCommand cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = $"SELECT 1 FROM {table} WHERE {keyCol} = @Id LIMIT 1";
         cmd.Parameters.AddWithValue("@Id", key);
@@ -1736,7 +1736,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
 
     private static async Task<bool> ProductSpecialPriceExistsAsync(DbConnection conn, DbTransaction tx, int productId, int typeId, CancellationToken ct)
     {
-        await using DbCommand cmd = conn.CreateCommand();
+        using DbCommand cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = "SELECT 1 FROM ProductSpecialPrices WHERE ProductId = @P AND SpecialPriceTypeId = @T LIMIT 1";
         cmd.Parameters.AddWithValue("@P", productId);
@@ -1754,7 +1754,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
         if (!int.TryParse(productId, out int id) || id <= 0)
             return "";
 
-        await using DbCommand cmd = conn.CreateCommand();
+        using DbCommand cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = "SELECT BarcodeId FROM Products WHERE ProductId = @Id LIMIT 1";
         cmd.Parameters.AddWithValue("@Id", id);
@@ -1768,7 +1768,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
         int productId,
         CancellationToken ct)
     {
-        await using DbCommand cmd = conn.CreateCommand();
+        using DbCommand cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = """
             SELECT p.ProductName, p.BarcodeId, c.CategoryName, p.MRP, p.SellingPrice, p.PurchasePrice, p.StockQuantity, COALESCE(p.is_deleted,0)
@@ -1777,7 +1777,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
             WHERE p.ProductId = @Id
             """;
         cmd.Parameters.AddWithValue("@Id", productId);
-        await using DbDataReader r = await cmd.ExecuteReaderAsync(ct);
+        using DbDataReader r = await cmd.ExecuteReaderAsync(ct);
         if (!await r.ReadAsync(ct)) return null;
 
         return FormatProductSnapshot(
@@ -1804,8 +1804,8 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
         return $"name={name}; barcode={barcode}; category={category}; mrp={mrp:0.##}; sell={selling:0.##}; buy={purchase:0.##}; stock={stock}; deleted={(deleted ? 1 : 0)}";
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex("^P\\d+$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex GeneratedBarcodeRegex();
+    private static readonly System.Text.RegularExpressions.Regex BarcodeRegex = new("^P\\d+$", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+    private static System.Text.RegularExpressions.Regex GeneratedBarcodeRegex() => BarcodeRegex;
 
     #endregion
 

@@ -5,7 +5,7 @@ using BillingApp.Models;
 
 public interface ILicenseService
 {
-    Task<(bool IsValid, string Message, int? DaysRemaining)> ValidateLicenseAsync();
+    Task<(bool IsActive, string Message, int? DaysRemaining)> ValidateLicenseAsync();
     Task<AppLicense?> GetCurrentLicenseAsync();
     Task UpdateLicenseAsync(AppLicense license);
 }

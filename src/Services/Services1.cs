@@ -60,12 +60,12 @@ namespace BillingApp.Services
             if (!string.IsNullOrWhiteSpace(reused))
                 return reused;
 
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
 
             async Task<string?> ReadNextPointerAsync()
             {
-                await using var select = conn.CreateCommand();
+                using var select = conn.CreateCommand();
                 select.CommandText = "SELECT SettingValue FROM AppSettings WHERE SettingKey=@k FOR UPDATE";
                 select.Parameters.AddWithValue("@k", InvoiceNumberNextKey);
                 var scalar = await select.ExecuteScalarAsync();
@@ -78,7 +78,7 @@ namespace BillingApp.Services
                 await using (var own = new BillingApp.Database.MySqlCompat.MySqlCompatConnection(DbProvider.MariaDbConnectionString))
                 {
                     await own.OpenAsync();
-                    await using var ensure = own.CreateCommand();
+                    using var ensure = own.CreateCommand();
                     ensure.CommandText = "INSERT OR IGNORE INTO AppSettings (SettingKey, SettingValue) VALUES (@k, '')";
                     ensure.Parameters.AddWithValue("@k", InvoiceNumberNextKey);
                     await ensure.ExecuteNonQueryAsync();
@@ -95,7 +95,7 @@ namespace BillingApp.Services
                 next = max + 1;
             }
 
-            await using (var update = conn.CreateCommand())
+            using (var update = conn.CreateCommand())
             {
                 update.CommandText = "UPDATE AppSettings SET SettingValue=@v WHERE SettingKey=@k";
                 update.Parameters.AddWithValue("@v", (next + 1).ToString(CultureInfo.InvariantCulture));
@@ -144,7 +144,7 @@ namespace BillingApp.Services
                 return;
 
             var raw = await _settingsRepo.GetValueAsync("ReusableInvoiceNumberPool");
-            var pool = raw.Trim().Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            var pool = raw.Trim().Split(',').Select(x => x.Trim())
                 .Where(x => x.Length > 0)
                 .ToList();
             if (pool.Any(x => string.Equals(x, n, StringComparison.OrdinalIgnoreCase)))
@@ -159,7 +159,7 @@ namespace BillingApp.Services
                 return null;
 
             var raw = await _settingsRepo.GetValueAsync("ReusableInvoiceNumberPool");
-            var pool = raw.Trim().Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            var pool = raw.Trim().Split(',').Select(x => x.Trim())
                 .Where(x => x.Length > 0)
                 .ToList();
             if (pool.Count == 0)
@@ -220,7 +220,7 @@ namespace BillingApp.Services
             {
                 if (item.ProductId <= 0)
                     continue;
-                if (!await _productRepo.AdjustStockAsync(item.ProductId, item.Quantity, adjustUnlimited: true))
+                if (!await _productRepo.AdjustStockAsync(item.ProductId, item.Quantity, convertUnlimitedOnInbound: true))
                     throw new InvalidOperationException($"Could not restore stock for product id {item.ProductId}.");
             }
 
@@ -604,7 +604,7 @@ namespace BillingApp.Services
             {
                 if (item.ProductId <= 0)
                     continue;
-                if (!await _productRepo.AdjustStockAsync(item.ProductId, -item.Quantity, adjustUnlimited: false))
+                if (!await _productRepo.AdjustStockAsync(item.ProductId, -item.Quantity, convertUnlimitedOnInbound: false))
                     throw new InvalidOperationException($"Could not reduce stock for product id {item.ProductId}.");
             }
 
@@ -761,7 +761,7 @@ namespace BillingApp.Services
             {
                 if (item.ProductId <= 0)
                     continue;
-                if (!await _productRepo.AdjustStockAsync(item.ProductId, item.Quantity, adjustUnlimited: false))
+                if (!await _productRepo.AdjustStockAsync(item.ProductId, item.Quantity, convertUnlimitedOnInbound: false))
                     throw new InvalidOperationException($"Could not restore stock for product id {item.ProductId}.");
             }
 
@@ -769,7 +769,7 @@ namespace BillingApp.Services
             {
                 if (item.ProductId <= 0)
                     continue;
-                if (!await _productRepo.AdjustStockAsync(item.ProductId, -item.Quantity, adjustUnlimited: false))
+                if (!await _productRepo.AdjustStockAsync(item.ProductId, -item.Quantity, convertUnlimitedOnInbound: false))
                     throw new InvalidOperationException($"Could not reduce stock for product id {item.ProductId}.");
             }
 

@@ -10,10 +10,6 @@ public interface IDayClosingService
     Task<DayClosing> SaveAsync(DayClosing closing, int userId, string? editReason = null);
 
     Task<List<DayClosing>> GetReportRowsAsync(int limit = 365);
-
-    public static decimal CalculateCashInHand(DayClosing c) =>
-        c.Count500 * 500m + c.Count200 * 200m + c.Count100 * 100m + c.Count50 * 50m
-        + c.Count20 * 20m + c.Count10 * 10m + c.Count5 * 5m + c.Count2 * 2m + c.Count1 * 1m;
 }
 
 public sealed class DayClosingService : IDayClosingService
@@ -21,6 +17,10 @@ public sealed class DayClosingService : IDayClosingService
     private readonly IDayClosingRepository _repo;
 
     public DayClosingService(IDayClosingRepository repo) => _repo = repo;
+
+    public static decimal CalculateCashInHand(DayClosing c) =>
+        c.Count500 * 500m + c.Count200 * 200m + c.Count100 * 100m + c.Count50 * 50m
+        + c.Count20 * 20m + c.Count10 * 10m + c.Count5 * 5m + c.Count2 * 2m + c.Count1 * 1m;
 
     public async Task<(DayClosingSalesSummary Summary, decimal PreviousCashInHand, DayClosing? Existing)> LoadForDateAsync(
         DateTime businessDate)
@@ -44,7 +44,7 @@ public sealed class DayClosingService : IDayClosingService
     public async Task<DayClosing> SaveAsync(DayClosing closing, int userId, string? editReason = null)
     {
         var now = DateTime.Now;
-        closing.CashInHand = IDayClosingService.CalculateCashInHand(closing);
+        closing.CashInHand = CalculateCashInHand(closing);
         closing.ExpectedCash = closing.OpeningBalance + closing.CashSales;
         closing.CashDifference = closing.CashInHand - closing.ExpectedCash;
         closing.LastUpdated = now;

@@ -383,8 +383,8 @@ namespace BillingApp.Reports
         private static string TsplEsc(string? s)
         {
             if (string.IsNullOrEmpty(s)) return "";
-            return s.Replace("\\", " ", StringComparison.Ordinal)
-                .Replace("\"", "'", StringComparison.Ordinal)
+            return s.Replace("\\", " ")
+                .Replace("\"", "'")
                 .Trim();
         }
 

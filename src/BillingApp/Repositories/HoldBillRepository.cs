@@ -9,13 +9,13 @@ namespace BillingApp.Repositories
     {
         public async Task<int> UpsertHeldAsync(HoldBill holdBill)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
             if (holdBill.HoldBillId > 0)
             {
-                await using var u = conn.CreateCommand();
+                using var u = conn.CreateCommand();
                 u.CommandText = @"UPDATE HoldBills
 SET CustomerId=@CustomerId, CustomerName=@CustomerName, FinalAmount=@FinalAmount, ItemCount=@ItemCount,
     Status='Held', SnapshotJson=@SnapshotJson, LastUpdated=@LastUpdated
@@ -32,7 +32,7 @@ WHERE HoldBillId=@HoldBillId";
                 return holdBill.HoldBillId;
             }
 
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"INSERT INTO HoldBills
 (HoldCode, CustomerId, CustomerName, FinalAmount, ItemCount, Status, SnapshotJson, CreatedDate, LastUpdated, SystemName)
 VALUES (@HoldCode, @CustomerId, @CustomerName, @FinalAmount, @ItemCount, 'Held', @SnapshotJson, @CreatedDate, @LastUpdated, @SystemName)";
@@ -53,12 +53,12 @@ VALUES (@HoldCode, @CustomerId, @CustomerName, @FinalAmount, @ItemCount, 'Held',
         public async Task<List<HoldBill>> GetHeldAsync()
         {
             var list = new List<HoldBill>();
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"SELECT HoldBillId, HoldCode, CustomerId, CustomerName, FinalAmount, ItemCount, Status, SnapshotJson, CreatedDate, LastUpdated
 FROM HoldBills WHERE Status='Held' ORDER BY CreatedDate DESC";
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 list.Add(Map(r));
             return list;
@@ -66,13 +66,13 @@ FROM HoldBills WHERE Status='Held' ORDER BY CreatedDate DESC";
 
         public async Task<HoldBill?> GetByIdAsync(int holdBillId)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"SELECT HoldBillId, HoldCode, CustomerId, CustomerName, FinalAmount, ItemCount, Status, SnapshotJson, CreatedDate, LastUpdated
 FROM HoldBills WHERE HoldBillId=@Id";
             cmd.Parameters.AddWithValue("@Id", holdBillId);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             if (!await r.ReadAsync())
                 return null;
             return Map(r);
@@ -80,9 +80,9 @@ FROM HoldBills WHERE HoldBillId=@Id";
 
         public async Task<int> DeleteAsync(int holdBillId)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = "DELETE FROM HoldBills WHERE HoldBillId=@Id";
             cmd.Parameters.AddWithValue("@Id", holdBillId);
             return await cmd.ExecuteNonQueryAsync();
@@ -90,9 +90,9 @@ FROM HoldBills WHERE HoldBillId=@Id";
 
         public async Task<int> MarkConvertedAsync(int holdBillId)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = "UPDATE HoldBills SET Status='Converted', LastUpdated=@U WHERE HoldBillId=@Id";
             cmd.Parameters.AddWithValue("@Id", holdBillId);
             cmd.Parameters.AddWithValue("@U", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));

@@ -9,12 +9,12 @@ namespace BillingApp.Repositories
         public async Task<List<HsnCode>> GetAllOrderedAsync()
         {
             var list = new List<HsnCode>();
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"SELECT HsnId, Code, Description, CgstPercent, SgstPercent, IgstPercent, IsActive, CreatedDate, LastUpdated
 FROM HsnCodes ORDER BY Code";
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 list.Add(Map(r));
             return list;
@@ -23,12 +23,12 @@ FROM HsnCodes ORDER BY Code";
         public async Task<List<HsnCode>> GetActiveOrderedAsync()
         {
             var list = new List<HsnCode>();
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"SELECT HsnId, Code, Description, CgstPercent, SgstPercent, IgstPercent, IsActive, CreatedDate, LastUpdated
 FROM HsnCodes WHERE IsActive = 1 ORDER BY Code";
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 list.Add(Map(r));
             return list;
@@ -36,35 +36,35 @@ FROM HsnCodes WHERE IsActive = 1 ORDER BY Code";
 
         public async Task<HsnCode?> GetByIdAsync(int id)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"SELECT HsnId, Code, Description, CgstPercent, SgstPercent, IgstPercent, IsActive, CreatedDate, LastUpdated
 FROM HsnCodes WHERE HsnId = @Id";
             cmd.Parameters.AddWithValue("@Id", id);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             return await r.ReadAsync() ? Map(r) : null;
         }
 
         public async Task<HsnCode?> FindByCodeAsync(string code, int excludeId = 0)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"SELECT HsnId, Code, Description, CgstPercent, SgstPercent, IgstPercent, IsActive, CreatedDate, LastUpdated
 FROM HsnCodes WHERE Code = @Code AND HsnId <> @ExcludeId LIMIT 1";
             cmd.Parameters.AddWithValue("@Code", code.Trim());
             cmd.Parameters.AddWithValue("@ExcludeId", excludeId);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             return await r.ReadAsync() ? Map(r) : null;
         }
 
         public async Task<int> InsertAsync(HsnCode hsn)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"INSERT INTO HsnCodes (Code, Description, CgstPercent, SgstPercent, IgstPercent, IsActive, CreatedDate, LastUpdated)
 VALUES (@Code, @Desc, @Cgst, @Sgst, @Igst, @Active, @Created, @Updated)";
             Bind(cmd, hsn, created: now, updated: now);
@@ -74,10 +74,10 @@ VALUES (@Code, @Desc, @Cgst, @Sgst, @Igst, @Active, @Created, @Updated)";
 
         public async Task UpdateAsync(HsnCode hsn)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"UPDATE HsnCodes SET Code=@Code, Description=@Desc, CgstPercent=@Cgst, SgstPercent=@Sgst,
 IgstPercent=@Igst, IsActive=@Active, LastUpdated=@Updated WHERE HsnId=@Id";
             cmd.Parameters.AddWithValue("@Id", hsn.HsnId);
@@ -87,9 +87,9 @@ IgstPercent=@Igst, IsActive=@Active, LastUpdated=@Updated WHERE HsnId=@Id";
 
         public async Task DeleteAsync(int id)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = "DELETE FROM HsnCodes WHERE HsnId=@Id";
             cmd.Parameters.AddWithValue("@Id", id);
             await cmd.ExecuteNonQueryAsync();

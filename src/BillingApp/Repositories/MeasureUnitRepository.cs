@@ -9,12 +9,12 @@ public class MeasureUnitRepository : IMeasureUnitRepository
     public async Task<List<MeasureUnit>> GetActiveOrderedAsync()
     {
         var list = new List<MeasureUnit>();
-        await using var conn = CreateConnection();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"SELECT UnitId, Code, Name, SortOrder, IsActive, CreatedDate, LastUpdated
 FROM MeasureUnits WHERE IsActive = 1 ORDER BY SortOrder, Code";
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
             list.Add(Map(r));
         return list;
@@ -23,12 +23,12 @@ FROM MeasureUnits WHERE IsActive = 1 ORDER BY SortOrder, Code";
     public async Task<List<MeasureUnit>> GetAllOrderedAsync()
     {
         var list = new List<MeasureUnit>();
-        await using var conn = CreateConnection();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"SELECT UnitId, Code, Name, SortOrder, IsActive, CreatedDate, LastUpdated
 FROM MeasureUnits ORDER BY SortOrder, Code";
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
             list.Add(Map(r));
         return list;
@@ -36,22 +36,22 @@ FROM MeasureUnits ORDER BY SortOrder, Code";
 
     public async Task<MeasureUnit?> GetByIdAsync(int id)
     {
-        await using var conn = CreateConnection();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"SELECT UnitId, Code, Name, SortOrder, IsActive, CreatedDate, LastUpdated
 FROM MeasureUnits WHERE UnitId = @Id";
         cmd.Parameters.AddWithValue("@Id", id);
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         return await r.ReadAsync() ? Map(r) : null;
     }
 
     public async Task<int> InsertAsync(MeasureUnit unit)
     {
-        await using var conn = CreateConnection();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
         var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"INSERT INTO MeasureUnits (Code, Name, SortOrder, IsActive, CreatedDate, LastUpdated)
 VALUES (@Code, @Name, @Sort, @Active, @Created, @Updated)";
         cmd.Parameters.AddWithValue("@Code", unit.Code.Trim().ToUpperInvariant());
@@ -66,10 +66,10 @@ VALUES (@Code, @Name, @Sort, @Active, @Created, @Updated)";
 
     public async Task UpdateAsync(MeasureUnit unit)
     {
-        await using var conn = CreateConnection();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
         var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"UPDATE MeasureUnits SET Code=@Code, Name=@Name, SortOrder=@Sort, IsActive=@Active, LastUpdated=@Updated
 WHERE UnitId=@Id";
         cmd.Parameters.AddWithValue("@Id", unit.UnitId);
@@ -83,9 +83,9 @@ WHERE UnitId=@Id";
 
     public async Task SetActiveAsync(int id, bool active)
     {
-        await using var conn = CreateConnection();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "UPDATE MeasureUnits SET IsActive=@A, LastUpdated=@U WHERE UnitId=@Id";
         cmd.Parameters.AddWithValue("@Id", id);
         cmd.Parameters.AddWithValue("@A", active ? 1 : 0);

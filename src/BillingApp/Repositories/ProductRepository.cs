@@ -35,16 +35,16 @@ public class ProductRepository : IProductRepository
     {
         if (string.IsNullOrWhiteSpace(itemCode)) return null;
 
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @$"SELECT {SelectBase}, c.CategoryName AS CategoryName
 FROM Products p LEFT JOIN Categories c ON p.CategoryId = c.CategoryId
 WHERE p.ItemCode = @Code COLLATE NOCASE AND COALESCE(p.is_deleted, 0) = 0
 ORDER BY p.ProductId
 LIMIT 1";
         cmd.Parameters.AddWithValue("@Code", itemCode.Trim());
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         return await r.ReadAsync() ? MapProduct(r) : null;
     }
 
@@ -56,16 +56,16 @@ LIMIT 1";
     {
         if (string.IsNullOrWhiteSpace(barcode)) return null;
 
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @$"SELECT {SelectBase}
 FROM Products p
 WHERE p.BarcodeId = @Barcode AND p.ProductId <> @Id
 LIMIT 1";
         cmd.Parameters.AddWithValue("@Barcode", barcode.Trim());
         cmd.Parameters.AddWithValue("@Id", excludeProductId);
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         return await r.ReadAsync() ? MapProduct(r) : null;
     }
 
@@ -76,16 +76,16 @@ LIMIT 1";
     {
         if (string.IsNullOrWhiteSpace(itemCode)) return null;
 
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @$"SELECT {SelectBase}
 FROM Products p
 WHERE p.ItemCode = @Code COLLATE NOCASE AND p.ProductId <> @Id AND COALESCE(p.is_deleted, 0) = 0
 LIMIT 1";
         cmd.Parameters.AddWithValue("@Code", itemCode.Trim());
         cmd.Parameters.AddWithValue("@Id", excludeProductId);
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         return await r.ReadAsync() ? MapProduct(r) : null;
     }
 
@@ -93,14 +93,14 @@ LIMIT 1";
     {
         if (string.IsNullOrWhiteSpace(barcode)) return null;
 
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @$"SELECT {SelectBase}, c.CategoryName AS CategoryName
 FROM Products p LEFT JOIN Categories c ON p.CategoryId = c.CategoryId
 WHERE p.BarcodeId=@Barcode AND COALESCE(p.is_deleted, 0) = 0";
         cmd.Parameters.AddWithValue("@Barcode", barcode.Trim());
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         return await r.ReadAsync() ? MapProduct(r) : null;
     }
 
@@ -112,15 +112,15 @@ WHERE p.BarcodeId=@Barcode AND COALESCE(p.is_deleted, 0) = 0";
     {
         if (string.IsNullOrWhiteSpace(barcode)) return null;
 
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @$"SELECT {SelectBase}, c.CategoryName AS CategoryName
 FROM Products p LEFT JOIN Categories c ON p.CategoryId = c.CategoryId
 WHERE p.BarcodeId=@Barcode AND COALESCE(p.is_deleted, 0) = 1
 LIMIT 1";
         cmd.Parameters.AddWithValue("@Barcode", barcode.Trim());
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         return await r.ReadAsync() ? MapProduct(r) : null;
     }
 
@@ -132,26 +132,26 @@ LIMIT 1";
 
     public async Task<Product?> GetByIdAsync(int id)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @$"SELECT {SelectBase} FROM Products p WHERE p.ProductId=@Id AND COALESCE(p.is_deleted, 0) = 0";
         cmd.Parameters.AddWithValue("@Id", id);
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         return await r.ReadAsync() ? MapProduct(r) : null;
     }
 
     public async Task<List<Product>> GetAllAsync()
     {
         var list = new List<Product>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @$"SELECT {SelectBase}, c.CategoryName AS CategoryName
 FROM Products p LEFT JOIN Categories c ON p.CategoryId = c.CategoryId
 WHERE COALESCE(p.is_deleted, 0) = 0
 ORDER BY p.ProductName";
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync()) list.Add(MapProduct(r));
         return list;
     }
@@ -192,9 +192,9 @@ ORDER BY p.ProductName";
     {
         var list = new List<Product>();
         var q = "%" + term + "%";
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @$"SELECT {SelectBase}, c.CategoryName AS CategoryName
 FROM Products p LEFT JOIN Categories c ON p.CategoryId = c.CategoryId
 WHERE COALESCE(p.is_deleted, 0) = 0
@@ -202,7 +202,7 @@ WHERE COALESCE(p.is_deleted, 0) = 0
 ORDER BY CASE WHEN p.ItemCode = @Exact COLLATE NOCASE THEN 0 ELSE 1 END, p.ProductName";
         cmd.Parameters.AddWithValue("@Q", q);
         cmd.Parameters.AddWithValue("@Exact", term.Trim());
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync()) list.Add(MapProduct(r));
         return list;
     }
@@ -214,7 +214,7 @@ ORDER BY CASE WHEN p.ItemCode = @Exact COLLATE NOCASE THEN 0 ELSE 1 END, p.Produ
     public async Task<List<Product>> SearchStockAvailabilityAsync(string? searchText, DateTime? expiresOnOrBefore, bool lowStockOnly, decimal maxQuantityForLowStock)
     {
         var list = new List<Product>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
         var hasText = !string.IsNullOrWhiteSpace(searchText);
         var typed = hasText ? searchText!.Trim() : "";
@@ -243,7 +243,7 @@ WHERE COALESCE(p.is_deleted, 0) = 0";
         if (lowStockOnly)
             sql += " AND p.StockQuantity >= 0 AND p.StockQuantity <= @LowMax";
         sql += " ORDER BY p.ExpiryDate, p.ProductName";
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = sql;
         if (hasText)
         {
@@ -258,7 +258,7 @@ WHERE COALESCE(p.is_deleted, 0) = 0";
         if (lowStockOnly)
             cmd.Parameters.AddWithValue("@LowMax", (double)maxQuantityForLowStock);
 
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync()) list.Add(MapProduct(r));
         return list;
     }
@@ -266,25 +266,25 @@ WHERE COALESCE(p.is_deleted, 0) = 0";
     public async Task<List<Product>> GetNonBrandedOrderedAsync()
     {
         var list = new List<Product>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @$"SELECT {SelectBase}, c.CategoryName AS CategoryName
 FROM Products p
 INNER JOIN BarcodeProducts bp ON bp.ProductId = p.ProductId
 LEFT JOIN Categories c ON p.CategoryId = c.CategoryId
 WHERE p.IsBranded = 0 AND p.IsBarcodeGenerated = 1 AND COALESCE(p.is_deleted, 0) = 0
 ORDER BY p.ProductName";
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync()) list.Add(MapProduct(r));
         return list;
     }
 
     public async Task<int> InsertAsync(Product product)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"INSERT INTO Products (BarcodeId, ItemCode, ProductName, ProductNameEnglish, ProductNameTanglishUsed, CategoryId, IsBranded, IsBarcodeGenerated, IsQuickAdd, Unit, PackedDate, ExpiryDate, MRP, SellingPrice, PurchasePrice, BasicCost, NetCost, StockQuantity, CgstPercent, SgstPercent, HsnCode, CreatedDate, LastUpdated, last_updated, is_deleted, sync_status)
 VALUES (@Barcode, @ItemCode, @Name, @NameEn, @Tanglish, @CatId, @IsBranded, @IsBarcodeGenerated, @IsQuickAdd, @Unit, @Packed, @Expiry, @MRP, @Selling, @Purchase, @BasicCost, @NetCost, @Stock, @Cgst, @Sgst, @Hsn, @Created, @Updated, @SyncUpdated, 0, 'pending')";
         var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
@@ -320,9 +320,9 @@ VALUES (@Barcode, @ItemCode, @Name, @NameEn, @Tanglish, @CatId, @IsBranded, @IsB
 
     public async Task<int> UpdateAsync(Product product)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"UPDATE Products SET BarcodeId=@Barcode, ItemCode=@ItemCode, ProductName=@Name, ProductNameEnglish=@NameEn, ProductNameTanglishUsed=@Tanglish, CategoryId=@CatId, IsBranded=@IsBranded, IsBarcodeGenerated=@IsBarcodeGenerated, IsQuickAdd=@IsQuickAdd, Unit=@Unit, PackedDate=@Packed, ExpiryDate=@Expiry,
 MRP=@MRP, SellingPrice=@Selling, PurchasePrice=@Purchase, BasicCost=@BasicCost, NetCost=@NetCost, StockQuantity=@Stock, CgstPercent=@Cgst, SgstPercent=@Sgst, HsnCode=@Hsn, LastUpdated=@Updated,
 last_updated=@SyncUpdated, is_deleted=0, sync_status='pending' WHERE ProductId=@Id";
@@ -362,9 +362,9 @@ last_updated=@SyncUpdated, is_deleted=0, sync_status='pending' WHERE ProductId=@
     /// </summary>
     public async Task<int> UpdateMRPAsync(int productId, decimal mrp)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "UPDATE Products SET MRP=@MRP, LastUpdated=@Updated, last_updated=@SyncUpdated, sync_status='pending' WHERE ProductId=@Id";
         cmd.Parameters.AddWithValue("@Id", productId);
         cmd.Parameters.AddWithValue("@MRP", mrp);
@@ -382,9 +382,9 @@ last_updated=@SyncUpdated, is_deleted=0, sync_status='pending' WHERE ProductId=@
     /// </summary>
     public async Task<int> UpdateSellingPriceAsync(int productId, decimal sellingPrice)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "UPDATE Products SET SellingPrice=@Price, LastUpdated=@Updated, last_updated=@SyncUpdated, sync_status='pending' WHERE ProductId=@Id";
         cmd.Parameters.AddWithValue("@Id", productId);
         cmd.Parameters.AddWithValue("@Price", sellingPrice);
@@ -401,9 +401,9 @@ last_updated=@SyncUpdated, is_deleted=0, sync_status='pending' WHERE ProductId=@
     /// </summary>
     public async Task<int> UpdatePurchasePriceAsync(int productId, decimal purchasePrice)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "UPDATE Products SET PurchasePrice=@Price, LastUpdated=@Updated, last_updated=@SyncUpdated, sync_status='pending' WHERE ProductId=@Id";
         cmd.Parameters.AddWithValue("@Id", productId);
         cmd.Parameters.AddWithValue("@Price", purchasePrice);
@@ -418,9 +418,9 @@ last_updated=@SyncUpdated, is_deleted=0, sync_status='pending' WHERE ProductId=@
     /// or search; the catalogue data is preserved.</summary>
     public async Task<int> DeleteAsync(int id)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "UPDATE Products SET is_deleted=1, sync_status='pending', last_updated=@SyncUpdated, LastUpdated=@Updated WHERE ProductId=@Id";
         cmd.Parameters.AddWithValue("@Id", id);
         cmd.Parameters.AddWithValue("@SyncUpdated", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
@@ -433,13 +433,13 @@ last_updated=@SyncUpdated, is_deleted=0, sync_status='pending' WHERE ProductId=@
     public async Task<bool> AdjustStockAsync(int productId, decimal delta, bool convertUnlimitedOnInbound = false)
     {
         if (delta == 0) return true;
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
         var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         var utc = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
 
         // Negative stock = unlimited (non-stock) product: leave it untouched (no check, no decrement).
-        await using (var cmdUpd = conn.CreateCommand())
+        using (var cmdUpd = conn.CreateCommand())
         {
             cmdUpd.CommandText = @"UPDATE Products SET StockQuantity = StockQuantity + @Delta, LastUpdated = @U, last_updated=@SU, sync_status='pending'
 WHERE ProductId = @Id AND COALESCE(is_deleted,0)=0 AND StockQuantity >= 0 AND StockQuantity + @Delta >= 0";
@@ -456,7 +456,7 @@ WHERE ProductId = @Id AND COALESCE(is_deleted,0)=0 AND StockQuantity >= 0 AND St
         }
         // 0 rows: something blocked the UPDATE. Intended blocks are insufficient stock or a
         // purchase (inbound) delta on an unlimited product; anything else is a real anomaly.
-        await using (var cmdChk = conn.CreateCommand())
+        using (var cmdChk = conn.CreateCommand())
         {
             cmdChk.CommandText = "SELECT StockQuantity FROM Products WHERE ProductId=@Id AND COALESCE(is_deleted,0)=0";
             cmdChk.Parameters.AddWithValue("@Id", productId);
@@ -468,7 +468,7 @@ WHERE ProductId = @Id AND COALESCE(is_deleted,0)=0 AND StockQuantity >= 0 AND St
                 // Negative stock = unlimited product. Billing-side reservations never convert;
                 // an inbound delta does, when the caller asked for it.
                 if (delta <= 0 || !convertUnlimitedOnInbound) return true;
-                await using (var cmdConvert = conn.CreateCommand())
+                using (var cmdConvert = conn.CreateCommand())
                 {
                     cmdConvert.CommandText = @"UPDATE Products SET StockQuantity = @Qty, LastUpdated = @U, last_updated=@SU, sync_status='pending'
 WHERE ProductId = @Id AND COALESCE(is_deleted,0)=0 AND StockQuantity < 0";

@@ -19,14 +19,14 @@ namespace BillingApp.Repositories
         {
             var result = new List<ProductSpecialPrice>();
 
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
 
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"SELECT Id, ProductId, SpecialPriceTypeId, Price FROM ProductSpecialPrices WHERE ProductId=@Pid AND COALESCE(is_deleted, 0) = 0";
             cmd.Parameters.AddWithValue("@Pid", productId);
 
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
             {
                 result.Add(new ProductSpecialPrice
@@ -46,12 +46,12 @@ namespace BillingApp.Repositories
         /// </summary>
         public async Task ReplacePricesAsync(int productId, IEnumerable<ProductSpecialPrice> prices)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var tx = await conn.BeginTransactionAsync();
+            using var tx = conn.BeginTransaction();
 
             // Soft-delete all existing prices for this product
-            await using var del = conn.CreateCommand();
+            using var del = conn.CreateCommand();
             del.CommandText = "UPDATE ProductSpecialPrices SET is_deleted=1, sync_status='pending', last_updated=@SyncUpdated, UpdatedAt=strftime('%Y-%m-%d %H:%M:%S','now') WHERE ProductId=@Pid";
             del.Parameters.AddWithValue("@Pid", productId);
             del.Parameters.AddWithValue("@SyncUpdated", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
@@ -60,7 +60,7 @@ namespace BillingApp.Repositories
             // Insert new prices
             foreach (var p in prices)
             {
-                await using var ins = conn.CreateCommand();
+                using var ins = conn.CreateCommand();
                 ins.CommandText = @"INSERT INTO ProductSpecialPrices (ProductId, SpecialPriceTypeId, Price, CreatedAt, UpdatedAt, last_updated, is_deleted, sync_status)
 VALUES (@Pid, @TypeId, @Price, strftime('%Y-%m-%d %H:%M:%S','now'), strftime('%Y-%m-%d %H:%M:%S','now'), @SyncUpdated, 0, 'pending')
 ON CONFLICT(ProductId, SpecialPriceTypeId) DO UPDATE SET
@@ -76,7 +76,7 @@ sync_status='pending'";
                 await ins.ExecuteNonQueryAsync();
             }
 
-            await tx.CommitAsync();
+            tx.Commit();
             await CatalogSyncTrigger.AfterCatalogMutationAsync();
         }
 
@@ -85,10 +85,10 @@ sync_status='pending'";
         /// </summary>
         public async Task UpsertPriceAsync(int productId, int specialPriceTypeId, decimal price)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
 
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"INSERT INTO ProductSpecialPrices (ProductId, SpecialPriceTypeId, Price, CreatedAt, UpdatedAt, last_updated, is_deleted, sync_status)
 VALUES (@Pid, @TypeId, @Price, strftime('%Y-%m-%d %H:%M:%S','now'), strftime('%Y-%m-%d %H:%M:%S','now'), @SyncUpdated, 0, 'pending')
 ON CONFLICT(ProductId, SpecialPriceTypeId) DO UPDATE SET

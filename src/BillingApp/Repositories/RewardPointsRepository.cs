@@ -14,17 +14,17 @@ namespace BillingApp.Repositories
         // GET BY CUSTOMER ID
         public async Task<CustomerRewardPoints> GetByCustomerIdAsync(int customerId)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
 
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"
                 SELECT RewardId, CustomerId, PointsEarned, PointsRedeemed, PointsBalance, LastUpdated
                 FROM CustomerRewardPoints
                 WHERE CustomerId=@Id";
             cmd.Parameters.AddWithValue("@Id", customerId);
 
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             if (await r.ReadAsync())
             {
                 return new CustomerRewardPoints
@@ -46,7 +46,7 @@ namespace BillingApp.Repositories
         // Returns the RewardId of the inserted or updated row.
         public async Task<int> UpsertAsync(CustomerRewardPoints reward)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
 
             string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
@@ -57,7 +57,7 @@ namespace BillingApp.Repositories
             if (existing != null)
             {
                 // UPDATE
-                await using var cmd = conn.CreateCommand();
+                using var cmd = conn.CreateCommand();
                 cmd.CommandText = @"
                     UPDATE CustomerRewardPoints SET
                         PointsEarned=@Earned,
@@ -77,7 +77,7 @@ namespace BillingApp.Repositories
             }
 
             // INSERT
-            await using var insertCmd = conn.CreateCommand();
+            using var insertCmd = conn.CreateCommand();
             insertCmd.CommandText = @"
                 INSERT INTO CustomerRewardPoints
                     (CustomerId, PointsEarned, PointsRedeemed, PointsBalance, LastUpdated)

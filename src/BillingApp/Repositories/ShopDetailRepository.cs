@@ -14,18 +14,18 @@ namespace BillingApp.Repositories
         // 1) GET SHOP DETAILS (FIRST ROW or CREATE DEFAULT)
         public async Task<ShopDetail> GetOrCreateDefaultAsync()
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
 
             // Try selecting first row
-            await using var selectCmd = conn.CreateCommand();
+            using var selectCmd = conn.CreateCommand();
             selectCmd.CommandText = @"
                 SELECT ShopId, ShopName, Address, CreatedDate, LastUpdated
                 FROM ShopDetails
                 ORDER BY ShopId
                 LIMIT 1";
 
-            await using var r = await selectCmd.ExecuteReaderAsync();
+            using var r = await selectCmd.ExecuteReaderAsync();
             if (await r.ReadAsync())
             {
                 return new ShopDetail
@@ -39,7 +39,7 @@ namespace BillingApp.Repositories
             }
 
             // If no shop exists, create a default row
-            await using var insertCmd = conn.CreateCommand();
+            using var insertCmd = conn.CreateCommand();
             insertCmd.CommandText = @"
                 INSERT INTO ShopDetails (ShopName, Address, CreatedDate, LastUpdated)
                 VALUES (@Name, @Address, datetime('now'), datetime('now'))";
@@ -62,10 +62,10 @@ namespace BillingApp.Repositories
         // 2) UPDATE SHOP DETAILS
         public async Task UpdateAsync(ShopDetail detail)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
 
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"
                 UPDATE ShopDetails
                 SET ShopName = @Name, Address = @Address, LastUpdated = @Updated

@@ -26,11 +26,11 @@ public static class SystemPrinterRepository
     public static async Task<List<SystemPrinter>> GetAllAsync()
     {
         var list = new List<SystemPrinter>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT SystemName, PrinterRole, PrinterName FROM SystemPrinters ORDER BY SystemName, PrinterRole";
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
             list.Add(new SystemPrinter(r.GetString(0), r.GetString(1), r.IsDBNull(2) ? "" : r.GetString(2)));
         return list;
@@ -38,9 +38,9 @@ public static class SystemPrinterRepository
 
     public static async Task<string?> GetAsync(string systemName, string role)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT PrinterName FROM SystemPrinters WHERE SystemName=@Sys AND PrinterRole=@Role";
         cmd.Parameters.AddWithValue("@Sys", systemName);
         cmd.Parameters.AddWithValue("@Role", role);
@@ -50,9 +50,9 @@ public static class SystemPrinterRepository
 
     public static async Task SetAsync(string systemName, string role, string printerName)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = """
             INSERT INTO SystemPrinters (SystemName, PrinterRole, PrinterName, LastUpdated)
             VALUES (@Sys, @Role, @Printer, @Now)

@@ -19,7 +19,7 @@ public static class BackupService
     private static void SetInProgress(bool busy) => InProgressChanged?.Invoke(null, busy);
 
     private static string ToolPath(string exe) =>
-        Path.Combine(MultiSystem.MariaDbServerSetup.BundledMariaDbDir, "bin", exe);
+        Path.Combine(MultiSystem.MariaDbServerSetup.BundledMariaDbDir, "bin", Path.DirectorySeparatorChar == '\\' ? exe : Path.GetFileNameWithoutExtension(exe));
 
     // -------------------------------------------------------------- backup
 
@@ -55,7 +55,7 @@ public static class BackupService
             if (string.IsNullOrWhiteSpace(license) || string.IsNullOrWhiteSpace(secret))
                 return (false, "Local backup created but license/API secret not configured for server upload.", destPath);
 
-            var (up, upMsg) = await Services.DorreviaPosApiClient
+            var (up, upMsg, _) = await Services.DorreviaPosApiClient
                 .UploadBackupAsync("https://pos-server.example", license, secret, destPath, manualUpload, progress, ct)
                 .ConfigureAwait(false);
             if (!up)
@@ -242,7 +242,7 @@ public static class BackupService
         var stderr = p.StandardError.ReadToEndAsync(ct);
         try
         {
-            await using (var output = new StreamWriter(tempPath, append: false, new UTF8Encoding(false)))
+            using (var output = new StreamWriter(tempPath, append: false, new UTF8Encoding(false)))
             {
                 var first = true;
                 while (await p.StandardOutput.ReadLineAsync(ct).ConfigureAwait(false) is { } line)

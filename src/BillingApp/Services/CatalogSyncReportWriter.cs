@@ -1,5 +1,5 @@
 using ClosedXML.Excel;
-using BillingApp.AppServices;
+using static BillingApp.Services.AppServices;
 
 namespace BillingApp.Services;
 

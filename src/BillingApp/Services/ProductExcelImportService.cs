@@ -166,7 +166,7 @@ SET FOREIGN_KEY_CHECKS=1;";
 
         progress?.Report("Importing products…");
 
-        await using var tx = await conn.BeginTransactionAsync(ct);
+        using var tx = conn.BeginTransaction();
         try
         {
             await using var insP = conn.CreateCommand();
@@ -316,11 +316,11 @@ VALUES
                     progress?.Report($"Imported {processed:N0} / {rows.Count:N0}…");
             }
 
-            await tx.CommitAsync(ct);
+            tx.Commit();
         }
         catch
         {
-            await tx.RollbackAsync(ct);
+            tx.Rollback();
             throw;
         }
 

@@ -481,7 +481,7 @@ public static class DorreviaPosApiClient
     {
         var url = apiBaseUrl.Trim().TrimEnd('/') + "/backup/upload.php";
 
-        await using var fs = await OpenBackupFileForUploadAsync(localFilePath, ct).ConfigureAwait(false);
+        using var fs = await OpenBackupFileForUploadAsync(localFilePath, ct).ConfigureAwait(false);
         using var streamContent = new StreamContent(fs);
         streamContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
 
@@ -552,7 +552,7 @@ public static class DorreviaPosApiClient
         string licenseKey, string apiSecret, string localFilePath, CancellationToken ct = default)
     {
         var url = apiBaseUrl.Trim().TrimEnd('/') + "/sync/upload_sync_report.php";
-        await using var fs = await OpenBackupFileForUploadAsync(localFilePath, ct).ConfigureAwait(false);
+        using var fs = await OpenBackupFileForUploadAsync(localFilePath, ct).ConfigureAwait(false);
         using var streamContent = new StreamContent(fs);
         streamContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(
             "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
@@ -814,8 +814,8 @@ public static class DorreviaPosApiClient
 
         var dir = Path.GetDirectoryName(localDestPath);
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-        await using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-        await using var fs = new FileStream(localDestPath, FileMode.Create, FileAccess.Write, FileShare.None);
+        using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+        using var fs = new FileStream(localDestPath, FileMode.Create, FileAccess.Write, FileShare.None);
         var buffer = new byte[81920];
         var total = resp.Content.Headers.ContentLength ?? 0;
         var read = 0L;

@@ -152,7 +152,7 @@ public static class ThermalPrinterHelper
             list.Add(new ReceiptPrintLine(w, Bold: true, ShopHeaderLarge: true));
         if (!string.IsNullOrWhiteSpace(req.ShopAddress))
         {
-            foreach (var part in req.ShopAddress.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n'))
+            foreach (var part in req.ShopAddress.Replace("\r\n", "\n").Split('\n'))
             {
                 foreach (var w in WrapWholeWords(part.Trim(), bw))
                     list.Add(new ReceiptPrintLine(w, false));
@@ -767,7 +767,7 @@ public static class ThermalPrinterHelper
     {
         if (string.IsNullOrWhiteSpace(text))
             yield break;
-        var parts = text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
         var line = "";
         foreach (var word in parts)
         {
@@ -821,7 +821,7 @@ public static class ThermalPrinterHelper
 
     private static (string piece, string remainder) TakeWordsUpToWidth(string text, int maxWidth)
     {
-        var words = text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var words = text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0)
             return ("", "");
         var cur = "";
@@ -1110,7 +1110,7 @@ public static class ThermalPrinterHelper
 
         if (!string.IsNullOrWhiteSpace(req.ShopAddress))
         {
-            foreach (var part in req.ShopAddress.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n'))
+            foreach (var part in req.ShopAddress.Replace("\r\n", "\n").Split('\n'))
             {
                 foreach (var wrap in WrapWholeWords(part.Trim(), bw))
                     AppendAsciiLine(b, wrap);

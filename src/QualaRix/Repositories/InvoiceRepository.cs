@@ -13,10 +13,10 @@ namespace BillingApp.Repositories
 
         public async Task<int> SetDeliveryVanSelectedAsync(int invoiceId, bool selected)
         {
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync();
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = "UPDATE Invoices SET DeliveryVanSelected=@V, LastUpdated=@Updated WHERE InvoiceId=@Id";
                     cmd.Parameters.AddWithValue("@Id", invoiceId);
@@ -32,13 +32,13 @@ namespace BillingApp.Repositories
         /// </summary>
         public async Task<int> GetMaxInvoiceSequenceAsync()
         {
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync();
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = "SELECT InvoiceNumber FROM Invoices";
-                    await using (var r = await cmd.ExecuteReaderAsync())
+                    using (var r = await cmd.ExecuteReaderAsync())
                     {
                         var max = 0;
                         while (await r.ReadAsync())
@@ -61,10 +61,10 @@ namespace BillingApp.Repositories
 
         public async Task<int> InsertInvoiceAsync(Invoice invoice)
         {
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync();
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = @"INSERT INTO Invoices (InvoiceNumber, CustomerId, ParentBillNumber, SupersededByInvoiceNumber, EditRemarks, BillNotes, TotalAmount, DiscountAmount, FinalAmount, RoundOffAmount, ActualPaid, BalanceAmount, IsCredit, Status, CreatedDate, LastUpdated, PaymentModeId, PaymentFeePercent, PaymentFeeAmount, DeliveryVanSelected, PriorBalanceRepayment, CustomerBalanceAfterBill, GstCalculationMode, UseIgstOnBill, SystemName, BilledByUsername)
 VALUES (@InvNo, @CustId, @Parent, @SupersededBy, @EditRemarks, @BillNotes, @Total, @Discount, @Final, @RoundOff, @Paid, @Balance, @IsCredit, @Status, @Created, @Updated, @PayModeId, @PayFeePct, @PayFeeAmt, @DeliveryVanSelected, @PriorRepay, @BalAfter, @GstMode, @UseIgst, @SystemName, @BilledBy)";
@@ -103,10 +103,10 @@ VALUES (@InvNo, @CustId, @Parent, @SupersededBy, @EditRemarks, @BillNotes, @Tota
 
         public async Task<int> InsertInvoiceItemAsync(InvoiceItem item)
         {
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync();
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = @"INSERT INTO InvoiceItems (InvoiceId, ProductId, AdhocProductName, Quantity, MRP, SellingPrice, PurchasePrice, TotalAmount, ProductUnit,
     TaxableAmount, CgstPercent, SgstPercent, CgstAmount, SgstAmount, IgstPercent, IgstAmount, HsnCode, ExtraFields)
@@ -145,17 +145,17 @@ VALUES (@InvId, @ProdId, @AdhocName, @Qty, @MRP, @Selling, @Purchase, @Total, @P
 
         public async Task<Invoice?> GetByIdAsync(int invoiceId)
         {
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync();
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = @"SELECT i.InvoiceId, i.InvoiceNumber, i.CustomerId, i.ParentBillNumber, i.SupersededByInvoiceNumber, i.EditRemarks, i.TotalAmount, i.DiscountAmount, i.FinalAmount, i.ActualPaid, i.BalanceAmount, i.IsCredit, i.Status, i.DeliveryVanSelected, i.CreatedDate, i.LastUpdated, c.Name,
 EXISTS (SELECT 1 FROM InvoiceItems ii WHERE ii.InvoiceId = i.InvoiceId AND ii.SellingPrice <> ii.MRP) AS HasSpecialPrice,
 i.RoundOffAmount, i.PaymentModeId, i.PaymentFeePercent, i.PaymentFeeAmount, i.PriorBalanceRepayment, i.CustomerBalanceAfterBill, i.GstCalculationMode, i.UseIgstOnBill
 FROM Invoices i LEFT JOIN Customers c ON i.CustomerId = c.CustomerId WHERE i.InvoiceId=@Id";
                     cmd.Parameters.AddWithValue("@Id", invoiceId);
-                    await using (var r = await cmd.ExecuteReaderAsync())
+                    using (var r = await cmd.ExecuteReaderAsync())
                     {
                         if (await r.ReadAsync())
                             return MapInvoice(r);
@@ -167,17 +167,17 @@ FROM Invoices i LEFT JOIN Customers c ON i.CustomerId = c.CustomerId WHERE i.Inv
 
         public async Task<Invoice?> GetByInvoiceNumberAsync(string invoiceNumber)
         {
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync();
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = @"SELECT i.InvoiceId, i.InvoiceNumber, i.CustomerId, i.ParentBillNumber, i.SupersededByInvoiceNumber, i.EditRemarks, i.TotalAmount, i.DiscountAmount, i.FinalAmount, i.ActualPaid, i.BalanceAmount, i.IsCredit, i.Status, i.DeliveryVanSelected, i.CreatedDate, i.LastUpdated, c.Name,
 EXISTS (SELECT 1 FROM InvoiceItems ii WHERE ii.InvoiceId = i.InvoiceId AND ii.SellingPrice <> ii.MRP) AS HasSpecialPrice,
 i.RoundOffAmount, i.PaymentModeId, i.PaymentFeePercent, i.PaymentFeeAmount, i.PriorBalanceRepayment, i.CustomerBalanceAfterBill, i.GstCalculationMode, i.UseIgstOnBill
 FROM Invoices i LEFT JOIN Customers c ON i.CustomerId = c.CustomerId WHERE i.InvoiceNumber=@No";
                     cmd.Parameters.AddWithValue("@No", invoiceNumber);
-                    await using (var r = await cmd.ExecuteReaderAsync())
+                    using (var r = await cmd.ExecuteReaderAsync())
                         return await r.ReadAsync() ? MapInvoice(r) : null;
                 }
             }
@@ -186,7 +186,7 @@ FROM Invoices i LEFT JOIN Customers c ON i.CustomerId = c.CustomerId WHERE i.Inv
         public async Task<List<Invoice>> GetFilteredAsync(DateTime? fromDate, DateTime? toDate, int? customerId, bool? isCredit, string? invoiceNumber, bool hideEditedOriginalBills = false)
         {
             var list = new List<Invoice>();
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync();
                 var where = "WHERE 1=1";
@@ -198,7 +198,7 @@ FROM Invoices i LEFT JOIN Customers c ON i.CustomerId = c.CustomerId WHERE i.Inv
                 if (hideEditedOriginalBills)
                     where += " AND i.Status <> 'Edited'";
                 where += " ORDER BY i.CreatedDate DESC";
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = $@"SELECT i.InvoiceId, i.InvoiceNumber, i.CustomerId, i.ParentBillNumber, i.SupersededByInvoiceNumber, i.EditRemarks, i.TotalAmount, i.DiscountAmount, i.FinalAmount, i.ActualPaid, i.BalanceAmount, i.IsCredit, i.Status, i.DeliveryVanSelected, i.CreatedDate, i.LastUpdated, c.Name,
 EXISTS (SELECT 1 FROM InvoiceItems ii WHERE ii.InvoiceId = i.InvoiceId AND ii.SellingPrice <> ii.MRP) AS HasSpecialPrice,
@@ -209,7 +209,7 @@ FROM Invoices i LEFT JOIN Customers c ON i.CustomerId = c.CustomerId {where}";
                     if (customerId.HasValue) cmd.Parameters.AddWithValue("@CustId", customerId.Value);
                     if (isCredit.HasValue) cmd.Parameters.AddWithValue("@IsCredit", isCredit.Value ? 1 : 0);
                     if (!string.IsNullOrWhiteSpace(invoiceNumber)) cmd.Parameters.AddWithValue("@InvNo", "%" + invoiceNumber + "%");
-                    await using (var r = await cmd.ExecuteReaderAsync())
+                    using (var r = await cmd.ExecuteReaderAsync())
                         while (await r.ReadAsync()) list.Add(MapInvoice(r));
                 }
             }
@@ -222,7 +222,7 @@ FROM Invoices i LEFT JOIN Customers c ON i.CustomerId = c.CustomerId {where}";
             var items = new List<Invoice>();
             int total = 0;
             decimal totalAmt = 0;
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync();
                 string where = "WHERE 1=1";
@@ -236,7 +236,7 @@ FROM Invoices i LEFT JOIN Customers c ON i.CustomerId = c.CustomerId {where}";
                 if (paymentModeId.HasValue)
                     where += " AND i.PaymentModeId = @PayModeId";
                 var countSql = $"SELECT COUNT(1), COALESCE(SUM(i.FinalAmount), 0) FROM Invoices i {where}";
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = countSql;
                     if (fromDate.HasValue) cmd.Parameters.AddWithValue("@From", fromDate.Value.ToString("yyyy-MM-dd"));
@@ -246,7 +246,7 @@ FROM Invoices i LEFT JOIN Customers c ON i.CustomerId = c.CustomerId {where}";
                     if (!string.IsNullOrWhiteSpace(invoiceNumber)) cmd.Parameters.AddWithValue("@InvNo", "%" + invoiceNumber + "%");
                     if (paymentModeId.HasValue)
                         cmd.Parameters.AddWithValue("@PayModeId", paymentModeId.Value);
-                    await using (var r = await cmd.ExecuteReaderAsync())
+                    using (var r = await cmd.ExecuteReaderAsync())
                     {
                         if (await r.ReadAsync())
                         {
@@ -264,7 +264,7 @@ i.RoundOffAmount, i.PaymentModeId, i.PaymentFeePercent, i.PaymentFeeAmount, i.Pr
 FROM Invoices i LEFT JOIN Customers c ON i.CustomerId = c.CustomerId {where}
 ORDER BY i.CreatedDate DESC
 LIMIT @Limit OFFSET @Offset";
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = sql;
                     if (fromDate.HasValue) cmd.Parameters.AddWithValue("@From", fromDate.Value.ToString("yyyy-MM-dd"));
@@ -276,7 +276,7 @@ LIMIT @Limit OFFSET @Offset";
                         cmd.Parameters.AddWithValue("@PayModeId", paymentModeId.Value);
                     cmd.Parameters.AddWithValue("@Limit", pageSize);
                     cmd.Parameters.AddWithValue("@Offset", pageIndex * pageSize);
-                    await using (var r = await cmd.ExecuteReaderAsync())
+                    using (var r = await cmd.ExecuteReaderAsync())
                         while (await r.ReadAsync()) items.Add(MapInvoice(r));
                 }
             }
@@ -287,7 +287,7 @@ LIMIT @Limit OFFSET @Offset";
         {
             var list = new List<Invoice>();
             if (customerIds == null || customerIds.Count == 0) return list;
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync();
                 var inList = string.Join(",", customerIds.Select((_, i) => "@c" + i));
@@ -300,14 +300,14 @@ AND i.CustomerId IN ({inList})";
                 if (hideEditedOriginalBills)
                     sql += " AND i.Status <> 'Edited'";
                 sql += " ORDER BY i.CreatedDate DESC";
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = sql;
                     cmd.Parameters.AddWithValue("@From", fromDate.ToString("yyyy-MM-dd"));
                     cmd.Parameters.AddWithValue("@To", toDate.ToString("yyyy-MM-dd"));
                     for (int i = 0; i < customerIds.Count; i++)
                         cmd.Parameters.AddWithValue("@c" + i, customerIds[i]);
-                    await using (var r = await cmd.ExecuteReaderAsync())
+                    using (var r = await cmd.ExecuteReaderAsync())
                         while (await r.ReadAsync()) list.Add(MapInvoice(r));
                 }
             }
@@ -317,10 +317,10 @@ AND i.CustomerId IN ({inList})";
         public async Task<List<InvoiceItem>> GetItemsByInvoiceIdAsync(int invoiceId)
         {
             var list = new List<InvoiceItem>();
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync();
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = @"SELECT ii.InvoiceItemId, ii.InvoiceId, ii.ProductId, ii.Quantity, ii.MRP, ii.SellingPrice, ii.PurchasePrice, ii.TotalAmount,
        COALESCE(NULLIF(TRIM(p.ProductName), ''), NULLIF(TRIM(ii.AdhocProductName), ''), '') AS ProductName,
@@ -338,7 +338,7 @@ AND i.CustomerId IN ({inList})";
        COALESCE(ii.ReturnedQuantity, 0) AS ReturnedQuantity
 FROM InvoiceItems ii LEFT JOIN Products p ON ii.ProductId = p.ProductId WHERE ii.InvoiceId=@Id";
                     cmd.Parameters.AddWithValue("@Id", invoiceId);
-                    await using (var r = await cmd.ExecuteReaderAsync())
+                    using (var r = await cmd.ExecuteReaderAsync())
                     {
                         while (await r.ReadAsync())
                         {
@@ -375,10 +375,10 @@ FROM InvoiceItems ii LEFT JOIN Products p ON ii.ProductId = p.ProductId WHERE ii
 
         public async Task<int> MarkInvoiceAsEditedAsync(int invoiceId, string supersededByInvoiceNumber, string? editRemarks)
         {
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync();
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = @"UPDATE Invoices
 SET Status='Edited',
@@ -398,10 +398,10 @@ WHERE InvoiceId=@Id AND Status NOT IN ('Cancelled','Edited','Returned')";
 
         public async Task<int> MarkInvoiceAsCancelledAsync(int invoiceId, string cancelNoteNumber, string? cancelRemarks)
         {
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync();
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = @"UPDATE Invoices
 SET Status='Cancelled',
@@ -422,10 +422,10 @@ WHERE InvoiceId=@Id AND Status NOT IN ('Cancelled','Edited','Returned')";
 
         public async Task<int> MarkInvoiceAsReturnedAsync(int invoiceId, string salesReturnNumber, string? remarks)
         {
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync();
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = @"UPDATE Invoices
 SET Status='Returned',
@@ -448,10 +448,10 @@ WHERE InvoiceId=@Id AND Status NOT IN ('Cancelled','Edited','Returned')";
         {
             if (string.IsNullOrWhiteSpace(newInvoiceNumber))
                 throw new ArgumentException("Invoice number is required.", nameof(newInvoiceNumber));
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync();
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = @"UPDATE Invoices
 SET InvoiceNumber=@No, LastUpdated=@Updated
@@ -469,10 +469,10 @@ WHERE InvoiceId=@Id";
             if (qtyReturned <= 0)
                 return 0;
 
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync();
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = @"UPDATE InvoiceItems
 SET ReturnedQuantity = LEAST(Quantity, COALESCE(ReturnedQuantity, 0) + @Qty)
@@ -488,10 +488,10 @@ WHERE InvoiceItemId=@Id
         public async Task<int> ReduceBalanceAmountAsync(int invoiceId, decimal amount)
         {
             if (amount <= 0) return 0;
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync();
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = @"UPDATE Invoices
 SET BalanceAmount = GREATEST(0, BalanceAmount - @Amt),
@@ -514,10 +514,10 @@ WHERE InvoiceId=@Id";
         public async Task<bool> InvoiceNumberExistsAsync(string invoiceNumber)
         {
             if (string.IsNullOrWhiteSpace(invoiceNumber)) return false;
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync();
-                await using (var cmd = conn.CreateCommand())
+                using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = "SELECT 1 FROM Invoices WHERE InvoiceNumber=@No LIMIT 1";
                     cmd.Parameters.AddWithValue("@No", invoiceNumber.Trim());

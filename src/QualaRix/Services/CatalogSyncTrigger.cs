@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using AppServices = BillingApp.Services.CatalogSyncService;
 
 namespace BillingApp.Services;
 
@@ -67,7 +66,7 @@ public static class CatalogSyncTrigger
 
         try
         {
-            await AppServices.RunImmediateUploadAsync(default).ConfigureAwait(false);
+            await AppServices.CatalogSyncService.RunImmediateUploadAsync(default).ConfigureAwait(false);
         }
         catch
         {

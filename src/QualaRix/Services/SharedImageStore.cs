@@ -48,7 +48,7 @@ internal static class SharedImageStore
                 hash = Convert.ToHexString(SHA256.HashData(bytes));
             }
 
-            await using (var conn = DbConnectionFactory.CreateConnection())
+            using (var conn = DbConnectionFactory.CreateConnection())
             {
                 await conn.OpenAsync().ConfigureAwait(false);
                 await UpsertAsync(conn, DataKey(key), data).ConfigureAwait(false);
@@ -75,7 +75,7 @@ internal static class SharedImageStore
 
         try
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync().ConfigureAwait(false);
 
             var sharedHash = await ReadAsync(conn, HashKey(key)).ConfigureAwait(false);
@@ -120,7 +120,7 @@ internal static class SharedImageStore
 
     private static async Task<string?> ReadAsync(System.Data.Common.DbConnection conn, string key)
     {
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT SettingValue FROM AppSettings WHERE SettingKey=@Key";
         cmd.Parameters.AddWithValue("@Key", key);
         var value = await cmd.ExecuteScalarAsync().ConfigureAwait(false);
@@ -129,7 +129,7 @@ internal static class SharedImageStore
 
     private static async Task UpsertAsync(System.Data.Common.DbConnection conn, string key, string value)
     {
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "INSERT INTO AppSettings (SettingKey, SettingValue) VALUES (@Key, @Value)"
                         + " ON CONFLICT(SettingKey) DO UPDATE SET SettingValue=@Value";
         cmd.Parameters.AddWithValue("@Key", key);

@@ -86,7 +86,7 @@ public sealed class SharedDatabaseInfo
             }
             else if (multi.ValueKind == JsonValueKind.String)
             {
-                ips.AddRange((multi.GetString() ?? "").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+                ips.AddRange((multi.GetString() ?? "").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries));
             }
         }
 

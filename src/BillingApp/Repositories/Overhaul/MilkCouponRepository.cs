@@ -11,10 +11,10 @@ namespace BillingApp.Repositories
 
         public async Task<int> IssueAsync(MilkCoupon coupon)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
 
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = """
                 INSERT INTO MilkCoupons (CouponTypeId, CustomerId, StartDate, EndDate, CouponPaidAmount, Status, MilkDeliveredCount, CreatedDate, SystemName)
                 VALUES (@TypeId, @CustId, @Start, @End, @Paid, @Status, 0, @Created, @SystemName)
@@ -38,7 +38,7 @@ namespace BillingApp.Repositories
         {
             var result = new List<MilkCoupon>();
 
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
 
             var where = "WHERE Status='Active' " +
@@ -48,7 +48,7 @@ namespace BillingApp.Repositories
                 where += " AND CouponTypeId=@TypeId";
             where += " ORDER BY StartDate DESC";
 
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = $"""
                 SELECT CouponId, CouponTypeId, CustomerId, StartDate, EndDate,
                        CouponPaidAmount, Status, MilkDeliveredCount, CreatedDate
@@ -60,7 +60,7 @@ namespace BillingApp.Repositories
             if (couponTypeId.HasValue)
                 cmd.Parameters.AddWithValue("@TypeId", couponTypeId.Value);
 
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 result.Add(MapCoupon(r));
 
@@ -71,10 +71,10 @@ namespace BillingApp.Repositories
         {
             var result = new List<MilkCoupon>();
 
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
 
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = """
                 SELECT CouponId, CouponTypeId, CustomerId, StartDate, EndDate,
                        CouponPaidAmount, Status, MilkDeliveredCount, CreatedDate
@@ -84,7 +84,7 @@ namespace BillingApp.Repositories
                 """;
             cmd.Parameters.AddWithValue("@Id", customerId);
 
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 result.Add(MapCoupon(r));
 
@@ -93,10 +93,10 @@ namespace BillingApp.Repositories
 
         public async Task<MilkCoupon?> GetByIdAsync(int couponId)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
 
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = """
                 SELECT CouponId, CouponTypeId, CustomerId, StartDate, EndDate,
                        CouponPaidAmount, Status, MilkDeliveredCount, CreatedDate
@@ -105,7 +105,7 @@ namespace BillingApp.Repositories
                 """;
             cmd.Parameters.AddWithValue("@Id", couponId);
 
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             if (!await r.ReadAsync()) return null;
             return MapCoupon(r);
         }
@@ -117,7 +117,7 @@ namespace BillingApp.Repositories
             int pageIndex, int pageSize, string? searchText)
         {
             var items = new List<MilkCouponListRow>();
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
 
             var where = "WHERE 1=1";
@@ -130,7 +130,7 @@ namespace BillingApp.Repositories
                 JOIN Customers cu ON cu.CustomerId = c.CustomerId
                 {where}
                 """;
-            await using (var countCmd = conn.CreateCommand())
+            using (var countCmd = conn.CreateCommand())
             {
                 countCmd.CommandText = countSql;
                 if (!string.IsNullOrWhiteSpace(searchText))
@@ -148,14 +148,14 @@ namespace BillingApp.Repositories
                     ORDER BY c.CreatedDate DESC
                     LIMIT @Lim OFFSET @Off
                     """;
-                await using var cmd = conn.CreateCommand();
+                using var cmd = conn.CreateCommand();
                 cmd.CommandText = sql;
                 if (!string.IsNullOrWhiteSpace(searchText))
                     cmd.Parameters.AddWithValue("@Q", "%" + searchText.Trim() + "%");
                 cmd.Parameters.AddWithValue("@Lim", pageSize);
                 cmd.Parameters.AddWithValue("@Off", Math.Max(0, pageIndex) * pageSize);
 
-                await using var r = await cmd.ExecuteReaderAsync();
+                using var r = await cmd.ExecuteReaderAsync();
                 while (await r.ReadAsync())
                     items.Add(new MilkCouponListRow
                     {
@@ -178,9 +178,9 @@ namespace BillingApp.Repositories
 
         public async Task UpdateAsync(MilkCoupon coupon)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = """
                 UPDATE MilkCoupons SET CouponTypeId=@T, CustomerId=@C, StartDate=@S, EndDate=@E,
                 CouponPaidAmount=@P, Status=@St
@@ -198,15 +198,15 @@ namespace BillingApp.Repositories
 
         public async Task DeleteAsync(int couponId)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using (var delD = conn.CreateCommand())
+            using (var delD = conn.CreateCommand())
             {
                 delD.CommandText = "DELETE FROM MilkCouponDeliveries WHERE CouponId=@Id";
                 delD.Parameters.AddWithValue("@Id", couponId);
                 await delD.ExecuteNonQueryAsync();
             }
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = "DELETE FROM MilkCoupons WHERE CouponId=@Id";
             cmd.Parameters.AddWithValue("@Id", couponId);
             await cmd.ExecuteNonQueryAsync();
@@ -215,16 +215,16 @@ namespace BillingApp.Repositories
         public async Task<List<MilkCoupon>> GetAllByCustomerIdAsync(int customerId)
         {
             var result = new List<MilkCoupon>();
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = """
                 SELECT CouponId, CouponTypeId, CustomerId, StartDate, EndDate,
                        CouponPaidAmount, Status, MilkDeliveredCount, CreatedDate
                 FROM MilkCoupons WHERE CustomerId=@Id ORDER BY CreatedDate DESC
                 """;
             cmd.Parameters.AddWithValue("@Id", customerId);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync()) result.Add(MapCoupon(r));
             return result;
         }

@@ -9,40 +9,40 @@ namespace BillingApp.Repositories
         public async Task<List<MilkCouponType>> GetAllAsync()
         {
             var result = new List<MilkCouponType>();
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = """
                 SELECT CouponTypeId, Code, Name, Description, MilkProductId,
                        MilkPricePerPacket, FrequencyDays, DurationDays, IsActive
                 FROM MilkCouponTypes ORDER BY CouponTypeId DESC
                 """;
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync()) result.Add(MapType(r));
             return result;
         }
 
         public async Task<MilkCouponType?> GetByIdAsync(int id)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = """
                 SELECT CouponTypeId, Code, Name, Description, MilkProductId,
                        MilkPricePerPacket, FrequencyDays, DurationDays, IsActive
                 FROM MilkCouponTypes WHERE CouponTypeId=@Id
                 """;
             cmd.Parameters.AddWithValue("@Id", id);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             if (!await r.ReadAsync()) return null;
             return MapType(r);
         }
 
         public async Task<int> InsertAsync(MilkCouponType type)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = """
                 INSERT INTO MilkCouponTypes (Code, Name, Description, MilkProductId, MilkPricePerPacket, FrequencyDays, DurationDays, IsActive)
                 VALUES (@Code, @Name, @Desc, @MilkProdId, @MilkPrice, @Freq, @Dur, @Active)
@@ -61,9 +61,9 @@ namespace BillingApp.Repositories
 
         public async Task<int> UpdateAsync(MilkCouponType type)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = """
                 UPDATE MilkCouponTypes
                 SET Code=@Code, Name=@Name, Description=@Desc, MilkProductId=@MilkProdId,
@@ -84,9 +84,9 @@ namespace BillingApp.Repositories
 
         public async Task<int> DeleteAsync(int id)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = "DELETE FROM MilkCouponTypes WHERE CouponTypeId=@Id";
             cmd.Parameters.AddWithValue("@Id", id);
             return await cmd.ExecuteNonQueryAsync();

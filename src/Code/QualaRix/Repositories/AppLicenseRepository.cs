@@ -13,13 +13,13 @@ public class AppLicenseRepository : IAppLicenseRepository
     {
         try
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
 
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = "SELECT Id, ValidFromDate, ValidToDate, TrialDays, IsTrialExpired, LastCheckedDate FROM AppLicense ORDER BY Id DESC LIMIT 1";
 
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             if (await r.ReadAsync())
             {
                 return new AppLicense
@@ -42,10 +42,10 @@ public class AppLicenseRepository : IAppLicenseRepository
 
     public async Task<int> UpdateLicenseAsync(AppLicense license)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
 
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"UPDATE AppLicense SET
             ValidFromDate=@ValidFromDate,
             ValidToDate=@ValidToDate,
@@ -80,11 +80,11 @@ public class AppLicenseRepository : IAppLicenseRepository
         
         try
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             
             var now = System.DateTime.Now;
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = "INSERT INTO AppLicense (ValidFromDate, ValidToDate, TrialDays, IsTrialExpired, LastCheckedDate) VALUES (@ValidFromDate, @ValidToDate, @TrialDays, 0, @LastChecked)";
             cmd.Parameters.AddWithValue("@ValidFromDate", now.ToString("yyyy-MM-dd"));
             cmd.Parameters.AddWithValue("@ValidToDate", now.AddDays(14).ToString("yyyy-MM-dd"));

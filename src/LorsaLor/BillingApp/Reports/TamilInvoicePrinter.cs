@@ -136,7 +136,7 @@ public static class TamilInvoicePrinter
 			{
 				var g = e.Graphics!;
 				var printable = g.VisibleClipBounds;
-				float pageW = MathF.Min(printable.Width - 2f, LogicalWidth);
+				float pageW = Math.Min(printable.Width - 2f, LogicalWidth);
 				if (pageW <= 10f)
 				{
 					e.HasMorePages = false;
@@ -149,7 +149,7 @@ public static class TamilInvoicePrinter
 
 				// Fit as much of the remaining source as fits, but snap the cut back to the nearest safe row
 				// boundary so no line of text is ever split across two pages.
-				float endY = MathF.Min(bmp.Height, sourceY + printableH / scale);
+				float endY = Math.Min(bmp.Height, sourceY + printableH / scale);
 				if (endY < bmp.Height)
 				{
 					// Don't snap back more than 70% of the page, so each page still uses a fair part of its height.
@@ -266,7 +266,7 @@ public static class TamilInvoicePrinter
 		{
 			var measured = g.MeasureString(text, f, new SizeF(wToDraw, 10000), fmt);
 			float lineH = LineH(f);
-			float hn = MathF.Max(lineH, measured.Height);
+			float hn = Math.Max(lineH, measured.Height);
 			g.DrawString(text, f, ink, new RectangleF(x, y, wToDraw, hn + 1f), fmt);
 			return hn;
 		}
@@ -297,7 +297,7 @@ public static class TamilInvoicePrinter
 		y += DrawWrapped(req.ShopName ?? "", fTitle, sfCenter, left + 4f, width - 8f) + 1f;
 		if (!string.IsNullOrWhiteSpace(req.ShopAddress))
 		{
-			string[] addrLines = req.ShopAddress.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n');
+			string[] addrLines = req.ShopAddress.Replace("\r\n", "\n").Split('\n');
 			foreach (string al in addrLines)
 			{
 				string a = al.Trim();

@@ -602,7 +602,7 @@ public static class CustomTaxInvoicePrinter
         {
             if (string.IsNullOrWhiteSpace(text))
                 yield break;
-            var words = text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var words = text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
             var line = "";
             foreach (var w in words)
             {

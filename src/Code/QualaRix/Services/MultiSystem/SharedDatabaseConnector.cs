@@ -6,7 +6,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using BillingApp.AppServices;
+using static BillingApp.Services.AppServices;
 using BillingApp.Database;
 using BillingApp.Database.MariaDb;
 using BillingApp.Helpers;
@@ -133,8 +133,8 @@ public static class SharedDatabaseConnector
         }
         try
         {
-            var rootInfo = new MariaDbConnectionInfo("127.0.0.1", cfg.Port, database: "", "root", root);
-            using var conn = new MySqlConnection(DbProvider.BuildConnectionString(rootInfo, timeoutSeconds: 15));
+            var rootInfo = new MariaDbConnectionInfo("127.0.0.1", cfg.Port, Database: "", "root", root);
+            using var conn = new MySqlConnection(DbProvider.BuildConnectionString(rootInfo, connectTimeoutSeconds: 15));
             conn.Open();
             var collation = MariaDbSchema.ChooseCollation(conn);
             var dbName = MariaDbSchema.Q(db.Name);
@@ -276,7 +276,7 @@ public static class SharedDatabaseConnector
         MariaDbConnectionInfo info, bool isServer, IProgress<string>? progress)
     {
         progress?.Report("Getting things ready…");
-        await using var conn = new MySqlConnection(DbProvider.BuildConnectionString(info, timeoutSeconds: 15));
+        await using var conn = new MySqlConnection(DbProvider.BuildConnectionString(info, connectTimeoutSeconds: 15));
         await conn.OpenAsync();
 
         // Portable SQL: || concatenates strings.

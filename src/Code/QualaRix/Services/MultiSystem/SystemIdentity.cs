@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using BillingApp.AppServices;
+using static BillingApp.Services.AppServices;
 
 namespace BillingApp.Services.MultiSystem;
 

@@ -91,7 +91,7 @@ public sealed class TradeRepository
 
             "BizCategorySales" => await QueryAsync(
                 """
-                SELECT IFNULL(c.Name,'No category') AS Category, SUM(ii.Quantity) AS Qty, SUM(ii.TotalAmount) AS Amount,
+                SELECT IFNULL(c.CategoryName,'No category') AS Category, SUM(ii.Quantity) AS Qty, SUM(ii.TotalAmount) AS Amount,
                        SUM((ii.SellingPrice-ii.PurchasePrice)*ii.Quantity) AS Profit
                 FROM InvoiceItems ii
                 JOIN Invoices i ON i.InvoiceId=ii.InvoiceId
@@ -99,7 +99,7 @@ public sealed class TradeRepository
                 LEFT JOIN Categories c ON c.CategoryId=p.CategoryId
                 WHERE i.CreatedDate>=@From AND i.CreatedDate<=@To
                   AND i.Status NOT IN ('Edited','Cancelled','Returned')
-                GROUP BY IFNULL(c.Name,'No category')
+                GROUP BY IFNULL(c.CategoryName,'No category')
                 ORDER BY Amount DESC
                 """,
                 ("@From", from), ("@To", to)),
@@ -458,7 +458,7 @@ public sealed class TradeRepository
 
             "BizEInvoice" or "BizEWay" => await DocsAsync(screen.DocType, from, to, like),
 
-            _ => screen.Ui is TradeUi.SaveDocument or TradeUi.Registers
+            _ => screen.Ui is TradeUi.Document or TradeUi.Report
                 ? await DocsAsync(screen.DocType, from, to, like)
                 : new DataTable(),
         };
@@ -600,10 +600,10 @@ public sealed class TradeRepository
 
         var number = await ResolveDocNumberAsync(doc);
 
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
 
-        await using (var cmd = conn.CreateCommand())
+        using (var cmd = conn.CreateCommand())
         {
             cmd.CommandText = """
                 INSERT INTO TradeDocs (DocType, DocNumber, DocDate, PartyKind, PartyId, PartyName, RefNumber, Notes, TotalAmount, Status, CreatedDate)
@@ -621,7 +621,7 @@ public sealed class TradeRepository
 
         foreach (var line in doc.Lines)
         {
-            await using (var cmd = conn.CreateCommand())
+            using (var cmd = conn.CreateCommand())
             {
                 cmd.CommandText = """
                     INSERT INTO TradeDocLines (DocId, ProductId, ItemName, Quantity, Rate, Amount, BatchNo, ExpiryDate, UnitName)
@@ -1052,14 +1052,14 @@ public sealed class TradeRepository
     private static async Task<DataTable> QueryAsync(string sql, params (string, object?)[] args)
     {
         var table = new DataTable();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
 
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = sql;
         Add(cmd, args);
 
-        await using var reader = await cmd.ExecuteReaderAsync();
+        using var reader = await cmd.ExecuteReaderAsync();
         for (var i = 0; i < reader.FieldCount; i++)
             table.Columns.Add(reader.GetName(i));
 
@@ -1076,9 +1076,9 @@ public sealed class TradeRepository
 
     private static async Task ExecAsync(string sql, params (string, object?)[] args)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = sql;
         Add(cmd, args);
         await cmd.ExecuteNonQueryAsync();

@@ -1,6 +1,7 @@
 using BillingApp.Models;
 using BillingApp.Repositories;
 using BillingApp.Security;
+using BillingApp.Helpers;
 
 namespace BillingApp.Services
 {
@@ -68,7 +69,7 @@ namespace BillingApp.Services
                 return (false, "Please enter username and password.", null);
 
             progress?.Report("Connecting to DorreVia…");
-            var apiBase = AppConstants.DorreViaApiBase;
+            var apiBase = AppConstants.DorreviaApiBaseUrl;
             var licenseKey = (await _settingsRepo.GetValueAsync(AppSettingsKeys.DorreViaLicenseKey)).Trim();
             if (string.IsNullOrWhiteSpace(licenseKey))
             {
@@ -113,7 +114,7 @@ namespace BillingApp.Services
             if (normalizedRole != "Admin" && normalizedRole != "SuperAdmin")
                 return (false, "Invalid role.");
 
-            var apiBase = AppConstants.DorreViaApiBase;
+            var apiBase = AppConstants.DorreviaApiBaseUrl;
             var licenseKey = (await _settingsRepo.GetValueAsync(AppSettingsKeys.DorreViaLicenseKey)).Trim();
             var apiSecret = await _settingsRepo.GetValueAsync(AppSettingsKeys.DorreViaApiSecret);
 

@@ -22,7 +22,7 @@ public static class BackupScheduleSyncService
                 return false;
 
             var (ok, error, schedule, installationId, shopLabel) =
-                await DorreviaPosApiClient.GetBackupScheduleAsync(AppConstants.DorreViaApiBase, license, api, ct).ConfigureAwait(false);
+                await DorreviaPosApiClient.GetBackupScheduleAsync(AppConstants.DorreviaApiBaseUrl, license, api, ct).ConfigureAwait(false);
 
             if (!ok || schedule == null)
             {
