@@ -1,0 +1,81 @@
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Windows.Forms;
+
+namespace BillingApp.Tests;
+
+/// <summary>
+/// Runs a screen test as the program runs its screens: on one UI thread with a message loop, so async
+/// handlers come back to the form. Message boxes that open are recorded in <see cref="Messages"/> and
+/// answered with <see cref="Answer"/>; a dialog registered with <see cref="OnOpen{T}"/> is handed to the test.
+/// </summary>
+public static class Ui
+{
+    private static readonly List<(Type Type, Action<Form> Handle)> Pending = new();
+
+    /// <summary>Texts of the message boxes shown during the last <see cref="Run"/>.</summary>
+    public static List<string> Messages { get; } = new();
+
+    /// <summary>What a message box answers (Yes to a question, OK otherwise).</summary>
+    public static DialogResult Answer { get; set; } = DialogResult.Yes;
+
+    /// <summary>The next form of type <typeparamref name="T"/> that opens is given to <paramref name="handle"/> (which closes it).</summary>
+    public static void OnOpen<T>(Action<T> handle) where T : Form => Pending.Add((typeof(T), f => handle((T)f)));
+
+    public static void Run(Func<Task> script, int timeoutSeconds = 90)
+    {
+        Messages.Clear();
+        Exception? error = null;
+        var thread = new Thread(() =>
+        {
+            using var host = new Form { ShowInTaskbar = false, Size = new Size(1, 1) };
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (_, _) => HandleOpenForms(host);
+            host.Load += async (_, _) =>
+            {
+                timer.Start();
+                try { await script(); }
+                catch (Exception ex) { error = ex; }
+                finally { timer.Stop(); Pending.Clear(); host.Close(); }
+            };
+            Application.Run(host);
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        if (!thread.Join(TimeSpan.FromSeconds(timeoutSeconds)))
+            throw new TimeoutException("The screen test did not finish; a dialog may be waiting.");
+        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+    }
+
+    /// <summary>Lets the message loop run until <paramref name="done"/> holds (async loads, saves).</summary>
+    public static async Task Until(Func<bool> done, int timeoutSeconds = 20)
+    {
+        var end = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+        while (!done())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("The screen did not reach the expected state.");
+            await Task.Delay(50);
+        }
+    }
+
+    private static void HandleOpenForms(Form host)
+    {
+        foreach (var form in Application.OpenForms.Cast<Form>().ToList())
+        {
+            if (form == host || !form.Visible) continue;
+            if (form.GetType().Name == "MessageBoxForm")
+            {
+                var text = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(form) as string;
+                Messages.Add(text ?? form.Text);
+                form.DialogResult = Answer;
+                form.Close();
+                continue;
+            }
+            var i = Pending.FindIndex(p => p.Type.IsInstanceOfType(form) && form.Modal);
+            if (i < 0) continue;
+            var handle = Pending[i].Handle;
+            Pending.RemoveAt(i);
+            handle(form);
+        }
+    }
+}
