@@ -154,6 +154,7 @@ WHERE date(i.CreatedDate) = @Date AND i.Status NOT IN ('Edited','Cancelled','Ret
                 case PaymentBucket.Cash: summary.CashSales += amount; break;
                 case PaymentBucket.Card: summary.CardSales += amount; break;
                 case PaymentBucket.Upi: summary.UpiSales += amount; break;
+                case PaymentBucket.Credit: summary.CreditSales += amount; break;
                 default: summary.CashSales += amount; break;
             }
         }

@@ -158,7 +158,6 @@ public sealed class BusinessRegistrationForm : Form
                 var (caption, textBox, placeholder) = fields[i];
                 var label = new Label { Text = caption, AutoSize = true, Font = new Font("Segoe UI", 9.5F, FontStyle.Bold), ForeColor = TextDark, Margin = new Padding(0, D(8), 0, D(3)) };
                 textBox.Font = new Font("Segoe UI", 10.5F);
-                textBox.PlaceholderText = placeholder;
                 textBox.Width = fields.Length == 1 ? full : half;
                 textBox.Margin = new Padding(0, 0, (fields.Length > 1 && i == 0) ? gap : 0, 0);
                 body.Controls.Add(label, i, rowLabel);

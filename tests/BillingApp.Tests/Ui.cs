@@ -43,7 +43,8 @@ public static class Ui
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         if (!thread.Join(TimeSpan.FromSeconds(timeoutSeconds)))
-            throw new TimeoutException("The screen test did not finish; a dialog may be waiting.");
+            throw new TimeoutException("The screen test did not finish; open: " +
+                string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => $"{f.GetType().Name} '{f.Text}'")));
         if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
     }
 

@@ -543,7 +543,6 @@ namespace BillingApp.Forms
                 BorderStyle = BorderStyle.None,
                 Font = new Font("Segoe UI", 11f),
                 BackColor = Color.White,
-                PlaceholderText = placeholder,
                 Location = new Point(42, 10),
                 Size = new Size(270, 24),
                 TabIndex = isPassword ? 2 : 1,
@@ -596,7 +595,8 @@ namespace BillingApp.Forms
                 using var b = new SolidBrush(btn.BackColor);
                 using var path = new Drawing2D.GraphicsPath();
                 var r = btn.ClientRectangle;
-                path.AddRoundedRectangle(r, 6);
+                path.AddArc(r.X, r.Y, 12, 12, 180, 90); path.AddArc(r.Right - 13, r.Y, 12, 12, 270, 90);
+                path.AddArc(r.Right - 13, r.Bottom - 13, 12, 12, 0, 90); path.AddArc(r.X, r.Bottom - 13, 12, 12, 90, 90);
                 e.Graphics.FillPath(b, path);
                 TextRenderer.DrawText(e.Graphics, btn.Text, btn.Font, r, btn.ForeColor,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);

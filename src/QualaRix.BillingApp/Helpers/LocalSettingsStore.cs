@@ -13,10 +13,14 @@ public static class LocalSettingsStore
     // Which copy of each shared image this PC already holds (SharedImageStore).
     private static readonly string[] DevicePrefixes = ["MultiSystemImageHash_"];
 
+    // The portal credentials: the sign-in screen needs them before the shop database is reachable.
+    private static readonly string[] DeviceKeys = [Services.AppSettingsKeys.DorreViaLicenseKey, Services.AppSettingsKeys.DorreViaApiSecret];
+
     public static string FilePath => Path.Combine(AppPaths.LocalDataRoot, "local-settings.json");
 
     public static bool IsDeviceSetting(string key) =>
-        DevicePrefixes.Any(p => key.StartsWith(p, StringComparison.OrdinalIgnoreCase));
+        DeviceKeys.Contains(key, StringComparer.OrdinalIgnoreCase)
+        || DevicePrefixes.Any(p => key.StartsWith(p, StringComparison.OrdinalIgnoreCase));
 
     public static string? Get(string key)
     {

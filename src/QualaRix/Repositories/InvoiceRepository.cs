@@ -150,7 +150,7 @@ VALUES (@InvId, @ProdId, @AdhocName, @Qty, @MRP, @Selling, @Purchase, @Total, @P
                 await conn.OpenAsync();
                 using (var cmd = conn.CreateCommand())
                 {
-                    cmd.CommandText = @"SELECT i.InvoiceId, i.InvoiceNumber, i.CustomerId, i.ParentBillNumber, i.SupersededByInvoiceNumber, i.EditRemarks, i.TotalAmount, i.DiscountAmount, i.FinalAmount, i.ActualPaid, i.BalanceAmount, i.IsCredit, i.Status, i.DeliveryVanSelected, i.CreatedDate, i.LastUpdated, c.Name,
+                    cmd.CommandText = @"SELECT i.InvoiceId, i.InvoiceNumber, i.CustomerId, i.ParentBillNumber, i.SupersededByInvoiceNumber, i.EditRemarks, i.BillNotes, i.TotalAmount, i.DiscountAmount, i.FinalAmount, i.ActualPaid, i.BalanceAmount, i.IsCredit, i.Status, i.DeliveryVanSelected, i.CreatedDate, i.LastUpdated, c.Name,
 EXISTS (SELECT 1 FROM InvoiceItems ii WHERE ii.InvoiceId = i.InvoiceId AND ii.SellingPrice <> ii.MRP) AS HasSpecialPrice,
 i.RoundOffAmount, i.PaymentModeId, i.PaymentFeePercent, i.PaymentFeeAmount, i.PriorBalanceRepayment, i.CustomerBalanceAfterBill, i.GstCalculationMode, i.UseIgstOnBill
 FROM Invoices i LEFT JOIN Customers c ON i.CustomerId = c.CustomerId WHERE i.InvoiceId=@Id";
@@ -172,7 +172,7 @@ FROM Invoices i LEFT JOIN Customers c ON i.CustomerId = c.CustomerId WHERE i.Inv
                 await conn.OpenAsync();
                 using (var cmd = conn.CreateCommand())
                 {
-                    cmd.CommandText = @"SELECT i.InvoiceId, i.InvoiceNumber, i.CustomerId, i.ParentBillNumber, i.SupersededByInvoiceNumber, i.EditRemarks, i.TotalAmount, i.DiscountAmount, i.FinalAmount, i.ActualPaid, i.BalanceAmount, i.IsCredit, i.Status, i.DeliveryVanSelected, i.CreatedDate, i.LastUpdated, c.Name,
+                    cmd.CommandText = @"SELECT i.InvoiceId, i.InvoiceNumber, i.CustomerId, i.ParentBillNumber, i.SupersededByInvoiceNumber, i.EditRemarks, i.BillNotes, i.TotalAmount, i.DiscountAmount, i.FinalAmount, i.ActualPaid, i.BalanceAmount, i.IsCredit, i.Status, i.DeliveryVanSelected, i.CreatedDate, i.LastUpdated, c.Name,
 EXISTS (SELECT 1 FROM InvoiceItems ii WHERE ii.InvoiceId = i.InvoiceId AND ii.SellingPrice <> ii.MRP) AS HasSpecialPrice,
 i.RoundOffAmount, i.PaymentModeId, i.PaymentFeePercent, i.PaymentFeeAmount, i.PriorBalanceRepayment, i.CustomerBalanceAfterBill, i.GstCalculationMode, i.UseIgstOnBill
 FROM Invoices i LEFT JOIN Customers c ON i.CustomerId = c.CustomerId WHERE i.InvoiceNumber=@No";
@@ -494,13 +494,13 @@ WHERE InvoiceItemId=@Id
                 using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = @"UPDATE Invoices
-SET BalanceAmount = GREATEST(0, BalanceAmount - @Amt),
-    IsCredit = CASE WHEN GREATEST(0, BalanceAmount - @Amt) > 0.005 THEN 1 ELSE 0 END,
+SET IsCredit = CASE WHEN GREATEST(0, BalanceAmount - @Amt) > 0.005 THEN 1 ELSE 0 END,
     Status = CASE
         WHEN Status IN ('Cancelled','Edited','Returned') THEN Status
         WHEN GREATEST(0, BalanceAmount - @Amt) > 0.005 THEN 'Open'
         ELSE 'Paid'
     END,
+    BalanceAmount = GREATEST(0, BalanceAmount - @Amt),
     LastUpdated=@Updated
 WHERE InvoiceId=@Id";
                     cmd.Parameters.AddWithValue("@Id", invoiceId);
