@@ -133,7 +133,7 @@ public sealed class SupplierEditForm : Form
         if (!TradeInput.TryRequired(this, _name, "Supplier name", out var name, 200)) return;
         if (!TradeInput.TryPhone(this, _phone, out var phone, required: true)) return;
         if (!TradeInput.TryGstin(this, _gstin, out var gstin)) return;
-        if (!TradeInput.TryAmount(this, _opening, "Opening balance", required: true)) return;
+        if (!TradeInput.TryAmount(this, _opening, "Opening balance", allowZero: true)) return;
 
         _phone.Text = phone;
         _gstin.Text = gstin;

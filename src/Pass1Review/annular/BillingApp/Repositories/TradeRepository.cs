@@ -458,7 +458,7 @@ public sealed class TradeRepository
 
             "BizEInvoice" or "BizEWay" => await DocsAsync(screen.DocType, from, to, like),
 
-            _ => screen.Ui is TradeUi.Document or TradeUi.Report
+            _ => screen.Ui is TradeUi.Document or TradeUi.AmountDoc or TradeUi.Report
                 ? await DocsAsync(screen.DocType, from, to, like)
                 : new DataTable(),
         };

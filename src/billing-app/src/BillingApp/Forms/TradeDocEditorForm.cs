@@ -75,7 +75,7 @@ public sealed class TradeDocEditorForm : Form
             TradeChrome.AddField(picker, "Product", _product);
             TradeChrome.AddField(picker, "Qty", _qty);
             TradeChrome.AddField(picker, "Rate", _rate);
-            TradeChrome.AddButton(picker, addLine, first: false);
+            TradeChrome.AddButton(picker, addLine, primary: false);
             _lines.Columns.Add("Item", "Item");
             _lines.Columns.Add("Qty", "Qty");
             _lines.Columns.Add("Rate", "Rate");
@@ -93,14 +93,14 @@ public sealed class TradeDocEditorForm : Form
         var cancel = new Button { Text = "Cancel", Width = 110 };
         save.Click += async (_, _) => await SaveAsync();
         cancel.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
-        TradeChrome.AddButton(buttons, save, first: true);
-        TradeChrome.AddButton(buttons, cancel, first: false);
+        TradeChrome.AddButton(buttons, save, primary: true);
+        TradeChrome.AddButton(buttons, cancel, primary: false);
         Controls.Add(buttons);
 
         Controls.Add(head);
         TradeChrome.Finish(this);
         KeyPreview = true;
-        TradeChrome.AssignShortcut(save, "Ctrl+S", Keys.Control | Keys.S, save.Text, isDefaultButton: true);
+        TradeChrome.AssignShortcut(save, "Ctrl+S", Keys.Control | Keys.S, save.Text, onGreen: true);
         TradeChrome.AssignShortcut(cancel, "Esc", Keys.Escape, cancel.Text, false);
         if (addLine is not null)
             TradeChrome.AssignShortcut(addLine, "Ctrl+L", Keys.Control | Keys.L, addLine.Text, false);

@@ -1,0 +1,90 @@
+using System.Reflection;
+using BillingApp.Models;
+using BillingApp.Services;
+
+namespace BillingApp.Tests.Forms;
+
+/// <summary>Shop rows the screen tests start from, and lookups of a screen's controls by type and caption.</summary>
+internal static class FormsTestKit
+{
+    /// <summary>
+    /// Mono's WindowsFormsSynchronizationContext posts every continuation to one static control, made on the first
+    /// UI thread of the process; each Ui.Run has a thread of its own, so from the second run on no await came back.
+    /// Called first in a Ui.Run script, it points that control at the run's thread (Ui.Run itself should do this).
+    /// </summary>
+    public static void PostToThisThread()
+    {
+        var field = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+        if (field == null) return;
+        var control = new Control();
+        control.CreateControl();
+        field.SetValue(null, control);
+    }
+
+    public static string Unique(string name) => name + " " + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+    public static async Task<Product> NewProductAsync(string name, decimal stock, decimal price, string itemCode = "")
+    {
+        var product = new Product
+        {
+            ProductName = Unique(name), ItemCode = itemCode, MRP = price, SellingPrice = price, PurchasePrice = price / 2,
+            StockQuantity = stock, Unit = "PCS"
+        };
+        product.ProductId = await AppServices.ProductRepository.InsertAsync(product);
+        return product;
+    }
+
+    public static async Task<Customer> NewCustomerAsync(string name, decimal amountDue = 0)
+    {
+        var customer = new Customer { Name = Unique(name), Phone = "9876543210", AmountDue = amountDue, CreatedDate = DateTime.Now, UpdatedDate = DateTime.Now };
+        customer.CustomerId = await AppServices.CustomerRepository.InsertAsync(customer);
+        return customer;
+    }
+
+    /// <summary>A paid bill of one product line through the billing service, as the billing screen saves it.</summary>
+    public static async Task<Invoice> SellAsync(Product product, decimal qty, int? customerId = null, string paymentMode = "Cash")
+    {
+        var modes = await AppServices.PaymentModeRepository.GetActiveOrderedAsync();
+        var amount = qty * product.SellingPrice;
+        var invoice = new Invoice
+        {
+            TotalAmount = amount, FinalAmount = amount, ActualPaid = amount,
+            PaymentModeId = modes.First(m => m.Name == paymentMode).PaymentModeId,
+            CreatedDate = DateTime.Now, LastUpdated = DateTime.Now
+        };
+        var item = new InvoiceItem
+        {
+            ProductId = product.ProductId, ProductName = product.ProductName, Quantity = qty, MRP = product.MRP,
+            SellingPrice = product.SellingPrice, PurchasePrice = product.PurchasePrice, TotalAmount = amount, TaxableAmount = amount
+        };
+        invoice.InvoiceId = await AppServices.BillingService.SaveInvoiceAsync(invoice, new List<InvoiceItem> { item }, customerId);
+        return invoice;
+    }
+
+    public static IEnumerable<T> All<T>(Control root) where T : Control
+    {
+        foreach (Control child in root.Controls)
+        {
+            if (child is T match) yield return match;
+            foreach (var nested in All<T>(child)) yield return nested;
+        }
+    }
+
+    public static Button Button(Control root, string text) =>
+        All<Button>(root).First(b => b.Text == text || b.AccessibleName == text);
+
+    /// <summary>The input placed right after the caption label <paramref name="caption"/> in the same panel.</summary>
+    public static T Field<T>(Control root, string caption) where T : Control
+    {
+        var label = All<Label>(root).First(l => l.Text == caption);
+        var siblings = label.Parent!.Controls;
+        if (label.Parent is TableLayoutPanel table)
+        {
+            var cell = table.GetPositionFromControl(label);
+            return (T)table.GetControlFromPosition(cell.Column + 1, cell.Row)!;
+        }
+        return (T)siblings[siblings.IndexOf(label) + 1];
+    }
+
+    public static DataGridView Grid(Control root) => All<DataGridView>(root).First(g => g.Visible);
+}
