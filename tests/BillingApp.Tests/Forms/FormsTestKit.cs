@@ -71,7 +71,8 @@ internal static class FormsTestKit
     }
 
     public static Button Button(Control root, string text) =>
-        All<Button>(root).First(b => b.Text == text || b.AccessibleName == text);
+        All<Button>(root).FirstOrDefault(b => b.Text == text || b.AccessibleName == text)
+        ?? throw new InvalidOperationException($"No button \"{text}\" on {root.Text}: " + string.Join(", ", All<Button>(root).Select(b => b.Text)));
 
     /// <summary>The input placed right after the caption label <paramref name="caption"/> in the same panel.</summary>
     public static T Field<T>(Control root, string caption) where T : Control
@@ -81,10 +82,19 @@ internal static class FormsTestKit
         if (label.Parent is TableLayoutPanel table)
         {
             var cell = table.GetPositionFromControl(label);
-            return (T)table.GetControlFromPosition(cell.Column + 1, cell.Row)!;
+            return (T)(table.GetControlFromPosition(cell.Column + 1, cell.Row) ?? table.GetControlFromPosition(cell.Column, cell.Row + 1))!;
         }
         return (T)siblings[siblings.IndexOf(label) + 1];
     }
+
+    /// <summary>Picks the item whose text is <paramref name="text"/>.</summary>
+    public static void Select(ComboBox box, string text) => box.SelectedItem = box.Items.Cast<object>().First(i => box.GetItemText(i) == text);
+
+    /// <summary>Rows of a grid bound to a DataTable (the trade screens).</summary>
+    public static IEnumerable<System.Data.DataRow> Rows(DataGridView grid) =>
+        grid.DataSource is System.Data.DataTable table ? table.Rows.Cast<System.Data.DataRow>() : Enumerable.Empty<System.Data.DataRow>();
+
+    public static decimal Number(object value) => Convert.ToDecimal(value, System.Globalization.CultureInfo.InvariantCulture);
 
     public static DataGridView Grid(Control root) => All<DataGridView>(root).First(g => g.Visible);
 }

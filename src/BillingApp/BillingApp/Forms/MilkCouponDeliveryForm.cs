@@ -387,7 +387,7 @@ namespace BillingApp.Forms
 
         private async Task OnGridSelectionChangedAsync()
         {
-            if (_dg.CurrentRow?.DataBoundItem is not MilkCouponDeliveryListRow row)
+            if (_suppressHandlers || _dg.CurrentRow?.DataBoundItem is not MilkCouponDeliveryListRow row)
             {
                 return;
             }
@@ -515,7 +515,10 @@ namespace BillingApp.Forms
                 customerId,
                 null,
                 _txtSearch.Text);
+            _suppressHandlers = true;
             _dg.DataSource = rows;
+            _dg.ClearSelection();
+            _suppressHandlers = false;
             UITheme.ApplyDataGridViewBoldHeaders(_dg);
         }
 
