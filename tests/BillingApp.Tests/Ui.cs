@@ -33,6 +33,7 @@ public static class Ui
             timer.Tick += (_, _) => HandleOpenForms(host);
             host.Load += async (_, _) =>
             {
+                PostToThisThread();
                 timer.Start();
                 try { await script(); }
                 catch (Exception ex) { error = ex; }
@@ -46,6 +47,19 @@ public static class Ui
             throw new TimeoutException("The screen test did not finish; open: " +
                 string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => $"{f.GetType().Name} '{f.Text}'")));
         if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+    }
+
+    /// <summary>
+    /// Mono's WindowsFormsSynchronizationContext posts every continuation to one static control, made on the first
+    /// UI thread of the process; each run has a thread of its own, so that control is made anew on it.
+    /// </summary>
+    private static void PostToThisThread()
+    {
+        var field = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+        if (field == null) return;
+        var control = new Control();
+        control.CreateControl();
+        field.SetValue(null, control);
     }
 
     /// <summary>Lets the message loop run until <paramref name="done"/> holds (async loads, saves).</summary>
