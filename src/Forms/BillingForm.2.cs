@@ -8,7 +8,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using MySqlConnector;
 using System.Windows.Forms;
-using BillingApp.Data;
 using BillingApp.Helpers;
 using BillingApp.Services;
 

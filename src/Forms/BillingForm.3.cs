@@ -3,7 +3,6 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Windows.Forms;
-using BillingApp.Data;
 using ClosedXML.Excel;
 using MySqlConnector;
 

@@ -10,9 +10,7 @@ using System.Text.Json;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Windows.Forms;
-using BillingApp.Data;
 using BillingApp.Models;
-using BillingApp.Printing;
 using BillingApp.Services;
 using BillingApp.Reports;
 using ClosedXML.Excel;
@@ -231,7 +229,7 @@ namespace BillingApp.Forms
 
             internal void OpenSpEditor()
             {
-                owner.ijy.ShowSpEditor(owner.state, owner.tab, owner.dg, owner.dg.CurrentCell?.RowIndex ?? editRow.Index, revealToCustomerCheckbox: true, moveFocusToFirstCheckbox: true);
+                owner.ijy.ShowSpEditor(owner.state, owner.tab, owner.dg, owner.dg.CurrentCell?.RowIndex ?? editRow.Index, focusRate: true, selectAllRate: true);
             }
 
             internal void QtyBox_KeyDown(object _, KeyEventArgs ke)

@@ -101,7 +101,7 @@ public partial class BillingForm : Form
             if (dlg.ShowDialog(this) != DialogResult.OK || string.IsNullOrWhiteSpace(dlg.ReasonText))
             {
                 MessageBox.Show("Please enter the reason for editing the bill.", "Edit reason", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                FocusBillingControl(btnSavePrint, revealTabOnWheel: false);
+                FocusBillingControl(btnSavePrint, selectAll: false);
                 return;
             }
             editReason = dlg.ReasonText!.Trim();

@@ -1,4 +1,3 @@
-using BillingApp.Data;
 using BillingApp.Helpers;
 using BillingApp.Models;
 using System.Drawing;
@@ -21,7 +20,7 @@ namespace BillingApp.Forms
             };
             chip.Paint += (_, e) =>
             {
-                using var p = new Pen(BillingScreenTheme.SubtleBorder);
+                using var p = new Pen(BillingScreenTheme.BorderSoft);
                 e.Graphics.DrawRectangle(p, 0, 0, chip.Width - 1, chip.Height - 1);
             };
             var keyLbl = new Label
@@ -57,8 +56,7 @@ namespace BillingApp.Forms
 
                 if (hotKey != Keys.None)
                 {
-                    BillingShortcut.Handle(this, GetShortcutActions(), hotKey, Keys.None);
-                    FlashShortcutKey(hotKey);
+                    TryHandleBillingHotKey(hotKey);
                 }
             }
 
@@ -251,7 +249,7 @@ namespace BillingApp.Forms
         private int ScaledToolbarPx(int designPx)
         {
             const int designDpi = 144;
-            return Math.Max(1, (int)Math.Round(designPx * DeviceDpi / (float)designDpi));
+            return Math.Max(1, (int)Math.Round(designPx * CurrentAutoScaleDimensions.Width / designDpi));
         }
 
         /// <summary>Actual width for the full toolbar strip (ClientSize first, else panel).</summary>
@@ -359,9 +357,9 @@ namespace BillingApp.Forms
             }
             pnlGstMode.Controls.Add(flowGst);
 
-            (_lblCgstTotalLabel, _lblCgstTotal) = CreateGstTotalRow("CGST:");
-            (_lblSgstTotalLabel, _lblSgstTotal) = CreateGstTotalRow("SGST:");
-            (_lblIgstTotalLabel, _lblIgstTotal) = CreateGstTotalRow("IGST:");
+            (_lblCgstTotalLabel, _lblCgstTotal) = MakeLblPair("CGST:");
+            (_lblSgstTotalLabel, _lblSgstTotal) = MakeLblPair("SGST:");
+            (_lblIgstTotalLabel, _lblIgstTotal) = MakeLblPair("IGST:");
 
             chkUseIgstOnBill = new CheckBox
             {
@@ -375,9 +373,9 @@ namespace BillingApp.Forms
             pnlPayment.Controls.Add(pnlGstMode);
             pnlPayment.Controls.Add(chkUseIgstOnBill);
 
-            rbGstInclusive.CheckedChanged += GstModeRadio_CheckedChanged;
-            rbGstExclusive.CheckedChanged += GstModeRadio_CheckedChanged;
-            rbGstWithout.CheckedChanged += GstModeRadio_CheckedChanged;
+            rbGstInclusive.CheckedChanged += OnBillLevelGstModeCheckedChanged;
+            rbGstExclusive.CheckedChanged += OnBillLevelGstModeCheckedChanged;
+            rbGstWithout.CheckedChanged += OnBillLevelGstModeCheckedChanged;
             chkUseIgstOnBill.CheckedChanged += (_, _) =>
             {
                 if (_suppressGstUiEvents) return;

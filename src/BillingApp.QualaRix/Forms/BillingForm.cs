@@ -372,7 +372,7 @@ namespace BillingApp.Forms
                     row.Cells["BaseProductName"].Value = lineName;
                     row.Cells["SpSelector"].Value = SpKeyCustom;
                     row.Cells["SpRate"].Value = it.SellingPrice;
-                    MarkRowAsBillOnly(row, isTicked: false, isCustomRate: true);
+                    MarkRowAsBillOnly(row, blink: false, highlight: true);
                 }
                 else
                 {
@@ -556,7 +556,7 @@ namespace BillingApp.Forms
                     row.Cells["BaseProductName"].Value = lineName;
                     row.Cells["SpSelector"].Value = SpKeyCustom;
                     row.Cells["SpRate"].Value = it.SellingPrice;
-                    MarkRowAsBillOnly(row, isTicked: false, isCustomRate: true);
+                    MarkRowAsBillOnly(row, blink: false, highlight: true);
                 }
                 else
                 {

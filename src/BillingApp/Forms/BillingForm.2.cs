@@ -710,7 +710,7 @@ namespace BillingApp.Forms
             if (repeat)
                 return true;
 
-            long now = Environment.TickCount64;
+            long now = Environment.TickCount;
             long gap = now - _lastAltTick;
             _lastAltTick = now;
             if (gap > 0 && gap <= 600)
@@ -749,7 +749,7 @@ namespace BillingApp.Forms
             foreach (BillingTabState state in _tabStates)
             {
                 if (state.SearchTextBox != null)
-                    state.SearchTextBox.PlaceholderText = hint;
+                    tt.SetToolTip(state.SearchTextBox, hint);
             }
         }
     }

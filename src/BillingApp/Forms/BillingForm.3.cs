@@ -305,7 +305,7 @@ public partial class BillingForm : Form
             row.Cells["SpRate"].Value = 0m;
         }
 
-        ShowSpEditor(state, tab, grid, rowIndex, forceMrp: true, focusTextBox: true);
+        ShowSpEditor(state, tab, grid, rowIndex, focusRate: true, selectAllRate: true);
     }
 
     /// <summary>Jump cursor to the inline-editable MRP cell (made visible and editable first).</summary>
@@ -345,7 +345,7 @@ public partial class BillingForm : Form
 
         grid.Columns["Qty"]!.Visible = true;
         grid.Rows[rowIndex].Cells["Qty"].ReadOnly = false;
-        FocusGridQtyCell(grid, rowIndex, editNow: true);
+        FocusGridQtyCell(grid, rowIndex, selectAll: true);
     }
 
     private void FocusNextProductEntry(BillingTabState state)

@@ -1,4 +1,3 @@
-using BillingApp.Data;
 using BillingApp.Helpers;
 using BillingApp.Models;
 using BillingApp.Services;

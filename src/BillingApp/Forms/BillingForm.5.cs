@@ -44,8 +44,8 @@ namespace BillingApp.Forms
 
             ApplyGstUiFromTabState(state);
             await SyncCustomerComboFromTabStateAsync(state);
-            await LoadRewardPointsForSelectedCustomerAsync(applyRedeemDefaults: false);
-            await SyncCustomerPriorBalanceUiAsync(state, persistLastCustomerId: false);
+            await LoadRewardPointsForSelectedCustomerAsync(resetRedemption: false);
+            await SyncCustomerPriorBalanceUiAsync(state, allowPriorBalancePopup: false);
             RefreshPaymentFromState(state);
             UpdateEarnPointsLabel(state);
             RefreshShareIconDots(state);
@@ -347,7 +347,7 @@ namespace BillingApp.Forms
                     nr.Cells["PurchasePrice"].Value = line.PurchasePrice ?? 0;
                     nr.Cells["SpSelector"].Value = string.IsNullOrWhiteSpace(line.SpSelector) ? SpKeyCustom : line.SpSelector;
                     nr.Cells["SpRate"].Value = line.SpRate ?? 0;
-                    MarkRowAsBillOnly(nr, allowPriceEdit: false, persistBillOnlyRow: true);
+                    MarkRowAsBillOnly(nr, blink: false, highlight: true);
                     continue;
                 }
 
@@ -378,7 +378,7 @@ namespace BillingApp.Forms
             state.PaidInputValue = snap.PaidInputValue;
 
             await SyncCustomerComboFromTabStateAsync(state);
-            await LoadRewardPointsForSelectedCustomerAsync(applyRedeemDefaults: false);
+            await LoadRewardPointsForSelectedCustomerAsync(resetRedemption: false);
             RefreshPaymentFromState(state);
             RefreshShareIconDots(state);
             UpdateBillingTabCaption();
@@ -427,11 +427,11 @@ namespace BillingApp.Forms
                 state.SuggestionList.Visible = false;
             RefreshShareIconDots(state);
             UpdatePaymentPanel(state);
-            await RefreshCustomerComboAsync(null, null, null, preserveCaptured: false);
+            await RefreshCustomerComboAsync(null, null, null, leaveEmptyForTyping: false);
             await PopulatePaymentModesAsync();
             SyncPaymentModeToCombo(state);
             await LoadRewardPointsForSelectedCustomerAsync(true);
-            await SyncCustomerPriorBalanceUiAsync(state, persistLastCustomerId: false);
+            await SyncCustomerPriorBalanceUiAsync(state, allowPriorBalancePopup: false);
             RefreshPaymentFromState(state);
             UpdateBillingTabCaption();
             FocusBillingEntryPoint(state);
@@ -508,7 +508,7 @@ namespace BillingApp.Forms
                 items,
                 state,
                 actualPaidForReceipt,
-                priorPaidIdentical: null);
+                customerBalanceAfterSnapshot: null);
             if (await BillDesignPrint.PreviewAsync(this, previewReq, state.SelectedCustomer?.DisplayName))
                 return;
             if (_useNewInvoiceTemplate)
@@ -530,7 +530,7 @@ namespace BillingApp.Forms
                     items,
                     state,
                     actualPaidForReceipt,
-                    priorPaidIdentical: null);
+                    customerBalanceAfterSnapshot: null);
                 ThermalPrinterHelper.ShowPreview(thermalReq, this, _printUnitOnReceiptPreview);
             }
         }
@@ -620,7 +620,7 @@ namespace BillingApp.Forms
             {
                 errorMessage =
                     "Select a customer from the list before sending the bill by WhatsApp or SMS.";
-                FocusBillingControl(cmbCustomer, selectTypedText: true);
+                FocusBillingControl(cmbCustomer, selectAll: true);
                 return false;
             }
 
@@ -628,7 +628,7 @@ namespace BillingApp.Forms
             {
                 errorMessage =
                     "The selected customer has no mobile number. Add or update the phone in Customers, then try again.";
-                FocusBillingControl(cmbCustomer, selectTypedText: true);
+                FocusBillingControl(cmbCustomer, selectAll: true);
                 return false;
             }
 

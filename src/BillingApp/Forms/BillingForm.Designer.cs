@@ -1,11 +1,6 @@
-using BillingApp.Controllers;
-using BillingApp.Data;
 using BillingApp.Helpers;
-using BillingApp.Interfaces;
 using BillingApp.Models;
 using BillingApp.Services;
-using BillingApp.Services.Ai;
-using BillingApp.Utils;
 using System;
 using System.Drawing;
 using System.IO;
@@ -52,9 +47,11 @@ namespace BillingApp.Forms
                 if (lblTotal != null) lblTotal.SetBounds(pad + labelW, drawTop, contentW - labelW, 28);
                 drawTop += smallRowH + rowGap + 4;
 
-                LayoutGstTotalRow(_lblCgstTotalLabel, _lblCgstTotal, pad, ref drawTop, smallRowH, rowGap);
-                LayoutGstTotalRow(_lblSgstTotalLabel, _lblSgstTotal, pad, ref drawTop, smallRowH, rowGap);
-                LayoutGstTotalRow(_lblIgstTotalLabel, _lblIgstTotal, pad, ref drawTop, smallRowH, rowGap);
+                var gstRows = new BillLayoutState { y = drawTop, contentW = contentW };
+                LayoutLblRow(_lblCgstTotalLabel, _lblCgstTotal, ref gstRows);
+                LayoutLblRow(_lblSgstTotalLabel, _lblSgstTotal, ref gstRows);
+                LayoutLblRow(_lblIgstTotalLabel, _lblIgstTotal, ref gstRows);
+                drawTop = gstRows.y;
 
                 // Discount
                 if (lblDiscount != null) lblDiscount.SetBounds(pad, drawTop + 4, labelW, 24);
@@ -406,14 +403,15 @@ namespace BillingApp.Forms
             {
                 const int pad = 6;
                 const int round = 5;
-                DrawBillingRanchRectangle(pnlDiscHost, pad, round);
-                DrawBillingRanchRectangle(pnlPaidHost, pad, round);
+                var outline = new PanelOutlinePaintState { panel = panel, pen = pen };
+                PaintPanelFocusRing(e, pnlDiscHost, outline, pad, round);
+                PaintPanelFocusRing(e, pnlPaidHost, outline, pad, round);
                 // Themed box around Pay by points only (not full reward header + redeem grid).
-                DrawBillingPayByPointsRectangle(numRedeemPoints, pad, round);
-                DrawBillingRanchRectangle(chkCredit, pad, round);
-                DrawBillingRanchRectangle(cmbPaymentMode, pad, round);
-                DrawBillingRanchRectangle(cmbCustomer, pad, round);
-                DrawBillingRanchRectangle(pnlRewardPoints, pad, 6);
+                PaintScreenFocusRing(e, numRedeemPoints, outline, pad, round);
+                PaintPanelFocusRing(e, chkCredit, outline, pad, round);
+                PaintPanelFocusRing(e, cmbPaymentMode, outline, pad, round);
+                PaintPanelFocusRing(e, cmbCustomer, outline, pad, round);
+                PaintPanelFocusRing(e, pnlRewardPoints, outline, pad, 6);
             }
         }
 
@@ -432,9 +430,9 @@ namespace BillingApp.Forms
                 btnViewBillIcon.Text = "";
                 btnViewBillIcon.ImageAlign = ContentAlignment.MiddleCenter;
             }
-            StyleShareToolbarTextButton(btnWhatsApp, "WhatsApp");
-            StyleShareToolbarTextButton(btnSmsIcon, "SMS");
-            StyleShareToolbarTextButton(btnDeliveryVanIcon, "Delivery");
+            ApplyBillingToolbarStyle(btnWhatsApp, "WhatsApp");
+            ApplyBillingToolbarStyle(btnSmsIcon, "SMS");
+            ApplyBillingToolbarStyle(btnDeliveryVanIcon, "Delivery");
         }
 
         private void StyleShareToolbarButton(Button b, bool imageOnly)

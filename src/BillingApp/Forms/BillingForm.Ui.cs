@@ -1,7 +1,6 @@
 using BillingApp.Helpers;
 using BillingApp.Models;
 using BillingApp.Services;
-using BillingApp.Theme;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,5 +1,4 @@
 using System.Drawing.Drawing2D;
-using BillingApp.Data;
 using BillingApp.Helpers;
 using BillingApp.Models;
 using BillingApp.Services;
@@ -450,15 +449,15 @@ namespace BillingApp.Forms
         {
             if (state.SelectedCustomer != null)
             {
-                await RefreshCustomerComboAsync(null, null, state.SelectedCustomer.CustomerId, replaceInList: false);
+                await RefreshCustomerComboAsync(null, null, state.SelectedCustomer.CustomerId, leaveEmptyForTyping: false);
                 return;
             }
             if (state.SelectedCustomerId is int id and > 0)
             {
-                await RefreshCustomerComboAsync(null, null, id, replaceInList: false);
+                await RefreshCustomerComboAsync(null, null, id, leaveEmptyForTyping: false);
                 return;
             }
-            await RefreshCustomerComboAsync(null, null, null, replaceInList: false);
+            await RefreshCustomerComboAsync(null, null, null, leaveEmptyForTyping: false);
         }
 
         private async void LoadSettings()

@@ -59,6 +59,8 @@ public sealed class BillingSpCell : DataGridViewCell
         Style.Padding = new Padding(3, 4, 3, 4);
     }
 
+    public override Type FormattedValueType => typeof(string);
+
     protected override void Paint(
         Graphics graphics,
         Rectangle clipBounds,

@@ -2,10 +2,8 @@ using System.Data;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using BillingApp.Data;
 using BillingApp.Helpers;
 using BillingApp.Models;
-using BillingApp.Printing;
 using BillingApp.Reports;
 using BillingApp.Security;
 
@@ -539,10 +537,10 @@ namespace BillingApp.Forms
             }
         }
 
-        private sealed partial class BillingGridSetup
+        private sealed partial class wx
         {
             public DataGridView dg = null!;
-            public BillingForm form = null!;
+            public BillingForm ijy = null!;
             public BillingTabState state = null!;
             public TabPage tab = null!;
             public TextBox? qtyEditHook;
@@ -562,7 +560,7 @@ namespace BillingApp.Forms
                 {
                     string columnName = dg.Columns[e.ColumnIndex].Name;
                     if (columnName == "ProductName")
-                        form.PaintProductNameCell(dg, e);
+                        ijy.PaintProductNameCell(dg, e);
                     else if (columnName == "Act")
                         PaintBillingActCell(dg, e);
                 }
@@ -583,7 +581,7 @@ namespace BillingApp.Forms
             {
                 bool billOnly = rowIndex >= 0 && rowIndex < dg.Rows.Count && IsBillOnlyRow(dg.Rows[rowIndex]);
                 if (billOnly)
-                    form._billOnlyTabFocusPending = true;
+                    ijy._billOnlyTabFocusPending = true;
                 try
                 {
                     if (dg.IsCurrentCellInEditMode)
@@ -606,7 +604,7 @@ namespace BillingApp.Forms
                     finally
                     {
                         if (billOnly)
-                            dg.BeginInvoke(new Action(() => form._billOnlyTabFocusPending = false));
+                            dg.BeginInvoke(new Action(() => ijy._billOnlyTabFocusPending = false));
                     }
                 }));
             }
@@ -618,7 +616,7 @@ namespace BillingApp.Forms
                 string clicked = dg.Columns[e.ColumnIndex].Name;
                 if (clicked == "Sp")
                 {
-                    form.ShowSpEditor(state, tab, dg, e.RowIndex, false, false);
+                    ijy.ShowSpEditor(state, tab, dg, e.RowIndex, false, false);
                     return;
                 }
                 if (!BillingCustomColumns.IsCustom(clicked) || IsBillingSearchRow(dg.Rows[e.RowIndex]))
@@ -644,7 +642,7 @@ namespace BillingApp.Forms
             internal void OnGridScroll(object? sender, ScrollEventArgs e)
             {
                 if (state.SpEditor?.Visible ?? false)
-                    form.HideSpEditor(state, tab);
+                    ijy.HideSpEditor(state, tab);
             }
 
             internal void OnGridLayoutChanged(object? sender, EventArgs e)
@@ -655,7 +653,7 @@ namespace BillingApp.Forms
             internal void OnColumnWidthChanged(object? sender, DataGridViewColumnEventArgs e)
             {
                 state.SpEditor?.Reposition();
-                form.OnBillingGridColumnResizedByUser(dg);
+                ijy.OnBillingGridColumnResizedByUser(dg);
             }
         }
     }

@@ -1,8 +1,6 @@
-using BillingApp.Data;
 using BillingApp.Helpers;
 using BillingApp.Models;
 using BillingApp.Services;
-using BillingApp.Services.Interfaces;
 using System.Data;
 using System.Globalization;
 using System.Media;
@@ -47,7 +45,6 @@ namespace BillingApp.Forms
                 if (tab != null)
                     BeginInvoke(new Action(() => FocusBillingEntryPoint(tab)));
             };
-            DpiChanged += (_, _) => ScheduleBillingFooterLayoutSync();
             AlignPaymentPanelContent();
             ConfigureBillingTabOrder();
             Load += async (_, _) => await InitializeBillingAfterSettingsAsync();
@@ -418,10 +415,10 @@ namespace BillingApp.Forms
                 HideSpEditor(state, tab);
             state.SpEditor.Open(
                 grid, rowIndex,
-                buildItems: BuildSpItemsForRow,
+                getItems: BuildSpItemsForRow,
                 getKey: GetRowSpKey,
                 getRate: row => decimal.TryParse(row.Cells["SpRate"].Value?.ToString(), NumberStyles.Any, CultureInfo.CurrentCulture, out var r) ? r : 0m,
-                onCommit: (row, key, rate) =>
+                commit: (row, key, rate) =>
                 {
                     CommitSpValuesOnly(row, key, rate);
                     RecalcTabTotal(tab);

@@ -19,7 +19,6 @@ namespace BillingApp.Forms
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
-            var resources = new System.ComponentModel.ComponentResourceManager(typeof(BillingForm));
             tabsBilling = new TabControl();
             loadingOverlay = new Panel();
             loadingLabel = new Label();
@@ -517,7 +516,7 @@ namespace BillingApp.Forms
             btnWhatsApp.Cursor = Cursors.Hand;
             btnWhatsApp.FlatAppearance.BorderSize = 0;
             btnWhatsApp.FlatStyle = FlatStyle.Flat;
-            btnWhatsApp.Image = (Image)resources.GetObject("btnWhatsApp.Image");
+            btnWhatsApp.Image = CreateWhatsAppIconBitmap();
             btnWhatsApp.Location = new Point(1494, 65);
             btnWhatsApp.Margin = new Padding(4);
             btnWhatsApp.Name = "btnWhatsApp";
@@ -533,7 +532,7 @@ namespace BillingApp.Forms
             // 
             btnViewBillIcon.FlatAppearance.BorderSize = 0;
             btnViewBillIcon.FlatStyle = FlatStyle.Flat;
-            btnViewBillIcon.Image = (Image)resources.GetObject("btnViewBillIcon.Image");
+            btnViewBillIcon.Image = CreateViewBillIconBitmap();
             btnViewBillIcon.Location = new Point(1503, 213);
             btnViewBillIcon.Margin = new Padding(4);
             btnViewBillIcon.Name = "btnViewBillIcon";
@@ -548,7 +547,7 @@ namespace BillingApp.Forms
             // 
             btnPrintIcon.FlatAppearance.BorderSize = 0;
             btnPrintIcon.FlatStyle = FlatStyle.Flat;
-            btnPrintIcon.Image = (Image)resources.GetObject("btnPrintIcon.Image");
+            btnPrintIcon.Image = CreatePrinterIconBitmap();
             btnPrintIcon.Location = new Point(1499, 138);
             btnPrintIcon.Margin = new Padding(4);
             btnPrintIcon.Name = "btnPrintIcon";

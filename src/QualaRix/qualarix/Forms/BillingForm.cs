@@ -11,32 +11,6 @@ namespace BillingApp.Forms;
 
 public partial class BillingForm : Form
 {
-    private readonly User _currentUser;
-    private bool _printUnitOnBillPrint;
-    /// <summary>Bare Ctrl tap (no other key) — two quick taps focus item search.</summary>
-    private DateTime? _lastBareCtrlDownUtc;
-    private const int DoubleCtrlFocusSearchMaxMs = 450;
-    private int? _pendingInvoiceIdToLoad;
-
-    // ── Outer controls ────────────────────────────────────────────────────────
-    private TabControl tabsBilling = null!;
-    private Button btnSavePrint = null!;
-    private Button btnNewBill = null!;
-
-    // ── Customer + shop fields ────────────────────────────────────────────────
-    private ComboBox cmbCustomer = null!;
-    private string _shopName    = "Your Shop Name";
-    private string _shopAddress = "Main Road, Your Town";
-    private string _shopPhone   = "98765 43210";
-
-    // ── Settings ──────────────────────────────────────────────────────────────
-    private bool _printDueAmountInBill = false;
-    private bool _showBillingSearchBox;
-    private readonly Dictionary<Keys, Label> _shortcutKeyBadges;
-
-    // ── Column data keys ──────────────────────────────────────────────────────
-    private const string SpKeyMrp = "mrp";
-
     private static Dictionary<string, object> BuildCustomTaxInvoiceShareDict(CustomTaxInvoiceRequest r)
     {
         var inv = System.Globalization.CultureInfo.InvariantCulture;
@@ -205,96 +179,6 @@ public partial class BillingForm : Form
         }
 
         return data;
-    }
-
-    /// <summary>Build the bill PDF, upload it and return its share link.</summary>
-    private async Task<(bool Ok, string? ImageUrl, string? Error)> TryBuildWhatsAppShareLinkAsync(
-        string invoiceNumber,
-        List<InvoiceItem> items,
-        BillingTabState state,
-        decimal actualPaid,
-        BillingApp.Models.Customer? committedCustomer = null)
-    {
-        try
-        {
-            string docNumber;
-            DateTime billWhen;
-            string customerDisplayName;
-
-            if (committedCustomer != null)
-            {
-                docNumber = string.IsNullOrWhiteSpace(committedCustomer.CustomerId)
-                    ? invoiceNumber
-                    : committedCustomer.CustomerId!.Trim();
-                billWhen = committedCustomer.CreatedAt;
-                customerDisplayName = committedCustomer.CustomerName;
-            }
-            else
-            {
-                var doc = await MainWindow.ApiClient.Me.BillingSales
-                    .GetInvoiceByBillgInvoiceNoAsync(invoiceNumber).ConfigureAwait(true);
-                if (doc is { CustomerId: > 0 })
-                {
-                    docNumber = invoiceNumber;
-                    billWhen = doc.CreatedAt;
-                    customerDisplayName = !string.IsNullOrWhiteSpace(doc.CustomerName)
-                        ? doc.CustomerName!
-                        : "Walk-in Customer";
-                }
-                else
-                {
-                    docNumber = invoiceNumber;
-                    billWhen = DateTime.Now;
-                    customerDisplayName = cmbCustomer.SelectedItem is Customer selCust
-                        ? selCust.CustomerName
-                        : "Walk-in Customer";
-                }
-            }
-
-            var print = items.Select(i => new InvoiceItem
-            {
-                ProductID   = i.ProductID,
-                ProductName = i.ProductName,
-                ProductUnit = i.ProductUnit,
-                MRP         = i.MRP,
-                SellingPrice= i.SellingPrice,
-                Quantity    = i.Quantity,
-                TotalAmount = i.TotalAmount
-            }).ToList();
-
-            var paidForBill = CalculatePaidForPersistPayload(items, state, actualPaid);
-            var customTax = BuildCustomTaxInvoicePrintRequest(items, state, docNumber, customerDisplayName, print);
-            if (customTax != null)
-            {
-                var ms = new MemoryStream();
-                await Task.Run(() =>
-                    MonthlyGstInvoiceReportBuilder.Save(ms, customTax, QualityKitPurchasePayload.Empty));
-                ms.Position = 0;
-                var bytes = ms.ToArray();
-                var (ok, url, err) = await CloudShareService
-                    .UploadEstimateOrBillingPdfAsync(bytes, CloudShareService.GeneratePdfFileName(docNumber, true))
-                    .ConfigureAwait(true);
-                return (ok, url, err);
-            }
-
-            var data = BuildBillSharePayload(
-                print, state, docNumber, customerDisplayName, billWhen, paidForBill, null);
-
-            void BuildPdfFile(string path)
-            {
-                BillReportBuilder.SaveBillToPdfFile(path, data, QualityKitPurchasePayload.Empty);
-            }
-
-            var pdfName = CloudShareService.GeneratePdfFileName(docNumber, true);
-            var (uploadOk, imageUrl, errMsg) = await CloudShareService
-                .UploadEstimateOrBillingPdfAsync(BuildPdfFile, pdfName)
-                .ConfigureAwait(true);
-            return (uploadOk, imageUrl, errMsg);
-        }
-        catch (Exception ex)
-        {
-            return (false, null, ex.Message);
-        }
     }
 
     /// <summary>Toggle WhatsApp mode.</summary>
@@ -509,7 +393,7 @@ public partial class BillingForm : Form
         var tab = ResolveBillingTabForClose();
         if (tab is null)
             return;
-        CloseBillingTabPage(tab, askConfirmation: true);
+        CloseBillingTabPage(tab, confirmIfUnsaved: true);
     }
 
     private void BillingForm_KeyDown(object? sender, KeyEventArgs e)
@@ -542,7 +426,7 @@ public partial class BillingForm : Form
         if (e.Control && e.KeyCode == Keys.N)
         {
             e.SuppressKeyPress = true;
-            btnNewBill?.PerformClick();
+            btnNewBill_Click(this, EventArgs.Empty);
             return;
         }
 
@@ -697,7 +581,7 @@ public partial class BillingForm : Form
         {
             ClearCustomerComboPlaceholderOnFocus();
             FocusBillingControl(cmbCustomer);
-            await RefreshCustomerComboAsync(showAllCustomers: true);
+            await RefreshCustomerComboAsync(leaveEmptyForTyping: true);
             SetCustomerComboDroppedDown(true);
             PreserveCustomerComboEditorText();
         }

@@ -1,0 +1,193 @@
+using System.Reflection;
+using BillingApp.Forms;
+using BillingApp.Models;
+using BillingApp.Services;
+
+namespace BillingApp.Tests.Forms;
+
+[Collection(ShopDatabaseCollection.Name)]
+public class BillingFormTests
+{
+    private static int _seq;
+
+    /// <summary>A cashier, two products (5% GST, prices inclusive) and a customer in the shop database, GST on.</summary>
+    internal static async Task<(User User, Product Rice, Product Sugar, Customer Customer)> SeedAsync()
+    {
+        var n = Interlocked.Increment(ref _seq) + Environment.TickCount % 100000 * 10;
+        ShopDatabase.Exec("REPLACE INTO AppSettings (SettingKey, SettingValue) VALUES ('GSTIncludeInCalculations', '1')");
+        var userName = "cashier" + n;
+        await AppServices.UserRepository.InsertAsync(new User { Username = userName, PasswordHash = "-", Role = "Admin", IsActive = true, IsApproved = true });
+        var user = (await AppServices.UserRepository.GetByUsernameAsync(userName))!;
+        var categoryId = await AppServices.CategoryRepository.InsertAsync(new Category { CategoryName = "Grocery " + n, CreatedDate = DateTime.Now });
+        Product NewProduct(string name, string barcode, decimal mrp, decimal sp) => new()
+        {
+            ProductName = name, ProductNameEnglish = name, BarcodeId = barcode, ItemCode = "IC" + barcode, CategoryId = categoryId,
+            MRP = mrp, SellingPrice = sp, PurchasePrice = sp - 10m, StockQuantity = 50m, CgstPercent = 2.5m, SgstPercent = 2.5m, HsnCode = "1006"
+        };
+        var rice = NewProduct("Ponni Rice " + n + " kg", "890" + n, 120m, 105m);
+        rice.ProductId = await AppServices.ProductRepository.InsertAsync(rice);
+        var sugar = NewProduct("Sugar " + n, "891" + n, 60m, 52.5m);
+        sugar.ProductId = await AppServices.ProductRepository.InsertAsync(sugar);
+        var customer = new Customer { Name = "Meena " + n, Phone = "98" + n.ToString().PadLeft(8, '0'), CreatedDate = DateTime.Now, UpdatedDate = DateTime.Now };
+        customer.CustomerId = await AppServices.CustomerRepository.InsertAsync(customer);
+        return (user, rice, sugar, customer);
+    }
+
+    internal static T Find<T>(Control root, string name) where T : Control =>
+        root.Controls.Find(name, true).OfType<T>().First();
+
+    /// <summary>A key press as the form receives it (KeyPreview: the form's key handler sees it first).</summary>
+    internal static void Press(Control control, Keys key) =>
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(control, [new KeyEventArgs(key)]);
+
+    internal static int BillLines(DataGridView grid) =>
+        grid.Rows.Cast<DataGridViewRow>().Count(r => r.Cells["ProductId"].Value is int id && id > 0);
+
+    /// <summary>Opens the billing screen and waits for its first bill tab.</summary>
+    internal static async Task<(BillingForm Form, DataGridView Grid)> OpenAsync(User user)
+    {
+        var form = new BillingForm(user);
+        form.Show();
+        await Ui.Until(() => form.Controls.Find("dgBilling", true).Length > 0);
+        return (form, Find<DataGridView>(form, "dgBilling"));
+    }
+
+    /// <summary>Types in the product search box and presses Add.</summary>
+    private static void SearchAndAdd(Form form, string text)
+    {
+        Find<TextBox>(form, "txtSearch").Text = text;
+        Find<Button>(form, "btnAddSearch").PerformClick();
+    }
+
+    private static void SelectCustomer(Form form, Customer customer)
+    {
+        var combo = Find<ComboBox>(form, "cmbCustomer");
+        combo.SelectedItem = combo.Items.OfType<Customer>().First(c => c.CustomerId == customer.CustomerId);
+    }
+
+    [Fact]
+    public void Saves_a_bill_with_two_products_a_customer_and_a_payment_mode()
+    {
+        var (user, rice, sugar, customer) = SeedAsync().GetAwaiter().GetResult();
+        FormParts.Run(async () =>
+        {
+            var (form, grid) = await OpenAsync(user);
+            using var _ = form;
+            var suggestions = Find<ListBox>(form, "lstSuggestions");
+
+            // By name: the suggestion list offers the product and Add takes it.
+            Find<TextBox>(form, "txtSearch").Text = rice.ProductName;
+            await Ui.Until(() => suggestions.Visible && suggestions.Items.Count > 0);
+            Find<Button>(form, "btnAddSearch").PerformClick();
+            await Ui.Until(() => BillLines(grid) == 1);
+
+            SearchAndAdd(form, sugar.BarcodeId);
+            await Ui.Until(() => BillLines(grid) == 2);
+
+            var customers = Find<ComboBox>(form, "cmbCustomer");
+            await Ui.Until(() => customers.Items.OfType<Customer>().Any(c => c.CustomerId == customer.CustomerId));
+            SelectCustomer(form, customer);
+            var modes = Find<ComboBox>(form, "cmbPaymentMode");
+            modes.SelectedItem = modes.Items.OfType<PaymentMode>().First(m => m.Name == "UPI");
+
+            Press(form, Keys.F6);
+            var busy = Find<Panel>(form, "loadingOverlay");
+            await Ui.Until(() => BillLines(grid) == 0 && !busy.Visible, 30);
+        });
+
+        Assert.Empty(Ui.Messages);
+        var bill = AppServices.InvoiceRepository.GetFilteredAsync(DateTime.Today, DateTime.Today, customer.CustomerId, null, null)
+            .GetAwaiter().GetResult().Single();
+        var items = AppServices.InvoiceRepository.GetItemsByInvoiceIdAsync(bill.InvoiceId).GetAwaiter().GetResult();
+        Assert.Equal(157.50m, bill.FinalAmount);
+        Assert.Equal(157.50m, bill.ActualPaid);
+        Assert.Equal("UPI", AppServices.PaymentModeRepository.GetByIdAsync(bill.PaymentModeId!.Value).GetAwaiter().GetResult()!.Name);
+        Assert.Equal(new[] { rice.ProductId, sugar.ProductId }, items.Select(i => i.ProductId).OrderBy(i => i));
+        Assert.Equal(150m, items.Sum(i => i.TaxableAmount));
+        Assert.Equal(3.75m, items.Sum(i => i.CgstAmount));
+        Assert.Equal(3.75m, items.Sum(i => i.SgstAmount));
+        Assert.Equal(49m, AppServices.ProductRepository.GetByIdAsync(rice.ProductId).GetAwaiter().GetResult()!.StockQuantity);
+    }
+
+    [Fact]
+    public void A_held_bill_is_recalled_with_its_lines_and_customer()
+    {
+        var (user, rice, _, customer) = SeedAsync().GetAwaiter().GetResult();
+        FormParts.Run(async () =>
+        {
+            var (form, grid) = await OpenAsync(user);
+            using var _ = form;
+            SearchAndAdd(form, rice.BarcodeId);
+            await Ui.Until(() => BillLines(grid) == 1);
+            var customers = Find<ComboBox>(form, "cmbCustomer");
+            await Ui.Until(() => customers.Items.OfType<Customer>().Any(c => c.CustomerId == customer.CustomerId));
+            SelectCustomer(form, customer);
+
+            Press(form, Keys.F4);
+            await Ui.Until(() => Ui.Messages.Contains("Bill held successfully."));
+            Assert.Equal(0, BillLines(grid));
+
+            Ui.OnOpen<RecallBillsForm>(async recall =>
+            {
+                // The held bill is listed under the customer as the customer box showed it.
+                var held = Find<DataGridView>(recall, "dgHeld");
+                DataGridViewRow? Ours() => held.Rows.Cast<DataGridViewRow>()
+                    .FirstOrDefault(r => ((string)r.Cells["CustomerName"].Value).StartsWith(customer.Name, StringComparison.Ordinal));
+                try
+                {
+                    await Ui.Until(() => Ours() != null);
+                    held.CurrentCell = Ours()!.Cells[0];
+                    Find<Button>(recall, "btnRecall").PerformClick();
+                }
+                finally
+                {
+                    if (recall.Visible) recall.Close();
+                }
+            });
+            Press(form, Keys.F12);
+            await Ui.Until(() => BillLines(grid) == 1 && (customers.SelectedItem as Customer)?.CustomerId == customer.CustomerId);
+            Assert.Equal(rice.ProductId, grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["ProductId"].Value).OfType<int>().Single(id => id > 0));
+        });
+    }
+
+    [Fact]
+    public void An_empty_bill_is_refused()
+    {
+        var (user, _, _, _) = SeedAsync().GetAwaiter().GetResult();
+        var billsBefore = AppServices.InvoiceRepository.GetFilteredAsync(null, null, null, null, null).GetAwaiter().GetResult().Count;
+        FormParts.Run(async () =>
+        {
+            var (form, _) = await OpenAsync(user);
+            using var __ = form;
+            Press(form, Keys.F6);
+            await Ui.Until(() => Ui.Messages.Count > 0);
+        });
+
+        Assert.Equal(["Add at least one product."], Ui.Messages);
+        Assert.Equal(billsBefore, AppServices.InvoiceRepository.GetFilteredAsync(null, null, null, null, null).GetAwaiter().GetResult().Count);
+    }
+
+    [Fact]
+    public void A_barcode_that_matches_nothing_opens_product_not_found()
+    {
+        var (user, _, _, _) = SeedAsync().GetAwaiter().GetResult();
+        string? notFoundCode = null;
+        FormParts.Run(async () =>
+        {
+            var (form, grid) = await OpenAsync(user);
+            using var _ = form;
+            Ui.OnOpen<BarcodeNotFoundForm>(dialog =>
+            {
+                notFoundCode = dialog.SearchedCode;
+                dialog.Close();
+            });
+            SearchAndAdd(form, "4000000000999");
+            await Ui.Until(() => notFoundCode != null);
+            await Task.Delay(300);
+            Assert.Equal(0, BillLines(grid));
+        });
+
+        Assert.Equal("4000000000999", notFoundCode);
+    }
+}
