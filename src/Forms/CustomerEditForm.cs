@@ -56,7 +56,7 @@ public class CustomerEditForm : Form
         if (!PermissionService.EnsureCanWrite("Customers", this))
             return;
 
-        var (namePers, _) = TanglishTextBoxBinder.ResolveSavedNames(txtName, _chkTanglish);
+        var (namePers, _, _) = TanglishTextBoxBinder.ResolveSavedNames(txtName, _chkTanglish);
         var name = namePers?.Trim() ?? "";
         var phone = txtPhone.Text?.Trim() ?? "";
         var block = txtBlock.Text?.Trim() ?? "";
@@ -202,12 +202,6 @@ public class CustomerEditForm : Form
         ConfigureTextBox(txtPhone, 120, 35);
         ConfigureTextBox(txtBlock, 120, 70, 120);
         ConfigureTextBox(txtAltMobile, 120, 105);
-        
-        // Add placeholders
-        txtName.PlaceholderText = "Enter customer name";
-        txtPhone.PlaceholderText = "Enter 10-digit mobile number";
-        txtBlock.PlaceholderText = "E.g., Block A";
-        txtAltMobile.PlaceholderText = "Optional alternative number";
 
         // Configure NumericUpDown
         numAmountDue.Location = new Point(120, 137);

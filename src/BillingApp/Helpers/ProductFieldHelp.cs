@@ -102,7 +102,7 @@ public static class ProductFieldHelp
     /// A small ⓘ icon label that shows <paramref name="text"/> as a tooltip on hover —
     /// placed next to a textbox label.
     /// </summary>
-    public static Label CreateInfoIcon(ToolTip toolTip, string text, Point location)
+    public static Label CreateInfoIcon(ToolTip toolTip, string text, Point location = default)
     {
         var icon = new Label
         {

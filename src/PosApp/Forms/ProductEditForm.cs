@@ -272,7 +272,6 @@ public class ProductEditForm : Form
         if (_barcodeFollowsItemCode)
         {
             txtBarcode.Text = txtItemCode.Text.Trim();
-            txtBarcode.PlaceholderText = "Same as item code";
         }
         BeginInvoke(FocusFirstEditableField);
     }
@@ -1020,7 +1019,7 @@ public class ProductEditForm : Form
         lblIgst = new Label { Text = "IGST %", AutoSize = true, Visible = true };
         txtIgst = new TextBox { Size = new Size(160, 28), ReadOnly = true, TabStop = false, Visible = true };
         lblHsn = new Label { Text = "HSN %", AutoSize = true, Visible = true };
-        txtHsn = new TextBox { Size = new Size(160, 28), Visible = true, MaxLength = 32, PlaceholderText = "Type HSN code…" };
+        txtHsn = new TextBox { Size = new Size(160, 28), Visible = true, MaxLength = 32 };
 
         lblStock = new Label { Text = "Stock qty", AutoSize = true, Visible = true };
         numStock = new NumericUpDown
@@ -1308,7 +1307,6 @@ public class ProductEditForm : Form
         txtIgst.TabStop = false;
         txtHsn.Size = new Size(160, 28);
         txtHsn.MaxLength = 32;
-        txtHsn.PlaceholderText = "Type HSN code…";
         numStock.DecimalPlaces = 3;
         numStock.Minimum = -1;
         numStock.Maximum = 9999999;

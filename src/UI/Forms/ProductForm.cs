@@ -169,7 +169,6 @@ public class ProductForm : Form
         txtSearch.Size = new Size(200, 26);
         txtSearch.BorderStyle = BorderStyle.FixedSingle;
         txtSearch.Font = new Font("Segoe UI", 10f);
-        txtSearch.PlaceholderText = "Name / barcode / item code";
         txtSearch.TextChanged += txtSearch_TextChanged;
 
         lblDataFilter = new Label

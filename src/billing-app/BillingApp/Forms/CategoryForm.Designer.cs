@@ -24,6 +24,7 @@ namespace BillingApp.Forms
             this.pnlTop.Controls.Add(this.flowShortcuts);
             this.pnlTop.Controls.Add(this.lblNewCat);
             this.pnlTop.Controls.Add(this.txtNewCategory);
+            this.pnlTop.Controls.Add(this.btnRefresh);
             this.pnlTop.Dock = System.Windows.Forms.DockStyle.Top;
             this.pnlTop.Location = new System.Drawing.Point(0, 0);
             this.pnlTop.Name = "pnlTop";
