@@ -37,6 +37,7 @@ namespace BillingApp.Repositories
                     LastUpdated = DateTime.Parse(r.GetString(4))
                 };
             }
+            r.Close();
 
             // If no shop exists, create a default row
             using var insertCmd = conn.CreateCommand();

@@ -485,10 +485,10 @@ public class ProductForm : Form
     /// <summary>Multi-line headers with extra vertical space so names never clip ("Expiry", "Stock", etc.). Centered.</summary>
     private void ApplyProductGridHeaderLayout()
     {
-        var minHeaderH = Math.Max(56, LogicalToDeviceUnits(56));
+        var minHeaderH = 56;
         dgProducts.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
         dgProducts.ColumnHeadersHeight = minHeaderH;
-        dgProducts.RowTemplate.Height = Math.Max(34, LogicalToDeviceUnits(34));
+        dgProducts.RowTemplate.Height = 34;
         var hs = dgProducts.ColumnHeadersDefaultCellStyle;
         hs.WrapMode = DataGridViewTriState.True;
         hs.Alignment = DataGridViewContentAlignment.MiddleCenter;
@@ -1248,7 +1248,7 @@ public class ProductForm : Form
 
         _lblPerPage.AutoSize = true;
         _lblPerPage.Location = new Point(14, 16);
-        var labelRight = _lblPerPage.Right + LogicalToDeviceUnits(12);
+        var labelRight = _lblPerPage.Right + 12;
         _cmbPageSize.Location = new Point(labelRight, 12);
         _lblPageInfo.SetBounds(_pnlPaging.Width - 350, 14, 140, 24);
         _btnPrevPage.SetBounds(_pnlPaging.Width - 206, 8, 92, 36);

@@ -1,0 +1,237 @@
+using BillingApp.Forms;
+using BillingApp.Helpers;
+using BillingApp.Models;
+using BillingApp.Services;
+using ClosedXML.Excel;
+using static BillingApp.Tests.Forms.FormParts;
+
+namespace BillingApp.Tests.Forms;
+
+[Collection(ShopDatabaseCollection.Name)]
+public class CatalogFormsTests
+{
+    [Fact]
+    public void A_category_is_added_and_renamed_from_the_category_list()
+    {
+        Run(async () =>
+        {
+            using var form = new CategoryForm();
+            form.Show();
+            var grid = Get<DataGridView>(form, "dgCategories");
+            var search = Get<TextBox>(form, "txtNewCategory");
+            await Ui.Until(() => grid.Rows.Count > 0);
+
+            search.Text = "Pulses"; // the search text is the new category's name
+            Ui.OnOpen<AddCategoryForm>(f => Get<Button>(f, "_btnOk").PerformClick());
+            ClickCell(grid, "ColEdit", 0);
+            await Ui.Until(() => search.Text == "");
+
+            search.Text = "Pulses";
+            Ui.OnOpen<AddCategoryForm>(f =>
+            {
+                Get<TextBox>(f, "_txtName").Text = "Pulses and dals";
+                Get<Button>(f, "_btnOk").PerformClick();
+            });
+            ClickCell(grid, "ColEdit", RowOf(grid, "CategoryName", "Pulses"));
+            await Ui.Until(() => RowOf(grid, "CategoryName", "Pulses and dals") > 0);
+
+            var names = (await AppServices.CategoryRepository.GetAllAsync()).Select(c => c.CategoryName).ToList();
+            Assert.Contains("Pulses and dals", names);
+            Assert.DoesNotContain("Pulses", names);
+        });
+    }
+
+    [Fact]
+    public void The_category_dialog_refuses_an_empty_or_taken_name()
+    {
+        Run(async () =>
+        {
+            await AppServices.CategoryRepository.InsertAsync(new Category { CategoryName = "Spices", CreatedDate = DateTime.Now });
+            using var dialog = new AddCategoryForm("Add Category");
+            dialog.Show();
+            Get<Button>(dialog, "_btnOk").PerformClick();
+            Get<TextBox>(dialog, "_txtName").Text = " spices ";
+            Get<Button>(dialog, "_btnOk").PerformClick();
+            await Ui.Until(() => Ui.Messages.Count == 2);
+
+            Assert.Equal(new[] { "Enter a category name.", "Category 'spices' already exists." }, Ui.Messages);
+            Assert.Equal(DialogResult.None, dialog.DialogResult);
+        });
+    }
+
+    [Fact]
+    public void A_product_is_added_found_by_its_barcode_and_edited_from_the_product_list()
+    {
+        Run(async () =>
+        {
+            var oils = await AppServices.CategoryRepository.InsertAsync(new Category { CategoryName = "Oils", CreatedDate = DateTime.Now });
+            using var form = new ProductForm();
+            form.Show();
+            var grid = Get<DataGridView>(form, "dgProducts");
+            await Ui.Until(() => grid.Rows.Count > 0);
+
+            Ui.OnOpen<ProductEditForm>(f => _ = SaveNewProductAsync(f, oils));
+            Get<Button>(form, "btnAdd").PerformClick();
+            await Ui.Until(() => RowOf(grid, "BarcodeNumber", "8901030012345") > 0);
+
+            Get<TextBox>(form, "txtSearch").Text = "8901030012345";
+            await Ui.Until(() => grid.Rows.Count == 2 && RowOf(grid, "BarcodeNumber", "8901030012345") == 1);
+
+            Ui.OnOpen<ProductEditForm>(f =>
+            {
+                Get<NumericUpDown>(f, "numMRP").Value = 220;
+                Get<Button>(f, "btnSave").PerformClick();
+            });
+            ClickCell(grid, "ColEdit", 1);
+            await Ui.Until(() => (string)grid.Rows[1].Cells["MRP"].Value == 220m.ToString("N2"));
+
+            var saved = await AppServices.ProductRepository.GetByBarcodeAsync("8901030012345");
+            Assert.Equal(("OIL-1", "Groundnut oil 1L", oils, 220m, 199m),
+                (saved!.ItemCode, saved.ProductName, saved.CategoryId, saved.MRP, saved.SellingPrice));
+        });
+    }
+
+    private static async Task SaveNewProductAsync(ProductEditForm f, int categoryId)
+    {
+        await Ui.Until(() => Get<TextBox>(f, "txtIgst").Text != ""); // loaded
+        Get<TextBox>(f, "txtItemCode").Text = "OIL-1";
+        Get<TextBox>(f, "txtBarcode").Text = "8901030012345";
+        Get<TextBox>(f, "txtProductName").Text = "Groundnut oil 1L";
+        Get<ComboBox>(f, "cmbCategory").SelectedValue = categoryId;
+        Get<NumericUpDown>(f, "numMRP").Value = 210;
+        Get<NumericUpDown>(f, "numSelling").Value = 199;
+        Get<Button>(f, "btnSave").PerformClick();
+    }
+
+    [Fact]
+    public void The_product_dialog_refuses_a_product_without_item_code_or_name()
+    {
+        Run(async () =>
+        {
+            using var dialog = new ProductEditForm(null);
+            dialog.Show();
+            await Ui.Until(() => Get<TextBox>(dialog, "txtIgst").Text != "");
+            var save = Get<Button>(dialog, "btnSave");
+            save.PerformClick();
+            await Ui.Until(() => Ui.Messages.Count == 1);
+            Get<TextBox>(dialog, "txtItemCode").Text = "NONAME-1";
+            save.PerformClick();
+            await Ui.Until(() => Ui.Messages.Count == 2);
+
+            Assert.Equal(new[] { "Item code is required.", "Barcode and Product name are required." }, Ui.Messages);
+            Assert.Null(await AppServices.ProductRepository.GetByItemCodeAsync("NONAME-1"));
+        });
+    }
+
+    [Fact]
+    public void Quick_add_refuses_a_nameless_product_then_saves_it_in_the_quick_add_category()
+    {
+        Run(async () =>
+        {
+            using var dialog = new QuickAddProductForm("8900000000017");
+            dialog.Show();
+            await Ui.Until(() => Get<ComboBox>(dialog, "_cmbCategory").Items.Count > 1);
+            Get<TextBox>(dialog, "_txtItemCode").Text = "QA-1";
+            Get<NumericUpDown>(dialog, "_numMrp").Value = 40;
+            Get<NumericUpDown>(dialog, "_numSelling").Value = 38;
+            var save = Get<Button>(dialog, "_btnSave");
+            save.PerformClick();
+            await Ui.Until(() => Ui.Messages.Count == 1);
+            Get<TextBox>(dialog, "_txtProductName").Text = "Rusk";
+            save.PerformClick();
+            await Ui.Until(() => dialog.SavedProductId != null);
+
+            Assert.Equal(new[] { "Product name is required." }, Ui.Messages);
+            var saved = await AppServices.ProductRepository.GetByBarcodeAsync("8900000000017");
+            var category = await AppServices.CategoryRepository.GetByIdAsync(saved!.CategoryId);
+            Assert.Equal(("Rusk", true, QuickAddProductForm.QuickAddCategoryName), (saved.ProductName, saved.IsQuickAdd, category!.CategoryName));
+        });
+    }
+
+    [Fact]
+    public void A_product_without_barcode_gets_a_generated_one_for_its_stickers()
+    {
+        Run(async () =>
+        {
+            var cat = await AppServices.CategoryRepository.InsertAsync(new Category { CategoryName = "Loose", CreatedDate = DateTime.Now });
+            var id = await AppServices.ProductRepository.InsertAsync(new Product
+            {
+                ItemCode = "LOOSE-1", ProductName = "Loose jaggery", CategoryId = cat, MRP = 60, SellingPrice = 55,
+                StockQuantity = -1, CreatedDate = DateTime.Now, LastUpdated = DateTime.Now,
+            });
+            using var form = new BarcodeGeneratorForm();
+            form.Show();
+            var products = Get<ComboBox>(form, "_cmbProduct");
+            await Ui.Until(() => products.Items.Count > 0);
+            products.SelectedItem = products.Items.Cast<Product>().Single(p => p.ProductId == id);
+            Get<Button>(form, "_btnGenerate").PerformClick();
+            var grid = Get<DataGridView>(form, "_grid");
+            await Ui.Until(() => RowOf(grid, "BarcodeId", "P" + id) >= 0);
+
+            var saved = await AppServices.ProductRepository.GetByIdAsync(id);
+            Assert.Equal(("P" + id, true), (saved!.BarcodeId, saved.IsBarcodeGenerated));
+            Assert.Equal(id, (await AppServices.BarcodeProductRepository.GetByBarcodeIdAsync("P" + id))!.ProductId);
+        });
+    }
+
+    [Fact]
+    public void The_product_list_columns_are_hidden_and_renamed_in_the_columns_dialog()
+    {
+        Run(async () =>
+        {
+            using var dialog = new ProductMasterColumnsForm();
+            dialog.Show();
+            var grid = Get<DataGridView>(dialog, "_grid");
+            await Ui.Until(() => grid.Rows.Count == ProductMasterGridColumnSettings.Columns.Length);
+            grid.Rows[RowOf(grid, "Key", "MRP")].Cells["Show"].Value = false;
+            grid.Rows[RowOf(grid, "Key", "SpecialPrice")].Cells["Caption"].Value = "Rate";
+            Get<Button>(dialog, "_btnSave").PerformClick();
+            await Ui.Until(() => dialog.DialogResult == DialogResult.OK);
+
+            var layout = await ProductMasterGridColumnSettings.LoadAsync();
+            Assert.False(ProductMasterGridColumnSettings.IsVisible(layout, "MRP"));
+            Assert.Equal("Rate", ProductMasterGridColumnSettings.GetCaption(layout, "SpecialPrice"));
+            Assert.True(ProductMasterGridColumnSettings.IsVisible(layout, "ItemCode"));
+        });
+    }
+
+    [Fact]
+    public void Products_are_imported_from_an_excel_sheet_after_the_catalogue_is_cleared()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "masters-import-" + Guid.NewGuid().ToString("N") + ".xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet(ProductExcelImportService.TemplateSheetName);
+            for (var c = 0; c < ProductExcelImportService.TemplateHeaders.Length; c++)
+                ws.Cell(1, c + 1).Value = ProductExcelImportService.TemplateHeaders[c];
+            object[][] rows =
+            {
+                new object[] { "Toor dal 1kg", "8901000000011", "", "Dals", 120, 126, 140, 150, 2.5, 2.5 },
+                new object[] { "Sugar 1kg", "8901000000028", "சர்க்கரை", "Staples", 40, 42, 45, 48, 0, 0 },
+            };
+            for (var r = 0; r < rows.Length; r++)
+                for (var c = 0; c < rows[r].Length; c++)
+                    ws.Cell(r + 2, c + 1).Value = XLCellValue.FromObject(rows[r][c]);
+            wb.SaveAs(path);
+        }
+
+        Run(async () =>
+        {
+            var resultShown = false;
+            using var form = new ProductImportForm();
+            form.Show();
+            Get<TextBox>(form, "_txtPath").Text = path;
+            Ui.OnOpen<ProductImportResultForm>(f => { resultShown = true; f.Close(); });
+            Get<Button>(form, "_btnImport").PerformClick();
+            await Ui.Until(() => resultShown);
+
+            var dal = await AppServices.ProductRepository.GetByBarcodeAsync("8901000000011");
+            var sugar = await AppServices.ProductRepository.GetByBarcodeAsync("8901000000028");
+            Assert.Equal(("Toor dal 1kg", 150m, 140m), (dal!.ProductName, dal.MRP, dal.SellingPrice));
+            Assert.Equal(("சர்க்கரை", "Sugar 1kg"), (sugar!.ProductName, sugar.ProductNameEnglish));
+            Assert.Equal(new[] { "Dals", "Staples" },
+                (await AppServices.CategoryRepository.GetAllAsync()).Select(c => c.CategoryName).OrderBy(n => n));
+        });
+        File.Delete(path);
+    }
+}
