@@ -66,7 +66,7 @@ public class HsnForm : Form
                 (h.Description ?? "").ToUpperInvariant().Contains(s));
         }
 
-        dgHsn.Rows.Add(DBNull.Value, "[Add new]", "", "", "", "", add, DBNull.Value);
+        dgHsn.Rows.Add(DBNull.Value, "[Add new]", "", "", "", "", add, null);
         foreach (var h in filtered)
         {
             dgHsn.Rows.Add(

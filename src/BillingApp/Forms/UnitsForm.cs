@@ -65,7 +65,7 @@ public class UnitsForm : Form
                 (u.Name ?? "").ToUpperInvariant().Contains(s));
         }
 
-        dgUnits.Rows.Add(DBNull.Value, "[Add new]", "", "", "", add, DBNull.Value);
+        dgUnits.Rows.Add(DBNull.Value, "[Add new]", "", "", "", add, null);
         foreach (var u in filtered)
         {
             dgUnits.Rows.Add(

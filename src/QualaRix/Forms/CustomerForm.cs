@@ -148,7 +148,7 @@ namespace BillingApp.Forms
             if (_pageIndex >= _totalPages) _pageIndex = _totalPages - 1;
             if (_pageIndex < 0) _pageIndex = 0;
             var pageItems = _list.Skip(_pageIndex * _pageSize).Take(_pageSize).ToList();
-            dgCustomers.Rows.Add(new object[] { DBNull.Value, "[Add new]", "", "", "", "", "", addIcon, DBNull.Value });
+            dgCustomers.Rows.Add(new object[] { DBNull.Value, "[Add new]", "", "", "", "", "", addIcon, null });
             foreach (var c in pageItems)
                 dgCustomers.Rows.Add(new object[] {
                     c.CustomerId, c.DisplayName, c.Phone ?? "", c.BlockNumber ?? "", c.AlternateMobile ?? "",

@@ -1416,7 +1416,7 @@ public class ProductForm : Form
             {
                 "ProductName" => "+  Add new product",
                 ColEdit => addIcon,
-                _ when col is DataGridViewImageColumn => DBNull.Value,
+                _ when col is DataGridViewImageColumn => null,
                 _ => ""
             };
         }

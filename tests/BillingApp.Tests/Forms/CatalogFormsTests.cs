@@ -70,15 +70,26 @@ public class CatalogFormsTests
             var grid = Get<DataGridView>(form, "dgProducts");
             await Ui.Until(() => grid.Rows.Count > 0);
 
-            Ui.OnOpen<ProductEditForm>(f => _ = SaveNewProductAsync(f, oils));
+            Ui.OnOpen<ProductEditForm>(async f =>
+            {
+                await Ui.Until(() => Get<TextBox>(f, "txtIgst").Text != ""); // loaded
+                Get<TextBox>(f, "txtItemCode").Text = "OIL-1";
+                Get<TextBox>(f, "txtBarcode").Text = "8901030012345";
+                Get<TextBox>(f, "txtProductName").Text = "Groundnut oil 1L";
+                Get<ComboBox>(f, "cmbCategory").SelectedValue = oils;
+                Get<NumericUpDown>(f, "numMRP").Value = 210;
+                Get<NumericUpDown>(f, "numSelling").Value = 199;
+                Get<Button>(f, "btnSave").PerformClick();
+            });
             Get<Button>(form, "btnAdd").PerformClick();
             await Ui.Until(() => RowOf(grid, "BarcodeNumber", "8901030012345") > 0);
 
             Get<TextBox>(form, "txtSearch").Text = "8901030012345";
             await Ui.Until(() => grid.Rows.Count == 2 && RowOf(grid, "BarcodeNumber", "8901030012345") == 1);
 
-            Ui.OnOpen<ProductEditForm>(f =>
+            Ui.OnOpen<ProductEditForm>(async f =>
             {
+                await Ui.Until(() => Get<TextBox>(f, "txtIgst").Text != ""); // loaded
                 Get<NumericUpDown>(f, "numMRP").Value = 220;
                 Get<Button>(f, "btnSave").PerformClick();
             });
@@ -89,18 +100,6 @@ public class CatalogFormsTests
             Assert.Equal(("OIL-1", "Groundnut oil 1L", oils, 220m, 199m),
                 (saved!.ItemCode, saved.ProductName, saved.CategoryId, saved.MRP, saved.SellingPrice));
         });
-    }
-
-    private static async Task SaveNewProductAsync(ProductEditForm f, int categoryId)
-    {
-        await Ui.Until(() => Get<TextBox>(f, "txtIgst").Text != ""); // loaded
-        Get<TextBox>(f, "txtItemCode").Text = "OIL-1";
-        Get<TextBox>(f, "txtBarcode").Text = "8901030012345";
-        Get<TextBox>(f, "txtProductName").Text = "Groundnut oil 1L";
-        Get<ComboBox>(f, "cmbCategory").SelectedValue = categoryId;
-        Get<NumericUpDown>(f, "numMRP").Value = 210;
-        Get<NumericUpDown>(f, "numSelling").Value = 199;
-        Get<Button>(f, "btnSave").PerformClick();
     }
 
     [Fact]

@@ -99,7 +99,7 @@ namespace BillingApp.Forms
 
             var pageItems = filtered.Skip(_pageIndex * _pageSize).Take(_pageSize).ToList();
 
-            dgCategories.Rows.Add(new object[] { DBNull.Value, "[Add new]", "", addIcon, DBNull.Value });
+            dgCategories.Rows.Add(new object[] { DBNull.Value, "[Add new]", "", addIcon, null });
             foreach (var c in pageItems)
                 dgCategories.Rows.Add(new object[] { c.CategoryId, c.CategoryName!, c.CreatedDate.ToString("g"), editIcon, deleteIcon });
 
