@@ -233,4 +233,57 @@ public class CatalogFormsTests
         });
         File.Delete(path);
     }
+
+    [Fact]
+    public void An_unknown_barcode_offers_quick_add_by_button_and_the_full_product_form_by_its_key()
+    {
+        Run(() =>
+        {
+            using var quick = new BarcodeNotFoundForm(" 8909999999999 ");
+            quick.Show();
+            Get<Button>(quick, "_btnQuickAdd").PerformClick();
+
+            using var full = new BarcodeNotFoundForm("8909999999999");
+            full.Show();
+            typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(full, new object[] { new KeyEventArgs(Keys.F) });
+
+            Assert.Equal(("8909999999999", true, false, DialogResult.OK), (quick.SearchedCode, quick.OpenQuickAdd, quick.OpenAddProduct, quick.DialogResult));
+            Assert.Equal((false, true, DialogResult.OK), (full.OpenQuickAdd, full.OpenAddProduct, full.DialogResult));
+            return Task.CompletedTask;
+        });
+    }
+
+    [Fact]
+    public void A_products_barcode_in_the_list_opens_its_sticker_preview()
+    {
+        Run(async () =>
+        {
+            var cat = await AppServices.CategoryRepository.InsertAsync(new Category { CategoryName = "Snacks", CreatedDate = DateTime.Now });
+            await AppServices.ProductRepository.InsertAsync(new Product
+            {
+                BarcodeId = "8901725133979", ItemCode = "SN-1", ProductName = "Murukku 200g", CategoryId = cat, MRP = 50, SellingPrice = 45,
+                StockQuantity = -1, CreatedDate = DateTime.Now, LastUpdated = DateTime.Now,
+            });
+            using var form = new ProductForm();
+            form.Show();
+            var grid = Get<DataGridView>(form, "dgProducts");
+            await Ui.Until(() => RowOf(grid, "BarcodeNumber", "8901725133979") > 0);
+
+            StickerPreviewForm? preview = null;
+            Image? shown = null;
+            Ui.OnOpen<StickerPreviewForm>(f =>
+            {
+                preview = f;
+                shown = Get<PictureBox>(f, "_pic").Image;
+                f.Close();
+            });
+            ClickCell(grid, "ColBarcodePreview", RowOf(grid, "BarcodeNumber", "8901725133979"));
+            await Ui.Until(() => preview != null);
+
+            Assert.NotNull(shown);
+            Assert.Null(preview!.SelectedTemplate); // no designs from the portal here: the built-in sticker
+            Assert.Equal((1, 3), (preview.Copies, preview.StickersPerRow));
+        });
+    }
 }
