@@ -1,0 +1,40 @@
+// MyProfileForm names MainForm (it retitles its MDI parent), so both come into the build together:
+// drop this #if then, with MyProfileForm's line in BillingApp.csproj's Compile Remove list.
+#if MAIN_FORM_IN_BUILD
+using BillingApp.Forms;
+using BillingApp.Services;
+using static BillingApp.Tests.Forms.FormParts;
+
+namespace BillingApp.Tests.Forms;
+
+[Collection(ShopDatabaseCollection.Name)]
+public class MyProfileFormTests
+{
+    [Fact]
+    public void The_shop_profile_is_loaded_and_saved_to_the_shop_settings()
+    {
+        Run(async () =>
+        {
+            await AppServices.AppSettingsRepository.SetValueAsync("ShopName", "Old name");
+            await AppServices.AppSettingsRepository.SetValueAsync("ProfileBankHolderName", "M. Murugan"); // read last
+            using var form = new MyProfileForm();
+            form.Show();
+            var name = Get<TextBox>(form, "_txtShopName");
+            await Ui.Until(() => Get<TextBox>(form, "_txtHolder").Text == "M. Murugan");
+            Assert.Equal("Old name", name.Text);
+
+            name.Text = "  Sri Murugan Stores ";
+            Get<TextBox>(form, "_txtMobile").Text = "9840012345";
+            Get<TextBox>(form, "_txtGstin").Text = "33abcde1234f1z5";
+            Get<TextBox>(form, "_txtIfsc").Text = "SBIN0001234";
+            Get<Button>(form, "_btnSave").PerformClick();
+            await Ui.Until(() => Ui.Messages.Contains("Profile saved."));
+
+            var settings = AppServices.AppSettingsRepository;
+            Assert.Equal(("Sri Murugan Stores", "9840012345", "33ABCDE1234F1Z5", "SBIN0001234"),
+                (await settings.GetValueAsync("ShopName"), await settings.GetValueAsync("ShopPhone"),
+                 await settings.GetValueAsync("ShopGstin"), await settings.GetValueAsync("ProfileBankIfsc")));
+        });
+    }
+}
+#endif
