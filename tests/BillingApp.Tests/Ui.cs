@@ -28,6 +28,15 @@ public static class Ui
         Exception? error = null;
         var thread = new Thread(() =>
         {
+            // Mono posts every await continuation through one static control, made on the first thread that used
+            // WindowsFormsSynchronizationContext; each run has a thread of its own, so that control is made here anew.
+            var marshal = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+            if (marshal != null)
+            {
+                var control = new Control();
+                control.CreateControl();
+                marshal.SetValue(null, control);
+            }
             using var host = new Form { ShowInTaskbar = false, Size = new Size(1, 1) };
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (_, _) => HandleOpenForms(host);

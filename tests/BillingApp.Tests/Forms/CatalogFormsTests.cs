@@ -13,7 +13,7 @@ public class CatalogFormsTests
     [Fact]
     public void A_category_is_added_and_renamed_from_the_category_list()
     {
-        Run(async () =>
+        Ui.Run(async () =>
         {
             using var form = new CategoryForm();
             form.Show();
@@ -44,7 +44,7 @@ public class CatalogFormsTests
     [Fact]
     public void The_category_dialog_refuses_an_empty_or_taken_name()
     {
-        Run(async () =>
+        Ui.Run(async () =>
         {
             await AppServices.CategoryRepository.InsertAsync(new Category { CategoryName = "Spices", CreatedDate = DateTime.Now });
             using var dialog = new AddCategoryForm("Add Category");
@@ -62,7 +62,7 @@ public class CatalogFormsTests
     [Fact]
     public void A_product_is_added_found_by_its_barcode_and_edited_from_the_product_list()
     {
-        Run(async () =>
+        Ui.Run(async () =>
         {
             var oils = await AppServices.CategoryRepository.InsertAsync(new Category { CategoryName = "Oils", CreatedDate = DateTime.Now });
             using var form = new ProductForm();
@@ -105,7 +105,7 @@ public class CatalogFormsTests
     [Fact]
     public void The_product_dialog_refuses_a_product_without_item_code_or_name()
     {
-        Run(async () =>
+        Ui.Run(async () =>
         {
             using var dialog = new ProductEditForm(null);
             dialog.Show();
@@ -125,7 +125,7 @@ public class CatalogFormsTests
     [Fact]
     public void Quick_add_refuses_a_nameless_product_then_saves_it_in_the_quick_add_category()
     {
-        Run(async () =>
+        Ui.Run(async () =>
         {
             using var dialog = new QuickAddProductForm("8900000000017");
             dialog.Show();
@@ -150,7 +150,7 @@ public class CatalogFormsTests
     [Fact]
     public void A_product_without_barcode_gets_a_generated_one_for_its_stickers()
     {
-        Run(async () =>
+        Ui.Run(async () =>
         {
             var cat = await AppServices.CategoryRepository.InsertAsync(new Category { CategoryName = "Loose", CreatedDate = DateTime.Now });
             var id = await AppServices.ProductRepository.InsertAsync(new Product
@@ -176,7 +176,7 @@ public class CatalogFormsTests
     [Fact]
     public void The_product_list_columns_are_hidden_and_renamed_in_the_columns_dialog()
     {
-        Run(async () =>
+        Ui.Run(async () =>
         {
             using var dialog = new ProductMasterColumnsForm();
             dialog.Show();
@@ -214,7 +214,7 @@ public class CatalogFormsTests
             wb.SaveAs(path);
         }
 
-        Run(async () =>
+        Ui.Run(async () =>
         {
             var resultShown = false;
             using var form = new ProductImportForm();
@@ -237,7 +237,7 @@ public class CatalogFormsTests
     [Fact]
     public void An_unknown_barcode_offers_quick_add_by_button_and_the_full_product_form_by_its_key()
     {
-        Run(() =>
+        Ui.Run(() =>
         {
             using var quick = new BarcodeNotFoundForm(" 8909999999999 ");
             quick.Show();
@@ -257,7 +257,7 @@ public class CatalogFormsTests
     [Fact]
     public void A_products_barcode_in_the_list_opens_its_sticker_preview()
     {
-        Run(async () =>
+        Ui.Run(async () =>
         {
             var cat = await AppServices.CategoryRepository.InsertAsync(new Category { CategoryName = "Snacks", CreatedDate = DateTime.Now });
             await AppServices.ProductRepository.InsertAsync(new Product

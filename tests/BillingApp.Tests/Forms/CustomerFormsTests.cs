@@ -10,7 +10,7 @@ public class CustomerFormsTests
     [Fact]
     public void A_customer_is_added_and_edited_from_the_customer_list()
     {
-        Run(async () =>
+        Ui.Run(async () =>
         {
             using var form = new CustomerForm();
             form.Show();
@@ -44,7 +44,7 @@ public class CustomerFormsTests
     [Fact]
     public void The_customer_dialog_refuses_a_missing_or_malformed_mobile_number()
     {
-        Run(async () =>
+        Ui.Run(async () =>
         {
             using var dialog = new CustomerEditForm(null, "Ravi", "");
             dialog.Show();
@@ -62,7 +62,7 @@ public class CustomerFormsTests
     [Fact]
     public void The_prior_balance_dialog_takes_a_repayment_up_to_the_amount_due_or_none_for_later()
     {
-        Run(() =>
+        Ui.Run(() =>
         {
             using var pay = new CustomerPriorBalanceForm(500m);
             pay.Show();

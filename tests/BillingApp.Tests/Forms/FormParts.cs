@@ -7,23 +7,6 @@ internal static class FormParts
 {
     private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
-    /// <summary>
-    /// <see cref="Ui.Run"/> with every await of the script coming back to its UI thread. Mono's
-    /// WindowsFormsSynchronizationContext posts all continuations through one static control, made on the first
-    /// thread that used it; each Ui.Run has a thread of its own, so that control is made anew on this one.
-    /// </summary>
-    public static void Run(Func<Task> script) => Ui.Run(() =>
-    {
-        var marshal = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
-        if (marshal != null)
-        {
-            var control = new Control();
-            control.CreateControl();
-            marshal.SetValue(null, control);
-        }
-        return script();
-    });
-
     public static T Get<T>(object form, string field) =>
         (T)(form.GetType().GetField(field, Any) ?? throw new MissingFieldException(form.GetType().Name, field)).GetValue(form)!;
 

@@ -13,7 +13,7 @@ public class MyProfileFormTests
     [Fact]
     public void The_shop_profile_is_loaded_and_saved_to_the_shop_settings()
     {
-        Run(async () =>
+        Ui.Run(async () =>
         {
             await AppServices.AppSettingsRepository.SetValueAsync("ShopName", "Old name");
             await AppServices.AppSettingsRepository.SetValueAsync("ProfileBankHolderName", "M. Murugan"); // read last

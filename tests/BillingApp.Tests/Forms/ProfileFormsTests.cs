@@ -12,7 +12,7 @@ public class ProfileFormsTests
     [Fact]
     public void The_signature_is_refused_without_an_image_then_saved_as_a_png_for_the_invoices()
     {
-        Run(async () =>
+        Ui.Run(async () =>
         {
             using var form = new SignatureForm();
             form.Show();
@@ -35,7 +35,7 @@ public class ProfileFormsTests
     [Fact]
     public void The_tanglish_help_shows_the_engine_ready_with_every_typing_example_and_the_letter_map()
     {
-        Run(() =>
+        Ui.Run(() =>
         {
             using var owner = new Form();
             owner.Show();

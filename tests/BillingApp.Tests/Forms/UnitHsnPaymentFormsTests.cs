@@ -11,7 +11,7 @@ public class UnitHsnPaymentFormsTests
     [Fact]
     public void A_unit_is_added_and_edited_from_the_units_list()
     {
-        Run(async () =>
+        Ui.Run(async () =>
         {
             using var form = new UnitsForm();
             form.Show();
@@ -44,7 +44,7 @@ public class UnitHsnPaymentFormsTests
     [Fact]
     public void The_unit_and_payment_mode_dialogs_refuse_an_empty_code_or_name()
     {
-        Run(() =>
+        Ui.Run(() =>
         {
             using var unit = new AddMeasureUnitForm("Add unit");
             unit.Show();
@@ -62,7 +62,7 @@ public class UnitHsnPaymentFormsTests
     [Fact]
     public void An_hsn_code_is_added_edited_and_deleted_from_the_hsn_list()
     {
-        Run(async () =>
+        Ui.Run(async () =>
         {
             using var form = new HsnForm();
             form.Show();
@@ -99,7 +99,7 @@ public class UnitHsnPaymentFormsTests
     [Fact]
     public void The_hsn_screen_refuses_an_empty_or_repeated_code()
     {
-        Run(async () =>
+        Ui.Run(async () =>
         {
             await AppServices.HsnCodeRepository.InsertAsync(new HsnCode { Code = "0402", Description = "Milk powder", IsActive = true });
             using var dialog = new AddHsnForm("Add HSN");
@@ -127,7 +127,7 @@ public class UnitHsnPaymentFormsTests
     [Fact]
     public void A_payment_mode_is_added_and_edited_through_its_dialog_as_the_payment_modes_screen_does()
     {
-        Run(async () =>
+        Ui.Run(async () =>
         {
             Ui.OnOpen<AddPaymentModeForm>(f =>
             {
