@@ -27,6 +27,7 @@ public class CatalogFormsTests
             await Ui.Until(() => search.Text == "");
 
             search.Text = "Pulses";
+            await Ui.Until(() => RowOf(grid, "CategoryName", "Pulses") > 0);
             Ui.OnOpen<AddCategoryForm>(f =>
             {
                 Get<TextBox>(f, "_txtName").Text = "Pulses and dals";
