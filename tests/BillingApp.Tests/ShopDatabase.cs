@@ -2,6 +2,9 @@ using BillingApp.Database;
 using BillingApp.Database.MariaDb;
 using MySqlConnector;
 
+// The tests share one shop database and one UI marshaling control: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BillingApp.Tests;
 
 /// <summary>

@@ -68,7 +68,9 @@ public static class Ui
         var end = DateTime.UtcNow.AddSeconds(timeoutSeconds);
         while (!done())
         {
-            if (DateTime.UtcNow > end) throw new TimeoutException("The screen did not reach the expected state.");
+            if (DateTime.UtcNow > end)
+                throw new TimeoutException("The screen did not reach the expected state; open: " + string.Join(", ",
+                    Application.OpenForms.Cast<Form>().Select(f => $"{f.GetType().Name} '{f.Text}'")) + "; messages: " + string.Join(" | ", Messages));
             await Task.Delay(50);
         }
     }

@@ -72,7 +72,7 @@ public class BillReportFormTests
     {
         var (user, bill) = SavedBillAsync().GetAwaiter().GetResult();
         string? failure = null;
-        FormParts.Run(async () =>
+        Ui.Run(async () =>
         {
             using var list = await FindBillAsync(user, bill);
             SaveOnBillingScreen(f => failure = f);
@@ -100,7 +100,7 @@ public class BillReportFormTests
     {
         var (user, bill) = SavedBillAsync().GetAwaiter().GetResult();
         string? failure = null;
-        FormParts.Run(async () =>
+        Ui.Run(async () =>
         {
             using var list = await FindBillAsync(user, bill);
             SaveOnBillingScreen(f => failure = f);

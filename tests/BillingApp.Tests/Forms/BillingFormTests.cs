@@ -28,6 +28,10 @@ public class BillingFormTests
         rice.ProductId = await AppServices.ProductRepository.InsertAsync(rice);
         var sugar = NewProduct("Sugar " + n, "891" + n, 60m, 52.5m);
         sugar.ProductId = await AppServices.ProductRepository.InsertAsync(sugar);
+        // A shop's special price types (another test may have made one) price its products; give ours their selling price.
+        foreach (var type in await AppServices.SpecialPriceTypeRepository.GetAllActiveAsync())
+            foreach (var p in new[] { rice, sugar })
+                await AppServices.ProductSpecialPriceRepository.UpsertPriceAsync(p.ProductId, type.Id, p.SellingPrice);
         var customer = new Customer { Name = "Meena " + n, Phone = "98" + n.ToString().PadLeft(8, '0'), CreatedDate = DateTime.Now, UpdatedDate = DateTime.Now };
         customer.CustomerId = await AppServices.CustomerRepository.InsertAsync(customer);
         return (user, rice, sugar, customer);
@@ -70,7 +74,7 @@ public class BillingFormTests
     public void Saves_a_bill_with_two_products_a_customer_and_a_payment_mode()
     {
         var (user, rice, sugar, customer) = SeedAsync().GetAwaiter().GetResult();
-        FormParts.Run(async () =>
+        Ui.Run(async () =>
         {
             var (form, grid) = await OpenAsync(user);
             using var _ = form;
@@ -114,7 +118,7 @@ public class BillingFormTests
     public void A_held_bill_is_recalled_with_its_lines_and_customer()
     {
         var (user, rice, _, customer) = SeedAsync().GetAwaiter().GetResult();
-        FormParts.Run(async () =>
+        Ui.Run(async () =>
         {
             var (form, grid) = await OpenAsync(user);
             using var _ = form;
@@ -156,7 +160,7 @@ public class BillingFormTests
     {
         var (user, _, _, _) = SeedAsync().GetAwaiter().GetResult();
         var billsBefore = AppServices.InvoiceRepository.GetFilteredAsync(null, null, null, null, null).GetAwaiter().GetResult().Count;
-        FormParts.Run(async () =>
+        Ui.Run(async () =>
         {
             var (form, _) = await OpenAsync(user);
             using var __ = form;
@@ -173,7 +177,7 @@ public class BillingFormTests
     {
         var (user, _, _, _) = SeedAsync().GetAwaiter().GetResult();
         string? notFoundCode = null;
-        FormParts.Run(async () =>
+        Ui.Run(async () =>
         {
             var (form, grid) = await OpenAsync(user);
             using var _ = form;

@@ -7,9 +7,6 @@ internal static class FormParts
 {
     private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
-    /// <summary>Runs a screen test (<see cref="Ui.Run"/>).</summary>
-    public static void Run(Func<Task> script) => Ui.Run(script);
-
     public static T Get<T>(object form, string field) =>
         (T)(form.GetType().GetField(field, Any) ?? throw new MissingFieldException(form.GetType().Name, field)).GetValue(form)!;
 

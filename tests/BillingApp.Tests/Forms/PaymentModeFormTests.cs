@@ -11,7 +11,7 @@ public class PaymentModeFormTests
     {
         var name = "Wallet " + Environment.TickCount % 100000;
         Ui.Answer = DialogResult.Yes;
-        FormParts.Run(async () =>
+        Ui.Run(async () =>
         {
             using var form = new PaymentModeForm();
             form.Show();
