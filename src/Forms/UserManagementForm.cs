@@ -133,9 +133,9 @@ public sealed class UserManagementForm : Form
             return;
 
         _lblStatus.Text = "Loading…";
-        var businessesTask = DorreviaPosApiClient.AdminListInstallationsAsync(token: token);
+        var businessesTask = DorreviaPosApiClient.AdminListInstallationsAsync(AppConstants.DorreviaApiBaseUrl, token);
         var usersTask = DorreviaPosApiClient.AdminListUsersAsync(
-            token: token,
+            AppConstants.DorreviaApiBaseUrl, token,
             pendingOnly: _chkPendingOnly.Checked,
             installationId: 0);
 
@@ -202,7 +202,7 @@ public sealed class UserManagementForm : Form
 
         if (_businesses.Count == 0)
         {
-            var (bizOk, bizErr, businesses) = await DorreviaPosApiClient.AdminListInstallationsAsync(token: token);
+            var (bizOk, bizErr, businesses) = await DorreviaPosApiClient.AdminListInstallationsAsync(AppConstants.DorreviaApiBaseUrl, token);
             if (!bizOk)
             {
                 MessageBox.Show(
@@ -231,7 +231,7 @@ public sealed class UserManagementForm : Form
             return;
 
         var (ok, err) = await DorreviaPosApiClient.AdminApproveUserAsync(
-            token: token,
+            AppConstants.DorreviaApiBaseUrl, token,
             userId: user.Id,
             installationId: dlg.SelectedInstallationId,
             roleName: dlg.SelectedRoleName);
@@ -271,7 +271,7 @@ public sealed class UserManagementForm : Form
         if (token == null)
             return;
 
-        var (ok, err) = await DorreviaPosApiClient.AdminRejectUserAsync(token: token, userId: user.Id);
+        var (ok, err) = await DorreviaPosApiClient.AdminRejectUserAsync(AppConstants.DorreviaApiBaseUrl, token, userId: user.Id);
         if (!ok)
             MessageBox.Show(err ?? "Reject failed.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         await ReloadAsync();
@@ -290,7 +290,7 @@ public sealed class UserManagementForm : Form
         if (token == null)
             return;
 
-        var (ok, err) = await DorreviaPosApiClient.AdminSetUserActiveAsync(token: token, userId: user.Id, active: active);
+        var (ok, err) = await DorreviaPosApiClient.AdminSetUserActiveAsync(AppConstants.DorreviaApiBaseUrl, token, userId: user.Id, isActive: active);
         if (!ok)
             MessageBox.Show(err ?? "Update failed.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         await ReloadAsync();
@@ -409,7 +409,7 @@ internal sealed class ApproveUserDialog : Form
             return;
 
         _cmbRole.DataSource = null;
-        var (ok, err, roles) = await DorreviaPosApiClient.AdminListRolesAsync(token: _sessionToken, installationId: biz.Id);
+        var (ok, err, roles) = await DorreviaPosApiClient.AdminListRolesAsync(AppConstants.DorreviaApiBaseUrl, _sessionToken, installationId: biz.Id);
         if (!ok)
         {
             _cmbRole.Items.Clear();

@@ -135,24 +135,24 @@ public sealed class BillDesignsForm : Form
     {
         var keep = Current()?.Id;
         var list = await DesignTemplateApi.ListAsync("invoice");
-        if (!list.ok)
+        if (!list.Ok)
         {
-            MessageBox.Show(this, list.error, "Invoice design", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(this, list.Message, "Invoice design", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 
-        if (list.list.Count == 0)
+        if (list.Items.Count == 0)
         {
             foreach (var local in BillDesignStore.LoadAll())
             {
                 local.Id = "";
                 var created = await DesignTemplateApi.SaveAsync("invoice", null, local.Name, local.Description, local.Active, local.Body.ToJsonString());
-                if (!created.ok) { MessageBox.Show(this, created.error, "Invoice design", MessageBoxButtons.OK, MessageBoxIcon.Warning); break; }
+                if (!created.Ok) { MessageBox.Show(this, created.Message, "Invoice design", MessageBoxButtons.OK, MessageBoxIcon.Warning); break; }
             }
             list = await DesignTemplateApi.ListAsync("invoice");
-            if (!list.ok) { MessageBox.Show(this, list.error, "Invoice design", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            if (!list.Ok) { MessageBox.Show(this, list.Message, "Invoice design", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
         }
-        var rows = list.list.Select(d => new Row { Design = DesignTemplateApi.ToBill(d) }).ToList();
+        var rows = list.Items.Select(d => new Row { Design = DesignTemplateApi.ToBill(d) }).ToList();
         _grid.DataSource = rows;
         if (keep != null)
             foreach (DataGridViewRow r in _grid.Rows)
@@ -168,13 +168,13 @@ public sealed class BillDesignsForm : Form
             return;
 
         var result = await DesignTemplateApi.SaveAsync("invoice", record.Id, record.Name, record.Description, record.Active, record.Body.ToJsonString());
-        if (!result.ok)
+        if (!result.Ok)
         {
-            MessageBox.Show(this, result.error, "Invoice design", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(this, result.Message, "Invoice design", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 
-        record.Id = result.id.ToString();
+        record.Id = result.Id.ToString();
         await ReloadAsync();
         if (_previewReady)
             await PreviewSelectedAsync();
@@ -185,9 +185,9 @@ public sealed class BillDesignsForm : Form
         if (Current() is not { } d) return;
 
         var result = await DesignTemplateApi.SaveAsync("invoice", null, d.Name + " copy", d.Description, true, d.Body.ToJsonString());
-        if (!result.ok)
+        if (!result.Ok)
         {
-            MessageBox.Show(this, result.error, "Invoice design", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(this, result.Message, "Invoice design", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 
@@ -198,9 +198,9 @@ public sealed class BillDesignsForm : Form
     {
         if (Current() is not { } d) return;
         var result = await DesignTemplateApi.SaveAsync("invoice", d.Id, d.Name, d.Description, !d.Active, d.Body.ToJsonString());
-        if (!result.ok)
+        if (!result.Ok)
         {
-            MessageBox.Show(this, result.error, "Invoice design", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(this, result.Message, "Invoice design", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 
@@ -212,9 +212,9 @@ public sealed class BillDesignsForm : Form
         if (Current() is not { } d) return;
         if (MessageBox.Show(this, $"Delete \"{d.Name}\"?", "Invoice designs", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
         var result = await DesignTemplateApi.DeleteAsync(d.Id);
-        if (!result.ok)
+        if (!result.Ok)
         {
-            MessageBox.Show(this, result.error, "Invoice design", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(this, result.Message, "Invoice design", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 

@@ -33,7 +33,7 @@ public sealed partial class RolePermissionForm : Form
 
         _cmbBusiness = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 360 };
         _cmbRole = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 320 };
-        _txtNewRole = new TextBox { Width = 180, PlaceholderText = "New role name" };
+        _txtNewRole = new TextBox { Width = 180 };
         _btnAddRole = new Button { Text = "Add role", Width = 100, Height = 32 };
         _btnDeleteRole = new Button { Text = "Delete role", Width = 110, Height = 32 };
         _btnSave = new Button { Text = "Save permissions", Width = 140, Height = 34 };
@@ -53,6 +53,7 @@ public sealed partial class RolePermissionForm : Form
         top.Controls.Add(new Label { Text = "Role:", AutoSize = true, Padding = new Padding(16, 8, 6, 0) });
         top.Controls.Add(_cmbRole);
         top.Controls.Add(_btnRefresh);
+        top.Controls.Add(new Label { Text = "New role name:", AutoSize = true, Padding = new Padding(16, 8, 6, 0) });
         top.Controls.Add(_txtNewRole);
         top.Controls.Add(_btnAddRole);
         top.Controls.Add(_btnDeleteRole);
@@ -357,6 +358,8 @@ public sealed partial class RolePermissionForm : Form
                 _cmbRole.SelectedItem = savedRole;
         }
     }
+
+    private void CommitGridEdits() => _grid.EndEdit();
 
     private sealed class PermissionRow
     {
