@@ -145,7 +145,7 @@ public sealed class BillTextBlockDialog : Form
         ExecCmd("1. List", "insertOrderedList");
         ExecCmd("• List", "insertUnorderedList");
 
-        _editor = new WebView2 { Dock = DockStyle.Fill };
+        _editor = new WebView2 { Dock = DockStyle.Fill, Visible = false };
 
         var content = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3 };
         content.RowStyles.Add(new RowStyle(SizeType.AutoSize));
@@ -175,6 +175,7 @@ public sealed class BillTextBlockDialog : Form
         try
         {
             await _editor.EnsureCoreWebView2Async();
+            _editor.Visible = true;
             const string empty = "<!DOCTYPE html><html><head><meta charset='utf-8'/><style>"
                 + "body{font-family:Arial,sans-serif;font-size:13px;margin:10px;line-height:1.45;}"
                 + "ol,ul{margin:6px 0 6px 22px;}</style></head><body contenteditable='true' id='ed'></body></html>";

@@ -66,7 +66,7 @@ public sealed class BillDesignEditForm : Form
     private readonly DataGridView _taxGrid = Grid(220);
     private readonly ListBox _blocks = new() { Width = 420, Height = 120, IntegralHeight = false };
     private readonly JsonArray _blockData = new();
-    private readonly WebView2 _preview = new() { Dock = DockStyle.Fill };
+    private readonly WebView2 _preview = new() { Dock = DockStyle.Fill, Visible = false };
     private readonly SplitContainer _split;
     private bool _ready;
     private bool _suppress;
@@ -409,6 +409,7 @@ public sealed class BillDesignEditForm : Form
         {
             await _preview.EnsureCoreWebView2Async(null, null);
             _ready = _preview.CoreWebView2 != null;
+            _preview.Visible = _ready;
         }
         catch
         {

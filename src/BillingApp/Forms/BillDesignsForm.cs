@@ -22,7 +22,7 @@ public sealed class BillDesignsForm : Form
     public BillDesignsForm()
     {
         _grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false, AutoGenerateColumns = false, RowHeadersVisible = false };
-        _preview = new WebView2 { Dock = DockStyle.Fill };
+        _preview = new WebView2 { Dock = DockStyle.Fill, Visible = false };
         Text = "Invoice design";
         Width = 1400;
         Height = 780;
@@ -89,6 +89,7 @@ public sealed class BillDesignsForm : Form
         {
             ApplySplit();
             try { await _preview.EnsureCoreWebView2Async(); _previewReady = _preview.CoreWebView2 != null; } catch { _previewReady = false; }
+            _preview.Visible = _previewReady;
             if (!SessionUser.IsSuperAdmin)
             {
                 MessageBox.Show(this, "Invoice design is available to Super Admin.", "Invoice design", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -1,0 +1,336 @@
+using System.Data;
+using System.Reflection;
+using BillingApp.Forms;
+using BillingApp.Helpers;
+using BillingApp.Reports;
+using BillingApp.Services;
+
+namespace BillingApp.Tests.Forms;
+
+/// <summary>The System screens: settings, backup, SQL console, bill numbers, designs, billing columns, portal admin.</summary>
+[Collection(ShopDatabaseCollection.Name)]
+public class SystemTests
+{
+    private const string PortalRefusal = "Sign in again so the app can reach the DorreVia server.";
+
+    /// <summary>
+    /// Ui.Run on this screen's own thread. Under Mono, WindowsFormsSynchronizationContext posts every await
+    /// continuation to one static control made on the first UI thread of the process; each Ui.Run has a new
+    /// thread, so from the second run on nothing resumed. The control is remade on the current thread first.
+    /// </summary>
+    private static void Run(Func<Task> script, int timeoutSeconds = 90) => Ui.Run(() =>
+    {
+        var invoke = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+        if (invoke != null)
+        {
+            var control = new Control();
+            control.CreateControl();
+            invoke.SetValue(null, control);
+        }
+        return script();
+    }, timeoutSeconds);
+
+    private static IEnumerable<Control> All(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+    private static T Named<T>(Control root, string name) where T : Control =>
+        All(root).OfType<T>().Single(c => c.Name == name);
+
+    private static Button ButtonText(Control root, string text) =>
+        All(root).OfType<Button>().First(b => b.Text == text);
+
+    /// <summary>The control of type T that stands on the same line as, and right of, the label with this text.</summary>
+    private static T Beside<T>(Control root, string label) where T : Control
+    {
+        var l = All(root).OfType<Label>().First(x => x.Text == label);
+        var at = root.PointToClient(l.Parent!.PointToScreen(l.Location));
+        return All(root).OfType<T>()
+            .Select(c => (c, p: root.PointToClient(c.Parent!.PointToScreen(c.Location))))
+            .Where(x => Math.Abs(x.p.Y - at.Y) <= 12 && x.p.X > at.X)
+            .OrderBy(x => x.p.X).First().c;
+    }
+
+    private static Task Message(string start) => Ui.Until(() => Ui.Messages.Any(m => m.StartsWith(start)));
+
+    [Fact]
+    public void Settings_saved_on_the_settings_screen_are_read_by_the_code_that_uses_them()
+    {
+        var repo = AppServices.AppSettingsRepository;
+        var keys = new[] { StickerPrintSettings.KeyStickersPerRow, "BillingColWidth_Qty", "BillingGstCalculationMode" };
+        Run(async () =>
+        {
+            var before = new List<string>();
+            foreach (var k in keys) before.Add(await repo.GetValueAsync(k));
+            var saved = 0;
+            EventHandler onSaved = (_, _) => saved++;
+            SettingsForm.NavigationSettingsSaved += onSaved;
+            try
+            {
+                using (var form = new SettingsForm())
+                {
+                    form.Show();
+                    var perRow = Named<NumericUpDown>(form, StickerPrintSettings.KeyStickersPerRow);
+                    var lastLoaded = Named<NumericUpDown>(form, "BillReportColWidth_PaymentMode");
+                    await Ui.Until(() => perRow.Value == 3 && lastLoaded.Value == 108);
+                    perRow.Value = 2;
+                    Named<NumericUpDown>(form, "BillingColWidth_Qty").Value = 90;
+                    Named<ComboBox>(form, "BillingGstCalculationMode").SelectedIndex = 1;
+                    ButtonText(form, "Save settings").PerformClick();
+                    await Message("Settings saved.");
+                }
+
+                Assert.Equal(1, saved);
+                Assert.Equal(2, (await StickerPrintSettings.LoadAsync(repo)).StickersPerRow);
+                Assert.Equal(90, (await BillingGridColumnSettings.LoadWidthsAsync())["Qty"]);
+                Assert.Equal(GstCalculationMode.Exclusive, GstCalculationHelper.Parse(await repo.GetValueAsync("BillingGstCalculationMode")));
+
+                using var again = new SettingsForm();
+                again.Show();
+                var perRowAgain = Named<NumericUpDown>(again, StickerPrintSettings.KeyStickersPerRow);
+                await Ui.Until(() => perRowAgain.Value == 2);
+            }
+            finally
+            {
+                SettingsForm.NavigationSettingsSaved -= onSaved;
+                for (var i = 0; i < keys.Length; i++) await repo.SetValueAsync(keys[i], before[i]);
+            }
+        });
+    }
+
+    [Fact]
+    public void A_backup_written_on_the_backup_screen_restores_the_data_as_it_was()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "billingapp-backupform-" + Guid.NewGuid().ToString("N"));
+        var started = DateTime.Now.AddSeconds(-1);
+        var repo = AppServices.AppSettingsRepository;
+        try
+        {
+            Run(async () =>
+            {
+                await repo.SetValueAsync("BackupFormProbe", "before");
+                using var form = new DatabaseForm();
+                form.Show();
+                var backupBox = All(form).OfType<GroupBox>().Single(g => g.Text == "Back up");
+                var restoreBox = All(form).OfType<GroupBox>().Single(g => g.Text == "Restore");
+                var folderText = backupBox.Controls.OfType<TextBox>().Single();
+                var fileText = restoreBox.Controls.OfType<TextBox>().Single();
+                await Ui.Until(() => folderText.Text.Length > 0);
+
+                folderText.Text = folder;
+                backupBox.Controls.OfType<CheckBox>().Single().Checked = false;
+                ButtonText(form, "Back up now").PerformClick();
+                await Message("Backup completed.");
+                Assert.True(File.Exists(fileText.Text));
+                Assert.Equal(folder, Path.GetDirectoryName(fileText.Text));
+
+                await repo.SetValueAsync("BackupFormProbe", "after");
+                ButtonText(form, "Restore").PerformClick();
+                await Message("Data restored for all PCs.");
+                Assert.Equal("before", await repo.GetValueAsync("BackupFormProbe"));
+            }, timeoutSeconds: 180);
+        }
+        finally
+        {
+            try { Directory.Delete(folder, recursive: true); } catch (DirectoryNotFoundException) { }
+            foreach (var f in Directory.GetFiles(BackupService.GetAutoBackupLocalFolder(), "before_restore_*" + BackupService.FileExtension))
+                if (File.GetCreationTime(f) >= started) File.Delete(f);
+        }
+    }
+
+    [Fact]
+    public void The_sql_console_shows_the_rows_of_a_select_and_the_error_of_a_bad_statement()
+    {
+        Run(async () =>
+        {
+            using var form = new DatabaseSqlConsoleForm();
+            form.Show();
+            var sql = All(form).OfType<TextBox>().Single();
+            var grid = All(form).OfType<DataGridView>().Single();
+            var run = ButtonText(form, "Run (F5)");
+
+            sql.Text = "SELECT SettingKey, SettingValue FROM AppSettings WHERE SettingKey IN ('InvoiceDueDays', 'BillShareMode') ORDER BY SettingKey";
+            run.PerformClick();
+            await Ui.Until(() => grid.DataSource is DataTable);
+            Assert.Equal(new[] { "BillShareMode=Print", "InvoiceDueDays=30" },
+                grid.Rows.Cast<DataGridViewRow>().Select(r => $"{r.Cells[0].Value}={r.Cells[1].Value}"));
+
+            sql.Text = "SELEC * FROM AppSettings";
+            run.PerformClick();
+            await Message("You have an error in your SQL syntax");
+            Assert.Null(grid.DataSource);
+        });
+    }
+
+    [Fact]
+    public void The_bill_number_series_set_on_the_screen_gives_the_next_bill_and_return_numbers()
+    {
+        var repo = AppServices.AppSettingsRepository;
+        Run(async () =>
+        {
+            var keys = new[] { BillDocumentNumbers.InvoiceNextKey, BillDocumentNumbers.SalesReturnNextKey, BillDocumentNumbers.SalesReturnPrefixKey };
+            var before = new List<string>();
+            foreach (var k in keys) before.Add(await repo.GetValueAsync(k));
+            try
+            {
+                var next = await AppServices.InvoiceRepository.GetMaxInvoiceSequenceAsync() + 500;
+                using var form = new BillNumberSettingsForm();
+                form.Show();
+                await Ui.Until(() => All(form).OfType<Label>().Any(l => l.Text.StartsWith("Highest sales bill number")));
+                Beside<NumericUpDown>(form, "Next sales bill number:").Value = next;
+                Beside<NumericUpDown>(form, "Next sales return number:").Value = 7;
+                Beside<TextBox>(form, "Sales return prefix:").Text = "RT";
+                ButtonText(form, "Save").PerformClick();
+                await Message("Sequences saved.");
+
+                Assert.Equal(next.ToString(), await AppServices.BillingService.GetNextInvoiceNumberAsync());
+                Assert.Equal("RT7", await BillDocumentNumbers.ReserveFormattedAsync(repo, BillDocumentNumbers.SalesReturnNextKey,
+                    BillDocumentNumbers.SalesReturnPrefixKey, BillDocumentNumbers.SalesReturnDefaultPrefix));
+            }
+            finally
+            {
+                for (var i = 0; i < keys.Length; i++) await repo.SetValueAsync(keys[i], before[i]);
+            }
+        });
+    }
+
+    [Fact]
+    public void An_invoice_design_saved_in_the_editor_renders_to_html_and_the_design_list_meets_the_portal_refusal()
+    {
+        Run(async () =>
+        {
+            var record = new BillDesignRecord { Name = "New invoice design" };
+            Ui.OnOpen<BillDesignEditForm>(async dlg =>
+            {
+                var name = Beside<TextBox>(dlg, "Design name");
+                await Ui.Until(() => name.Text == "New invoice design");
+                name.Text = "Counter bill";
+                Beside<ComboBox>(dlg, "Page size").SelectedItem = "80mm";
+                Beside<TextBox>(dlg, "Invoice title").Text = "CASH BILL";
+                ButtonText(dlg, "Save invoice design").PerformClick();
+            });
+            using (var editor = new BillDesignEditForm(record))
+                Assert.Equal(DialogResult.OK, editor.ShowDialog());
+
+            Assert.Equal("Counter bill", record.Name);
+            Assert.Equal("80mm", record.Body["print"]?["paperSize"]?.ToString());
+            var html = await BillDesignPrint.SampleHtmlAsync(record.Body);
+            Assert.Contains("CASH BILL", html);
+            Assert.Contains("Rice 1kg", html);
+
+            SessionUser.Role = "SuperAdmin";
+            try
+            {
+                using var list = new BillDesignsForm();
+                list.Show();
+                await Message(PortalRefusal);
+                Ui.OnOpen<BillDesignEditForm>(async dlg =>
+                {
+                    var name = Beside<TextBox>(dlg, "Design name");
+                    await Ui.Until(() => name.Text == "New invoice design");
+                    ButtonText(dlg, "Save invoice design").PerformClick();
+                });
+                ButtonText(list, "Add invoice design").PerformClick();
+                await Ui.Until(() => Ui.Messages.Count(m => m == PortalRefusal) == 2);
+            }
+            finally
+            {
+                SessionUser.Role = "";
+            }
+        });
+    }
+
+    [Fact]
+    public void A_sticker_template_made_in_the_editor_is_sent_to_the_portal_which_refuses_it()
+    {
+        SessionUser.Role = "SuperAdmin";
+        try
+        {
+            Run(async () =>
+            {
+                using var form = new StickerTemplatesForm();
+                form.Show();
+                await Message(PortalRefusal);
+
+                System.Text.Json.Nodes.JsonObject? body = null;
+                Ui.OnOpen<StickerTemplateEditDialog>(dlg =>
+                {
+                    Beside<TextBox>(dlg, "Name").Text = "Shelf label";
+                    Beside<NumericUpDown>(dlg, "Width (mm)").Value = 60;
+                    body = dlg.Body;
+                    ButtonText(dlg, "Save sticker template").PerformClick();
+                });
+                ButtonText(form, "Add sticker template").PerformClick();
+                await Ui.Until(() => Ui.Messages.Count(m => m == PortalRefusal) == 2);
+
+                Assert.Equal(60d, (double)body!["widthMm"]!);
+                Assert.Equal(5, ((System.Text.Json.Nodes.JsonArray)body["elements"]!).Count);
+                using var sticker = StickerTemplatePrinter.Render(body, StickerTemplatesForm.SamplePayload(), 203);
+                Assert.Equal((int)Math.Round(60 / 25.4 * 203), sticker.Width);
+            });
+        }
+        finally
+        {
+            SessionUser.Role = "";
+        }
+    }
+
+    [Fact]
+    public void A_billing_column_added_on_the_screen_is_in_the_list_the_billing_grid_reads_and_a_duplicate_is_refused()
+    {
+        Run(async () =>
+        {
+            using var form = new BillingColumnsForm();
+            form.Show();
+            var name = All(form).OfType<TextBox>().Single();
+            var grid = All(form).OfType<DataGridView>().Single();
+            await Ui.Until(() => form.Visible);
+
+            name.Text = "Colour";
+            ButtonText(form, "Add").PerformClick();
+            await Ui.Until(() => grid.Rows.Count == 1);
+            await BillingCustomColumns.EnsureLoadedAsync();
+            var column = Assert.Single(BillingCustomColumns.All);
+            Assert.Equal(("cx_colour", "Colour"), (column.Id, column.Label));
+
+            name.Text = "colour";
+            ButtonText(form, "Add").PerformClick();
+            await Message("That column is already in the list.");
+
+            ButtonText(form, "Remove").PerformClick();
+            await Ui.Until(() => grid.Rows.Count == 0);
+            await BillingCustomColumns.EnsureLoadedAsync();
+            Assert.Empty(BillingCustomColumns.All);
+        });
+    }
+
+    [Fact]
+    public void The_portal_admin_screens_show_the_programs_refusal_when_the_portal_cannot_be_reached()
+    {
+        Run(async () =>
+        {
+            using (var users = new UserManagementForm())
+            {
+                users.Show();
+                await Message("Portal session missing. Sign in again as SuperAdmin.");
+            }
+
+            PortalSessionStore.SetSession("session-of-this-test");
+            try
+            {
+                foreach (var screen in new Form[] { new UserManagementForm(), new RolePermissionForm(), new InstallationAdminForm() })
+                {
+                    Ui.Messages.Clear();
+                    using (screen)
+                    {
+                        screen.Show();
+                        await Message("Cannot reach portal API: ");
+                    }
+                }
+            }
+            finally
+            {
+                PortalSessionStore.Clear();
+            }
+        });
+    }
+}
