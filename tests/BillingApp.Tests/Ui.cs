@@ -34,6 +34,7 @@ public static class Ui
             host.Load += async (_, _) =>
             {
                 PostToThisThread();
+                SynchronizationContext.SetSynchronizationContext(new HostContext(host));
                 timer.Start();
                 try { await script(); }
                 catch (Exception ex) { error = ex; }
@@ -60,6 +61,14 @@ public static class Ui
         var control = new Control();
         control.CreateControl();
         field.SetValue(null, control);
+    }
+
+    /// <summary>Sends every await continuation of the run to its host form's thread.</summary>
+    private sealed class HostContext(Form host) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => host.BeginInvoke(d, state);
+        public override void Send(SendOrPostCallback d, object? state) => host.Invoke(d, state);
+        public override SynchronizationContext CreateCopy() => this;
     }
 
     /// <summary>Lets the message loop run until <paramref name="done"/> holds (async loads, saves).</summary>
