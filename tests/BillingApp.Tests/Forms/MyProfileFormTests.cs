@@ -1,6 +1,3 @@
-// MyProfileForm names MainForm (it retitles its MDI parent), so both come into the build together:
-// drop this #if then, with MyProfileForm's line in BillingApp.csproj's Compile Remove list.
-#if MAIN_FORM_IN_BUILD
 using BillingApp.Forms;
 using BillingApp.Services;
 using static BillingApp.Tests.Forms.FormParts;
@@ -37,4 +34,3 @@ public class MyProfileFormTests
         });
     }
 }
-#endif

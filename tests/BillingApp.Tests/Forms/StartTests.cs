@@ -1,5 +1,7 @@
 using System.Reflection;
 using BillingApp.Forms;
+using BillingApp.Models;
+using BillingApp.Services;
 
 namespace BillingApp.Tests.Forms;
 
@@ -28,4 +30,46 @@ public class StartTests
             Assert.NotEqual(DialogResult.OK, form.DialogResult);
         });
     }
+
+    [Fact]
+    public void The_main_window_opens_each_screen_keeps_a_super_admin_screen_shut_and_signs_out()
+    {
+        var name = "admin" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        AppServices.UserRepository.InsertAsync(new User { Username = name, PasswordHash = "-", Role = "Admin", IsActive = true, IsApproved = true })
+            .GetAwaiter().GetResult();
+        var user = AppServices.UserRepository.GetByUsernameAsync(name).GetAwaiter().GetResult()!;
+        var click = typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        var opened = new Dictionary<string, string?>();
+        MainForm? main = null;
+        Ui.Run(async () =>
+        {
+            main = new MainForm(user);
+            main.Show();
+            await Task.Delay(500);
+            var nav = Field<Dictionary<Button, string>>(main, "_navScreenKeys");
+            foreach (var (key, form) in new[] { ("Customers", "CustomerForm"), ("Hsn", "HsnForm"), ("Settings", "SettingsForm"),
+                         ("Database", "DatabaseForm"), ("BizPurchaseBill", "TradeWorkspaceForm"), ("DatabaseSqlConsole", "TradeWorkspaceForm"),
+                         ("Billing", "BillingForm") })
+            {
+                click.Invoke(nav.First(n => n.Value == key).Key, [EventArgs.Empty]);
+                await Ui.Until(() => main.ActiveMdiChild?.GetType().Name == form);
+                await Task.Delay(300);
+                // A screen only a SuperAdmin may see stays shut: the screen before it stays in front.
+                opened[key] = main.ActiveMdiChild?.GetType().Name;
+            }
+            Assert.Empty(Ui.Messages);
+
+            // Sign out: the day-closing screen opens first; signing out without closing it asks twice.
+            Ui.OnOpen<DayClosingForm>(f => AllControls(f).OfType<Button>()
+                .First(b => b.Text == "Sign out without closing").PerformClick());
+            click.Invoke(Field<Button>(main, "btnExit"), [EventArgs.Empty]);
+            await Ui.Until(() => main.RequestedSignOut);
+        });
+
+        Assert.Equal("TradeWorkspaceForm", opened["DatabaseSqlConsole"]);
+        Assert.True(main!.RequestedSignOut);
+    }
+
+    private static IEnumerable<Control> AllControls(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(AllControls(c)));
 }

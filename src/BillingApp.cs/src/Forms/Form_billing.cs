@@ -87,7 +87,6 @@ namespace BillingApp.Forms
             tabsBilling.Margin = new Padding(4);
             tabsBilling.Name = "tabsBilling";
             tabsBilling.Padding = new Point(10, 8);
-            tabsBilling.SelectedIndex = 0;
             tabsBilling.Size = new Size(1378, 932);
             tabsBilling.TabIndex = 0;
             tabsBilling.SelectedIndexChanged += tabsBilling_SelectedIndexChanged;
