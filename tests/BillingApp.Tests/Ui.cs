@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 
 namespace BillingApp.Tests;
@@ -25,43 +24,46 @@ public static class Ui
     public static void Run(Func<Task> script, int timeoutSeconds = 90)
     {
         Messages.Clear();
-        Exception? error = null;
-        var thread = new Thread(() =>
+        var host = Host.Value;
+        var done = new TaskCompletionSource<bool>();
+        host.BeginInvoke(new Action(async () =>
         {
-            using var host = new Form { ShowInTaskbar = false, Size = new Size(1, 1) };
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (_, _) => HandleOpenForms(host);
-            host.Load += async (_, _) =>
-            {
-                PostToThisThread();
-                SynchronizationContext.SetSynchronizationContext(new HostContext(host));
-                timer.Start();
-                try { await script(); }
-                catch (Exception ex) { error = ex; }
-                finally { timer.Stop(); Pending.Clear(); host.Close(); }
-            };
-            Application.Run(host);
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        if (!thread.Join(TimeSpan.FromSeconds(timeoutSeconds)))
+            try { await script(); done.SetResult(true); }
+            catch (Exception ex) { done.SetException(ex); }
+            finally { Pending.Clear(); }
+        }));
+        if (!done.Task.Wait(TimeSpan.FromSeconds(timeoutSeconds)))
             throw new TimeoutException("The screen test did not finish; open: " +
                 string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => $"{f.GetType().Name} '{f.Text}'")));
-        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        done.Task.GetAwaiter().GetResult();
     }
 
     /// <summary>
-    /// Mono's WindowsFormsSynchronizationContext posts every continuation to one static control, made on the first
-    /// UI thread of the process; each run has a thread of its own, so that control is made anew on it.
+    /// One UI thread for every screen test of the process, as the program has one: Mono's WindowsFormsSynchronizationContext
+    /// posts every await continuation through one static control made on the first UI thread, so that thread lives on.
     /// </summary>
-    private static void PostToThisThread()
+    private static readonly Lazy<Form> Host = new(() =>
     {
-        var field = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
-        if (field == null) return;
-        var control = new Control();
-        control.CreateControl();
-        field.SetValue(null, control);
-    }
+        Form? host = null;
+        var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            host = new Form { ShowInTaskbar = false, Size = new Size(1, 1) };
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (_, _) => HandleOpenForms(host);
+            host.Load += (_, _) =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new HostContext(host));
+                timer.Start();
+                ready.Set();
+            };
+            Application.Run(host);
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return host!;
+    });
 
     /// <summary>Sends every await continuation of the run to its host form's thread.</summary>
     private sealed class HostContext(Form host) : SynchronizationContext

@@ -231,6 +231,7 @@ public class MainForm : Form
             _autoBackupScheduler?.Stop();
             _autoBackupScheduler?.Dispose();
             _autoBackupScheduler = null;
+            BackupService.InProgressChanged -= OnBackupInProgressChanged;
         };
 
         var tip = new ToolTip { ShowAlways = true };
