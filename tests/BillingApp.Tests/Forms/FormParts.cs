@@ -7,6 +7,10 @@ internal static class FormParts
 {
     private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
+    /// <summary>Every control under <paramref name="root"/>, nested ones included.</summary>
+    public static IEnumerable<Control> Descendants(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
     public static T Get<T>(object form, string field) =>
         (T)(form.GetType().GetField(field, Any) ?? throw new MissingFieldException(form.GetType().Name, field)).GetValue(form)!;
 

@@ -58,7 +58,4 @@ public class ProfileFormsTests
             return Task.CompletedTask;
         });
     }
-
-    private static IEnumerable<Control> Descendants(Control c) =>
-        c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x)));
 }

@@ -8,8 +8,6 @@ namespace BillingApp.Tests.Forms;
 [Collection(ShopDatabaseCollection.Name)]
 public class StartTests
 {
-    private static T Field<T>(object form, string name) =>
-        (T)form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
 
     [Fact]
     public void Sign_in_refuses_an_empty_password_and_a_sign_in_the_portal_does_not_confirm()
@@ -18,13 +16,13 @@ public class StartTests
         {
             using var form = new LoginForm();
             form.Show();
-            Field<TextBox>(form, "txtUsername").Text = "owner";
-            Field<Button>(form, "btnLogin").PerformClick();
+            FormParts.Get<TextBox>(form, "txtUsername").Text = "owner";
+            FormParts.Get<Button>(form, "btnLogin").PerformClick();
             await Ui.Until(() => Ui.Messages.Count == 1);
             Assert.Equal("Please enter your username and password.", Ui.Messages[0]);
 
-            Field<TextBox>(form, "txtPassword").Text = "secret";
-            Field<Button>(form, "btnLogin").PerformClick();
+            FormParts.Get<TextBox>(form, "txtPassword").Text = "secret";
+            FormParts.Get<Button>(form, "btnLogin").PerformClick();
             await Ui.Until(() => Ui.Messages.Count == 2);
             Assert.Null(form.LoggedInUser);
             Assert.NotEqual(DialogResult.OK, form.DialogResult);
@@ -46,7 +44,7 @@ public class StartTests
             main = new MainForm(user);
             main.Show();
             await Task.Delay(500);
-            var nav = Field<Dictionary<Button, string>>(main, "_navScreenKeys");
+            var nav = FormParts.Get<Dictionary<Button, string>>(main, "_navScreenKeys");
             foreach (var (key, form) in new[] { ("Customers", "CustomerForm"), ("Hsn", "HsnForm"), ("Settings", "SettingsForm"),
                          ("Database", "DatabaseForm"), ("BizPurchaseBill", "TradeWorkspaceForm"), ("DatabaseSqlConsole", "TradeWorkspaceForm"),
                          ("Billing", "BillingForm") })
@@ -60,16 +58,13 @@ public class StartTests
             Assert.Empty(Ui.Messages);
 
             // Sign out: the day-closing screen opens first; signing out without closing it asks twice.
-            Ui.OnOpen<DayClosingForm>(f => AllControls(f).OfType<Button>()
+            Ui.OnOpen<DayClosingForm>(f => FormParts.Descendants(f).OfType<Button>()
                 .First(b => b.Text == "Sign out without closing").PerformClick());
-            click.Invoke(Field<Button>(main, "btnExit"), [EventArgs.Empty]);
+            click.Invoke(FormParts.Get<Button>(main, "btnExit"), [EventArgs.Empty]);
             await Ui.Until(() => main.RequestedSignOut);
         });
 
         Assert.Equal("TradeWorkspaceForm", opened["DatabaseSqlConsole"]);
         Assert.True(main!.RequestedSignOut);
     }
-
-    private static IEnumerable<Control> AllControls(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(AllControls(c)));
 }

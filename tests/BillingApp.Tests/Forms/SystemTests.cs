@@ -13,26 +13,18 @@ public class SystemTests
 {
     private const string PortalRefusal = "Sign in again so the app can reach the DorreVia server.";
 
-    /// <summary>
-    /// Ui.Run on this screen's own thread. Under Mono, WindowsFormsSynchronizationContext posts every await
-    /// continuation to one static control made on the first UI thread of the process; each Ui.Run has a new
-    /// thread, so from the second run on nothing resumed. The control is remade on the current thread first.
-    /// </summary>
-    private static IEnumerable<Control> All(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-
     private static T Named<T>(Control root, string name) where T : Control =>
-        All(root).OfType<T>().Single(c => c.Name == name);
+        FormParts.Descendants(root).OfType<T>().Single(c => c.Name == name);
 
     private static Button ButtonText(Control root, string text) =>
-        All(root).OfType<Button>().First(b => b.Text == text);
+        FormParts.Descendants(root).OfType<Button>().First(b => b.Text == text);
 
     /// <summary>The control of type T that stands on the same line as, and right of, the label with this text.</summary>
     private static T Beside<T>(Control root, string label) where T : Control
     {
-        var l = All(root).OfType<Label>().First(x => x.Text == label);
+        var l = FormParts.Descendants(root).OfType<Label>().First(x => x.Text == label);
         var at = root.PointToClient(l.Parent!.PointToScreen(l.Location));
-        return All(root).OfType<T>()
+        return FormParts.Descendants(root).OfType<T>()
             .Select(c => (c, p: root.PointToClient(c.Parent!.PointToScreen(c.Location))))
             .Where(x => Math.Abs(x.p.Y - at.Y) <= 12 && x.p.X > at.X)
             .OrderBy(x => x.p.X).First().c;
@@ -98,8 +90,8 @@ public class SystemTests
                 await repo.SetValueAsync("BackupFormProbe", "before");
                 using var form = new DatabaseForm();
                 form.Show();
-                var backupBox = All(form).OfType<GroupBox>().Single(g => g.Text == "Back up");
-                var restoreBox = All(form).OfType<GroupBox>().Single(g => g.Text == "Restore");
+                var backupBox = FormParts.Descendants(form).OfType<GroupBox>().Single(g => g.Text == "Back up");
+                var restoreBox = FormParts.Descendants(form).OfType<GroupBox>().Single(g => g.Text == "Restore");
                 var folderText = backupBox.Controls.OfType<TextBox>().Single();
                 var fileText = restoreBox.Controls.OfType<TextBox>().Single();
                 await Ui.Until(() => folderText.Text.Length > 0);
@@ -132,8 +124,8 @@ public class SystemTests
         {
             using var form = new DatabaseSqlConsoleForm();
             form.Show();
-            var sql = All(form).OfType<TextBox>().Single();
-            var grid = All(form).OfType<DataGridView>().Single();
+            var sql = FormParts.Descendants(form).OfType<TextBox>().Single();
+            var grid = FormParts.Descendants(form).OfType<DataGridView>().Single();
             var run = ButtonText(form, "Run (F5)");
 
             sql.Text = "SELECT SettingKey, SettingValue FROM AppSettings WHERE SettingKey IN ('InvoiceDueDays', 'BillShareMode') ORDER BY SettingKey";
@@ -163,7 +155,7 @@ public class SystemTests
                 var next = await AppServices.InvoiceRepository.GetMaxInvoiceSequenceAsync() + 500;
                 using var form = new BillNumberSettingsForm();
                 form.Show();
-                await Ui.Until(() => All(form).OfType<Label>().Any(l => l.Text.StartsWith("Highest sales bill number")));
+                await Ui.Until(() => FormParts.Descendants(form).OfType<Label>().Any(l => l.Text.StartsWith("Highest sales bill number")));
                 Beside<NumericUpDown>(form, "Next sales bill number:").Value = next;
                 Beside<NumericUpDown>(form, "Next sales return number:").Value = 7;
                 Beside<TextBox>(form, "Sales return prefix:").Text = "RT";
@@ -269,8 +261,8 @@ public class SystemTests
         {
             using var form = new BillingColumnsForm();
             form.Show();
-            var name = All(form).OfType<TextBox>().Single();
-            var grid = All(form).OfType<DataGridView>().Single();
+            var name = FormParts.Descendants(form).OfType<TextBox>().Single();
+            var grid = FormParts.Descendants(form).OfType<DataGridView>().Single();
             await Ui.Until(() => form.Visible);
 
             name.Text = "Colour";
