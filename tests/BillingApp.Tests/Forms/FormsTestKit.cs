@@ -47,14 +47,7 @@ internal static class FormsTestKit
         return invoice;
     }
 
-    public static IEnumerable<T> All<T>(Control root) where T : Control
-    {
-        foreach (Control child in root.Controls)
-        {
-            if (child is T match) yield return match;
-            foreach (var nested in All<T>(child)) yield return nested;
-        }
-    }
+    public static IEnumerable<T> All<T>(Control root) where T : Control => FormParts.Descendants(root).OfType<T>();
 
     public static Button Button(Control root, string text) =>
         All<Button>(root).FirstOrDefault(b => b.Text == text || b.AccessibleName == text)
