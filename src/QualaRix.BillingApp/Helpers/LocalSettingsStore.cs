@@ -13,8 +13,13 @@ public static class LocalSettingsStore
     // Which copy of each shared image this PC already holds (SharedImageStore).
     private static readonly string[] DevicePrefixes = ["MultiSystemImageHash_"];
 
-    // The portal credentials: the sign-in screen needs them before the shop database is reachable.
-    private static readonly string[] DeviceKeys = [Services.AppSettingsKeys.DorreViaLicenseKey, Services.AppSettingsKeys.DorreViaApiSecret];
+    // The portal credentials, this PC's role, name and server address: read and written before the shop database is reachable.
+    private static readonly string[] DeviceKeys =
+    [
+        Services.AppSettingsKeys.DorreViaLicenseKey, Services.AppSettingsKeys.DorreViaApiSecret,
+        Services.MultiSystem.MultiSystemConfig.LocalRoleSettingKey, Services.MultiSystem.MultiSystemConfig.ServerHostOverrideSettingKey,
+        Services.MultiSystem.SystemIdentity.NameSettingKey
+    ];
 
     public static string FilePath => Path.Combine(AppPaths.LocalDataRoot, "local-settings.json");
 

@@ -70,20 +70,24 @@ public class SettingsRepositoryTests
     [Fact]
     public async Task A_device_setting_stays_in_the_local_settings_file_and_never_reaches_the_shop_database()
     {
-        var key = "MultiSystemImageHash_" + Tag();
-        try
+        // An image copy, and this PC's role, name and server address (read before the shop database is connected).
+        foreach (var key in new[] { "MultiSystemImageHash_" + Tag(), MultiSystemConfig.LocalRoleSettingKey,
+                     MultiSystemConfig.ServerHostOverrideSettingKey, SystemIdentity.NameSettingKey })
         {
-            Assert.Equal("", await Settings.GetValueAsync(key));
-            await Settings.SetValueAsync(key, "abc123");
+            try
+            {
+                Assert.Equal("", await Settings.GetValueAsync(key));
+                await Settings.SetValueAsync(key, "abc123");
 
-            Assert.Equal("abc123", await Settings.GetValueAsync(key));
-            Assert.Equal("abc123", LocalSettingsStore.Get(key));
-            Assert.Equal(0L, Scalar($"SELECT COUNT(*) FROM AppSettings WHERE SettingKey='{key}'"));
-            Assert.Equal(0L, Scalar($"SELECT COUNT(*) FROM PcSettings WHERE SettingKey='{key}'"));
-        }
-        finally
-        {
-            LocalSettingsStore.Set(key, null);
+                Assert.Equal("abc123", await Settings.GetValueAsync(key));
+                Assert.Equal("abc123", LocalSettingsStore.Get(key));
+                Assert.Equal(0L, Scalar($"SELECT COUNT(*) FROM AppSettings WHERE SettingKey='{key}'"));
+                Assert.Equal(0L, Scalar($"SELECT COUNT(*) FROM PcSettings WHERE SettingKey='{key}'"));
+            }
+            finally
+            {
+                LocalSettingsStore.Set(key, null);
+            }
         }
     }
 
