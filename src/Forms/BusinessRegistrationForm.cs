@@ -173,7 +173,7 @@ public sealed class BusinessRegistrationForm : Form
 
     // ------------------------------------------------------------------ theming helpers
 
-    private int D(int logicalPixels) => LogicalToDeviceUnits(logicalPixels);
+    private int D(int logicalPixels) => logicalPixels;
 
     private Panel BuildHeader(int width)
     {

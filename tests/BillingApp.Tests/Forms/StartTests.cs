@@ -26,6 +26,24 @@ public class StartTests
             await Ui.Until(() => Ui.Messages.Count == 2);
             Assert.Null(form.LoggedInUser);
             Assert.NotEqual(DialogResult.OK, form.DialogResult);
+
+            // Register new business: the form opens and the registration stops at the portal with its own message.
+            string? refusal = null;
+            Ui.OnOpen<BusinessRegistrationForm>(async register =>
+            {
+                foreach (var (field, text) in new[] { ("_txtShop", "Sri Murugan Stores"), ("_txtOwner", "Murugan"), ("_txtPhone", "9876543210"),
+                             ("_txtUsername", "murugan"), ("_txtPassword", "secret1"), ("_txtConfirm", "secret1") })
+                    FormParts.Get<TextBox>(register, field).Text = text;
+                FormParts.Get<Button>(register, "_btnRegister").PerformClick();
+                var error = FormParts.Get<Label>(register, "_lblError");
+                await Ui.Until(() => error.Visible, 60);
+                refusal = error.Text;
+                register.Close();
+            });
+            var link = FormParts.Descendants(form).OfType<LinkLabel>().First(l => l.Text.StartsWith("Register new business"));
+            typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(link, [new LinkLabelLinkClickedEventArgs(link.Links[0])]);
+            Assert.StartsWith("Cannot reach the DorreVia server", refusal);
         });
     }
 
