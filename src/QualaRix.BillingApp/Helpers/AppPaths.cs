@@ -18,7 +18,7 @@ public static class AppPaths
                 var pp = Environment.ProcessPath;
                 if (!string.IsNullOrWhiteSpace(pp))
                 {
-                    if (Path.GetFileName(pp).Equals("dotnet.exe", StringComparison.OrdinalIgnoreCase))
+                    if (Path.GetFileName(pp).Equals("dotnet.exe", StringComparison.OrdinalIgnoreCase) || Type.GetType("Mono.Runtime") is not null)
                         return baseDir;
                     var dir = Path.GetDirectoryName(pp);
                     if (!string.IsNullOrWhiteSpace(dir))

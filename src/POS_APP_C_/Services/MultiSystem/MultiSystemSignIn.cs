@@ -158,7 +158,9 @@ public static class MultiSystemSignIn
         if (string.IsNullOrEmpty(exe)) return "Could not start the server setup.";
         try
         {
-            var psi = new System.Diagnostics.ProcessStartInfo(exe, "--setup-db-server") { UseShellExecute = true, Verb = "runas" };
+            // Under Mono the process is Mono's host: the program's own file goes first.
+            var args = Type.GetType("Mono.Runtime") is null ? "--setup-db-server" : $"\"{typeof(MultiSystemSignIn).Assembly.Location}\" --setup-db-server";
+            var psi = new System.Diagnostics.ProcessStartInfo(exe, args) { UseShellExecute = true, Verb = "runas" };
             using var proc = System.Diagnostics.Process.Start(psi);
             if (proc == null) return "Could not start the server setup.";
             await proc.WaitForExitAsync();
