@@ -153,7 +153,7 @@ public static class StickerTemplatePrinter
         }
         else
         {
-            matrix = new MultiFormatWriter().encode(data, BarcodeFormat.CODE_128, 0, 0);
+            matrix = new MultiFormatWriter().encode(data, BarcodeFormat.CODE_128, Math.Max(8, (int)rect.Width), Math.Max(8, (int)rect.Height));
         }
 
         var size = Math.Max(8, (int)Math.Min(rect.Width, rect.Height));

@@ -82,6 +82,7 @@ public sealed class SettingsForm : Form
         Check("PrintUnitOnBillingGrid", "Billing grid: unit column");
         Check("RewardPointsAwardOnPaidOnly", "Reward points only on the paid amount");
         Number("RewardPointsMaxRedeemPercent", "Reward points pay at most (% of bill)", 1, 100, 100);
+        Number("RewardAmountFor100Points", "Bill amount that earns 100 reward points (₹)", 1, 1000000, 1500);
 
         Page("GST");
         Check("GSTIncludeInCalculations", "Bills calculate GST");
@@ -197,7 +198,10 @@ public sealed class SettingsForm : Form
         {
             var value = s.Value();
             if (value == s.Loaded) continue;
-            await AppServices.AppSettingsRepository.SetValueAsync(s.Key, value);
+            if (s.Key == "RewardAmountFor100Points")
+                await RewardPointsForm.SaveEarnRuleAsync(decimal.Parse(value, CultureInfo.InvariantCulture));
+            else
+                await AppServices.AppSettingsRepository.SetValueAsync(s.Key, value);
             s.Loaded = value;
         }
 

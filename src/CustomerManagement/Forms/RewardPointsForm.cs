@@ -410,12 +410,17 @@ namespace BillingApp.Forms
 
         private async void btnSave_Click(object? sender, EventArgs e)
         {
-            var amountFor100Points = numPointsPerHundred.Value;
+            await SaveEarnRuleAsync(numPointsPerHundred.Value);
+            MessageBox.Show("Reward points setting saved in Settings screen.", "Reward Points", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
+        /// <summary>The earn rule: the bill amount that earns 100 points, with the keys derived from it.</summary>
+        public static async Task SaveEarnRuleAsync(decimal amountFor100Points)
+        {
             var amountPerPoint = amountFor100Points / 100m;
             await AppServices.AppSettingsRepository.SetValueAsync("RewardAmountFor100Points", amountFor100Points.ToString());
             await AppServices.AppSettingsRepository.SetValueAsync("RewardPointsPerHundred", (amountPerPoint <= 0 ? 0 : 100m / amountPerPoint).ToString());
             await AppServices.AppSettingsRepository.SetValueAsync("RewardPointsRedeemPerRupee", Math.Max(1m, amountPerPoint).ToString());
-            MessageBox.Show("Reward points setting saved in Settings screen.", "Reward Points", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         private void InitializeComponent()

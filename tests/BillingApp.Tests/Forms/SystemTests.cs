@@ -36,7 +36,8 @@ public class SystemTests
     public void Settings_saved_on_the_settings_screen_are_read_by_the_code_that_uses_them()
     {
         var repo = AppServices.AppSettingsRepository;
-        var keys = new[] { StickerPrintSettings.KeyStickersPerRow, "BillingColWidth_Qty", "BillingGstCalculationMode" };
+        var keys = new[] { StickerPrintSettings.KeyStickersPerRow, "BillingColWidth_Qty", "BillingGstCalculationMode",
+            "RewardAmountFor100Points", "RewardPointsPerHundred", "RewardPointsRedeemPerRupee" };
         Ui.Run(async () =>
         {
             var before = new List<string>();
@@ -55,6 +56,7 @@ public class SystemTests
                     perRow.Value = 2;
                     Named<NumericUpDown>(form, "BillingColWidth_Qty").Value = 90;
                     Named<ComboBox>(form, "BillingGstCalculationMode").SelectedIndex = 1;
+                    Named<NumericUpDown>(form, "RewardAmountFor100Points").Value = 2000;
                     ButtonText(form, "Save settings").PerformClick();
                     await Message("Settings saved.");
                 }
@@ -63,6 +65,8 @@ public class SystemTests
                 Assert.Equal(2, (await StickerPrintSettings.LoadAsync(repo)).StickersPerRow);
                 Assert.Equal(90, (await BillingGridColumnSettings.LoadWidthsAsync())["Qty"]);
                 Assert.Equal(GstCalculationMode.Exclusive, GstCalculationHelper.Parse(await repo.GetValueAsync("BillingGstCalculationMode")));
+                Assert.Equal(("2000", "5", "20"), (await repo.GetValueAsync("RewardAmountFor100Points"),
+                    await repo.GetValueAsync("RewardPointsPerHundred"), await repo.GetValueAsync("RewardPointsRedeemPerRupee")));
 
                 using var again = new SettingsForm();
                 again.Show();
@@ -246,6 +250,10 @@ public class SystemTests
                 Assert.Equal(5, ((System.Text.Json.Nodes.JsonArray)body["elements"]!).Count);
                 using var sticker = StickerTemplatePrinter.Render(body, StickerTemplatesForm.SamplePayload(), 203);
                 Assert.Equal((int)Math.Round(60 / 25.4 * 203), sticker.Width);
+                // The barcode element (3 mm in, 12 mm down, 44 x 10 mm) is drawn at its height.
+                int Px(double mm) => (int)Math.Round(mm / 25.4 * 203);
+                var barRows = Enumerable.Range(Px(12), Px(10)).Count(y => Enumerable.Range(Px(3), Px(44)).Any(x => sticker.GetPixel(x, y).R < 128));
+                Assert.True(barRows >= Px(9), $"the barcode is {barRows} px high");
             });
         }
         finally

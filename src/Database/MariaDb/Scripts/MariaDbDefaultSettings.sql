@@ -54,6 +54,7 @@ INSERT IGNORE INTO AppSettings (SettingKey, SettingValue) VALUES
 ('ThermalTotalPayableLabelFontPt', '9'),
 ('ThermalTotalPayableAmountFontPt', '9'),
 ('RewardPointsPerHundred', '1'),
+('RewardAmountFor100Points', '1500'),
 ('SalesReturnNumberPrefix', 'SR'),
 ('CancelledBillNumberPrefix', 'CA'),
 ('StickerStickersPerRow', '3'),
