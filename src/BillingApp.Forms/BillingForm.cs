@@ -423,30 +423,7 @@ public partial class BillingForm : Form
                 ? LocalDataPaths.SignaturePath
                 : null;
 
-        var lines = new List<CustomTaxInvoiceLine>();
-        int serial = 1;
-        foreach (var item in items)
-        {
-            string itemName = item.ProductName ?? "";
-            if (_printUnitOnBillPrint && !string.IsNullOrWhiteSpace(item.ProductUnit))
-                itemName += " (" + item.ProductUnit.Trim() + ")";
-            lines.Add(new CustomTaxInvoiceLine
-            {
-                Serial = serial++,
-                ItemName = itemName,
-                Hsn = item.HsnCode ?? "",
-                Qty = item.Quantity,
-                Rate = item.SellingPrice,
-                CgstPct = item.CgstPercent,
-                SgstPct = item.SgstPercent,
-                CgstAmt = item.CgstAmount,
-                SgstAmt = item.SgstAmount,
-                IgstPct = item.IgstPercent,
-                IgstAmt = item.IgstAmount,
-                LineTotal = item.TotalAmount,
-                TaxableAmount = item.TaxableAmount,
-            });
-        }
+        var lines = TaxInvoiceLines(items, _printUnitOnBillPrint);
 
         var gstRows = CustomTaxInvoicePrinter.BuildGstSummaryRows(lines);
 
@@ -477,6 +454,36 @@ public partial class BillingForm : Form
             SignaturePath = sig,
             ShowGstTables = gstRows.Count > 0,
         };
+    }
+
+    /// <summary>The tax invoice's lines of a bill's items, numbered from 1 (the bill list reprints with them too).</summary>
+    internal static List<CustomTaxInvoiceLine> TaxInvoiceLines(IEnumerable<InvoiceItem> items, bool printUnit)
+    {
+        var lines = new List<CustomTaxInvoiceLine>();
+        int serial = 1;
+        foreach (var item in items)
+        {
+            string itemName = item.ProductName ?? "";
+            if (printUnit && !string.IsNullOrWhiteSpace(item.ProductUnit))
+                itemName += " (" + item.ProductUnit.Trim() + ")";
+            lines.Add(new CustomTaxInvoiceLine
+            {
+                Serial = serial++,
+                ItemName = itemName,
+                Hsn = item.HsnCode ?? "",
+                Qty = item.Quantity,
+                Rate = item.SellingPrice,
+                CgstPct = item.CgstPercent,
+                SgstPct = item.SgstPercent,
+                CgstAmt = item.CgstAmount,
+                SgstAmt = item.SgstAmount,
+                IgstPct = item.IgstPercent,
+                IgstAmt = item.IgstAmount,
+                LineTotal = item.TotalAmount,
+                TaxableAmount = item.TaxableAmount,
+            });
+        }
+        return lines;
     }
 
     private void numRedeemPoints_ValueChanged(object? sender, EventArgs e)

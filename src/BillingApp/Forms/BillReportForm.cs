@@ -107,6 +107,10 @@ public class BillReportForm : Form
             _pageIndex, PageSize, paymentModeId: paymentModeId);
         _page = items;
         _totalCount = totalCount;
+        // The total counts the live bills only: an edited bill's replacement stands in for it.
+        (_, _, totalAmount) = await AppServices.InvoiceRepository.GetFilteredPagedAsync(
+            dtFrom.Value.Date, dtTo.Value.Date, customerId, null, billNo.Length == 0 ? null : billNo,
+            0, 1, hideEditedOriginalBills: true, paymentModeId: paymentModeId);
 
         dgBills.Rows.Clear();
         foreach (var inv in items)
@@ -276,6 +280,11 @@ public class BillReportForm : Form
                 }, invoice.InvoiceNumber, printerName);
                 return;
             }
+            if (await settings.GetValueAsync("UseCustomTaxInvoice") == "1")
+            {
+                CustomTaxInvoicePrinter.Print(await BuildTaxInvoiceAsync(invoice, items, printUnit, req.ShowPaidBalanceOnReceipt), invoice.InvoiceNumber, printerName);
+                return;
+            }
             ThermalPrinterHelper.PrintReceipt(req, invoice.InvoiceNumber, printerName, printUnit);
         }
         catch (Exception ex)
@@ -283,6 +292,50 @@ public class BillReportForm : Form
             Logger.Error("Bill reprint failed", ex);
             MessageBox.Show("Could not print the bill: " + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
+    }
+
+    /// <summary>The tax invoice of a saved bill, filled as the billing screen fills it.</summary>
+    private static async Task<CustomTaxInvoiceRequest> BuildTaxInvoiceAsync(Invoice invoice, List<InvoiceItem> items, bool printUnit, bool showPaidBalance)
+    {
+        var settings = AppServices.AppSettingsRepository;
+        async Task<string?> Text(string key) => (await settings.GetValueAsync(key))?.Trim() is { Length: > 0 } v ? v : null;
+        async Task<string?> FileAt(string key, string fallback) =>
+            await Text(key) is { } path && File.Exists(path) ? path : File.Exists(fallback) ? fallback : null;
+
+        var customer = invoice.CustomerId is int id ? await AppServices.CustomerRepository.GetByIdAsync(id) : null;
+        var mobile = customer?.Phone;
+        if (!string.IsNullOrWhiteSpace(customer?.AlternateMobile))
+            mobile = string.IsNullOrWhiteSpace(mobile) ? customer!.AlternateMobile : mobile + " / " + customer!.AlternateMobile;
+        var lines = BillingForm.TaxInvoiceLines(items, printUnit);
+        var gstRows = CustomTaxInvoicePrinter.BuildGstSummaryRows(lines);
+        var dueDays = int.TryParse(await Text("InvoiceDueDays"), out var d) ? Math.Clamp(d, 1, 365) : 30;
+
+        return new CustomTaxInvoiceRequest
+        {
+            ShopName = await Text("ShopName") ?? "My Billing Store",
+            ShopAddress = await Text("ShopAddress"),
+            ShopMobile = await Text("ShopPhone"),
+            LogoPath = await FileAt("ShopLogoPath", LocalDataPaths.ShopLogoPath),
+            InvoiceNumber = invoice.InvoiceNumber,
+            BillDate = invoice.CreatedDate,
+            DueDate = invoice.CreatedDate.Date.AddDays(dueDays),
+            CustomerName = customer?.Name,
+            CustomerAddress = string.IsNullOrWhiteSpace(customer?.BlockNumber) ? null : customer!.BlockNumber,
+            CustomerMobile = mobile,
+            Lines = lines,
+            DiscountAmount = invoice.DiscountAmount,
+            FinalAmount = invoice.FinalAmount,
+            ActualPaidForReceipt = invoice.ActualPaid,
+            ShowPaidBalanceOnReceipt = showPaidBalance,
+            RoundOffAmount = invoice.RoundOffAmount,
+            GstRows = gstRows,
+            BankName = await Text("ProfileBankName"),
+            BankIfsc = await Text("ProfileBankIfsc"),
+            BankAccount = await Text("ProfileBankAccount"),
+            BankHolderName = await Text("ProfileBankHolderName"),
+            SignaturePath = await FileAt("SignatureImagePath", LocalDataPaths.SignaturePath),
+            ShowGstTables = gstRows.Count > 0
+        };
     }
 
     private void ApplyColumnWidths()

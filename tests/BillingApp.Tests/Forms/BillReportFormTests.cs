@@ -83,6 +83,12 @@ public class BillReportFormTests
             });
             Find<Button>(list, "btnEdit").PerformClick();
             await Ui.Until(() => !Application.OpenForms.OfType<BillingForm>().Any());
+
+            // The customer's two rows, the edited bill and its replacement, total as the one live bill.
+            var customers = Find<ComboBox>(list, "cmbCustomer");
+            customers.SelectedItem = customers.Items.OfType<Customer>().First(c => c.CustomerId == bill.CustomerId);
+            Find<Button>(list, "btnSearch").PerformClick();
+            await Ui.Until(() => Find<Label>(list, "lblSummary").Text.EndsWith("2 bill(s)   ·   Total ₹210.00"));
         });
 
         Assert.Null(failure);
