@@ -572,9 +572,9 @@ namespace BillingApp.Services
                 if (customer != null)
                 {
                     var dueBefore = customer.AmountDue;
-                    var priorRepay = Math.Min(
-                        Math.Max(0m, invoice.PriorBalanceRepayment),
-                        dueBefore);
+                    var priorRepay = Math.Max(0m, Math.Min(
+                        invoice.PriorBalanceRepayment,
+                        dueBefore));
                     invoice.PriorBalanceRepayment = priorRepay;
                     var dueAfterPrior = dueBefore - priorRepay;
                     invoice.CustomerBalanceAfterBill = dueAfterPrior + invoice.BalanceAmount;

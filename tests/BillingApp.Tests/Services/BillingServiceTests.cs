@@ -47,6 +47,12 @@ public class BillingServiceTests : IAsyncLifetime
         var pointHistory = (await AppServices.CustomerRewardHistoryRepository.GetFilteredAsync(null, null, customer, null))
             .OrderBy(h => h.PointsDelta).Select(h => (h.EntryType, h.PointsDelta, h.BalanceAfter));
         Assert.Equal([("Redeem", -5m, 65m), ("Earn", 50m, 65m)], pointHistory);
+
+        // A customer's advance (a negative due) is no repayment: the next credit bill takes it off.
+        var advance = await Shop.CustomerAsync("Meena (advance)", due: -35.04m);
+        var credit = Shop.Bill(total: 45m, paid: 0m);
+        await AppServices.BillingService.SaveInvoiceAsync(credit, [Shop.AdhocLine("Milk", 45m)], advance);
+        Assert.Equal((0m, 9.96m, 9.96m), (credit.PriorBalanceRepayment, credit.CustomerBalanceAfterBill, await Shop.DueAsync(advance)));
     }
 
     [Fact]
