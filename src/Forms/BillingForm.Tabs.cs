@@ -315,45 +315,8 @@ public partial class BillingForm : Form
         return true;
     }
 
-    // ===== Toolbar icons drawn in code (blue outline, like the SMS / delivery icons) =====
-    private static Bitmap CreatePrinterIconBitmap()
-    {
-        var bmp = new Bitmap(32, 32, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-        using var g = Graphics.FromImage(bmp);
-        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        g.Clear(Color.Transparent);
-        using var pen = new Pen(BillingScreenTheme.PrimaryBlue, 2.2f);
-        g.DrawRectangle(pen, 10, 5, 12, 7);
-        using (var body = RoundedRect(new RectangleF(5, 12, 22, 11), 4))
-            g.DrawPath(pen, body);
-        g.DrawRectangle(pen, 10, 19, 12, 8);
-        return bmp;
-    }
-
-    private static Bitmap CreateViewBillIconBitmap()
-    {
-        var bmp = new Bitmap(32, 32, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-        using var g = Graphics.FromImage(bmp);
-        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        g.Clear(Color.Transparent);
-        using var pen = new Pen(BillingScreenTheme.PrimaryBlue, 2.2f);
-        g.DrawRectangle(pen, 7, 4, 18, 24);
-        g.DrawLine(pen, 11, 11, 21, 11);
-        g.DrawLine(pen, 11, 16, 21, 16);
-        g.DrawLine(pen, 11, 21, 17, 21);
-        return bmp;
-    }
-
-    private static Bitmap CreateWhatsAppIconBitmap()
-    {
-        var bmp = new Bitmap(32, 32, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-        using var g = Graphics.FromImage(bmp);
-        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        g.Clear(Color.Transparent);
-        using var pen = new Pen(Color.FromArgb(37, 150, 80), 2.2f);
-        g.DrawEllipse(pen, 5, 4, 22, 22);
-        g.DrawLine(pen, 9, 22, 6, 28);
-        g.DrawLine(pen, 6, 28, 13, 25);
-        return bmp;
-    }
+    // The toolbar icons' art is not in the program (an Images folder beside it may give it): a blank placeholder each.
+    private static Bitmap CreatePrinterIconBitmap() => new(32, 32);
+    private static Bitmap CreateViewBillIconBitmap() => new(32, 32);
+    private static Bitmap CreateWhatsAppIconBitmap() => new(32, 32);
 }
