@@ -18,8 +18,6 @@ INSERT IGNORE INTO AppSettings (SettingKey, SettingValue) VALUES
 ('SignatureImagePath', ''),
 ('BillingPrinterName', ''),
 ('BarcodePrinterName', ''),
-('DorreviaLicenseKey', ''),
-('DorreviaApiSecret', ''),
 ('ReusableInvoiceNumberPool', ''),
 ('BusinessBillDesignId', ''),
 ('PrintCustomerDetailsOnBill', ''),
