@@ -439,7 +439,7 @@ public static class BillDesignHtml
 
     private static string Money(decimal n) => n.ToString("0.00", CultureInfo.CurrentCulture);
 
-    private static string RupeesInWords(decimal amount)
+    internal static string RupeesInWords(decimal amount)
     {
         long whole = (long)Math.Round(amount, 0, MidpointRounding.AwayFromZero);
         return whole == 0 ? "Rupees zero only" : "Rupees " + Words(whole) + " only";
