@@ -2,6 +2,7 @@ using BillingApp.Forms;
 using BillingApp.Models;
 using BillingApp.Services;
 using static BillingApp.Tests.Forms.BillingFormTests;
+using static BillingApp.Tests.Forms.FormParts;
 
 namespace BillingApp.Tests.Forms;
 
@@ -88,7 +89,7 @@ public class BillReportFormTests
             var customers = Find<ComboBox>(list, "cmbCustomer");
             customers.SelectedItem = customers.Items.OfType<Customer>().First(c => c.CustomerId == bill.CustomerId);
             Find<Button>(list, "btnSearch").PerformClick();
-            await Ui.Until(() => Find<Label>(list, "lblSummary").Text.EndsWith("2 bill(s)   ·   Total ₹210.00"));
+            await Ui.Until(() => FormParts.Get<Label>(list, "lblSummary").Text.EndsWith("2 bill(s)   ·   Total ₹210.00"));
         });
 
         Assert.Null(failure);

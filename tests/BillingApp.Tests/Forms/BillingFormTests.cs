@@ -2,48 +2,37 @@ using System.Reflection;
 using BillingApp.Forms;
 using BillingApp.Models;
 using BillingApp.Services;
+using static BillingApp.Tests.Forms.FormParts;
 
 namespace BillingApp.Tests.Forms;
 
 [Collection(ShopDatabaseCollection.Name)]
 public class BillingFormTests
 {
-    private static int _seq;
-
     /// <summary>A cashier, two products (5% GST, prices inclusive) and a customer in the shop database, GST on.</summary>
     internal static async Task<(User User, Product Rice, Product Sugar, Customer Customer)> SeedAsync()
     {
-        var n = Interlocked.Increment(ref _seq) + Environment.TickCount % 100000 * 10;
+        var tag = Shop.Tag();
         ShopDatabase.Exec("REPLACE INTO AppSettings (SettingKey, SettingValue) VALUES ('GSTIncludeInCalculations', '1')");
-        var userName = "cashier" + n;
+        var userName = "cashier" + tag;
         await AppServices.UserRepository.InsertAsync(new User { Username = userName, PasswordHash = "-", Role = "Admin", IsActive = true, IsApproved = true });
         var user = (await AppServices.UserRepository.GetByUsernameAsync(userName))!;
-        var categoryId = await AppServices.CategoryRepository.InsertAsync(new Category { CategoryName = "Grocery " + n, CreatedDate = DateTime.Now });
+        var categoryId = await AppServices.CategoryRepository.InsertAsync(new Category { CategoryName = "Grocery " + tag, CreatedDate = DateTime.Now });
         Product NewProduct(string name, string barcode, decimal mrp, decimal sp) => new()
         {
             ProductName = name, ProductNameEnglish = name, BarcodeId = barcode, ItemCode = "IC" + barcode, CategoryId = categoryId,
             MRP = mrp, SellingPrice = sp, PurchasePrice = sp - 10m, StockQuantity = 50m, CgstPercent = 2.5m, SgstPercent = 2.5m, HsnCode = "1006"
         };
-        var rice = NewProduct("Ponni Rice " + n + " kg", "890" + n, 120m, 105m);
+        var rice = NewProduct("Ponni Rice " + tag + " kg", "890" + tag, 120m, 105m);
         rice.ProductId = await AppServices.ProductRepository.InsertAsync(rice);
-        var sugar = NewProduct("Sugar " + n, "891" + n, 60m, 52.5m);
+        var sugar = NewProduct("Sugar " + tag, "891" + tag, 60m, 52.5m);
         sugar.ProductId = await AppServices.ProductRepository.InsertAsync(sugar);
         // A shop's special price types (another test may have made one) price its products; give ours their selling price.
         foreach (var type in await AppServices.SpecialPriceTypeRepository.GetAllActiveAsync())
             foreach (var p in new[] { rice, sugar })
                 await AppServices.ProductSpecialPriceRepository.UpsertPriceAsync(p.ProductId, type.Id, p.SellingPrice);
-        var customer = new Customer { Name = "Meena " + n, Phone = "98" + n.ToString().PadLeft(8, '0'), CreatedDate = DateTime.Now, UpdatedDate = DateTime.Now };
-        customer.CustomerId = await AppServices.CustomerRepository.InsertAsync(customer);
-        return (user, rice, sugar, customer);
+        return (user, rice, sugar, await Shop.CustomerAsync("Meena " + tag));
     }
-
-    internal static T Find<T>(Control root, string name) where T : Control =>
-        root.Controls.Find(name, true).OfType<T>().First();
-
-    /// <summary>A key press as the form receives it (KeyPreview: the form's key handler sees it first).</summary>
-    internal static void Press(Control control, Keys key) =>
-        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .Invoke(control, [new KeyEventArgs(key)]);
 
     internal static int BillLines(DataGridView grid) =>
         grid.Rows.Cast<DataGridViewRow>().Count(r => r.Cells["ProductId"].Value is int id && id > 0);
@@ -64,16 +53,19 @@ public class BillingFormTests
         Find<Button>(form, "btnAddSearch").PerformClick();
     }
 
+    /// <summary>Picks the customer from the list, as a click on it does.</summary>
     private static void SelectCustomer(Form form, Customer customer)
     {
         var combo = Find<ComboBox>(form, "cmbCustomer");
         combo.SelectedItem = combo.Items.OfType<Customer>().First(c => c.CustomerId == customer.CustomerId);
+        typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(combo, [EventArgs.Empty]);
     }
 
     [Fact]
     public void Saves_a_bill_with_two_products_a_customer_and_a_payment_mode()
     {
         var (user, rice, sugar, customer) = SeedAsync().GetAwaiter().GetResult();
+        AppServices.CustomerRepository.UpdateAmountDueAsync(customer.CustomerId, 100m).GetAwaiter().GetResult();
         Ui.Run(async () =>
         {
             var (form, grid) = await OpenAsync(user);
@@ -89,9 +81,18 @@ public class BillingFormTests
             SearchAndAdd(form, sugar.BarcodeId);
             await Ui.Until(() => BillLines(grid) == 2);
 
+            // The customer owes 100 from before: the prior balance dialog takes 40 of it on this bill.
             var customers = Find<ComboBox>(form, "cmbCustomer");
             await Ui.Until(() => customers.Items.OfType<Customer>().Any(c => c.CustomerId == customer.CustomerId));
+            var repaid = false;
+            Ui.OnOpen<CustomerPriorBalanceForm>(pay =>
+            {
+                pay.Controls.OfType<NumericUpDown>().Single().Value = 40m;
+                pay.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+                repaid = true;
+            });
             SelectCustomer(form, customer);
+            await Ui.Until(() => repaid);
             var modes = Find<ComboBox>(form, "cmbPaymentMode");
             modes.SelectedItem = modes.Items.OfType<PaymentMode>().First(m => m.Name == "UPI");
 
@@ -104,8 +105,8 @@ public class BillingFormTests
         var bill = AppServices.InvoiceRepository.GetFilteredAsync(DateTime.Today, DateTime.Today, customer.CustomerId, null, null)
             .GetAwaiter().GetResult().Single();
         var items = AppServices.InvoiceRepository.GetItemsByInvoiceIdAsync(bill.InvoiceId).GetAwaiter().GetResult();
-        Assert.Equal(157.50m, bill.FinalAmount);
-        Assert.Equal(157.50m, bill.ActualPaid);
+        Assert.Equal((157.50m, 157.50m, 40m), (bill.FinalAmount, bill.ActualPaid, bill.PriorBalanceRepayment));
+        Assert.Equal(60m, AppServices.CustomerRepository.GetByIdAsync(customer.CustomerId).GetAwaiter().GetResult()!.AmountDue);
         Assert.Equal("UPI", AppServices.PaymentModeRepository.GetByIdAsync(bill.PaymentModeId!.Value).GetAwaiter().GetResult()!.Name);
         Assert.Equal(new[] { rice.ProductId, sugar.ProductId }, items.Select(i => i.ProductId).OrderBy(i => i));
         Assert.Equal(150m, items.Sum(i => i.TaxableAmount));

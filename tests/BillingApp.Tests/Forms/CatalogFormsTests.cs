@@ -1,3 +1,4 @@
+using System.Reflection;
 using BillingApp.Forms;
 using BillingApp.Helpers;
 using BillingApp.Models;
@@ -124,7 +125,7 @@ public class CatalogFormsTests
     }
 
     [Fact]
-    public void Quick_add_refuses_a_nameless_product_then_saves_it_in_the_quick_add_category()
+    public void Quick_add_refuses_a_nameless_product_then_saves_the_name_typed_in_tanglish_in_the_quick_add_category()
     {
         Ui.Run(async () =>
         {
@@ -137,14 +138,29 @@ public class CatalogFormsTests
             var save = Get<Button>(dialog, "_btnSave");
             save.PerformClick();
             await Ui.Until(() => Ui.Messages.Count == 1);
-            Get<TextBox>(dialog, "_txtProductName").Text = "Rusk";
+            // The name typed in Tanglish (a word the embedded engine spells) shows in Tamil.
+            var name = Get<TextBox>(dialog, "_txtProductName");
+            var tanglish = Get<CheckBox>(dialog, "_chkTanglish");
+            tanglish.Checked = true;
+            foreach (var key in "maram ")
+                typeof(Control).GetMethod("OnKeyPress", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(name, [new KeyPressEventArgs(key)]);
+            Assert.Equal("மரம் ", name.Text);
+            string? engine = null;
+            Ui.OnOpen<TanglishLetterMappingForm>(help =>
+            {
+                engine = All<Label>(help).Single(l => l.Text.StartsWith("Engine")).Text;
+                help.Close();
+            });
+            Click(Get<LinkLabel>(dialog, "_lnkLetterMapping"));
+            Assert.StartsWith("Engine ready", engine);
             save.PerformClick();
             await Ui.Until(() => dialog.SavedProductId != null);
+            tanglish.Checked = false;
 
             Assert.Equal(new[] { "Product name is required." }, Ui.Messages);
             var saved = await AppServices.ProductRepository.GetByBarcodeAsync("8900000000017");
             var category = await AppServices.CategoryRepository.GetByIdAsync(saved!.CategoryId);
-            Assert.Equal(("Rusk", true, QuickAddProductForm.QuickAddCategoryName), (saved.ProductName, saved.IsQuickAdd, category!.CategoryName));
+            Assert.Equal(("மரம்", true, QuickAddProductForm.QuickAddCategoryName), (saved.ProductName, saved.IsQuickAdd, category!.CategoryName));
         });
     }
 
@@ -198,7 +214,7 @@ public class CatalogFormsTests
     [Fact]
     public void Products_are_imported_from_an_excel_sheet_after_the_catalogue_is_cleared()
     {
-        var path = Path.Combine(Path.GetTempPath(), "masters-import-" + Guid.NewGuid().ToString("N") + ".xlsx");
+        var path = Path.Combine(Path.GetTempPath(), "masters-import-" + Shop.Tag() + ".xlsx");
         using (var wb = new XLWorkbook())
         {
             var ws = wb.AddWorksheet(ProductExcelImportService.TemplateSheetName);
@@ -246,8 +262,7 @@ public class CatalogFormsTests
 
             using var full = new BarcodeNotFoundForm("8909999999999");
             full.Show();
-            typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-                .Invoke(full, new object[] { new KeyEventArgs(Keys.F) });
+            Press(full, Keys.F);
 
             Assert.Equal(("8909999999999", true, false, DialogResult.OK), (quick.SearchedCode, quick.OpenQuickAdd, quick.OpenAddProduct, quick.DialogResult));
             Assert.Equal((false, true, DialogResult.OK), (full.OpenQuickAdd, full.OpenAddProduct, full.DialogResult));

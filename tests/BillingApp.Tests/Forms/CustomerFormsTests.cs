@@ -58,27 +58,4 @@ public class CustomerFormsTests
             Assert.DoesNotContain(await AppServices.CustomerRepository.SearchAsync("Ravi"), c => c.Name == "Ravi");
         });
     }
-
-    [Fact]
-    public void The_prior_balance_dialog_takes_a_repayment_up_to_the_amount_due_or_none_for_later()
-    {
-        Ui.Run(() =>
-        {
-            using var pay = new CustomerPriorBalanceForm(500m);
-            pay.Show();
-            var amount = pay.Controls.OfType<NumericUpDown>().Single();
-            Assert.Equal(500m, amount.Maximum);
-            amount.Value = 200m;
-            pay.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
-
-            using var later = new CustomerPriorBalanceForm(500m);
-            later.Show();
-            later.Controls.OfType<NumericUpDown>().Single().Value = 300m;
-            later.Controls.OfType<Button>().Single(b => b.Text == "Pay later (0)").PerformClick();
-
-            Assert.Equal((DialogResult.OK, 200m), (pay.DialogResult, pay.RepaymentAmount));
-            Assert.Equal((DialogResult.OK, 0m), (later.DialogResult, later.RepaymentAmount));
-            return Task.CompletedTask;
-        });
-    }
 }

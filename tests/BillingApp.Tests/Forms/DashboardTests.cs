@@ -1,29 +1,41 @@
+using System.Globalization;
 using BillingApp.Forms;
 using BillingApp.Models;
-using BillingApp.Services;
-using static BillingApp.Tests.Forms.FormsTestKit;
+using static BillingApp.Tests.Forms.FormParts;
 
 namespace BillingApp.Tests.Forms;
 
 [Collection(ShopDatabaseCollection.Name)]
 public class DashboardTests
 {
+    /// <summary>Opens the dashboard and reads its "Today's sales" card: the amount and the bill count.</summary>
+    private static async Task<(decimal Sales, int Bills, Panel Card)> TodaysSalesAsync(DashboardForm dashboard)
+    {
+        dashboard.Show();
+        await Ui.Until(() => All<Panel>(dashboard).Any(p => Equals(p.Tag, "Top products this month")));
+        var card = All<Panel>(dashboard).First(p => Equals(p.Tag, "Today's sales"));
+        var texts = card.Controls.Cast<Label>().Select(l => l.Text).ToList();
+        var sales = decimal.Parse(texts.First(t => t.StartsWith("₹")).Substring(1), NumberStyles.Number, CultureInfo.CurrentCulture);
+        var bills = int.Parse(texts.First(t => t.EndsWith(" bills")).Split(' ')[0], NumberStyles.Number, CultureInfo.CurrentCulture);
+        return (sales, bills, card);
+    }
+
     [Fact]
     public async Task The_dashboard_shows_the_days_sales_and_opens_the_days_bills()
     {
-        var tea = await NewProductAsync("Tea powder", 20, 90);
-        var bill = await SellAsync(tea, 2);
-        var today = await AppServices.DayClosingRepository.GetSalesSummaryForDateAsync(DateTime.Today);
+        var owner = new User { UserId = 1, Username = "owner" };
+        var tea = await Shop.ProductAsync(Shop.Unique("Tea powder"), 90, 20);
 
         Ui.Run(async () =>
         {
-            using var dashboard = new DashboardForm(new User { UserId = 1, Username = "owner" });
-            dashboard.Show();
-            await Ui.Until(() => All<Panel>(dashboard).Any(p => Equals(p.Tag, "Top products this month")));
-            var sales = All<Panel>(dashboard).First(p => Equals(p.Tag, "Today's sales"));
-            var texts = sales.Controls.Cast<Label>().Select(l => l.Text).ToList();
-            Assert.Contains($"₹{today.TotalSales:N2}", texts);
-            Assert.Contains($"{today.TotalBills} bills", texts);
+            (decimal Sales, int Bills, Panel) before;
+            using (var dashboard = new DashboardForm(owner))
+                before = await TodaysSalesAsync(dashboard);
+            var bill = await Shop.SellAsync(tea, 2);
+
+            using var again = new DashboardForm(owner);
+            var (sales, bills, card) = await TodaysSalesAsync(again);
+            Assert.Equal((before.Sales + 180, before.Bills + 1), (sales, bills));
 
             var opened = false;
             Ui.OnOpen<DashboardDetailForm>(detail =>
@@ -31,12 +43,8 @@ public class DashboardTests
                 opened = Grid(detail).Rows.Cast<DataGridViewRow>().Any(r => Equals(r.Cells["Bill"].Value, bill.InvoiceNumber));
                 detail.Close();
             });
-            InvokeClick(sales);
+            Click(card);
             Assert.True(opened);
         });
     }
-
-    private static void InvokeClick(Control card) =>
-        typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-            .Invoke(card, new object[] { EventArgs.Empty });
 }

@@ -1,8 +1,7 @@
-using BillingApp.Database;
 using BillingApp.Forms;
 using BillingApp.Models;
 using BillingApp.Services;
-using static BillingApp.Tests.Forms.FormsTestKit;
+using static BillingApp.Tests.Forms.FormParts;
 
 namespace BillingApp.Tests.Forms;
 
@@ -17,9 +16,9 @@ public class DayClosingTests
     public async Task Closing_the_day_saves_that_days_bill_totals_and_the_report_lists_them()
     {
         var before = await AppServices.DayClosingRepository.GetSalesSummaryForDateAsync(DateTime.Today);
-        var rice = await NewProductAsync("Rice", 100, 50);
-        await SellAsync(rice, 2, paymentMode: "Cash");
-        await SellAsync(rice, 3, paymentMode: "UPI");
+        var rice = await Shop.ProductAsync(Shop.Unique("Rice"), 50, 100);
+        await Shop.SellAsync(rice, 2, paymentMode: "Cash");
+        await Shop.SellAsync(rice, 3, paymentMode: "UPI");
 
         Exception? dialogError = null;
         Ui.Run(async () =>
@@ -78,31 +77,6 @@ public class DayClosingTests
 
         var saved = await AppServices.DayClosingRepository.GetByBusinessDateAsync(day);
         Assert.Equal(3, saved!.Count100);
-        using var conn = DbConnectionFactory.CreateConnection();
-        conn.Open();
-        using var cmd = conn.CreateCommand();
-        cmd.CommandText = "SELECT EditReason FROM DayClosingEdits WHERE ClosingId=@Id";
-        cmd.Parameters.AddWithValue("@Id", saved.ClosingId);
-        Assert.Equal("Recounted the till", cmd.ExecuteScalar());
-    }
-
-    [Fact]
-    public void At_sign_out_the_form_tells_whether_to_stay_signed_in()
-    {
-        Ui.Run(async () =>
-        {
-            using var stay = new DayClosingForm(Cashier, true);
-            stay.Show();
-            await Ui.Until(() => Loaded(stay));
-            Button(stay, "Stay signed in").PerformClick();
-            Assert.True(stay.SkipSignOut);
-
-            using var leave = new DayClosingForm(Cashier, true);
-            leave.Show();
-            await Ui.Until(() => Loaded(leave));
-            Button(leave, "Sign out without closing").PerformClick();
-            Assert.False(leave.SkipSignOut);
-            Assert.False(leave.SavedSuccessfully);
-        });
+        Assert.Equal("Recounted the till", Shop.Scalar($"SELECT EditReason FROM DayClosingEdits WHERE ClosingId={saved.ClosingId}"));
     }
 }

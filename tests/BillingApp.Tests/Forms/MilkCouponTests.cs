@@ -2,7 +2,7 @@ using BillingApp.Forms;
 using BillingApp.Models;
 using BillingApp.Repositories;
 using BillingApp.Services;
-using static BillingApp.Tests.Forms.FormsTestKit;
+using static BillingApp.Tests.Forms.FormParts;
 
 namespace BillingApp.Tests.Forms;
 
@@ -14,9 +14,9 @@ public class MilkCouponTests
     [Fact]
     public async Task A_coupon_type_an_issue_and_deliveries_are_saved_and_reported()
     {
-        var customer = await NewCustomerAsync("Lakshmi");
-        var milk = await NewProductAsync("Milk 500ml", -1, 24);
-        var typeName = Unique("Morning milk");
+        var customer = await Shop.CustomerAsync(Shop.Unique("Lakshmi"));
+        var milk = await Shop.ProductAsync(Shop.Unique("Milk 500ml"), 24, -1);
+        var typeName = Shop.Unique("Morning milk");
 
         Ui.Run(async () =>
         {
@@ -94,18 +94,18 @@ public class MilkCouponTests
     [Fact]
     public async Task The_coupon_customers_statement_lists_their_coupon_and_store_bills()
     {
-        var customer = await NewCustomerAsync("Meena");
-        var milk = await NewProductAsync("Milk 1L", -1, 48);
+        var customer = await Shop.CustomerAsync(Shop.Unique("Meena"));
+        var milk = await Shop.ProductAsync(Shop.Unique("Milk 1L"), 48, -1);
         var typeId = await AppServices.MilkCouponTypeRepository.InsertAsync(new MilkCouponType
         {
-            Code = "PM", Name = Unique("Evening milk"), MilkProductId = milk.ProductId, MilkPricePerPacket = 48, FrequencyDays = 1, DurationDays = 10
+            Code = "PM", Name = Shop.Unique("Evening milk"), MilkProductId = milk.ProductId, MilkPricePerPacket = 48, FrequencyDays = 1, DurationDays = 10
         });
         var couponId = await AppServices.MilkCouponRepository.IssueAsync(new MilkCoupon
         {
             CustomerId = customer.CustomerId, CouponTypeId = typeId, StartDate = DateTime.Today, EndDate = DateTime.Today.AddDays(9), CouponPaidAmount = 480, Status = "Active"
         });
-        var bread = await NewProductAsync("Bread", 20, 40);
-        var bill = await SellAsync(bread, 2, customer.CustomerId);
+        var bread = await Shop.ProductAsync(Shop.Unique("Bread"), 40, 20);
+        var bill = await Shop.SellAsync(bread, 2, customer.CustomerId);
 
         Ui.Run(async () =>
         {

@@ -1,6 +1,5 @@
 using BillingApp.Forms;
 using BillingApp.Helpers;
-using BillingApp.Helpers.Tanglish;
 using BillingApp.Services;
 using static BillingApp.Tests.Forms.FormParts;
 
@@ -33,29 +32,29 @@ public class ProfileFormsTests
     }
 
     [Fact]
-    public void The_tanglish_help_shows_the_engine_ready_with_every_typing_example_and_the_letter_map()
+    public void The_shop_profile_is_loaded_and_saved_to_the_shop_settings()
     {
-        Ui.Run(() =>
+        Ui.Run(async () =>
         {
-            using var owner = new Form();
-            owner.Show();
-            string status = "";
-            int examples = 0, letters = 0;
-            Ui.OnOpen<TanglishLetterMappingForm>(f =>
-            {
-                var all = Descendants(f).ToList();
-                status = all.OfType<Label>().Single(l => l.Text.StartsWith("Engine")).Text;
-                var grids = all.OfType<DataGridView>().ToList();
-                examples = grids[0].Rows.Count;
-                letters = grids[1].Rows.Count;
-                f.Close();
-            });
-            TanglishLetterMappingForm.ShowFor(owner);
+            await AppServices.AppSettingsRepository.SetValueAsync("ShopName", "Old name");
+            await AppServices.AppSettingsRepository.SetValueAsync("ProfileBankHolderName", "M. Murugan"); // read last
+            using var form = new MyProfileForm();
+            form.Show();
+            var name = Get<TextBox>(form, "_txtShopName");
+            await Ui.Until(() => Get<TextBox>(form, "_txtHolder").Text == "M. Murugan");
+            Assert.Equal("Old name", name.Text);
 
-            Assert.StartsWith("Engine ready", status);
-            Assert.Equal(TanglishTypingExamples.All.Count, examples);
-            Assert.Equal(TamilPhoneticTransliterator.GetLetterMappings().Count, letters);
-            return Task.CompletedTask;
+            name.Text = "  Sri Murugan Stores ";
+            Get<TextBox>(form, "_txtMobile").Text = "9840012345";
+            Get<TextBox>(form, "_txtGstin").Text = "33abcde1234f1z5";
+            Get<TextBox>(form, "_txtIfsc").Text = "SBIN0001234";
+            Get<Button>(form, "_btnSave").PerformClick();
+            await Ui.Until(() => Ui.Messages.Contains("Profile saved."));
+
+            var settings = AppServices.AppSettingsRepository;
+            Assert.Equal(("Sri Murugan Stores", "9840012345", "33ABCDE1234F1Z5", "SBIN0001234"),
+                (await settings.GetValueAsync("ShopName"), await settings.GetValueAsync("ShopPhone"),
+                 await settings.GetValueAsync("ShopGstin"), await settings.GetValueAsync("ProfileBankIfsc")));
         });
     }
 }

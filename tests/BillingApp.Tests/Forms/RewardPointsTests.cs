@@ -1,6 +1,6 @@
 using BillingApp.Forms;
 using BillingApp.Services;
-using static BillingApp.Tests.Forms.FormsTestKit;
+using static BillingApp.Tests.Forms.FormParts;
 
 namespace BillingApp.Tests.Forms;
 
@@ -10,9 +10,9 @@ public class RewardPointsTests
     [Fact]
     public async Task Points_earned_on_a_bill_show_as_the_balance_and_in_the_history()
     {
-        var customer = await NewCustomerAsync("Priya");
-        var ghee = await NewProductAsync("Ghee", 50, 300);
-        var bill = await SellAsync(ghee, 1, customer.CustomerId);
+        var customer = await Shop.CustomerAsync(Shop.Unique("Priya"));
+        var ghee = await Shop.ProductAsync(Shop.Unique("Ghee"), 300, 50);
+        var bill = await Shop.SellAsync(ghee, 1, customer.CustomerId);
         var balance = (await AppServices.RewardPointsRepository.GetByCustomerIdAsync(customer.CustomerId))!.PointsBalance;
         Assert.True(balance > 0);
 

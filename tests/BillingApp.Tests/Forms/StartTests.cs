@@ -1,4 +1,3 @@
-using System.Reflection;
 using BillingApp.Forms;
 using BillingApp.Models;
 using BillingApp.Services;
@@ -24,8 +23,12 @@ public class StartTests
             FormParts.Get<TextBox>(form, "txtPassword").Text = "secret";
             FormParts.Get<Button>(form, "btnLogin").PerformClick();
             await Ui.Until(() => Ui.Messages.Count == 2);
+            Assert.StartsWith("Cannot reach portal API", Ui.Messages[1]);
             Assert.Null(form.LoggedInUser);
             Assert.NotEqual(DialogResult.OK, form.DialogResult);
+            // No session and no licence are left behind.
+            Assert.Null(PortalSessionStore.GetSessionToken());
+            Assert.Equal((false, "Portal session missing. Please sign in again.", (int?)null), await AppServices.LicenseService.ValidateLicenseAsync());
 
             // Register new business: the form opens and the registration stops at the portal with its own message.
             string? refusal = null;
@@ -40,9 +43,7 @@ public class StartTests
                 refusal = error.Text;
                 register.Close();
             });
-            var link = FormParts.Descendants(form).OfType<LinkLabel>().First(l => l.Text.StartsWith("Register new business"));
-            typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic)!
-                .Invoke(link, [new LinkLabelLinkClickedEventArgs(link.Links[0])]);
+            FormParts.Click(FormParts.All<LinkLabel>(form).First(l => l.Text.StartsWith("Register new business")));
             Assert.StartsWith("Cannot reach the DorreVia server", refusal);
         });
     }
@@ -50,11 +51,10 @@ public class StartTests
     [Fact]
     public void The_main_window_opens_each_screen_keeps_a_super_admin_screen_shut_and_signs_out()
     {
-        var name = "admin" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var name = "admin" + Shop.Tag();
         AppServices.UserRepository.InsertAsync(new User { Username = name, PasswordHash = "-", Role = "Admin", IsActive = true, IsApproved = true })
             .GetAwaiter().GetResult();
         var user = AppServices.UserRepository.GetByUsernameAsync(name).GetAwaiter().GetResult()!;
-        var click = typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!;
         var opened = new Dictionary<string, string?>();
         MainForm? main = null;
         Ui.Run(async () =>
@@ -67,7 +67,7 @@ public class StartTests
                          ("Database", "DatabaseForm"), ("BizPurchaseBill", "TradeWorkspaceForm"), ("DatabaseSqlConsole", "TradeWorkspaceForm"),
                          ("Billing", "BillingForm") })
             {
-                click.Invoke(nav.First(n => n.Value == key).Key, [EventArgs.Empty]);
+                FormParts.Click(nav.First(n => n.Value == key).Key);
                 await Ui.Until(() => main.ActiveMdiChild?.GetType().Name == form);
                 await Task.Delay(300);
                 // A screen only a SuperAdmin may see stays shut: the screen before it stays in front.
@@ -78,7 +78,7 @@ public class StartTests
             // Sign out: the day-closing screen opens first; signing out without closing it asks twice.
             Ui.OnOpen<DayClosingForm>(f => FormParts.Descendants(f).OfType<Button>()
                 .First(b => b.Text == "Sign out without closing").PerformClick());
-            click.Invoke(FormParts.Get<Button>(main, "btnExit"), [EventArgs.Empty]);
+            FormParts.Click(FormParts.Get<Button>(main, "btnExit"));
             await Ui.Until(() => main.RequestedSignOut);
         });
 

@@ -1,5 +1,5 @@
 using BillingApp.Forms;
-using static BillingApp.Tests.Forms.FormsTestKit;
+using static BillingApp.Tests.Forms.FormParts;
 
 namespace BillingApp.Tests.Forms;
 
@@ -9,7 +9,7 @@ public class StockAvailabilityTests
     [Fact]
     public async Task The_stock_shown_for_a_searched_product_drops_after_a_sale()
     {
-        var soap = await NewProductAsync("Soap", 10, 35);
+        var soap = await Shop.ProductAsync(Shop.Unique("Soap"), 35, 10);
 
         Ui.Run(async () =>
         {
@@ -23,7 +23,7 @@ public class StockAvailabilityTests
             Button(form, "Search").PerformClick();
             await Ui.Until(() => grid.Rows.Count == 1 && Stock() == "10");
 
-            await SellAsync(soap, 3);
+            await Shop.SellAsync(soap, 3);
             Button(form, "Search").PerformClick();
             await Ui.Until(() => Stock() == "7");
         });

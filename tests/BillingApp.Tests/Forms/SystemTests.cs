@@ -1,9 +1,9 @@
 using System.Data;
-using System.Reflection;
 using BillingApp.Forms;
 using BillingApp.Helpers;
 using BillingApp.Reports;
 using BillingApp.Services;
+using static BillingApp.Tests.Forms.FormParts;
 
 namespace BillingApp.Tests.Forms;
 
@@ -12,23 +12,6 @@ namespace BillingApp.Tests.Forms;
 public class SystemTests
 {
     private const string PortalRefusal = "Sign in again so the app can reach the DorreVia server.";
-
-    private static T Named<T>(Control root, string name) where T : Control =>
-        FormParts.Descendants(root).OfType<T>().Single(c => c.Name == name);
-
-    private static Button ButtonText(Control root, string text) =>
-        FormParts.Descendants(root).OfType<Button>().First(b => b.Text == text);
-
-    /// <summary>The control of type T that stands on the same line as, and right of, the label with this text.</summary>
-    private static T Beside<T>(Control root, string label) where T : Control
-    {
-        var l = FormParts.Descendants(root).OfType<Label>().First(x => x.Text == label);
-        var at = root.PointToClient(l.Parent!.PointToScreen(l.Location));
-        return FormParts.Descendants(root).OfType<T>()
-            .Select(c => (c, p: root.PointToClient(c.Parent!.PointToScreen(c.Location))))
-            .Where(x => Math.Abs(x.p.Y - at.Y) <= 12 && x.p.X > at.X)
-            .OrderBy(x => x.p.X).First().c;
-    }
 
     private static Task Message(string start) => Ui.Until(() => Ui.Messages.Any(m => m.StartsWith(start)));
 
@@ -50,14 +33,14 @@ public class SystemTests
                 using (var form = new SettingsForm())
                 {
                     form.Show();
-                    var perRow = Named<NumericUpDown>(form, StickerPrintSettings.KeyStickersPerRow);
-                    var lastLoaded = Named<NumericUpDown>(form, "BillReportColWidth_PaymentMode");
+                    var perRow = Find<NumericUpDown>(form, StickerPrintSettings.KeyStickersPerRow);
+                    var lastLoaded = Find<NumericUpDown>(form, "BillReportColWidth_PaymentMode");
                     await Ui.Until(() => perRow.Value == 3 && lastLoaded.Value == 108);
                     perRow.Value = 2;
-                    Named<NumericUpDown>(form, "BillingColWidth_Qty").Value = 90;
-                    Named<ComboBox>(form, "BillingGstCalculationMode").SelectedIndex = 1;
-                    Named<NumericUpDown>(form, "RewardAmountFor100Points").Value = 2000;
-                    ButtonText(form, "Save settings").PerformClick();
+                    Find<NumericUpDown>(form, "BillingColWidth_Qty").Value = 90;
+                    Find<ComboBox>(form, "BillingGstCalculationMode").SelectedIndex = 1;
+                    Find<NumericUpDown>(form, "RewardAmountFor100Points").Value = 2000;
+                    Button(form, "Save settings").PerformClick();
                     await Message("Settings saved.");
                 }
 
@@ -70,7 +53,7 @@ public class SystemTests
 
                 using var again = new SettingsForm();
                 again.Show();
-                var perRowAgain = Named<NumericUpDown>(again, StickerPrintSettings.KeyStickersPerRow);
+                var perRowAgain = Find<NumericUpDown>(again, StickerPrintSettings.KeyStickersPerRow);
                 await Ui.Until(() => perRowAgain.Value == 2);
             }
             finally
@@ -84,7 +67,7 @@ public class SystemTests
     [Fact]
     public void A_backup_written_on_the_backup_screen_restores_the_data_as_it_was()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "billingapp-backupform-" + Guid.NewGuid().ToString("N"));
+        var folder = Path.Combine(Path.GetTempPath(), "billingapp-backupform-" + Shop.Tag());
         var started = DateTime.Now.AddSeconds(-1);
         var repo = AppServices.AppSettingsRepository;
         try
@@ -94,21 +77,21 @@ public class SystemTests
                 await repo.SetValueAsync("BackupFormProbe", "before");
                 using var form = new DatabaseForm();
                 form.Show();
-                var backupBox = FormParts.Descendants(form).OfType<GroupBox>().Single(g => g.Text == "Back up");
-                var restoreBox = FormParts.Descendants(form).OfType<GroupBox>().Single(g => g.Text == "Restore");
+                var backupBox = Descendants(form).OfType<GroupBox>().Single(g => g.Text == "Back up");
+                var restoreBox = Descendants(form).OfType<GroupBox>().Single(g => g.Text == "Restore");
                 var folderText = backupBox.Controls.OfType<TextBox>().Single();
                 var fileText = restoreBox.Controls.OfType<TextBox>().Single();
                 await Ui.Until(() => folderText.Text.Length > 0);
 
                 folderText.Text = folder;
                 backupBox.Controls.OfType<CheckBox>().Single().Checked = false;
-                ButtonText(form, "Back up now").PerformClick();
+                Button(form, "Back up now").PerformClick();
                 await Message("Backup completed.");
                 Assert.True(File.Exists(fileText.Text));
                 Assert.Equal(folder, Path.GetDirectoryName(fileText.Text));
 
                 await repo.SetValueAsync("BackupFormProbe", "after");
-                ButtonText(form, "Restore").PerformClick();
+                Button(form, "Restore").PerformClick();
                 await Message("Data restored for all PCs.");
                 Assert.Equal("before", await repo.GetValueAsync("BackupFormProbe"));
             }, timeoutSeconds: 180);
@@ -128,9 +111,9 @@ public class SystemTests
         {
             using var form = new DatabaseSqlConsoleForm();
             form.Show();
-            var sql = FormParts.Descendants(form).OfType<TextBox>().Single();
-            var grid = FormParts.Descendants(form).OfType<DataGridView>().Single();
-            var run = ButtonText(form, "Run (F5)");
+            var sql = Descendants(form).OfType<TextBox>().Single();
+            var grid = Descendants(form).OfType<DataGridView>().Single();
+            var run = Button(form, "Run (F5)");
 
             sql.Text = "SELECT SettingKey, SettingValue FROM AppSettings WHERE SettingKey IN ('InvoiceDueDays', 'BillShareMode') ORDER BY SettingKey";
             run.PerformClick();
@@ -159,11 +142,11 @@ public class SystemTests
                 var next = await AppServices.InvoiceRepository.GetMaxInvoiceSequenceAsync() + 500;
                 using var form = new BillNumberSettingsForm();
                 form.Show();
-                await Ui.Until(() => FormParts.Descendants(form).OfType<Label>().Any(l => l.Text.StartsWith("Highest sales bill number")));
-                Beside<NumericUpDown>(form, "Next sales bill number:").Value = next;
-                Beside<NumericUpDown>(form, "Next sales return number:").Value = 7;
-                Beside<TextBox>(form, "Sales return prefix:").Text = "RT";
-                ButtonText(form, "Save").PerformClick();
+                await Ui.Until(() => Descendants(form).OfType<Label>().Any(l => l.Text.StartsWith("Highest sales bill number")));
+                Get<NumericUpDown>(form, "_numBill").Value = next;
+                Get<NumericUpDown>(form, "_numReturn").Value = 7;
+                Get<TextBox>(form, "_txtReturnPrefix").Text = "RT";
+                Button(form, "Save").PerformClick();
                 await Message("Sequences saved.");
 
                 Assert.Equal(next.ToString(), await AppServices.BillingService.GetNextInvoiceNumberAsync());
@@ -185,12 +168,12 @@ public class SystemTests
             var record = new BillDesignRecord { Name = "New invoice design" };
             Ui.OnOpen<BillDesignEditForm>(async dlg =>
             {
-                var name = Beside<TextBox>(dlg, "Design name");
+                var name = Field<TextBox>(dlg, "Design name");
                 await Ui.Until(() => name.Text == "New invoice design");
                 name.Text = "Counter bill";
-                Beside<ComboBox>(dlg, "Page size").SelectedItem = "80mm";
-                Beside<TextBox>(dlg, "Invoice title").Text = "CASH BILL";
-                ButtonText(dlg, "Save invoice design").PerformClick();
+                Field<ComboBox>(dlg, "Page size").SelectedItem = "80mm";
+                Field<TextBox>(dlg, "Invoice title").Text = "CASH BILL";
+                Button(dlg, "Save invoice design").PerformClick();
             });
             using (var editor = new BillDesignEditForm(record))
                 Assert.Equal(DialogResult.OK, editor.ShowDialog());
@@ -200,6 +183,7 @@ public class SystemTests
             var html = await BillDesignPrint.SampleHtmlAsync(record.Body);
             Assert.Contains("CASH BILL", html);
             Assert.Contains("Rice 1kg", html);
+            Assert.Contains("Amount in words:</b> Rupees one hundred and seventy nine only", html);
 
             SessionUser.Role = "SuperAdmin";
             try
@@ -209,11 +193,11 @@ public class SystemTests
                 await Message(PortalRefusal);
                 Ui.OnOpen<BillDesignEditForm>(async dlg =>
                 {
-                    var name = Beside<TextBox>(dlg, "Design name");
+                    var name = Field<TextBox>(dlg, "Design name");
                     await Ui.Until(() => name.Text == "New invoice design");
-                    ButtonText(dlg, "Save invoice design").PerformClick();
+                    Button(dlg, "Save invoice design").PerformClick();
                 });
-                ButtonText(list, "Add invoice design").PerformClick();
+                Button(list, "Add invoice design").PerformClick();
                 await Ui.Until(() => Ui.Messages.Count(m => m == PortalRefusal) == 2);
             }
             finally
@@ -238,12 +222,12 @@ public class SystemTests
                 System.Text.Json.Nodes.JsonObject? body = null;
                 Ui.OnOpen<StickerTemplateEditDialog>(dlg =>
                 {
-                    Beside<TextBox>(dlg, "Name").Text = "Shelf label";
-                    Beside<NumericUpDown>(dlg, "Width (mm)").Value = 60;
+                    Field<TextBox>(dlg, "Name").Text = "Shelf label";
+                    Field<NumericUpDown>(dlg, "Width (mm)").Value = 60;
                     body = dlg.Body;
-                    ButtonText(dlg, "Save sticker template").PerformClick();
+                    Button(dlg, "Save sticker template").PerformClick();
                 });
-                ButtonText(form, "Add sticker template").PerformClick();
+                Button(form, "Add sticker template").PerformClick();
                 await Ui.Until(() => Ui.Messages.Count(m => m == PortalRefusal) == 2);
 
                 Assert.Equal(60d, (double)body!["widthMm"]!);
@@ -269,22 +253,22 @@ public class SystemTests
         {
             using var form = new BillingColumnsForm();
             form.Show();
-            var name = FormParts.Descendants(form).OfType<TextBox>().Single();
-            var grid = FormParts.Descendants(form).OfType<DataGridView>().Single();
+            var name = Descendants(form).OfType<TextBox>().Single();
+            var grid = Descendants(form).OfType<DataGridView>().Single();
             await Ui.Until(() => form.Visible);
 
             name.Text = "Colour";
-            ButtonText(form, "Add").PerformClick();
+            Button(form, "Add").PerformClick();
             await Ui.Until(() => grid.Rows.Count == 1);
             await BillingCustomColumns.EnsureLoadedAsync();
             var column = Assert.Single(BillingCustomColumns.All);
             Assert.Equal(("cx_colour", "Colour"), (column.Id, column.Label));
 
             name.Text = "colour";
-            ButtonText(form, "Add").PerformClick();
+            Button(form, "Add").PerformClick();
             await Message("That column is already in the list.");
 
-            ButtonText(form, "Remove").PerformClick();
+            Button(form, "Remove").PerformClick();
             await Ui.Until(() => grid.Rows.Count == 0);
             await BillingCustomColumns.EnsureLoadedAsync();
             Assert.Empty(BillingCustomColumns.All);

@@ -2,7 +2,7 @@ using BillingApp.Forms;
 using BillingApp.Helpers;
 using BillingApp.Repositories;
 using BillingApp.Services;
-using static BillingApp.Tests.Forms.FormsTestKit;
+using static BillingApp.Tests.Forms.FormParts;
 
 namespace BillingApp.Tests.Forms;
 
@@ -28,8 +28,8 @@ public class TradeWorkspaceTests
     [Fact]
     public async Task A_supplier_and_a_purchase_bill_from_them_raise_stock_and_their_due_and_the_ledger_shows_the_bill()
     {
-        var supplier = Unique("Sri Traders");
-        var dal = await NewProductAsync("Toor dal", 10, 120);
+        var supplier = Shop.Unique("Sri Traders");
+        var dal = await Shop.ProductAsync(Shop.Unique("Toor dal"), 120, 10);
         var errors = new List<Exception>();
 
         Ui.Run(async () =>
@@ -73,20 +73,20 @@ public class TradeWorkspaceTests
                 await Ui.Until(() => party.Items.Count > 0);
                 Select(party, supplier);
                 Button(ledger, "Refresh").PerformClick();
-                await Ui.Until(() => Rows(Grid(ledger)).Any(r => r["Particular"].ToString()!.StartsWith("Purchase ") && Number(r["Credit"]) == 500));
+                await Ui.Until(() => Rows(Grid(ledger)).Any(r => r["Particular"].ToString()!.StartsWith("Purchase ") && Shop.Number(r["Credit"]) == 500));
             }
         });
 
         Assert.Empty(errors);
         Assert.Equal(15, (await AppServices.ProductRepository.GetByIdAsync(dal.ProductId))!.StockQuantity);
         var suppliers = await AppServices.TradeRepository.LoadAsync(TradeScreenCatalog.Get("BizSuppliers"), new TradeFilter { Search = supplier });
-        Assert.Equal(500, Number(suppliers.Rows[0]["AmountDue"]));
+        Assert.Equal(500, Shop.Number(suppliers.Rows[0]["AmountDue"]));
     }
 
     [Fact]
     public async Task A_customer_receipt_lowers_their_due_and_is_listed()
     {
-        var customer = await NewCustomerAsync("Ravi", amountDue: 500);
+        var customer = await Shop.CustomerAsync(Shop.Unique("Ravi"), due: 500);
         var errors = new List<Exception>();
 
         Ui.Run(async () =>
@@ -101,7 +101,7 @@ public class TradeWorkspaceTests
                 return Task.CompletedTask;
             });
             Button(receipts, "New").PerformClick();
-            await Ui.Until(() => Rows(Grid(receipts)).Any(r => Equals(r["PartyName"], customer.Name) && Number(r["TotalAmount"]) == 200));
+            await Ui.Until(() => Rows(Grid(receipts)).Any(r => Equals(r["PartyName"], customer.Name) && Shop.Number(r["TotalAmount"]) == 200));
         });
 
         Assert.Empty(errors);
@@ -112,7 +112,7 @@ public class TradeWorkspaceTests
     public async Task A_voucher_dated_inside_the_locked_books_is_refused()
     {
         var lockedUntil = DateTime.Today.AddDays(-400);
-        var expense = Unique("Rent");
+        var expense = Shop.Unique("Rent");
         var errors = new List<Exception>();
 
         Ui.Run(async () =>

@@ -125,42 +125,31 @@ public class UnitHsnPaymentFormsTests
     }
 
     [Fact]
-    public void A_payment_mode_is_added_and_edited_through_its_dialog_as_the_payment_modes_screen_does()
+    public void A_payment_mode_is_added_and_deactivated()
     {
+        var name = Shop.Unique("Wallet");
         Ui.Run(async () =>
         {
-            Ui.OnOpen<AddPaymentModeForm>(f =>
-            {
-                Get<TextBox>(f, "_txtName").Text = "Wallet";
-                Get<NumericUpDown>(f, "_numFee").Value = 1.5m;
-                Get<Button>(f, "_btnOk").PerformClick();
-            });
-            using (var dlg = new AddPaymentModeForm("Add payment mode", "", 0m, 9, true))
-            {
-                Assert.Equal(DialogResult.OK, dlg.ShowDialog());
-                await AppServices.PaymentModeRepository.InsertAsync(new PaymentMode
-                {
-                    Name = dlg.ModeName, FeePercent = dlg.FeePercent, SortOrder = dlg.SortOrder, IsActive = dlg.Active,
-                    CreatedDate = DateTime.Now, LastUpdated = DateTime.Now
-                });
-            }
+            using var form = new PaymentModeForm();
+            form.Show();
+            var grid = Get<DataGridView>(form, "dgModes");
+            await Ui.Until(() => grid.Rows.Count > 1);
 
-            var pm = (await AppServices.PaymentModeRepository.GetAllOrderedAsync()).Single(m => m.Name == "Wallet");
-            Assert.Equal((1.5m, 9, true), (pm.FeePercent, pm.SortOrder, pm.IsActive));
-
-            Ui.OnOpen<AddPaymentModeForm>(f =>
+            Ui.OnOpen<AddPaymentModeForm>(dialog =>
             {
-                Get<CheckBox>(f, "_chkActive").Checked = false;
-                Get<Button>(f, "_btnOk").PerformClick();
+                Get<TextBox>(dialog, "_txtName").Text = name;
+                Get<NumericUpDown>(dialog, "_numFee").Value = 1.5m;
+                Get<Button>(dialog, "_btnOk").PerformClick();
             });
-            using (var dlg = new AddPaymentModeForm("Edit payment mode", pm.Name, pm.FeePercent, pm.SortOrder, pm.IsActive))
-            {
-                Assert.Equal(DialogResult.OK, dlg.ShowDialog());
-                pm.Name = dlg.ModeName; pm.FeePercent = dlg.FeePercent; pm.SortOrder = dlg.SortOrder; pm.IsActive = dlg.Active;
-                await AppServices.PaymentModeRepository.UpdateAsync(pm);
-            }
-            var edited = await AppServices.PaymentModeRepository.GetByIdAsync(pm.PaymentModeId);
-            Assert.Equal(("Wallet", 1.5m, false), (edited!.Name, edited.FeePercent, edited.IsActive));
+            ClickCell(grid, "ColEdit", 0);
+            await Ui.Until(() => RowOf(grid, "Name", name) > 0);
+
+            ClickCell(grid, "ColDelete", RowOf(grid, "Name", name));
+            await Ui.Until(() => (string)grid.Rows[RowOf(grid, "Name", name)].Cells["IsActive"].Value == "No");
         });
+
+        var mode = AppServices.PaymentModeRepository.GetAllOrderedAsync().GetAwaiter().GetResult().Single(m => m.Name == name);
+        Assert.Equal((1.5m, false), (mode.FeePercent, mode.IsActive));
+        Assert.DoesNotContain(AppServices.PaymentModeRepository.GetActiveOrderedAsync().GetAwaiter().GetResult(), m => m.Name == name);
     }
 }

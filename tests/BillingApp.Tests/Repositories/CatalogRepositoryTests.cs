@@ -2,11 +2,11 @@ using BillingApp.Database;
 using BillingApp.Models;
 using BillingApp.Repositories;
 using BillingApp.Services;
-using static BillingApp.Tests.Repositories.RepoTestData;
+using static BillingApp.Tests.Shop;
 
 namespace BillingApp.Tests.Repositories;
 
-/// <summary>Products, stock, categories, HSN codes, units, payment modes and special prices.</summary>
+/// <summary>Products, stock, categories, HSN codes, units and special prices.</summary>
 [Collection(ShopDatabaseCollection.Name)]
 public class CatalogRepositoryTests
 {
@@ -39,11 +39,11 @@ public class CatalogRepositoryTests
     public async Task A_deleted_product_hides_from_lookups_keeps_its_barcode_and_comes_back_when_revived()
     {
         var barcode = "DEL" + Tag();
-        var product = await ProductAsync(stock: 4, barcode: barcode);
+        var product = await ProductAsync(Unique("Item"), 20m, 4, barcode);
 
         Assert.Equal(product.ProductId, (await Products.FindOtherByBarcodeAsync(barcode, 0))!.ProductId);
         Assert.Null(await Products.FindOtherByBarcodeAsync(barcode, product.ProductId));
-        var duplicate = await Assert.ThrowsAnyAsync<Exception>(() => ProductAsync(stock: 1, barcode: barcode));
+        var duplicate = await Assert.ThrowsAnyAsync<Exception>(() => ProductAsync(Unique("Item"), 20m, 1, barcode));
         Assert.True(DbErrors.IsConstraintViolation(duplicate));
 
         await Products.DeleteAsync(product.ProductId);
@@ -60,14 +60,14 @@ public class CatalogRepositoryTests
     [Fact]
     public async Task Stock_adjustment_refuses_to_go_below_zero_and_refuses_missing_or_deleted_products()
     {
-        var product = await ProductAsync(stock: 5);
+        var product = await ProductAsync(Unique("Item"), 20m, 5);
 
         Assert.True(await Products.AdjustStockAsync(product.ProductId, -3m));
         Assert.False(await Products.AdjustStockAsync(product.ProductId, -2.5m));
-        Assert.Equal(2m, (await Products.GetByIdAsync(product.ProductId))!.StockQuantity);
+        Assert.Equal(2m, await StockAsync(product.ProductId));
         Assert.True(await Products.AdjustStockAsync(product.ProductId, -2m));
         Assert.True(await Products.AdjustStockAsync(product.ProductId, 0.75m));
-        Assert.Equal(0.75m, (await Products.GetByIdAsync(product.ProductId))!.StockQuantity);
+        Assert.Equal(0.75m, await StockAsync(product.ProductId));
 
         Assert.False(await Products.AdjustStockAsync(int.MaxValue, 1m));
         await Products.DeleteAsync(product.ProductId);
@@ -77,18 +77,17 @@ public class CatalogRepositoryTests
     [Fact]
     public async Task Unlimited_stock_is_left_untouched_unless_an_inbound_asks_to_convert_it()
     {
-        var product = await ProductAsync(stock: -1);
-        async Task<decimal> Stock() => (await Products.GetByIdAsync(product.ProductId))!.StockQuantity;
+        var product = await ProductAsync(Unique("Item"), 20m, -1);
 
         Assert.True(await Products.AdjustStockAsync(product.ProductId, -40m));
         Assert.True(await Products.AdjustStockAsync(product.ProductId, 6m));
         Assert.True(await Products.AdjustStockAsync(product.ProductId, -2m, convertUnlimitedOnInbound: true));
-        Assert.Equal(-1m, await Stock());
+        Assert.Equal(-1m, await StockAsync(product.ProductId));
 
         Assert.True(await Products.AdjustStockAsync(product.ProductId, 6m, convertUnlimitedOnInbound: true));
-        Assert.Equal(6m, await Stock());
+        Assert.Equal(6m, await StockAsync(product.ProductId));
         Assert.True(await Products.AdjustStockAsync(product.ProductId, 4m, convertUnlimitedOnInbound: true));
-        Assert.Equal(10m, await Stock());
+        Assert.Equal(10m, await StockAsync(product.ProductId));
     }
 
     [Fact]
@@ -151,24 +150,6 @@ public class CatalogRepositoryTests
     }
 
     [Fact]
-    public async Task A_payment_mode_saves_with_its_fee_and_leaves_the_active_list_when_disabled()
-    {
-        var repo = AppServices.PaymentModeRepository;
-        var name = "Wallet " + Tag();
-        var id = await repo.InsertAsync(new PaymentMode { Name = name + " ", FeePercent = 1.75m, SortOrder = 9 });
-
-        var saved = await repo.GetByIdAsync(id);
-        Assert.Equal((name, 1.75m, 9, true), (saved!.Name, saved.FeePercent, saved.SortOrder, saved.IsActive));
-
-        saved.FeePercent = 2m;
-        await repo.UpdateAsync(saved);
-        await repo.SetActiveAsync(id, false);
-        Assert.DoesNotContain(await repo.GetActiveOrderedAsync(), m => m.PaymentModeId == id);
-        Assert.Contains(await repo.GetAllOrderedAsync(), m => m.PaymentModeId == id && m.FeePercent == 2m && !m.IsActive);
-        Assert.Contains(await repo.GetActiveOrderedAsync(), m => m.Name == "Cash"); // seeded
-    }
-
-    [Fact]
     public async Task Special_prices_upsert_per_type_and_a_replace_keeps_only_the_new_set()
     {
         var tag = Tag();
@@ -176,7 +157,7 @@ public class CatalogRepositoryTests
         var types = (await AppServices.SpecialPriceTypeRepository.GetAllActiveAsync()).Where(t => t.Name.EndsWith(tag)).ToList();
         var wholesale = types.Single(t => t.Code == "W" + tag).Id;
         var hotel = types.Single(t => t.Code == "H" + tag).Id;
-        var product = await ProductAsync(stock: 10, price: 50m);
+        var product = await ProductAsync(Unique("Item"), 50m, 10);
         var repo = AppServices.ProductSpecialPriceRepository;
 
         await repo.UpsertPriceAsync(product.ProductId, wholesale, 45m);

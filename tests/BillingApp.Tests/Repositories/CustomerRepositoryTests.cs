@@ -1,7 +1,7 @@
 using BillingApp.Models;
 using BillingApp.Repositories;
 using BillingApp.Services;
-using static BillingApp.Tests.Repositories.RepoTestData;
+using static BillingApp.Tests.Shop;
 
 namespace BillingApp.Tests.Repositories;
 
@@ -48,8 +48,8 @@ public class CustomerRepositoryTests
     [Fact]
     public async Task The_amount_due_history_lists_a_customers_changes_newest_first_up_to_the_limit()
     {
-        var customer = await CustomerAsync();
-        var other = await CustomerAsync();
+        var customer = await CustomerAsync(Unique("Customer"));
+        var other = await CustomerAsync(Unique("Customer"));
         var repo = AppServices.CustomerAmountDueHistoryRepository;
         var invoiceId = await InvoiceAsync(300m, customer.CustomerId, balance: 300m, status: "Open");
         await repo.InsertAsync(new CustomerAmountDueHistory { CustomerId = customer.CustomerId, InvoiceId = invoiceId, InvoiceNumber = "B101", ChangeAmount = 300m, BalanceAfter = 300m, Note = "Credit bill", CreatedDate = new DateTime(2024, 3, 5, 10, 0, 0) });
@@ -69,7 +69,7 @@ public class CustomerRepositoryTests
     public async Task Reward_points_insert_once_per_customer_then_update_the_same_row()
     {
         var repo = AppServices.RewardPointsRepository;
-        var customer = await CustomerAsync();
+        var customer = await CustomerAsync(Unique("Customer"));
         Assert.Null(await repo.GetByCustomerIdAsync(customer.CustomerId));
 
         var rewardId = await repo.UpsertAsync(new CustomerRewardPoints { CustomerId = customer.CustomerId, PointsEarned = 12.5m, PointsBalance = 12.5m });
@@ -84,7 +84,7 @@ public class CustomerRepositoryTests
     public async Task A_bills_reward_transaction_is_active_until_marked_inactive_once()
     {
         var repo = AppServices.CustomerRewardTransactionRepository;
-        var customer = await CustomerAsync();
+        var customer = await CustomerAsync(Unique("Customer"));
         var invoiceId = await InvoiceAsync(500m, customer.CustomerId);
         var created = new DateTime(2024, 3, 5, 12, 0, 0);
         var id = await repo.InsertAsync(new CustomerRewardTransaction { InvoiceId = invoiceId, CustomerId = customer.CustomerId, PointsEarned = 5m, PointsRedeemed = 2.5m, CreatedDate = created });
@@ -101,7 +101,7 @@ public class CustomerRepositoryTests
     public async Task The_reward_history_filters_by_customer_entry_type_and_date()
     {
         var repo = AppServices.CustomerRewardHistoryRepository;
-        var customer = await CustomerAsync();
+        var customer = await CustomerAsync(Unique("Customer"));
         await repo.InsertAsync(new CustomerRewardHistory { CustomerId = customer.CustomerId, InvoiceId = 1, InvoiceNumber = "B1", EntryType = "Earn", PointsDelta = 10m, BalanceAfter = 10m, Note = "Earned on bill B1", CreatedDate = new DateTime(2024, 3, 5, 9, 0, 0) });
         await repo.InsertAsync(new CustomerRewardHistory { CustomerId = customer.CustomerId, InvoiceId = 2, InvoiceNumber = "B2", EntryType = "Redeem", PointsDelta = -4m, BalanceAfter = 6m, Note = "Redeemed on bill B2", CreatedDate = new DateTime(2024, 3, 7, 9, 0, 0) });
         await repo.InsertAsync(new CustomerRewardHistory { CustomerId = customer.CustomerId, InvoiceNumber = "", EntryType = "Earn", PointsDelta = 3m, BalanceAfter = 9m, Note = "Later", CreatedDate = new DateTime(2024, 4, 1, 9, 0, 0) });

@@ -1,6 +1,6 @@
 using BillingApp.Models;
 using BillingApp.Services;
-using static BillingApp.Tests.Repositories.RepoTestData;
+using static BillingApp.Tests.Shop;
 
 namespace BillingApp.Tests.Repositories;
 
@@ -12,7 +12,7 @@ public class MilkCouponRepositoryTests
 
     private static async Task<(Product Milk, MilkCouponType Type)> MilkPlanAsync(int everyDays = 2)
     {
-        var milk = await ProductAsync(stock: -1, price: 30m);
+        var milk = await ProductAsync(Unique("Item"), 30m, -1);
         var type = new MilkCouponType
         {
             Code = "MC" + Tag(), Name = "Milk plan " + Tag(), Description = "Half litre", MilkProductId = milk.ProductId,
@@ -56,7 +56,7 @@ public class MilkCouponRepositoryTests
     {
         var repo = AppServices.MilkCouponRepository;
         var (_, type) = await MilkPlanAsync();
-        var customer = await CustomerAsync();
+        var customer = await CustomerAsync(Unique("Customer"));
         var coupon = await IssueAsync(type.CouponTypeId, customer.CustomerId, D(3, 1), D(3, 30));
         var closed = await IssueAsync(type.CouponTypeId, customer.CustomerId, D(2, 1), D(2, 28), status: "Closed");
 
@@ -83,7 +83,7 @@ public class MilkCouponRepositoryTests
     {
         var repo = AppServices.MilkCouponRepository;
         var (milk, type) = await MilkPlanAsync();
-        var customer = await CustomerAsync();
+        var customer = await CustomerAsync(Unique("Customer"));
         var coupon = await IssueAsync(type.CouponTypeId, customer.CustomerId, D(4, 1), D(4, 30));
         var deliveryDay = D(4, 3);
         await DeliverAsync(coupon, milk.ProductId, deliveryDay);
@@ -105,7 +105,7 @@ public class MilkCouponRepositoryTests
     {
         var deliveries = AppServices.MilkCouponDeliveryRepository;
         var (milk, type) = await MilkPlanAsync(everyDays: 2);
-        var customer = await CustomerAsync();
+        var customer = await CustomerAsync(Unique("Customer"));
         var coupon = await IssueAsync(type.CouponTypeId, customer.CustomerId, D(5, 1), D(5, 9));
         async Task<bool> Due(DateTime day) => (await deliveries.GetDueDeliveriesAsync(day)).Any(d => d.CouponId == coupon.CouponId);
 
@@ -128,7 +128,7 @@ public class MilkCouponRepositoryTests
     {
         var deliveries = AppServices.MilkCouponDeliveryRepository;
         var (milk, type) = await MilkPlanAsync();
-        var customer = await CustomerAsync();
+        var customer = await CustomerAsync(Unique("Customer"));
         var coupon = await IssueAsync(type.CouponTypeId, customer.CustomerId, D(6, 1), D(6, 30));
         var first = await DeliverAsync(coupon, milk.ProductId, D(6, 1));
         var second = await DeliverAsync(coupon, milk.ProductId, D(6, 3), price: 31m);
@@ -153,8 +153,8 @@ public class MilkCouponRepositoryTests
     public async Task The_coupon_impact_report_adds_delivered_milk_to_other_products_bought_inside_the_coupon_dates()
     {
         var (milk, type) = await MilkPlanAsync();
-        var bread = await ProductAsync(stock: 50, price: 40m);
-        var customer = await CustomerAsync();
+        var bread = await ProductAsync(Unique("Item"), 40m, 50);
+        var customer = await CustomerAsync(Unique("Customer"));
         var coupon = await IssueAsync(type.CouponTypeId, customer.CustomerId, D(7, 1), D(7, 31));
         await DeliverAsync(coupon, milk.ProductId, D(7, 2));
         await DeliverAsync(coupon, milk.ProductId, D(7, 4));

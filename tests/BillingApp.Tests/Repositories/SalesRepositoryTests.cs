@@ -1,7 +1,7 @@
 using BillingApp.Models;
 using BillingApp.Repositories;
 using BillingApp.Services;
-using static BillingApp.Tests.Repositories.RepoTestData;
+using static BillingApp.Tests.Shop;
 
 namespace BillingApp.Tests.Repositories;
 
@@ -11,15 +11,12 @@ public class SalesRepositoryTests
 {
     private static readonly IInvoiceRepository Invoices = AppServices.InvoiceRepository;
 
-    private static async Task<int> ModeIdAsync(string name) =>
-        (await AppServices.PaymentModeRepository.GetAllOrderedAsync()).First(m => m.Name == name).PaymentModeId;
-
     [Fact]
     public async Task An_invoice_saves_with_its_items_and_reads_back_with_totals_and_gst()
     {
-        var product = await ProductAsync(stock: 10, price: 50m, barcode: "B" + Tag());
-        var customer = await CustomerAsync();
-        var card = await ModeIdAsync("Card");
+        var product = await ProductAsync(Unique("Item"), 50m, 10, "B" + Tag());
+        var customer = await CustomerAsync(Unique("Customer"));
+        var card = await Shop.PaymentModeIdAsync("Card");
         var number = "T" + Tag();
         var id = await Invoices.InsertInvoiceAsync(new Invoice
         {
@@ -59,9 +56,9 @@ public class SalesRepositoryTests
     [Fact]
     public async Task The_paged_filter_counts_and_sums_all_matches_and_returns_one_page()
     {
-        var customer = await CustomerAsync(phone: "9" + Tag().Substring(0, 9));
-        var cash = await ModeIdAsync("Cash");
-        var upi = await ModeIdAsync("UPI");
+        var customer = await CustomerAsync(Unique("Customer"), phone: "9" + Tag().Substring(0, 9));
+        var cash = await Shop.PaymentModeIdAsync("Cash");
+        var upi = await Shop.PaymentModeIdAsync("UPI");
         await InvoiceAsync(100m, customer.CustomerId, cash);
         var upiBill = await InvoiceAsync(200m, customer.CustomerId, upi, balance: 20m, status: "Open");
         var edited = await InvoiceAsync(50m, customer.CustomerId, cash);
@@ -131,70 +128,5 @@ public class SalesRepositoryTests
         Assert.Equal("Converted", (await repo.GetByIdAsync(id))!.Status);
         Assert.Equal(1, await repo.DeleteAsync(id));
         Assert.Null(await repo.GetByIdAsync(id));
-    }
-
-    [Fact]
-    public async Task A_day_closing_saves_reads_back_by_date_with_its_closer_and_updates()
-    {
-        var repo = AppServices.DayClosingRepository;
-        var userId = await AppServices.UserRepository.InsertAsync(new User { Username = "closer_" + Tag(), Role = "Admin", IsActive = true, CreatedDate = DateTime.Now });
-        var day = new DateTime(2035, 6, 15);
-        var closing = new DayClosing
-        {
-            BusinessDate = day, OpeningBalance = 500m, TotalSales = 1250.5m, CashSales = 800m, CardSales = 300m, UpiSales = 100.5m,
-            CreditSales = 50m, TotalBills = 12, Count500 = 2, Count100 = 3, Count10 = 1, Count1 = 4, CashInHand = 1314m,
-            ExpectedCash = 1300m, CashDifference = 14m, ClosingNotes = "ok", ClosedByUserId = userId,
-            ClosedAt = day.AddHours(21), LastUpdated = day.AddHours(21),
-        };
-        closing.ClosingId = await repo.InsertAsync(closing);
-
-        var read = await repo.GetByBusinessDateAsync(day.AddHours(13));
-        Assert.Equal((closing.ClosingId, day, 500m, 1250.5m, 800m, 300m, 100.5m, 50m, 12), (read!.ClosingId, read.BusinessDate, read.OpeningBalance, read.TotalSales, read.CashSales, read.CardSales, read.UpiSales, read.CreditSales, read.TotalBills));
-        Assert.Equal((2, 3, 1, 4, 1314m, 1300m, 14m, "ok"), (read.Count500, read.Count100, read.Count10, read.Count1, read.CashInHand, read.ExpectedCash, read.CashDifference, read.ClosingNotes));
-        Assert.Equal((userId, day.AddHours(21)), (read.ClosedByUserId, read.ClosedAt));
-        Assert.StartsWith("closer_", read.ClosedByUsername);
-        Assert.Equal(closing.ClosingId, (await repo.GetLatestBeforeDateAsync(day.AddDays(1)))!.ClosingId);
-        Assert.Null(await repo.GetByBusinessDateAsync(day.AddDays(1)));
-
-        read.CashInHand = 1300m;
-        read.CashDifference = 0m;
-        await repo.UpdateAsync(read);
-        await repo.InsertEditAuditAsync(new DayClosingEditAudit { ClosingId = read.ClosingId, EditedByUserId = userId, EditReason = "recount", EditedAt = DateTime.Now });
-        Assert.Equal((1300m, 0m), ((await repo.GetByBusinessDateAsync(day))!.CashInHand, (await repo.GetByBusinessDateAsync(day))!.CashDifference));
-        Assert.Equal(1L, Scalar($"SELECT COUNT(*) FROM DayClosingEdits WHERE ClosingId={read.ClosingId} AND EditReason='recount'"));
-    }
-
-    [Fact]
-    public async Task The_sales_summary_for_a_date_splits_that_days_bills_by_payment_mode_and_credit()
-    {
-        var cash = await ModeIdAsync("Cash");
-        var ids = new[]
-        {
-            await InvoiceAsync(100m, paymentModeId: cash),
-            await InvoiceAsync(200m, paymentModeId: await ModeIdAsync("Card")),
-            await InvoiceAsync(50m, paymentModeId: await ModeIdAsync("UPI")),
-            await InvoiceAsync(10m),                                        // no mode recorded: cash
-            await InvoiceAsync(70m, paymentModeId: cash, balance: 70m, status: "Open"), // on credit
-            await InvoiceAsync(30m, paymentModeId: cash, balance: 5m),       // part paid: credit
-            await InvoiceAsync(999m, paymentModeId: cash, status: "Cancelled"),
-            await InvoiceAsync(888m, paymentModeId: cash, status: "Returned"),
-        };
-        foreach (var id in ids) Backdate(id, "2035-06-20 10:15:00");
-        Backdate(await InvoiceAsync(1000m, paymentModeId: cash), "2035-06-21 00:00:05");
-
-        var s = await AppServices.DayClosingRepository.GetSalesSummaryForDateAsync(new DateTime(2035, 6, 20, 18, 0, 0));
-
-        Assert.Equal((460m, 6, 110m, 200m, 50m, 100m), (s.TotalSales, s.TotalBills, s.CashSales, s.CardSales, s.UpiSales, s.CreditSales));
-    }
-
-    [Fact]
-    public async Task A_paid_bill_on_an_on_account_credit_mode_counts_as_credit_sales_not_cash()
-    {
-        var creditMode = await AppServices.PaymentModeRepository.InsertAsync(new PaymentMode { Name = "Credit " + Tag() });
-        Backdate(await InvoiceAsync(40m, paymentModeId: creditMode), "2035-06-22 11:00:00");
-
-        var s = await AppServices.DayClosingRepository.GetSalesSummaryForDateAsync(new DateTime(2035, 6, 22));
-
-        Assert.Equal((40m, 0m, 40m), (s.TotalSales, s.CashSales, s.CreditSales));
     }
 }

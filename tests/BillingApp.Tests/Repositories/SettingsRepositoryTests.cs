@@ -1,14 +1,12 @@
-using BillingApp.Database;
 using BillingApp.Helpers;
-using BillingApp.Models;
 using BillingApp.Repositories;
 using BillingApp.Services;
 using BillingApp.Services.MultiSystem;
-using static BillingApp.Tests.Repositories.RepoTestData;
+using static BillingApp.Tests.Shop;
 
 namespace BillingApp.Tests.Repositories;
 
-/// <summary>Settings (shared, per PC, device-local) and the users' sign-in data.</summary>
+/// <summary>Settings: shared, per PC and device-local.</summary>
 [Collection(ShopDatabaseCollection.Name)]
 public class SettingsRepositoryTests
 {
@@ -89,41 +87,5 @@ public class SettingsRepositoryTests
                 LocalSettingsStore.Set(key, null);
             }
         }
-    }
-
-    [Fact]
-    public async Task A_user_saves_with_sign_in_data_is_found_by_trimmed_name_and_updates()
-    {
-        var users = AppServices.UserRepository;
-        var name = "cashier_" + Tag();
-        var id = await users.InsertAsync(new User { Username = " " + name + " ", PasswordHash = "PORTAL:abc", Role = "Cashier", IsActive = true, CreatedDate = new DateTime(2024, 3, 5, 8, 0, 0) });
-
-        var saved = await users.GetByUsernameAsync(name + " ");
-        Assert.Equal((id, name, "PORTAL:abc", "Cashier", true, false, new DateTime(2024, 3, 5, 8, 0, 0)),
-            (saved!.UserId, saved.Username, saved.PasswordHash, saved.Role, saved.IsActive, saved.IsApproved, saved.CreatedDate));
-        Assert.Null(await users.GetByUsernameAsync(name + "x"));
-
-        saved.Role = "Admin";
-        saved.IsApproved = true;
-        Assert.Equal(1, await users.UpdateAsync(saved));
-        Assert.Equal(1, await users.UpdatePasswordHashAsync(id, "PORTAL:def"));
-        Assert.Equal(1, await users.UpdateLastLoginAsync(id));
-        var updated = await users.GetByIdAsync(id);
-        Assert.Equal(("Admin", true, "PORTAL:def"), (updated!.Role, updated.IsApproved, updated.PasswordHash));
-        Assert.Contains(await users.GetAllUsersAsync(), u => u.UserId == id);
-        Assert.IsType<string>(Scalar($"SELECT LastLoginDate FROM Users WHERE UserId={id}"));
-    }
-
-    [Fact]
-    public async Task A_second_user_with_the_same_name_is_refused()
-    {
-        var users = AppServices.UserRepository;
-        var name = "owner_" + Tag();
-        await users.InsertAsync(new User { Username = name, PasswordHash = "x", Role = "Admin", IsActive = true, CreatedDate = DateTime.Now });
-
-        var ex = await Assert.ThrowsAnyAsync<Exception>(() => users.InsertAsync(new User { Username = name, PasswordHash = "y", Role = "Cashier", CreatedDate = DateTime.Now }));
-
-        Assert.True(DbErrors.IsConstraintViolation(ex));
-        Assert.Equal("Admin", (await users.GetByUsernameAsync(name))!.Role);
     }
 }

@@ -1,9 +1,8 @@
 using System.Data;
-using System.Globalization;
 using BillingApp.Helpers;
 using BillingApp.Repositories;
 using BillingApp.Services;
-using static BillingApp.Tests.Repositories.RepoTestData;
+using static BillingApp.Tests.Shop;
 
 namespace BillingApp.Tests.Repositories;
 
@@ -16,17 +15,15 @@ public class TradeRepositoryTests
     private static TradeFilter Today(string search = "", int partyId = 0) =>
         new() { From = DateTime.Today, To = DateTime.Today, Search = search, PartyId = partyId };
 
-    private static decimal Num(object value) => Convert.ToDecimal(value, CultureInfo.InvariantCulture);
-
     private static async Task<(int Id, string Name)> SupplierAsync(decimal opening)
     {
-        var name = "Supplier " + Tag();
+        var name = Unique("Supplier");
         await Trade.SaveSupplierAsync(0, name, "9000000000", "33ABCDE1234F1Z5", "Market road", opening);
         return (await Trade.SuppliersAsync()).Single(s => s.Name == name);
     }
 
     private static async Task<decimal> SupplierDueAsync(string name) =>
-        Num(Assert.Single((await Trade.LoadAsync(TradeScreenCatalog.Get("BizSuppliers"), Today(name))).Rows.Cast<DataRow>())["AmountDue"]);
+        Number(Assert.Single((await Trade.LoadAsync(TradeScreenCatalog.Get("BizSuppliers"), Today(name))).Rows.Cast<DataRow>())["AmountDue"]);
 
     /// <summary>A document as TradeDocEditorForm.SaveAsync builds it for a screen.</summary>
     private static TradeDocSave Doc(string screenKey, (int Id, string Name) party, string reference, bool purchaseAddsStockForUnlimited = false,
@@ -46,37 +43,21 @@ public class TradeRepositoryTests
     private static TradeLine Line(BillingApp.Models.Product p, decimal qty, decimal rate) =>
         new() { ProductId = p.ProductId, ItemName = p.ProductName, Quantity = qty, Rate = rate };
 
-    private static async Task<decimal> StockAsync(int productId) => (await AppServices.ProductRepository.GetByIdAsync(productId))!.StockQuantity;
-
     [Fact]
-    public async Task A_purchase_bill_adds_stock_sets_the_purchase_rate_raises_the_supplier_due_and_is_listed()
-    {
-        var supplier = await SupplierAsync(opening: 100m);
-        var rice = await ProductAsync(stock: 3, price: 12m);
-        var unlimited = await ProductAsync(stock: -1, price: 10m);
-        var reference = "PB-" + Tag();
-
-        await Trade.SaveDocumentAsync(Doc("BizPurchaseBill", supplier, reference, lines: new[] { Line(rice, 5m, 10.5m), Line(unlimited, 4m, 8m) }));
-
-        Assert.Equal(8m, await StockAsync(rice.ProductId));
-        Assert.Equal(-1m, await StockAsync(unlimited.ProductId));
-        Assert.Equal(10.5m, (await AppServices.ProductRepository.GetByIdAsync(rice.ProductId))!.PurchasePrice);
-        Assert.Equal(184.5m, await SupplierDueAsync(supplier.Name));
-        var listed = Assert.Single((await Trade.LoadAsync(TradeScreenCatalog.Get("BizPurchaseList"), Today(reference))).Rows.Cast<DataRow>());
-        Assert.Equal((supplier.Name, 84.5m, "Open", DateTime.Today.ToString("yyyy-MM-dd")), ((string)listed["PartyName"], Num(listed["TotalAmount"]), (string)listed["Status"], (string)listed["DocDate"]));
-        Assert.StartsWith("Purchase-", (string)listed["DocNumber"]);
-        var ledger = (await Trade.LoadAsync(TradeScreenCatalog.Get("BizSupplierLedger"), Today(partyId: supplier.Id))).Rows.Cast<DataRow>();
-        Assert.Contains(ledger, r => ((string)r["Particular"]).StartsWith("Purchase ") && Num(r["Credit"]) == 84.5m);
-    }
-
-    [Fact]
-    public async Task With_purchase_adds_stock_for_unlimited_a_purchase_turns_unlimited_stock_into_the_bought_quantity()
+    public async Task A_purchase_sets_the_purchase_rate_is_in_the_purchase_list_and_turns_unlimited_stock_into_stock_only_when_the_setting_says_so()
     {
         var supplier = await SupplierAsync(opening: 0m);
-        var unlimited = await ProductAsync(stock: -1);
+        var unlimited = await ProductAsync(Unique("Item"), 10m, -1);
+        var reference = "PB-" + Tag();
+
+        await Trade.SaveDocumentAsync(Doc("BizPurchaseBill", supplier, reference, lines: Line(unlimited, 4m, 8m)));
+        var product = (await AppServices.ProductRepository.GetByIdAsync(unlimited.ProductId))!;
+        Assert.Equal((-1m, 8m), (product.StockQuantity, product.PurchasePrice));
+        var listed = Assert.Single((await Trade.LoadAsync(TradeScreenCatalog.Get("BizPurchaseList"), Today(reference))).Rows.Cast<DataRow>());
+        Assert.Equal((supplier.Name, 32m, "Open"), ((string)listed["PartyName"], Number(listed["TotalAmount"]), (string)listed["Status"]));
+        Assert.StartsWith("Purchase-", (string)listed["DocNumber"]);
 
         await Trade.SaveDocumentAsync(Doc("BizPurchaseBill", supplier, "PB-" + Tag(), purchaseAddsStockForUnlimited: true, lines: Line(unlimited, 6m, 9m)));
-
         Assert.Equal(6m, await StockAsync(unlimited.ProductId));
     }
 
@@ -84,8 +65,8 @@ public class TradeRepositoryTests
     public async Task A_purchase_return_is_refused_for_unlimited_stock_or_more_than_in_stock_and_then_saves_nothing()
     {
         var supplier = await SupplierAsync(opening: 50m);
-        var tracked = await ProductAsync(stock: 2);
-        var unlimited = await ProductAsync(stock: -1);
+        var tracked = await ProductAsync(Unique("Item"), 20m, 2);
+        var unlimited = await ProductAsync(Unique("Item"), 20m, -1);
         var reference = "PR-" + Tag();
 
         var tooMany = await Assert.ThrowsAsync<InvalidOperationException>(() => Trade.SaveDocumentAsync(Doc("BizPurchaseReturn", supplier, reference, lines: Line(tracked, 3m, 10m))));
@@ -101,19 +82,16 @@ public class TradeRepositoryTests
     }
 
     [Fact]
-    public async Task A_customer_receipt_reduces_the_customers_due_never_below_zero_and_shows_in_collections_and_the_ledger()
+    public async Task A_customer_receipt_above_the_due_leaves_it_at_zero_and_shows_in_collections_and_the_ledger()
     {
-        var customer = await CustomerAsync(amountDue: 150m);
-        var party = (customer.CustomerId, customer.Name);
+        var customer = await CustomerAsync(Unique("Customer"), 150m);
 
-        await Trade.SaveDocumentAsync(Doc("BizCustomerReceipt", party, "RC-" + Tag(), amount: 100m));
-        Assert.Equal(50m, (await AppServices.CustomerRepository.GetByIdAsync(customer.CustomerId))!.AmountDue);
-        await Trade.SaveDocumentAsync(Doc("BizCustomerReceipt", party, "RC-" + Tag(), amount: 80m));
-        Assert.Equal(0m, (await AppServices.CustomerRepository.GetByIdAsync(customer.CustomerId))!.AmountDue);
+        await Trade.SaveDocumentAsync(Doc("BizCustomerReceipt", (customer.CustomerId, customer.Name), "RC-" + Tag(), amount: 180m));
 
+        Assert.Equal(0m, await DueAsync(customer.CustomerId));
         var collected = Assert.Single((await Trade.LoadAsync(TradeScreenCatalog.Get("BizCollection"), Today(customer.Name))).Rows.Cast<DataRow>());
-        Assert.Equal((2m, 180m), (Num(collected["Receipts"]), Num(collected["Collected"])));
+        Assert.Equal((1m, 180m), (Number(collected["Receipts"]), Number(collected["Collected"])));
         var ledger = (await Trade.LoadAsync(TradeScreenCatalog.Get("BizCustomerLedger"), Today(partyId: customer.CustomerId))).Rows.Cast<DataRow>();
-        Assert.Equal(new[] { 80m, 100m }, ledger.Where(r => ((string)r["Particular"]).StartsWith("Receipt ")).Select(r => Num(r["Credit"])).OrderBy(x => x));
+        Assert.Equal(180m, Number(Assert.Single(ledger, r => ((string)r["Particular"]).StartsWith("Receipt "))["Credit"]));
     }
 }

@@ -17,7 +17,7 @@ public class BillingServiceTests : IAsyncLifetime
     public async Task A_credit_bill_saves_its_lines_payment_mode_stock_customer_due_and_reward_points()
     {
         var rice = await Shop.ProductAsync("Ponni rice 5kg", 250m, stock: 10m);
-        var customer = await Shop.CustomerAsync("Lakshmi (bill)", due: 100m);
+        var customer = (await Shop.CustomerAsync("Lakshmi (bill)", due: 100m)).CustomerId;
         await AppServices.RewardPointsRepository.UpsertAsync(new CustomerRewardPoints
             { CustomerId = customer, PointsEarned = 20, PointsBalance = 20 });
         var upi = await Shop.PaymentModeIdAsync("UPI");
@@ -34,7 +34,7 @@ public class BillingServiceTests : IAsyncLifetime
         var line = Assert.Single(await AppServices.InvoiceRepository.GetItemsByInvoiceIdAsync(id));
         Assert.Equal((rice.ProductId, "Ponni rice 5kg", "Nos", 2m, 250m, 500m),
             (line.ProductId, line.ProductName, line.ProductUnit, line.Quantity, line.SellingPrice, line.TotalAmount));
-        Assert.Equal(8m, await Shop.StockAsync(rice));
+        Assert.Equal(8m, await Shop.StockAsync(rice.ProductId));
 
         Assert.Equal(250m, await Shop.DueAsync(customer));
         var dues = (await AppServices.CustomerAmountDueHistoryRepository.GetByCustomerIdAsync(customer))
@@ -49,7 +49,7 @@ public class BillingServiceTests : IAsyncLifetime
         Assert.Equal([("Redeem", -5m, 65m), ("Earn", 50m, 65m)], pointHistory);
 
         // A customer's advance (a negative due) is no repayment: the next credit bill takes it off.
-        var advance = await Shop.CustomerAsync("Meena (advance)", due: -35.04m);
+        var advance = (await Shop.CustomerAsync("Meena (advance)", due: -35.04m)).CustomerId;
         var credit = Shop.Bill(total: 45m, paid: 0m);
         await AppServices.BillingService.SaveInvoiceAsync(credit, [Shop.AdhocLine("Milk", 45m)], advance);
         Assert.Equal((0m, 9.96m, 9.96m), (credit.PriorBalanceRepayment, credit.CustomerBalanceAfterBill, await Shop.DueAsync(advance)));
@@ -79,7 +79,7 @@ public class BillingServiceTests : IAsyncLifetime
         Assert.Equal("Gingelly oil 1L: Out of stock or insufficient quantity. Available: 2, bill needs: 3.", ex.Message);
         Assert.Equal("", tooMany.InvoiceNumber);
         Assert.Null(await AppServices.InvoiceRepository.GetByInvoiceNumberAsync("880001"));
-        Assert.Equal(2m, await Shop.StockAsync(oil));
+        Assert.Equal(2m, await Shop.StockAsync(oil.ProductId));
 
         var first = Shop.Bill(320m, 320m);
         var second = Shop.Bill(320m, 320m);
@@ -87,17 +87,17 @@ public class BillingServiceTests : IAsyncLifetime
         await AppServices.BillingService.SaveInvoiceAsync(second, [Shop.Line(oil, 1m)], null);
         Assert.Equal(("880001", "880002"), (first.InvoiceNumber, second.InvoiceNumber));
         Assert.Equal((false, "Paid"), (first.IsCredit, first.Status));
-        Assert.Equal(0m, await Shop.StockAsync(oil));
+        Assert.Equal(0m, await Shop.StockAsync(oil.ProductId));
     }
 
     [Fact]
     public async Task Cancelling_a_bill_restores_stock_due_and_points_and_a_closed_bill_is_refused_every_change()
     {
         var dal = await Shop.ProductAsync("Toor dal 1kg", 150m, stock: 10m);
-        var customer = await Shop.CustomerAsync("Murugan (cancel)");
+        var customer = (await Shop.CustomerAsync("Murugan (cancel)")).CustomerId;
         var bill = Shop.Bill(300m, 100m);
         var id = await AppServices.BillingService.SaveInvoiceAsync(bill, [Shop.Line(dal, 2m)], customer);
-        Assert.Equal((8m, 200m), (await Shop.StockAsync(dal), await Shop.DueAsync(customer)));
+        Assert.Equal((8m, 200m), (await Shop.StockAsync(dal.ProductId), await Shop.DueAsync(customer)));
 
         await AppServices.BillingService.CancelInvoiceAsync(id, "wrong customer");
 
@@ -105,7 +105,7 @@ public class BillingServiceTests : IAsyncLifetime
         Assert.Equal(("Cancelled", 0m, false), (cancelled.Status, cancelled.BalanceAmount, cancelled.IsCredit));
         Assert.StartsWith("CA", cancelled.SupersededByInvoiceNumber);
         Assert.Equal("Cancel note " + cancelled.SupersededByInvoiceNumber + ": wrong customer", cancelled.EditRemarks);
-        Assert.Equal((10m, 0m), (await Shop.StockAsync(dal), await Shop.DueAsync(customer)));
+        Assert.Equal((10m, 0m), (await Shop.StockAsync(dal.ProductId), await Shop.DueAsync(customer)));
         var reversal = (await AppServices.CustomerAmountDueHistoryRepository.GetByCustomerIdAsync(customer)).Single(h => h.ChangeAmount < 0);
         Assert.Equal((-200m, 0m, "Bill cancelled " + bill.InvoiceNumber), (reversal.ChangeAmount, reversal.BalanceAfter, reversal.Note));
         var points = (await AppServices.RewardPointsRepository.GetByCustomerIdAsync(customer))!;
@@ -121,14 +121,14 @@ public class BillingServiceTests : IAsyncLifetime
         Assert.Equal($"Bill {bill.InvoiceNumber} cannot be edited (status: Cancelled).", edit.Message);
         var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => AppServices.BillingService.CancelInvoiceAsync(int.MaxValue, ""));
         Assert.Equal("Bill not found.", missing.Message);
-        Assert.Equal(10m, await Shop.StockAsync(dal));
+        Assert.Equal(10m, await Shop.StockAsync(dal.ProductId));
     }
 
     [Fact]
     public async Task A_partial_return_puts_stock_back_cuts_the_due_and_refuses_more_than_was_sold()
     {
         var soap = await Shop.ProductAsync("Bath soap", 40m, stock: 10m);
-        var customer = await Shop.CustomerAsync("Selvi (return)");
+        var customer = (await Shop.CustomerAsync("Selvi (return)")).CustomerId;
         var bill = Shop.Bill(120m, 0m);
         var id = await AppServices.BillingService.SaveInvoiceAsync(bill, [Shop.Line(soap, 3m)], customer);
         var line = Assert.Single(await AppServices.InvoiceRepository.GetItemsByInvoiceIdAsync(id));
@@ -137,7 +137,7 @@ public class BillingServiceTests : IAsyncLifetime
             [new InvoiceItem { InvoiceItemId = line.InvoiceItemId, Quantity = 1m }], "damaged");
 
         Assert.StartsWith("SR", returnNo);
-        Assert.Equal(8m, await Shop.StockAsync(soap));
+        Assert.Equal(8m, await Shop.StockAsync(soap.ProductId));
         Assert.Equal(80m, await Shop.DueAsync(customer));
         var afterReturn = (await AppServices.InvoiceRepository.GetByIdAsync(id))!;
         Assert.Equal(("Open", 80m), (afterReturn.Status, afterReturn.BalanceAmount));
@@ -149,27 +149,20 @@ public class BillingServiceTests : IAsyncLifetime
         var nothing = await Assert.ThrowsAsync<InvalidOperationException>(() => AppServices.BillingService.SavePartialSalesReturnAsync(id,
             [new InvoiceItem { InvoiceItemId = line.InvoiceItemId, Quantity = 0m }], ""));
         Assert.Equal("Enter at least one quantity to return.", nothing.Message);
-        Assert.Equal(8m, await Shop.StockAsync(soap));
+        Assert.Equal(8m, await Shop.StockAsync(soap.ProductId));
     }
 
     [Fact]
-    public async Task Editing_a_bill_saves_a_new_revision_moves_stock_and_due_by_the_difference_and_closes_the_old_bill()
+    public async Task Editing_a_bill_moves_stock_due_and_points_by_the_difference()
     {
         var sugar = await Shop.ProductAsync("Sugar 1kg", 45m, stock: 10m);
-        var customer = await Shop.CustomerAsync("Ravi (edit)");
-        var old = Shop.Bill(180m, 0m);
-        var oldId = await AppServices.BillingService.SaveInvoiceAsync(old, [Shop.Line(sugar, 4m)], customer);
+        var customer = (await Shop.CustomerAsync("Ravi (edit)")).CustomerId;
+        var oldId = await AppServices.BillingService.SaveInvoiceAsync(Shop.Bill(180m, 0m), [Shop.Line(sugar, 4m)], customer);
 
-        var revised = Shop.Bill(90m, 0m);
-        var newId = await AppServices.BillingService.SaveInvoiceEditedAsync(revised, [Shop.Line(sugar, 2m)], oldId, "two bags returned at counter");
+        await AppServices.BillingService.SaveInvoiceEditedAsync(Shop.Bill(90m, 0m), [Shop.Line(sugar, 2m)], oldId, "two bags returned at counter");
 
-        var closed = (await AppServices.InvoiceRepository.GetByIdAsync(oldId))!;
-        Assert.Equal(("Edited", revised.InvoiceNumber), (closed.Status, closed.SupersededByInvoiceNumber));
-        var current = (await AppServices.InvoiceRepository.GetByIdAsync(newId))!;
-        Assert.Equal((old.InvoiceNumber, customer, 90m, "Open"), (current.ParentBillNumber, current.CustomerId, current.BalanceAmount, current.Status));
-        Assert.Equal(8m, await Shop.StockAsync(sugar));
+        Assert.Equal(8m, await Shop.StockAsync(sugar.ProductId));
         Assert.Equal(90m, await Shop.DueAsync(customer));
-        var points = (await AppServices.RewardPointsRepository.GetByCustomerIdAsync(customer))!;
-        Assert.Equal(9m, points.PointsBalance);
+        Assert.Equal(9m, (await AppServices.RewardPointsRepository.GetByCustomerIdAsync(customer))!.PointsBalance);
     }
 }

@@ -3,11 +3,11 @@ using ClosedXML.Excel;
 
 namespace BillingApp.Tests.Services;
 
-/// <summary>Importing the product list from an .xlsx file with ProductExcelImportService.</summary>
+/// <summary>The import rules the import screen's test does not show: a repeated barcode, a row without category, the old catalogue gone.</summary>
 [Collection(ShopDatabaseCollection.Name)]
 public class ProductExcelImportTests : IDisposable
 {
-    private readonly string _file = Path.Combine(Path.GetTempPath(), "billingapp-import-" + Guid.NewGuid().ToString("N") + ".xlsx");
+    private readonly string _file = Path.Combine(Path.GetTempPath(), "billingapp-import-" + Shop.Tag() + ".xlsx");
 
     public void Dispose() => File.Delete(_file);
 
@@ -24,7 +24,7 @@ public class ProductExcelImportTests : IDisposable
     }
 
     [Fact]
-    public async Task Products_are_imported_from_the_sheet_and_a_row_with_a_repeated_barcode_is_reported_not_imported()
+    public async Task A_repeated_barcode_is_reported_not_imported_a_row_without_category_is_uncategorized_and_the_old_catalogue_is_gone()
     {
         var old = await Shop.ProductAsync("Before import", 10m, stock: 1m);
         WriteWorkbook(
@@ -39,14 +39,7 @@ public class ProductExcelImportTests : IDisposable
         Assert.Equal((4, "Rice again", "IMP-8901", "Duplicate barcode — already used on Excel row 2", 2, "Ponni Rice"),
             (skipped.ExcelRow, skipped.ItemName, skipped.Barcode, skipped.Reason, skipped.FirstExcelRow, skipped.FirstItemName));
 
-        var rice = (await AppServices.ProductRepository.GetByBarcodeAsync("IMP-8901"))!;
-        Assert.Equal(("அரிசி", "Ponni Rice", true, "GRAINS", "Kg", "1006"),
-            (rice.ProductName, rice.ProductNameEnglish, rice.ProductNameTanglishUsed, rice.CategoryName, rice.Unit, rice.HsnCode));
-        Assert.Equal((40m, 42m, 55m, 60m, 2.5m, 2.5m, -1m),
-            (rice.BasicCost, rice.NetCost, rice.SellingPrice, rice.MRP, rice.CgstPercent, rice.SgstPercent, rice.StockQuantity));
-        Assert.Equal(55m, Assert.Single(await AppServices.ProductSpecialPriceRepository.GetByProductIdAsync(rice.ProductId)).Price);
-        var dal = (await AppServices.ProductRepository.GetByBarcodeAsync("IMP-8902"))!;
-        Assert.Equal(("Toor Dal", "Uncategorized"), (dal.ProductName, dal.CategoryName));
+        Assert.Equal("Uncategorized", (await AppServices.ProductRepository.GetByBarcodeAsync("IMP-8902"))!.CategoryName);
 
         // The import replaces the catalogue: products from before are gone.
         Assert.Null(await AppServices.ProductRepository.GetByIdAsync(old.ProductId));

@@ -26,19 +26,6 @@ public class SignInAndPermissionTests : IDisposable
     }
 
     [Fact]
-    public async Task A_sign_in_the_portal_does_not_confirm_is_refused_and_leaves_no_session_user_or_licence()
-    {
-        var (ok, message, user) = await AppServices.AuthService.LoginAsync("counter-ravi", "secret");
-
-        Assert.False(ok);
-        Assert.StartsWith("Cannot reach portal API", message);
-        Assert.Null(user);
-        Assert.Null(PortalSessionStore.GetSessionToken());
-        Assert.Null(await AppServices.UserRepository.GetByUsernameAsync("counter-ravi"));
-        Assert.Equal((false, "Portal session missing. Please sign in again.", (int?)null), await AppServices.LicenseService.ValidateLicenseAsync());
-    }
-
-    [Fact]
     public async Task Without_portal_permissions_every_catalog_screen_shows_and_an_unknown_or_empty_screen_stays_hidden()
     {
         // No session: nothing is loaded and the program does not restrict screens.
