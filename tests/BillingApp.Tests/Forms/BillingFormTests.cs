@@ -84,15 +84,14 @@ public class BillingFormTests
             // The customer owes 100 from before: the prior balance dialog takes 40 of it on this bill.
             var customers = Find<ComboBox>(form, "cmbCustomer");
             await Ui.Until(() => customers.Items.OfType<Customer>().Any(c => c.CustomerId == customer.CustomerId));
-            var repaid = false;
             Ui.OnOpen<CustomerPriorBalanceForm>(pay =>
             {
                 pay.Controls.OfType<NumericUpDown>().Single().Value = 40m;
                 pay.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
-                repaid = true;
             });
             SelectCustomer(form, customer);
-            await Ui.Until(() => repaid);
+            // The bill takes the repayment once the dialog has returned.
+            await Ui.Until(() => Find<TabControl>(form, "tabsBilling").SelectedTab?.Tag is BillingTabState { PriorBalanceRepayment: 40m });
             var modes = Find<ComboBox>(form, "cmbPaymentMode");
             modes.SelectedItem = modes.Items.OfType<PaymentMode>().First(m => m.Name == "UPI");
 
