@@ -11,9 +11,7 @@ if ! mariadb -h127.0.0.1 -P"$port" -uroot -e "USE shop" 2>/dev/null; then
     mariadb -h127.0.0.1 -P"$port" -uroot --init-command="SET SESSION sql_mode='PIPES_AS_CONCAT,NO_ENGINE_SUBSTITUTION'" shop < "src/Database/MariaDb/Scripts/$script.sql"
   done
 fi
-if [ -z "${DISPLAY:-}" ]; then
-  export DISPLAY=:98
-  pgrep -f "Xvfb $DISPLAY" >/dev/null || { nohup Xvfb "$DISPLAY" -screen 0 1366x768x24 >/dev/null 2>&1 & sleep 1; }
-fi
+xvfb=()
+[ -n "${DISPLAY:-}" ] || xvfb=(xvfb-run -a -s "-screen 0 1366x768x24")
 dotnet build BillingApp.csproj -v:q -nologo
-exec mono bin/Debug/net48/BillingApp.exe "$@"
+exec "${xvfb[@]}" mono bin/Debug/net48/BillingApp.exe "$@"

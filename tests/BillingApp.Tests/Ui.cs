@@ -45,23 +45,33 @@ public static class Ui
     private static readonly Lazy<Form> Host = new(() =>
     {
         Form? host = null;
+        Exception? failed = null;
         var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            host = new Form { ShowInTaskbar = false, Size = new Size(1, 1) };
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (_, _) => HandleOpenForms(host);
-            host.Load += (_, _) =>
+            try
             {
-                SynchronizationContext.SetSynchronizationContext(new HostContext(host));
-                timer.Start();
+                host = new Form { ShowInTaskbar = false, Size = new Size(1, 1) };
+                var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                timer.Tick += (_, _) => HandleOpenForms(host);
+                host.Load += (_, _) =>
+                {
+                    SynchronizationContext.SetSynchronizationContext(new HostContext(host));
+                    timer.Start();
+                    ready.Set();
+                };
+                Application.Run(host);
+            }
+            catch (Exception ex) when (!ready.IsSet)
+            {
+                failed = ex;
                 ready.Set();
-            };
-            Application.Run(host);
+            }
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         ready.Wait();
+        if (failed != null) throw new InvalidOperationException("The screen tests' UI thread did not start: " + failed.GetBaseException().Message, failed);
         return host!;
     });
 

@@ -82,7 +82,7 @@ public sealed class SettingsForm : Form
         Check("PrintUnitOnBillingGrid", "Billing grid: unit column");
         Check("RewardPointsAwardOnPaidOnly", "Reward points only on the paid amount");
         Number("RewardPointsMaxRedeemPercent", "Reward points pay at most (% of bill)", 1, 100, 100);
-        Number("RewardAmountFor100Points", "Bill amount that earns 100 reward points (₹)", 1, 1000000, 1500);
+        Number("RewardAmountFor100Points", "Bill amount that earns 100 reward points (₹)", 100, 1000000, 1500);
 
         Page("GST");
         Check("GSTIncludeInCalculations", "Bills calculate GST");

@@ -39,7 +39,10 @@ public class SystemTests
                     perRow.Value = 2;
                     Find<NumericUpDown>(form, "BillingColWidth_Qty").Value = 90;
                     Find<ComboBox>(form, "BillingGstCalculationMode").SelectedIndex = 1;
-                    Find<NumericUpDown>(form, "RewardAmountFor100Points").Value = 2000;
+                    var earnRule = Find<NumericUpDown>(form, "RewardAmountFor100Points");
+                    earnRule.Text = "1";
+                    Assert.Equal(100, earnRule.Value);
+                    earnRule.Value = 2000;
                     Button(form, "Save settings").PerformClick();
                     await Message("Settings saved.");
                 }
