@@ -586,7 +586,7 @@ namespace BillingApp.Forms
                 // Otherwise good to default to flat amount.
                 if (oldInvoice.TotalAmount > 0.001m && oldInvoice.DiscountAmount > 0.001m)
                 {
-                    var pctBack = state.DiscountPercent;
+                    var pctBack = Math.Round(state.DiscountPercent, 2, MidpointRounding.AwayFromZero);
                     var candidate = Math.Round(oldInvoice.TotalAmount * (pctBack / 100m), 2, MidpointRounding.AwayFromZero);
                     state.DiscountIsPercent = Math.Abs(candidate - oldInvoice.DiscountAmount) < 0.02m;
                 }
