@@ -421,6 +421,7 @@ public sealed class BillDesignEditForm : Form
         }
         catch (InvalidOperationException)
         {
+            _suppress = false;
             LoadColumns(_record.Body["sections"]?["productTable"]?["columns"] as JsonArray);
         }
         await RefreshPreviewAsync();
@@ -443,7 +444,7 @@ public sealed class BillDesignEditForm : Form
         SetNum(_left, print, "marginLeftMm");
         SetNum(_right, print, "marginRightMm");
         SetNum(_radius, print, "borderRadiusPx");
-        _logo.Checked = print?["showCompanyLogo"]?.GetValue<bool>() ?? true;
+        _logo.Checked = JsonBool(print?["showCompanyLogo"], true);
         Pick(_logoPos, print?["logoPosition"]?.ToString(), "left");
         SetNum(_logoW, print, "logoWidthPx");
         _watermark.Text = print?["watermarkText"]?.ToString() ?? "";
@@ -476,20 +477,20 @@ public sealed class BillDesignEditForm : Form
         _typeLabel.Text = (sections?["invoiceTypeLabel"] as JsonObject)?["text"]?.ToString() ?? "ORIGINAL FOR RECIPIENT";
 
         var info = sections?["invoiceInfo"] as JsonObject;
-        _delivery.Checked = info?["showModeOfDelivery"]?.GetValue<bool>() ?? false;
-        _cashier.Checked = info?["showCashier"]?.GetValue<bool>() ?? true;
+        _delivery.Checked = JsonBool(info?["showModeOfDelivery"], false);
+        _cashier.Checked = JsonBool(info?["showCashier"], true);
         _cashierName.SelectedIndex = string.Equals(info?["cashierNameSource"]?.ToString(), "login", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
 
         var ship = sections?["shipToFrom"] as JsonObject;
-        _ship.Checked = ship?["visible"]?.GetValue<bool>() ?? false;
+        _ship.Checked = JsonBool(ship?["visible"], false);
         _shipTo.Text = ship?["shipToLabel"]?.ToString() ?? "Ship to";
         _shipFrom.Text = ship?["shipFromLabel"]?.ToString() ?? "Ship from";
 
         var footer = sections?["footer"] as JsonObject;
-        _qr.Checked = footer?["showUpiQr"]?.GetValue<bool>() ?? true;
-        _bank.Checked = footer?["showBankDetails"]?.GetValue<bool>() ?? true;
-        _sign.Checked = footer?["showSignatureSection"]?.GetValue<bool>() ?? true;
-        _terms.Checked = footer?["showTerms"]?.GetValue<bool>() ?? false;
+        _qr.Checked = JsonBool(footer?["showUpiQr"], true);
+        _bank.Checked = JsonBool(footer?["showBankDetails"], true);
+        _sign.Checked = JsonBool(footer?["showSignatureSection"], true);
+        _terms.Checked = JsonBool(footer?["showTerms"], false);
         _termsText.Text = footer?["termsText"]?.ToString() ?? "";
 
         LoadColumns(sections?["productTable"]?["columns"] as JsonArray);
@@ -502,7 +503,7 @@ public sealed class BillDesignEditForm : Form
                 string id = row.Cells["Id"].Value?.ToString() ?? "";
                 if (taxSummary[id] != null)
                 {
-                    row.Cells["Visible"].Value = taxSummary[id]?.GetValue<bool>() ?? true;
+                    row.Cells["Visible"].Value = JsonBool(taxSummary[id], true);
                 }
             }
         }
@@ -981,7 +982,7 @@ public sealed class BillDesignEditForm : Form
 
     private static void SetNum(NumericUpDown box, JsonObject source, string key)
     {
-        int value = source?[key]?.GetValue<int>() ?? (int)box.Value;
+        int value = JsonInt(source?[key], (int)box.Value);
         box.Value = Math.Clamp(value, (int)box.Minimum, (int)box.Maximum);
     }
 
