@@ -18,6 +18,7 @@ public sealed class BillDesignsForm : Form
     private readonly SplitContainer _split;
     private bool _previewReady;
     private bool _splitApplied;
+    private static bool _localDesignsImported;
 
     public BillDesignsForm()
     {
@@ -142,7 +143,9 @@ public sealed class BillDesignsForm : Form
             return;
         }
 
-        if (list.Items.Count == 0)
+        var importLocal = list.Items.Count == 0 && !_localDesignsImported;
+        _localDesignsImported = true;
+        if (importLocal)
         {
             foreach (var local in BillDesignStore.LoadAll())
             {
