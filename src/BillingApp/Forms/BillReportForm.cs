@@ -105,13 +105,13 @@ public class BillReportForm : Form
             dtFrom.Value.Date, dtTo.Value.Date, customerId, null,
             billNo.Length == 0 ? null : billNo,
             _pageIndex, PageSize, paymentModeId: paymentModeId);
-        _page = items;
         _totalCount = totalCount;
         // The total counts the live bills only: an edited bill's replacement stands in for it.
         (_, _, totalAmount) = await AppServices.InvoiceRepository.GetFilteredPagedAsync(
             dtFrom.Value.Date, dtTo.Value.Date, customerId, null, billNo.Length == 0 ? null : billNo,
             0, 1, hideEditedOriginalBills: true, paymentModeId: paymentModeId);
 
+        _page = items;
         dgBills.Rows.Clear();
         foreach (var inv in items)
         {
@@ -141,8 +141,8 @@ public class BillReportForm : Form
 
     private Invoice? SelectedInvoice()
     {
-        var index = dgBills.CurrentRow?.Index ?? -1;
-        return index >= 0 && index < _page.Count ? _page[index] : null;
+        var id = dgBills.CurrentRow?.Cells["InvoiceId"].Value;
+        return id == null ? null : _page.FirstOrDefault(i => Equals(i.InvoiceId, id));
     }
 
     private async void btnSearch_Click(object? sender, EventArgs e)
