@@ -503,7 +503,9 @@ namespace BillingApp.Forms
                     .Cast<DataGridViewRow>()
                     .FirstOrDefault(r =>
                         !IsBillingSearchRow(r) &&
-                        r.Cells["Barcode"]?.Value?.ToString() == fresh.BarcodeId);
+                        (string.IsNullOrEmpty(fresh.BarcodeId)
+                            ? r.Cells["ProductId"]?.Value is int pid && pid == fresh.ProductId
+                            : r.Cells["Barcode"]?.Value?.ToString() == fresh.BarcodeId));
 
                 if (existingRow != null)
                 {
