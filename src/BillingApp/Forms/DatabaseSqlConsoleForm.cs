@@ -72,6 +72,7 @@ public sealed class DatabaseSqlConsoleForm : Form
         {
             if (e.KeyCode != Keys.F5) return;
             e.Handled = true;
+            if (!_btnRun.Enabled) return;
             await RunAsync();
         };
     }
