@@ -39,7 +39,7 @@ public sealed class ProductPickForm : Form
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "MRP", HeaderText = "MRP", FillWeight = 60 });
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "SellingPrice", HeaderText = "SP", FillWeight = 60 });
         foreach (var p in products)
-            _grid.Rows.Add(p.ProductName, p.ProductNameEnglish, p.BarcodeId, p.MRP.ToString("N2"), p.SellingPrice.ToString("N2"));
+            _grid.Rows[_grid.Rows.Add(p.ProductName, p.ProductNameEnglish, p.BarcodeId, p.MRP.ToString("N2"), p.SellingPrice.ToString("N2"))].Tag = p;
         _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) Choose(); };
 
         var bar = new FlowLayoutPanel
@@ -75,7 +75,7 @@ public sealed class ProductPickForm : Form
         var index = _grid.CurrentRow?.Index ?? -1;
         if (index < 0 || index >= _products.Count)
             return;
-        SelectedProduct = _products[index];
+        SelectedProduct = (Product)_grid.Rows[index].Tag;
         DialogResult = DialogResult.OK;
         Close();
     }
