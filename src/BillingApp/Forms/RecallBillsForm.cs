@@ -71,13 +71,12 @@ public sealed class RecallBillsForm : Form
         _held = await AppServices.HoldBillRepository.GetHeldAsync();
         _grid.Rows.Clear();
         foreach (var h in _held)
-            _grid.Rows.Add(h.HoldCode, h.CustomerName ?? "", h.ItemCount, h.FinalAmount.ToString("N2"), h.CreatedDate.ToString("dd-MM-yyyy HH:mm"));
+            _grid.Rows[_grid.Rows.Add(h.HoldCode, h.CustomerName ?? "", h.ItemCount, h.FinalAmount.ToString("N2"), h.CreatedDate.ToString("dd-MM-yyyy HH:mm"))].Tag = h;
     }
 
     private HoldBill? CurrentHoldBill()
     {
-        var index = _grid.CurrentRow?.Index ?? -1;
-        return index >= 0 && index < _held.Count ? _held[index] : null;
+        return _grid.CurrentRow?.Tag as HoldBill;
     }
 
     private void Recall()
