@@ -20,6 +20,7 @@ public sealed class SettingsForm : Form
     private readonly List<Setting> _settings = new();
     private readonly ComboBox _billDesign;
     private TableLayoutPanel _page = null!;
+    private bool _settingsLoaded;
 
     private sealed record Setting(string Key, Action<string> Load, Func<string> Value)
     {
@@ -187,10 +188,13 @@ public sealed class SettingsForm : Form
             s.Load((await AppServices.AppSettingsRepository.GetValueAsync(s.Key) ?? "").Trim());
             s.Loaded = s.Value();
         }
+        _settingsLoaded = true;
     }
 
     private async Task SaveAsync()
     {
+        if (!_settingsLoaded)
+            return;
         if (!PermissionService.EnsureCanWrite("Settings", this))
             return;
 
