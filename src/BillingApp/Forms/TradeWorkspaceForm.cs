@@ -165,7 +165,7 @@ public sealed class TradeWorkspaceForm : Form
     private static string Str(DataRow row, string column) => row[column] == DBNull.Value ? "" : row[column].ToString() ?? "";
 
     private static decimal Number(object value) =>
-        value == DBNull.Value || string.IsNullOrWhiteSpace(value.ToString()) ? 0m : Convert.ToDecimal(value, CultureInfo.InvariantCulture);
+        value == DBNull.Value || string.IsNullOrWhiteSpace(value.ToString()) ? 0m : Convert.ToDecimal(value, CultureInfo.CurrentCulture);
 
     private static void Fill(ComboBox box, IEnumerable<(int Id, string Name)> items)
     {
@@ -468,7 +468,7 @@ public sealed class TradeWorkspaceForm : Form
             if (_grid.DataSource is not DataTable table) return;
             foreach (var row in table.Rows.Cast<DataRow>().Where(r => r.RowState == DataRowState.Modified).ToList())
             {
-                if (!decimal.TryParse(Str(row, "CreditLimit"), NumberStyles.Number, CultureInfo.InvariantCulture, out var limit) || limit < 0
+                if (!decimal.TryParse(Str(row, "CreditLimit"), NumberStyles.Number, CultureInfo.CurrentCulture, out var limit) || limit < 0
                     || !int.TryParse(Str(row, "CreditDays"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var days) || days < 0)
                 {
                     TradeInput.Reject(this, $"Credit limit and days for \"{Str(row, "Name")}\" must be numbers of zero or more.");

@@ -723,7 +723,7 @@ public sealed class TradeRepository
         var t = await QueryAsync("SELECT ProductId, ProductName, PurchasePrice, StockQuantity FROM Products WHERE IFNULL(is_deleted,0)=0 ORDER BY ProductName LIMIT 800");
         return t.Rows.Cast<DataRow>()
                 .Select(r => (Convert.ToInt32(r[0]), r[1]?.ToString() ?? "",
-                              Convert.ToDecimal(r[2], CultureInfo.InvariantCulture), Convert.ToDecimal(r[3], CultureInfo.InvariantCulture)))
+                              Convert.ToDecimal(r[2], CultureInfo.CurrentCulture), Convert.ToDecimal(r[3], CultureInfo.CurrentCulture)))
                 .ToList();
     }
 
@@ -872,7 +872,7 @@ public sealed class TradeRepository
         {
             var name = r["Name"]?.ToString() ?? "";
             DateTime.TryParse(r["CreatedDate"]?.ToString(), out var d);
-            var amt = Convert.ToDecimal(r["BalanceAmount"], CultureInfo.InvariantCulture);
+            var amt = Convert.ToDecimal(r["BalanceAmount"], CultureInfo.CurrentCulture);
             var age = d == default ? 0 : (today - d.Date).Days;
 
             buckets.TryGetValue(name, out var b);
@@ -964,7 +964,7 @@ public sealed class TradeRepository
         var open = await QueryAsync("SELECT OpeningBalance FROM Suppliers WHERE SupplierId=@Id", ("@Id", supplierId));
         if (open.Rows.Count > 0)
         {
-            var o = Convert.ToDecimal(open.Rows[0]["OpeningBalance"], CultureInfo.InvariantCulture);
+            var o = Convert.ToDecimal(open.Rows[0]["OpeningBalance"], CultureInfo.CurrentCulture);
             if (o != 0) table.Rows.Add(from[..10], "Opening balance", 0, o);
         }
 
@@ -1027,7 +1027,7 @@ public sealed class TradeRepository
         foreach (DataRow r in moves.Rows)
         {
             var type = r["DocType"]?.ToString() ?? "";
-            var qty = Convert.ToDecimal(r["Quantity"], CultureInfo.InvariantCulture);
+            var qty = Convert.ToDecimal(r["Quantity"], CultureInfo.CurrentCulture);
             var isIn = type is "Purchase" or "SalesReturn" or "Batch" || (type == "StockAdjust" && qty > 0);
             var isOut = type == "PurchaseReturn" || (type == "StockAdjust" && qty < 0);
             if (isIn || isOut)
@@ -1040,12 +1040,12 @@ public sealed class TradeRepository
     private static string Num(DataRow? row, string column) =>
         row == null || !row.Table.Columns.Contains(column) || row[column] == DBNull.Value
             ? "0"
-            : Convert.ToDecimal(row[column], CultureInfo.InvariantCulture).ToString("0.00", CultureInfo.InvariantCulture);
+            : Convert.ToDecimal(row[column], CultureInfo.CurrentCulture).ToString("0.00", CultureInfo.InvariantCulture);
 
     internal static decimal Dec(DataTable table, string column) =>
         table.Rows.Count == 0 || !table.Columns.Contains(column) || table.Rows[0][column] == DBNull.Value
             ? 0
-            : Convert.ToDecimal(table.Rows[0][column], CultureInfo.InvariantCulture);
+            : Convert.ToDecimal(table.Rows[0][column], CultureInfo.CurrentCulture);
 
     private static string Now() => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
