@@ -525,6 +525,7 @@ namespace BillingApp.Reports
 
             // 3. CODE128 barcode graphic, fitted to the card width and the barcode height budget.
             var barcodeStr = GetStickerBarcodeData(p);
+            if (!string.IsNullOrEmpty(barcodeStr))
             {
                 int barW = System.Math.Max(32, (int)cr.Width);
                 int barH = System.Math.Max(18, (int)barcodeH);
