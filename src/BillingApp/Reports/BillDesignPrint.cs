@@ -212,6 +212,8 @@ public static class BillDesignPrint
         settings.ShouldPrintHeaderAndFooter = false;
         if (!string.IsNullOrWhiteSpace(printerName))
             settings.PrinterName = printerName;
-        await web.CoreWebView2.PrintAsync(settings);
+        var status = await web.CoreWebView2.PrintAsync(settings);
+        if (status != Microsoft.Web.WebView2.Core.CoreWebView2PrintStatus.Succeeded)
+            throw new InvalidOperationException("Printing did not complete: " + status);
     }
 }
