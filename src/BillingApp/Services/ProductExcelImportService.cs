@@ -141,9 +141,14 @@ public static class ProductExcelImportService
 
         await EnsureCostColumnsAsync(conn, ct);
 
+        var sp1TypeId = await GetOrCreateSp1TypeIdAsync(conn, ct);
+
+        using var tx = conn.BeginTransaction();
+
         // Wipe all catalogue + bill data
         {
             await using var cmd = conn.CreateCommand();
+            cmd.Transaction = tx;
             cmd.CommandTimeout = 600;
             cmd.CommandText =
 @"SET FOREIGN_KEY_CHECKS=0;
@@ -158,15 +163,12 @@ SET FOREIGN_KEY_CHECKS=1;";
             await cmd.ExecuteNonQueryAsync(ct);
         }
 
-        var sp1TypeId = await GetOrCreateSp1TypeIdAsync(conn, ct);
         var categoryIdByName = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
         var result = new ImportResult();
         var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         var syncUtc = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
 
         progress?.Report("Importing products…");
-
-        using var tx = conn.BeginTransaction();
         try
         {
             await using var insP = conn.CreateCommand();
