@@ -410,6 +410,7 @@ internal sealed class ApproveUserDialog : Form
 
         _cmbRole.DataSource = null;
         var (ok, err, roles) = await DorreviaPosApiClient.AdminListRolesAsync(AppConstants.DorreviaApiBaseUrl, _sessionToken, installationId: biz.Id);
+        if (!ReferenceEquals(biz, _cmbBusiness.SelectedItem)) return;
         if (!ok)
         {
             _cmbRole.Items.Clear();

@@ -175,6 +175,7 @@ public sealed class TemplateAccessForm : Form
             return;
 
         var (ok, detail, access) = await DesignTemplateApi.AssignmentAsync(biz.Id);
+        if (!ReferenceEquals(biz, _business.SelectedItem)) return;
         if (!ok)
         {
             MessageBox.Show(this, detail, "Template access", MessageBoxButtons.OK, MessageBoxIcon.Warning);

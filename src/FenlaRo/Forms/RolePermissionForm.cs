@@ -156,6 +156,7 @@ public sealed partial class RolePermissionForm : Form
         if (session == null) return;
 
         var (ok, err, merged) = await DorreviaPosApiClient.AdminListRolesAsync("https://pos.example", session, biz.Id);
+        if (!ReferenceEquals(biz, SelectedBusiness)) return;
         if (!ok)
         {
             MessageBox.Show(err ?? "Failed to load roles.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -198,6 +199,7 @@ public sealed partial class RolePermissionForm : Form
         if (session == null) return;
 
         var (ok, err, perms) = await DorreviaPosApiClient.AdminGetRolePermissionsAsync("https://pos.example", session, role.Id);
+        if (!ReferenceEquals(role, SelectedRole)) return;
         if (!ok)
         {
             MessageBox.Show(err ?? "Failed to load permissions.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
