@@ -29,6 +29,7 @@ public sealed class BillTextBlockDialog : Form
 
     private readonly WebView2 _editor;
     private readonly JsonObject? _existing;
+    private string _html = "";
 
     public JsonObject? Block { get; private set; }
 
@@ -185,7 +186,11 @@ public sealed class BillTextBlockDialog : Form
             _editor.NavigateToString(empty);
             await ready.Task;
         }
-        catch { return; }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, "The text editor could not start: " + ex.Message, Text,
+                MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
 
         if (_existing is null)
         {
@@ -196,22 +201,22 @@ public sealed class BillTextBlockDialog : Form
         }
 
         _title.Text = _existing["title"]?.ToString() ?? "Text section";
-        _showTitle.Checked = _existing["showTitle"]?.GetValue<bool>() ?? true;
-        _visible.Checked = _existing["visible"]?.GetValue<bool>() ?? true;
+        _showTitle.Checked = BillDesignEditForm.JsonBool(_existing["showTitle"], true);
+        _visible.Checked = BillDesignEditForm.JsonBool(_existing["visible"], true);
         SelectPlace(_existing["placement"]?.ToString() ?? "afterTaxSummary");
 
         var fam = _existing["fontFamily"]?.ToString();
         var idx = _font.Items.IndexOf(string.IsNullOrWhiteSpace(fam) ? "(Template default)" : fam);
         if (idx >= 0) _font.SelectedIndex = idx;
 
-        _fontSize.Value = Math.Clamp(_existing["fontSizePx"]?.GetValue<int>() ?? 0, 0, 36);
+        _fontSize.Value = Math.Clamp(BillDesignEditForm.JsonInt(_existing["fontSizePx"], 0), 0, 36);
         _fontColor.Text = _existing["fontColor"]?.ToString() ?? _existing["color"]?.ToString() ?? "#333333";
         var al = _existing["alignment"]?.ToString() ?? _existing["align"]?.ToString() ?? "left";
         var ai = _align.Items.IndexOf(al);
         if (ai >= 0) _align.SelectedIndex = ai;
-        _bold.Checked = _existing["bold"]?.GetValue<bool>() ?? false;
-        _italic.Checked = _existing["italic"]?.GetValue<bool>() ?? false;
-        _underline.Checked = _existing["underline"]?.GetValue<bool>() ?? false;
+        _bold.Checked = BillDesignEditForm.JsonBool(_existing["bold"], false);
+        _italic.Checked = BillDesignEditForm.JsonBool(_existing["italic"], false);
+        _underline.Checked = BillDesignEditForm.JsonBool(_existing["underline"], false);
 
         var html = _existing["html"]?.ToString();
         if (string.IsNullOrWhiteSpace(html))
@@ -245,6 +250,7 @@ public sealed class BillTextBlockDialog : Form
 
     private async System.Threading.Tasks.Task SetHtmlAsync(string html)
     {
+        _html = html;
         if (_editor.CoreWebView2 is null) return;
         var json = JsonSerializer.Serialize(html);
         await _editor.CoreWebView2.ExecuteScriptAsync($"document.getElementById('ed').innerHTML = {json};");
@@ -252,7 +258,7 @@ public sealed class BillTextBlockDialog : Form
 
     private async System.Threading.Tasks.Task<string> ReadHtmlAsync()
     {
-        if (_editor.CoreWebView2 is null) return "";
+        if (_editor.CoreWebView2 is null) return _html;
         var raw = await _editor.CoreWebView2.ExecuteScriptAsync("document.getElementById('ed').innerHTML");
         return JsonSerializer.Deserialize<string>(raw) ?? "";
     }

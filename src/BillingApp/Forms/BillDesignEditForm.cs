@@ -897,7 +897,7 @@ public sealed class BillDesignEditForm : Form
         return JsonBool((sections?[key] as JsonObject)?["visible"], true);
     }
 
-    private static int JsonInt(JsonNode node, int fallback)
+    internal static int JsonInt(JsonNode node, int fallback)
     {
         if (node == null)
         {
@@ -916,7 +916,7 @@ public sealed class BillDesignEditForm : Form
         return int.TryParse(node.ToString(), out var value) ? value : fallback;
     }
 
-    private static bool JsonBool(JsonNode node, bool fallback)
+    internal static bool JsonBool(JsonNode node, bool fallback)
     {
         if (node == null)
         {
