@@ -490,7 +490,12 @@ public sealed class BillingSpEditorOverlay : Panel
 
     private static decimal ParseRate(string? text)
     {
-        if (decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out var v))
+        const NumberStyles noGroups = NumberStyles.Any & ~NumberStyles.AllowThousands;
+        if (decimal.TryParse(text, noGroups, CultureInfo.CurrentCulture, out var v))
+            return v;
+        if (decimal.TryParse(text, noGroups, CultureInfo.InvariantCulture, out v))
+            return v;
+        if (decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out v))
             return v;
         if (decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out v))
             return v;
