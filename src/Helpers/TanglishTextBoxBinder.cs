@@ -175,13 +175,12 @@ public static class TanglishTextBoxBinder
                 e.Handled = true;
                 if (state.Active)
                 {
-                    var raw = state.Prefix + state.Roman;
+                    var raw = state.Roman.ToString();
                     state.Active = false;
                     state.Roman.Clear();
-                    state.Committed.Clear();
                     state.Committed.Add(new Segment { Roman = raw, Tamil = raw });
-                    state.Prefix = raw;
-                    ApplyText(textBox, raw, raw.Length);
+                    state.Prefix = BuildPrefix(state);
+                    ApplyText(textBox, state.Prefix, state.Prefix.Length);
                 }
 
                 HideSuggestions(state);
@@ -189,7 +188,10 @@ public static class TanglishTextBoxBinder
             }
 
             if (e.KeyCode is Keys.Home or Keys.End or Keys.Left or Keys.Right)
+            {
+                if (state.Active) CommitActiveRoman(textBox, toggle, state);
                 ClearActiveState(textBox, state);
+            }
 
             if (e.KeyCode == Keys.Delete && state.Active)
             {
@@ -237,7 +239,7 @@ public static class TanglishTextBoxBinder
             ClearActiveState(textBox, state);
             HideSuggestions(state);
 
-            if (!toggle.Checked)
+            if (!toggle.Checked || BuildPrefix(state) != (textBox.Text ?? ""))
             {
                 state.Committed.Clear();
                 var current = textBox.Text ?? "";

@@ -622,6 +622,7 @@ public sealed class QuickAddProductForm : Form
     {
         _txtBarcode.Clear();
         _txtProductName.Clear();
+        TanglishTextBoxBinder.SeedNames(_txtProductName, "", "");
         _txtItemCode.Clear();
         _numMrp.Value = 0;
         _numSelling.Value = 0;
