@@ -55,11 +55,8 @@ namespace BillingApp.Forms
                         e.Handled = true;
                         ijy!.FocusBillingGridAfterBillOnlyResponse();
                     };
-                    tb.PreviewKeyDown += (_, pe) =>
-                    {
-                        if (pe.KeyCode == Keys.Tab || pe.KeyCode == Keys.Return)
-                            pe.IsInputKey = true;
-                    };
+                    tb.PreviewKeyDown -= ikb ??= OnQtyEditorPreviewKeyDown;
+                    tb.PreviewKeyDown += ikb;
                     qtyEditHook.KeyDown += qtyEditKeyDown;
                     return;
                 }
@@ -75,11 +72,8 @@ namespace BillingApp.Forms
                         e.Handled = true;
                         ijy!.FocusBillingGridAfterBillOnlyResponse();
                     };
-                    tb.PreviewKeyDown += (_, pe) =>
-                    {
-                        if (pe.KeyCode == Keys.Tab || pe.KeyCode == Keys.Return)
-                            pe.IsInputKey = true;
-                    };
+                    tb.PreviewKeyDown -= ikb ??= OnQtyEditorPreviewKeyDown;
+                    tb.PreviewKeyDown += ikb;
                     qtyEditHook.KeyDown += qtyEditKeyDown;
                     return;
                 }
@@ -95,7 +89,8 @@ namespace BillingApp.Forms
                     e.Handled = true;
                     ijy!.BeginInvoke(new Action(ijy.FocusBillingGridAfterBillOnlyResponse));
                 };
-                tb.PreviewKeyDown += ikb ??= OnQtyEditorPreviewKeyDown;
+                tb.PreviewKeyDown -= ikb ??= OnQtyEditorPreviewKeyDown;
+                tb.PreviewKeyDown += ikb;
                 qtyEditHook.KeyDown += qtyEditKeyDown;
             }
             internal async void OnGridCellEndEdit(object? a, DataGridViewCellEventArgs e)
@@ -206,6 +201,8 @@ namespace BillingApp.Forms
             /// </summary>
             internal void OnEditorMouseWheel(object? sender, MouseEventArgs e)
             {
+                if (e is HandledMouseEventArgs hme)
+                    hme.Handled = true;
                 if (dg!.Rows.Count == 0) return;
                 int firstRow = dg.FirstDisplayedScrollingRowIndex;
                 if (firstRow < 0) return;
