@@ -90,7 +90,7 @@ public class HsnForm : Form
         if (colName == ColEdit)
         {
             HsnCode? current = null;
-            if (e.RowIndex > 0)
+            if (GetIdFromGridRow(dgHsn.Rows[e.RowIndex]) > 0)
             {
                 int id = GetIdFromGridRow(dgHsn.Rows[e.RowIndex]);
                 current = _all.FirstOrDefault(x => x.HsnId == id);
@@ -125,7 +125,7 @@ public class HsnForm : Form
             _all = await AppServices.HsnCodeRepository.GetAllOrderedAsync();
             ApplyFilterAndBind();
         }
-        else if (colName == ColDelete && e.RowIndex > 0)
+        else if (colName == ColDelete)
         {
             int id = GetIdFromGridRow(dgHsn.Rows[e.RowIndex]);
             if (id == 0) return;

@@ -88,7 +88,7 @@ public class PaymentModeForm : Form
             return;
         if (colName == ColEdit)
         {
-            if (e.RowIndex == 0)
+            if (GetIdFromGridRow(dgModes.Rows[e.RowIndex]) == 0)
             {
                 using var dlg = new AddPaymentModeForm("Add payment mode", "", 0m, _all.Count + 1, true);
                 if (dlg.ShowDialog(this) == DialogResult.OK)
@@ -127,7 +127,7 @@ public class PaymentModeForm : Form
                 }
             }
         }
-        else if (colName == ColDelete && e.RowIndex > 0)
+        else if (colName == ColDelete)
         {
             var id = GetIdFromGridRow(dgModes.Rows[e.RowIndex]);
             if (id == 0) return;

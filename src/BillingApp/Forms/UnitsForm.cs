@@ -87,7 +87,7 @@ public class UnitsForm : Form
             return;
         if (colName == ColEdit)
         {
-            if (e.RowIndex == 0)
+            if (GetIdFromGridRow(dgUnits.Rows[e.RowIndex]) == 0)
             {
                 using var dlg = new AddMeasureUnitForm("Add unit", "", "", _all.Count + 1, true);
                 if (dlg.ShowDialog(this) == DialogResult.OK)
@@ -126,7 +126,7 @@ public class UnitsForm : Form
                 }
             }
         }
-        else if (colName == ColDelete && e.RowIndex > 0)
+        else if (colName == ColDelete)
         {
             int id = GetIdFromGridRow(dgUnits.Rows[e.RowIndex]);
             if (id == 0) return;

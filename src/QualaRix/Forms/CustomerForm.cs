@@ -54,6 +54,11 @@ namespace BillingApp.Forms
 
         private async Task LoadGrid()
         {
+            if (!string.IsNullOrWhiteSpace(txtSearch.Text))
+            {
+                await ReloadCustomersDisplayAsync();
+                return;
+            }
             _list = await AppServices.CustomerRepository.GetAllAsync();
             BindCurrentPage();
         }
@@ -69,7 +74,7 @@ namespace BillingApp.Forms
                 return;
             if (colName == ColEdit)
             {
-                if (e.RowIndex == 0)
+                if (GetIdFromRow(e.RowIndex) == 0)
                 {
                     using var f = new CustomerEditForm(null);
                     if (f.ShowDialog() == DialogResult.OK)
@@ -84,7 +89,7 @@ namespace BillingApp.Forms
                 if (form.ShowDialog() == DialogResult.OK)
                     await LoadGrid();
             }
-            else if (colName == ColDelete && e.RowIndex > 0)
+            else if (colName == ColDelete)
             {
                 int id = GetIdFromRow(e.RowIndex);
                 if (id == 0) return;
@@ -261,7 +266,7 @@ namespace BillingApp.Forms
                 OpenEditSelectedAsync();
                 return true;
             }
-            if (keyData == Keys.Delete)
+            if (keyData == Keys.Delete && !txtSearch.Focused)
             {
                 DeleteSelectedAsync();
                 return true;
@@ -282,7 +287,7 @@ namespace BillingApp.Forms
         {
             if (dgCustomers.CurrentRow is null) return;
             int row = dgCustomers.CurrentRow.Index;
-            if (row == 0) { await OpenAddCustomerAsync(); return; }
+            if (GetIdFromRow(row) == 0) { await OpenAddCustomerAsync(); return; }
             int id = GetIdFromRow(row);
             if (id == 0) return;
             var customer = _list.FirstOrDefault(c => c.CustomerId == id);
@@ -298,7 +303,7 @@ namespace BillingApp.Forms
         {
             if (dgCustomers.CurrentRow is null) return;
             int row = dgCustomers.CurrentRow.Index;
-            if (row <= 0) return;
+            if (row < 0) return;
             int id = GetIdFromRow(row);
             if (id == 0) return;
             if (!PermissionService.EnsureCanWrite("Customers", this))

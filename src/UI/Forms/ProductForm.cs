@@ -593,7 +593,7 @@ public class ProductForm : Form
         if (colName == ColEdit)
         {
             // Add New Product row → open the add-product dialog
-            if (e.RowIndex == 0)
+            if (GetIdFromRow(e.RowIndex) == 0)
             {
                 await OpenAddProductAsync();
                 return;
@@ -606,7 +606,7 @@ public class ProductForm : Form
             if (f.ShowDialog(this) == DialogResult.OK)
                 await LoadGrid();
         }
-        else if (colName == ColDelete && e.RowIndex > 0)
+        else if (colName == ColDelete)
         {
             var id = GetIdFromRow(e.RowIndex);
             if (id == 0) return;
@@ -615,7 +615,7 @@ public class ProductForm : Form
             await AppServices.ProductRepository.DeleteAsync(id);
             await LoadGrid();
         }
-        else if (colName == ColBarcodePreview && e.RowIndex > 0)
+        else if (colName == ColBarcodePreview)
         {
             var id = GetIdFromRow(e.RowIndex);
             if (id == 0) return;
@@ -1375,8 +1375,8 @@ public class ProductForm : Form
 
         if (dgProducts.CurrentRow == null) return;
         var rowIndex = dgProducts.CurrentRow.Index;
-        // Row 0 is the "Add New Product" row → open Add Product instead.
-        if (rowIndex == 0)
+        // The "Add New Product" row → open Add Product instead.
+        if (GetIdFromRow(rowIndex) == 0)
         {
             await OpenAddProductAsync();
             return;
@@ -1397,9 +1397,8 @@ public class ProductForm : Form
 
         if (dgProducts.CurrentRow == null) return;
         var rowIndex = dgProducts.CurrentRow.Index;
-        if (rowIndex <= 0) return; // skip Add-product row
         var id = GetIdFromRow(rowIndex);
-        if (id == 0) return;
+        if (id == 0) return; // skip Add-product row
         if (MessageBox.Show("Delete this product?", "Confirm", MessageBoxButtons.YesNo) != DialogResult.Yes)
             return;
         await AppServices.ProductRepository.DeleteAsync(id);

@@ -192,7 +192,7 @@ namespace BillingApp.Forms
                 return;
             if (colName == ColEdit)
             {
-                if (e.RowIndex == 0)
+                if (GetIdFromRow(e.RowIndex) == 0)
                 {
                     using var edit = new AddCategoryForm("Add Category", txtNewCategory.Text?.Trim() ?? "");
                     if (edit.ShowDialog(this) != DialogResult.OK) return;
@@ -216,7 +216,7 @@ namespace BillingApp.Forms
                     ApplyFilterAndBind();
                 }
             }
-            else if (colName == ColDelete && e.RowIndex > 0)
+            else if (colName == ColDelete)
             {
                 int id = GetIdFromRow(e.RowIndex);
                 if (id == 0) return;
@@ -249,7 +249,8 @@ namespace BillingApp.Forms
             }
             if (keyData == (Keys.Control | Keys.N))
             {
-                dgCategories_CellClick(dgCategories, new DataGridViewCellEventArgs(dgCategories.Columns[ColEdit]!.Index, 0));
+                dgCategories_CellClick(dgCategories, new DataGridViewCellEventArgs(dgCategories.Columns[ColEdit]!.Index,
+                    dgCategories.Rows.Cast<DataGridViewRow>().First(r => GetIdFromRow(r.Index) == 0).Index));
                 return true;
             }
             if (keyData == (Keys.Control | Keys.E) || keyData == Keys.F2 || keyData == Keys.Enter)
@@ -260,7 +261,7 @@ namespace BillingApp.Forms
             }
             if (keyData == Keys.Delete)
             {
-                if (dgCategories.CurrentRow != null && dgCategories.CurrentRow.Index > 0)
+                if (dgCategories.CurrentRow != null)
                     dgCategories_CellClick(dgCategories, new DataGridViewCellEventArgs(dgCategories.Columns[ColDelete]!.Index, dgCategories.CurrentRow.Index));
                 return true;
             }
