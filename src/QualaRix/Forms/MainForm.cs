@@ -220,7 +220,7 @@ public class MainForm : Form
         btnToggleSidebar.Click += (_, _) => ToggleSidebar();
         btnQuickNewBill.Click += (_, _) => OpenBillingScreen();
 
-        SettingsForm.NavigationSettingsSaved += async (_, _) => await ApplyNavigationSettingsAsync();
+        SettingsForm.NavigationSettingsSaved += OnNavigationSettingsSaved;
 
         BackupService.InProgressChanged += OnBackupInProgressChanged;
 
@@ -232,6 +232,7 @@ public class MainForm : Form
             _autoBackupScheduler?.Dispose();
             _autoBackupScheduler = null;
             BackupService.InProgressChanged -= OnBackupInProgressChanged;
+            SettingsForm.NavigationSettingsSaved -= OnNavigationSettingsSaved;
         };
 
         var tip = new ToolTip { ShowAlways = true };
@@ -274,6 +275,11 @@ public class MainForm : Form
             flowNav.PerformLayout();
             pnlSidebar.PerformLayout();
         };
+    }
+
+    private async void OnNavigationSettingsSaved(object? sender, EventArgs e)
+    {
+        await ApplyNavigationSettingsAsync();
     }
 
     private void OnBackupInProgressChanged(object? sender, bool busy)
