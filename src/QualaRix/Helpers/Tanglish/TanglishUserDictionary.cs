@@ -14,10 +14,11 @@ namespace BillingApp.Helpers.Tanglish
         private static readonly object Gate = new();
         private static Dictionary<string, string>? _user;
         private static Dictionary<string, string>? _builtIn;
+        private static bool _loadFailed;
 
         public static string FilePath => Path.Combine(AppPaths.LocalDataRoot, "tanglish-user-dictionary.json");
 
-        /// <summary>Reads the saved words from <see cref="FilePath"/> once; later calls do nothing.</summary>
+        /// <summary>Reads the saved words from <see cref="FilePath"/>; once read, later calls do nothing.</summary>
         public static void EnsureLoaded()
         {
             lock (Gate)
@@ -76,6 +77,8 @@ namespace BillingApp.Helpers.Tanglish
                     return;
 
                 _user[roman] = tamil;
+                if (_loadFailed)
+                    return;
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
                 var options = new JsonSerializerOptions
                 {
@@ -96,7 +99,7 @@ namespace BillingApp.Helpers.Tanglish
         /// <summary>Call under <see cref="Gate"/>.</summary>
         private static void Load()
         {
-            if (_user != null)
+            if (_user != null && !_loadFailed)
                 return;
 
             _builtIn = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -104,6 +107,7 @@ namespace BillingApp.Helpers.Tanglish
                 _builtIn[example.Roman] = example.Tamil;
 
             var user = new Dictionary<string, string>(StringComparer.Ordinal);
+            _loadFailed = false;
             try
             {
                 if (File.Exists(FilePath))
@@ -122,6 +126,12 @@ namespace BillingApp.Helpers.Tanglish
             catch (Exception ex)
             {
                 Logger.Error($"Could not read the Tanglish word list {FilePath}.", ex);
+                _loadFailed = true;
+            }
+            if (_user != null)
+            {
+                foreach (var pair in _user)
+                    user[pair.Key] = pair.Value;
             }
             _user = user;
         }
