@@ -480,7 +480,7 @@ public static class ThermalPrinterHelper
     {
         var lines = BuildReceiptPrintLines(req, showUnitOnLines);
 
-        var bmp = new Bitmap(width, 3600, PixelFormat.Format32bppArgb);
+        var bmp = new Bitmap(width, Math.Max(3600, EstimatePreviewCanvasHeight(req, lines)), PixelFormat.Format32bppArgb);
         using (var g = Graphics.FromImage(bmp))
         {
             g.Clear(Color.White);
@@ -577,6 +577,21 @@ public static class ThermalPrinterHelper
             form.ShowDialog(owner);
         else
             form.ShowDialog();
+    }
+
+    private static int EstimatePreviewCanvasHeight(ThermalReceiptRequest req, IReadOnlyList<ReceiptPrintLine> lines)
+    {
+        using var probe = new Bitmap(1, 1, PixelFormat.Format32bppArgb);
+        using var g = Graphics.FromImage(probe);
+        using var font = new Font("Consolas", 9f);
+        using var boldFont = new Font("Consolas", 9f, FontStyle.Bold);
+        using var shopHeaderFont = new Font("Consolas", 10.5f, FontStyle.Bold);
+        var h = 72f * GetScaleFactor(req.LogoScalePercent) + 110f * GetScaleFactor(req.QrScalePercent) + 16f;
+        foreach (var pl in lines)
+            h += pl.IsTotalPayable
+                ? GetTotalPayableLineHeight(g, pl)
+                : (pl.ShopHeaderLarge ? shopHeaderFont : pl.Bold ? boldFont : font).GetHeight(g) + 1f;
+        return (int)Math.Ceiling(h);
     }
 
     private static float ClampReceiptFontPt(float pt) =>
