@@ -301,10 +301,11 @@ public static class BillDesignHtml
         Row("showRemarks", "Remarks", "Thank you", false, false);
         Row("showGrandTotal", "Grand total", Money(bill.FinalAmount), grand: true);
 
-        if (bill.CustomerOutstandingBalanceAfter is decimal prevDue && prevDue > 0m)
+        decimal prevDue = bill.CustomerOutstandingBalanceAfter is decimal afterDue ? afterDue - (bill.FinalAmount - bill.ActualPaid) : 0m;
+        if (prevDue > 0m)
             Row("showPreviousBalance", "Balance due", Money(prevDue));
 
-        decimal totalToPay = bill.FinalAmount + (bill.CustomerOutstandingBalanceAfter ?? 0m);
+        decimal totalToPay = bill.FinalAmount + Math.Max(0m, prevDue);
         Row("showTotalToPay", "Total to pay", Money(totalToPay), grand: true);
 
         if (bill.ShowPaidBalanceOnReceipt)
