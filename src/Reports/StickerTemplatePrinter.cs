@@ -38,6 +38,7 @@ public static class StickerTemplatePrinter
         var pw = Math.Max(40, (int)Math.Round(wmm / 25.4 * dpi));
         var ph = Math.Max(30, (int)Math.Round(hmm / 25.4 * dpi));
         var bitmap = new Bitmap(pw, ph, PixelFormat.Format24bppRgb);
+        bitmap.SetResolution(dpi, dpi);
         using var g = Graphics.FromImage(bitmap);
         g.Clear(Color.White);
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
