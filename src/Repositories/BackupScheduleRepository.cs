@@ -97,7 +97,7 @@ namespace BillingApp.Repositories
                 TimezoneName = r.IsDBNull(8) ? "Asia/Kolkata" : r.GetString(8),
                 RetentionDays = r.GetInt32(9),
                 LastRunSlotKey = r.IsDBNull(10) ? null : r.GetString(10),
-                LastSyncedUtc = r.IsDBNull(11) ? (DateTime?)null : DateTime.Parse(r.GetString(11), null, System.Globalization.DateTimeStyles.AssumeUniversal),
+                LastSyncedUtc = r.IsDBNull(11) ? (DateTime?)null : DateTime.Parse(r.GetString(11), null, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal),
             };
         }
     }
