@@ -115,6 +115,8 @@ LEFT JOIN (
     WHERE date(i.CreatedDate) >= date(@From)
       AND date(i.CreatedDate) <= date(@To)
       AND ii.ProductId <> @MilkProductId
+      AND (@MilkProductId <> 0 OR NOT EXISTS (
+          SELECT 1 FROM MilkCouponTypes t WHERE t.MilkProductId = ii.ProductId))
       AND EXISTS (
           SELECT 1 FROM MilkCoupons mc
           WHERE mc.CustomerId = i.CustomerId
