@@ -1,4 +1,5 @@
 using System.Data.Common;
+using System.Globalization;
 using System.Net.Http.Headers;
 using System.Net.Http;
 using System.Text;
@@ -32,6 +33,8 @@ public sealed partial class CatalogSyncService
         new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _serverSpecialPriceTypeSnapshotByCode =
         new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<(string Table, string KeyCol, int Key, string? Last)> _uploadedPendingRows = new();
+    private static readonly JsonElement EmptyTableArray = JsonDocument.Parse("[]").RootElement.Clone();
 
     public async Task<CatalogSyncDirection> GetDirectionAsync()
     {
@@ -384,28 +387,6 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
         tx.Commit();
     }
 
-    private async Task MarkAllActiveCatalogSyncedAsync(
-        DbConnection connection,
-        DbTransaction tx,
-        CancellationToken ct)
-    {
-        string[] tables =
-        {
-            "Categories",
-            "Products",
-            "SpecialPriceTypes",
-            "ProductSpecialPrices"
-        };
-
-        foreach (string table in tables)
-        {
-            using DbCommand cmd = connection.CreateCommand();
-            cmd.Transaction = tx;
-            cmd.CommandText = $"UPDATE {table} SET sync_status='synced' WHERE COALESCE(is_deleted,0)=0";
-            await cmd.ExecuteNonQueryAsync(ct);
-        }
-    }
-
     public static Task<string> GetCategorySlugAsync()
     {
         return Task.FromResult("dev");
@@ -522,7 +503,12 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
             ? (ExtractString(root, "server_time") ?? SyncTimeHelper.UtcNowString())
             : SyncTimeHelper.UtcNowString();
 
-        await FinalizeSuccessfulUploadAsync(connection, serverTimeUtc, uploadAllLocalRows, ct);
+        _uploadedPendingRows.Clear();
+        RememberSentRows("Categories", "CategoryId", "category_id", categories);
+        RememberSentRows("Products", "ProductId", "product_id", products);
+        RememberSentRows("SpecialPriceTypes", "Id", "id", specialPriceTypes);
+        RememberSentRows("ProductSpecialPrices", "Id", "id", productSpecialPrices);
+        await FinalizeSuccessfulUploadAsync(connection, serverTimeUtc, ct);
 
         return (pendingCount, serverTimeUtc);
     }
@@ -530,14 +516,10 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
     private async Task FinalizeSuccessfulUploadAsync(
         DbConnection connection,
         string serverTimeUtc,
-        bool uploadAllLocalRows,
         CancellationToken ct)
     {
         using DbTransaction tx = connection.BeginTransaction();
-        if (uploadAllLocalRows)
-            await MarkAllActiveCatalogSyncedAsync(connection, tx, ct);
-        else
-            await MarkAllPendingSyncedAsync(connection, tx, ct);
+        await MarkAllPendingSyncedAsync(connection, tx, ct);
         await AlignLocalCatalogTimestampsAsync(connection, tx, serverTimeUtc, ct);
         tx.Commit();
     }
@@ -554,11 +536,22 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
 
         foreach (string table in tables)
         {
-            using DbCommand cmd = connection.CreateCommand();
-            cmd.Transaction = tx;
-            cmd.CommandText = $"UPDATE {table} SET sync_status = 'synced' WHERE COALESCE(sync_status, 'pending') = 'pending'";
-            await cmd.ExecuteNonQueryAsync(ct);
+            foreach (var sent in _uploadedPendingRows.Where(s => s.Table == table))
+            {
+                using DbCommand cmd = connection.CreateCommand();
+                cmd.Transaction = tx;
+                cmd.CommandText = $"UPDATE {table} SET sync_status = 'synced' WHERE {sent.KeyCol} = @Id AND (last_updated = @Last OR last_updated IS NULL) AND COALESCE(sync_status, 'pending') = 'pending'";
+                cmd.Parameters.AddWithValue("@Id", sent.Key);
+                cmd.Parameters.AddWithValue("@Last", (object?)sent.Last ?? DBNull.Value);
+                await cmd.ExecuteNonQueryAsync(ct);
+            }
         }
+    }
+
+    private void RememberSentRows(string table, string keyCol, string keyField, List<Dictionary<string, object?>> rows)
+    {
+        foreach (Dictionary<string, object?> row in rows)
+            _uploadedPendingRows.Add((table, keyCol, Convert.ToInt32(row[keyField]), row["last_updated"]?.ToString()));
     }
 
     /// <summary>
@@ -1858,9 +1851,9 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
     private static JsonElement ExtractTableArray(JsonElement root, string tableName)
     {
         if (!root.TryGetProperty("tables", out JsonElement tables) || tables.ValueKind != JsonValueKind.Object)
-            return default;
+            return EmptyTableArray;
         if (!tables.TryGetProperty(tableName, out JsonElement arr) || arr.ValueKind != JsonValueKind.Array)
-            return default;
+            return EmptyTableArray;
         return arr;
     }
 
@@ -1893,7 +1886,7 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
 
     private static string NormalizeTimestamp(string? raw)
     {
-        if (DateTime.TryParse(raw, out DateTime dt))
+        if (DateTime.TryParse(raw, null, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out DateTime dt))
             return dt.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss");
         return DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
     }
