@@ -220,7 +220,10 @@ namespace BillingApp.Services
             {
                 if (item.ProductId <= 0)
                     continue;
-                if (!await _productRepo.AdjustStockAsync(item.ProductId, item.Quantity, convertUnlimitedOnInbound: true))
+                var restoreQty = Math.Max(0m, item.Quantity - item.ReturnedQuantity);
+                if (restoreQty <= 0)
+                    continue;
+                if (!await _productRepo.AdjustStockAsync(item.ProductId, restoreQty, convertUnlimitedOnInbound: true))
                     throw new InvalidOperationException($"Could not restore stock for product id {item.ProductId}.");
             }
 
@@ -761,7 +764,10 @@ namespace BillingApp.Services
             {
                 if (item.ProductId <= 0)
                     continue;
-                if (!await _productRepo.AdjustStockAsync(item.ProductId, item.Quantity, convertUnlimitedOnInbound: false))
+                var restoreQty = Math.Max(0m, item.Quantity - item.ReturnedQuantity);
+                if (restoreQty <= 0)
+                    continue;
+                if (!await _productRepo.AdjustStockAsync(item.ProductId, restoreQty, convertUnlimitedOnInbound: false))
                     throw new InvalidOperationException($"Could not restore stock for product id {item.ProductId}.");
             }
 
@@ -864,7 +870,7 @@ namespace BillingApp.Services
                 {
                     if (o.ProductId <= 0)
                         continue;
-                    releasedByProduct[o.ProductId] = releasedByProduct.GetValueOrDefault(o.ProductId) + o.Quantity;
+                    releasedByProduct[o.ProductId] = releasedByProduct.GetValueOrDefault(o.ProductId) + Math.Max(0m, o.Quantity - o.ReturnedQuantity);
                 }
             }
 

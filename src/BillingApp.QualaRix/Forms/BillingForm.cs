@@ -489,7 +489,7 @@ namespace BillingApp.Forms
             {
                 if (it.ProductId > 0)
                 {
-                    releasedByProduct[it.ProductId] = releasedByProduct.GetValueOrDefault(it.ProductId, 0m) + it.Quantity;
+                    releasedByProduct[it.ProductId] = releasedByProduct.GetValueOrDefault(it.ProductId, 0m) + Math.Max(0m, it.Quantity - it.ReturnedQuantity);
                 }
             }
             state.EditingReleasedQtyByProductId = releasedByProduct;
