@@ -148,7 +148,7 @@ public sealed class BarcodeGeneratorForm : Form
         foreach (DataGridViewRow row in _grid.Rows)
         {
             if (row.Cells["ProductId"].Value is int id && id == p.ProductId)
-                row.Selected = true;
+                _grid.CurrentCell = row.Cells["ProductName"];
         }
     }
 
