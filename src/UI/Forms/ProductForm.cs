@@ -579,6 +579,11 @@ public class ProductForm : Form
 
     private async Task LoadGrid()
     {
+        if (!string.IsNullOrWhiteSpace(txtSearch.Text))
+        {
+            await ReloadProductsDisplayAsync();
+            return;
+        }
         _sourceList = await AppServices.ProductRepository.GetAllAsync();
         ApplyFiltersAndBind();
     }
@@ -1283,6 +1288,8 @@ public class ProductForm : Form
         // Enter → scanner input selects the first matching row; otherwise edit the selected product
         if (keyData == Keys.Enter)
         {
+            if (cmbCategoryFilter.ContainsFocus)
+                return base.ProcessCmdKey(ref msg, keyData);
             if (txtSearch.Focused && IsLikelyBarcodeScannerEnter())
             {
                 SelectFirstMatchingProductRow();
@@ -1296,6 +1303,8 @@ public class ProductForm : Form
         // Delete → delete selected product
         if (keyData == Keys.Delete)
         {
+            if (txtSearch.Focused || cmbCategoryFilter.ContainsFocus)
+                return base.ProcessCmdKey(ref msg, keyData);
             _ = DeleteSelectedAsync();
             return true;
         }
