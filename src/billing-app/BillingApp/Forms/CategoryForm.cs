@@ -259,7 +259,7 @@ namespace BillingApp.Forms
                     dgCategories_CellClick(dgCategories, new DataGridViewCellEventArgs(dgCategories.Columns[ColEdit]!.Index, dgCategories.CurrentRow.Index));
                 return true;
             }
-            if (keyData == Keys.Delete)
+            if (keyData == Keys.Delete && !txtNewCategory.ContainsFocus)
             {
                 if (dgCategories.CurrentRow != null)
                     dgCategories_CellClick(dgCategories, new DataGridViewCellEventArgs(dgCategories.Columns[ColDelete]!.Index, dgCategories.CurrentRow.Index));
