@@ -215,9 +215,10 @@ namespace BillingApp.Forms
             state.TotalIgst = igst;
 
             if (state == CurrentTabState)
+            {
                 UpdateGstTotalsUi(state);
-
-            UpdatePaymentPanel(state);
+                UpdatePaymentPanel(state);
+            }
         }
 
         private void EnsureItemsQtyLabels()
