@@ -38,6 +38,7 @@ public static class CustomTaxInvoicePrinter
         doc.DefaultPageSettings.PaperSize = new PaperSize("A4", 827, 1169);
         doc.DefaultPageSettings.Margins = new Margins(40, 40, 50, 40);
         var state = new PrintState { Request = req };
+        doc.BeginPrint += (_, _) => { state.LineIndex = 0; state.HeaderPrinted = false; state.LinesComplete = false; state.TotalsComplete = false; };
         doc.PrintPage += (_, e) => state.DrawPage(e);
         return doc;
     }
@@ -98,6 +99,8 @@ public static class CustomTaxInvoicePrinter
         {
             var g = e.Graphics;
             g.PageUnit = GraphicsUnit.Pixel;
+            g.ResetTransform();
+            g.ScaleTransform(g.DpiX / 100f, g.DpiY / 100f);
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
             g.SmoothingMode = SmoothingMode.HighQuality;
 
@@ -626,10 +629,10 @@ public static class CustomTaxInvoicePrinter
         {
             var m = e.MarginBounds;
             return new RectangleF(
-                m.Left * g.DpiX / 100f,
-                m.Top * g.DpiY / 100f,
-                m.Width * g.DpiX / 100f,
-                m.Height * g.DpiY / 100f);
+                m.Left,
+                m.Top,
+                m.Width,
+                m.Height);
         }
     }
 }
