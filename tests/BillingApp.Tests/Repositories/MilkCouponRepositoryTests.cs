@@ -172,5 +172,7 @@ public class MilkCouponRepositoryTests
         Assert.Equal((1, 65m, 65m, 1, 40m, 100m), (row.TotalInvoicesCount, row.TotalInvoicesFinalAmount, row.TotalInvoicesActualPaid, row.OtherProductsInvoicesCount, row.OtherProductsSales, row.TotalEarned));
         var history = await AppServices.MilkCouponReportRepository.GetCustomerInvoiceHistoryAsync(customer.CustomerId, D(7, 1), D(8, 31));
         Assert.Equal(new[] { outside, inside }, history.Select(i => i.InvoiceId));
+        var allTypes = Assert.Single(await AppServices.MilkCouponReportRepository.GetCouponImpactAsync(D(7, 1), D(8, 31), null), r => r.CustomerId == customer.CustomerId);
+        Assert.Equal((40m, 100m), (allTypes.OtherProductsSales, allTypes.TotalEarned));
     }
 }

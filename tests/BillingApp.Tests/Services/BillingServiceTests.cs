@@ -150,6 +150,14 @@ public class BillingServiceTests : IAsyncLifetime
             [new InvoiceItem { InvoiceItemId = line.InvoiceItemId, Quantity = 0m }], ""));
         Assert.Equal("Enter at least one quantity to return.", nothing.Message);
         Assert.Equal(8m, await Shop.StockAsync(soap.ProductId));
+
+        // The customer kept two: editing or cancelling the bill puts back only what was not returned already.
+        var kept = await AppServices.BillingService.SaveInvoiceEditedAsync(Shop.Bill(80m, 0m), [Shop.Line(soap, 2m)], id, "kept two");
+        Assert.Equal(8m, await Shop.StockAsync(soap.ProductId));
+        await AppServices.BillingService.SavePartialSalesReturnAsync(kept,
+            [new InvoiceItem { InvoiceItemId = Assert.Single(await AppServices.InvoiceRepository.GetItemsByInvoiceIdAsync(kept)).InvoiceItemId, Quantity = 1m }], "");
+        await AppServices.BillingService.CancelInvoiceAsync(kept, "");
+        Assert.Equal(10m, await Shop.StockAsync(soap.ProductId));
     }
 
     [Fact]
