@@ -20,11 +20,12 @@ public class SystemTests
     {
         var repo = AppServices.AppSettingsRepository;
         var keys = new[] { StickerPrintSettings.KeyStickersPerRow, "BillingColWidth_Qty", "BillingGstCalculationMode",
-            "RewardAmountFor100Points", "RewardPointsPerHundred", "RewardPointsRedeemPerRupee" };
+            "RewardAmountFor100Points", "RewardPointsPerHundred", "RewardPointsRedeemPerRupee", "HomeScreen" };
         Ui.Run(async () =>
         {
             var before = new List<string>();
             foreach (var k in keys) before.Add(await repo.GetValueAsync(k));
+            await repo.SetValueAsync("HomeScreen", "Billing");
             var saved = 0;
             EventHandler onSaved = (_, _) => saved++;
             SettingsForm.NavigationSettingsSaved += onSaved;
@@ -33,6 +34,7 @@ public class SystemTests
                 using (var form = new SettingsForm())
                 {
                     form.Show();
+                    Button(form, "Save settings").PerformClick(); // while the settings still load: nothing is written
                     var perRow = Find<NumericUpDown>(form, StickerPrintSettings.KeyStickersPerRow);
                     var lastLoaded = Find<NumericUpDown>(form, "BillReportColWidth_PaymentMode");
                     await Ui.Until(() => perRow.Value == 3 && lastLoaded.Value == 108);
@@ -47,6 +49,7 @@ public class SystemTests
                     await Message("Settings saved.");
                 }
 
+                Assert.Equal("Billing", await repo.GetValueAsync("HomeScreen"));
                 Assert.Equal(1, saved);
                 Assert.Equal(2, (await StickerPrintSettings.LoadAsync(repo)).StickersPerRow);
                 Assert.Equal(90, (await BillingGridColumnSettings.LoadWidthsAsync())["Qty"]);
@@ -110,6 +113,8 @@ public class SystemTests
     [Fact]
     public void The_sql_console_shows_the_rows_of_a_select_and_the_error_of_a_bad_statement()
     {
+        var key = "SqlConsoleF5_" + Shop.Tag();
+        ShopDatabase.Exec($"INSERT INTO AppSettings (SettingKey, SettingValue) VALUES ('{key}', '')");
         Ui.Run(async () =>
         {
             using var form = new DatabaseSqlConsoleForm();
@@ -123,6 +128,14 @@ public class SystemTests
             await Ui.Until(() => grid.DataSource is DataTable);
             Assert.Equal(new[] { "BillShareMode=Print", "InvoiceDueDays=30" },
                 grid.Rows.Cast<DataGridViewRow>().Select(r => $"{r.Cells[0].Value}={r.Cells[1].Value}"));
+
+            // F5 pressed again while the statement runs does not run it a second time.
+            sql.Text = $"UPDATE AppSettings SET SettingValue = CONCAT(SettingValue, 'x') WHERE SettingKey = '{key}'";
+            Press(form, Keys.F5);
+            Press(form, Keys.F5);
+            await Ui.Until(() => run.Enabled);
+            await Task.Delay(1000);
+            Assert.Equal("x", Shop.Scalar($"SELECT SettingValue FROM AppSettings WHERE SettingKey = '{key}'"));
 
             sql.Text = "SELEC * FROM AppSettings";
             run.PerformClick();
@@ -169,10 +182,24 @@ public class SystemTests
         Ui.Run(async () =>
         {
             var record = new BillDesignRecord { Name = "New invoice design" };
+            record.Body["sections"]!["textBlocks"] = new System.Text.Json.Nodes.JsonArray(new System.Text.Json.Nodes.JsonObject
+            {
+                ["title"] = "Terms", ["placement"] = "belowTotals", ["visible"] = true, ["html"] = "<p>No returns</p>",
+            });
             Ui.OnOpen<BillDesignEditForm>(async dlg =>
             {
                 var name = Field<TextBox>(dlg, "Design name");
                 await Ui.Until(() => name.Text == "New invoice design");
+                // The text block dialog opens without its browser engine (none on this machine): it still edits the block.
+                Ui.OnOpen<BillTextBlockDialog>(async block =>
+                {
+                    var title = Field<TextBox>(block, "Block name");
+                    await Ui.Until(() => title.Text == "Terms");
+                    title.Text = "Shop terms";
+                    Button(block, "OK").PerformClick();
+                });
+                Get<ListBox>(dlg, "_blocks").SelectedIndex = 0;
+                Button(dlg, "Edit").PerformClick();
                 name.Text = "Counter bill";
                 Field<ComboBox>(dlg, "Page size").SelectedItem = "80mm";
                 Field<TextBox>(dlg, "Invoice title").Text = "CASH BILL";
@@ -187,6 +214,17 @@ public class SystemTests
             Assert.Contains("CASH BILL", html);
             Assert.Contains("Rice 1kg", html);
             Assert.Contains("Amount in words:</b> Rupees one hundred and seventy nine only", html);
+            Assert.Contains(Ui.Messages, m => m.StartsWith("The text editor could not start: "));
+            var block = (System.Text.Json.Nodes.JsonObject)record.Body["sections"]!["textBlocks"]![0]!;
+            Assert.Equal(("Shop terms", "belowTotals", "<p>No returns</p>"), (block["title"]!.ToString(), block["placement"]!.ToString(), block["html"]!.ToString()));
+
+            // A credit customer's bill: 100 billed, 40 paid, 560 due after it, so 500 was due before it.
+            var credit = BillDesignHtml.Render(record.Body, new ThermalPrinterHelper.ThermalReceiptRequest
+            {
+                FinalAmount = 100m, ActualPaid = 40m, CustomerOutstandingBalanceAfter = 560m,
+            }, new BillDesignContext());
+            Assert.Contains($"<td>Balance due</td><td class=\"right\">{500m:0.00}</td>", credit);
+            Assert.Contains($"<td>Total to pay</td><td class=\"right\">{600m:0.00}</td>", credit);
 
             SessionUser.Role = "SuperAdmin";
             try
