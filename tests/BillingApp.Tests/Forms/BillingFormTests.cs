@@ -1,6 +1,8 @@
+using System.ComponentModel;
 using System.Reflection;
 using BillingApp.Forms;
 using BillingApp.Models;
+using BillingApp.Reports;
 using BillingApp.Services;
 using static BillingApp.Tests.Forms.FormParts;
 
@@ -37,6 +39,10 @@ public class BillingFormTests
     internal static int BillLines(DataGridView grid) =>
         grid.Rows.Cast<DataGridViewRow>().Count(r => r.Cells["ProductId"].Value is int id && id > 0);
 
+    /// <summary>The products on the bill's lines, top to bottom.</summary>
+    private static IEnumerable<int> LineProducts(DataGridView grid) =>
+        grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["ProductId"].Value).OfType<int>().Where(id => id > 0);
+
     /// <summary>Opens the billing screen and waits for its first bill tab.</summary>
     internal static async Task<(BillingForm Form, DataGridView Grid)> OpenAsync(User user)
     {
@@ -46,11 +52,11 @@ public class BillingFormTests
         return (form, Find<DataGridView>(form, "dgBilling"));
     }
 
-    /// <summary>Types in the product search box and presses Add.</summary>
-    private static void SearchAndAdd(Form form, string text)
+    /// <summary>Types in the product search box and presses Add (of the first bill tab, or of the tab given).</summary>
+    private static void SearchAndAdd(Control screen, string text)
     {
-        Find<TextBox>(form, "txtSearch").Text = text;
-        Find<Button>(form, "btnAddSearch").PerformClick();
+        Find<TextBox>(screen, "txtSearch").Text = text;
+        Find<Button>(screen, "btnAddSearch").PerformClick();
     }
 
     /// <summary>Picks the customer from the list, as a click on it does.</summary>
@@ -72,13 +78,22 @@ public class BillingFormTests
             using var _ = form;
             var suggestions = Find<ListBox>(form, "lstSuggestions");
 
+            // By the tag both names carry: the pick dialog lists both; the cashier sorts it by name and picks the sugar.
+            Ui.OnOpen<ProductPickForm>(pick =>
+            {
+                var matches = Find<DataGridView>(pick, "dgProducts");
+                matches.Sort(matches.Columns["ProductName"], ListSortDirection.Descending);
+                matches.CurrentCell = matches.Rows[RowOf(matches, "ProductName", sugar.ProductName)].Cells[0];
+                Find<Button>(pick, "btnSelect").PerformClick();
+            });
+            SearchAndAdd(form, sugar.ProductName.Split(' ').Last());
+            await Ui.Until(() => BillLines(grid) == 1);
+            Assert.Equal(sugar.ProductId, LineProducts(grid).Single());
+
             // By name: the suggestion list offers the product and Add takes it.
             Find<TextBox>(form, "txtSearch").Text = rice.ProductName;
             await Ui.Until(() => suggestions.Visible && suggestions.Items.Count > 0);
             Find<Button>(form, "btnAddSearch").PerformClick();
-            await Ui.Until(() => BillLines(grid) == 1);
-
-            SearchAndAdd(form, sugar.BarcodeId);
             await Ui.Until(() => BillLines(grid) == 2);
 
             // The customer owes 100 from before: the prior balance dialog takes 40 of it on this bill.
@@ -115,9 +130,35 @@ public class BillingFormTests
     }
 
     [Fact]
+    public void Two_products_without_a_barcode_go_on_two_lines()
+    {
+        var (user, _, _, _) = SeedAsync().GetAwaiter().GetResult();
+        var dal = Shop.ProductAsync(Shop.Unique("Toor Dal"), 140m, 20m, barcode: "").GetAwaiter().GetResult();
+        var oil = Shop.ProductAsync(Shop.Unique("Gingelly Oil"), 320m, 20m, barcode: "").GetAwaiter().GetResult();
+        Ui.Run(async () =>
+        {
+            var (form, grid) = await OpenAsync(user);
+            using var _ = form;
+            var suggestions = Find<ListBox>(form, "lstSuggestions");
+            decimal QtyOnBill() => grid.Rows.Cast<DataGridViewRow>()
+                .Where(r => r.Cells["ProductId"].Value is int id && id > 0).Sum(r => Shop.Number(r.Cells["Qty"].Value));
+            // Each by name, from the suggestion list as a cashier takes it.
+            foreach (var product in new[] { dal, oil })
+            {
+                var before = QtyOnBill();
+                Find<TextBox>(form, "txtSearch").Text = product.ProductName;
+                await Ui.Until(() => suggestions.Visible && suggestions.Items.Count > 0);
+                Find<Button>(form, "btnAddSearch").PerformClick();
+                await Ui.Until(() => QtyOnBill() == before + 1);
+            }
+            Assert.Equal(new[] { dal.ProductId, oil.ProductId }, LineProducts(grid));
+        });
+    }
+
+    [Fact]
     public void A_held_bill_is_recalled_with_its_lines_and_customer()
     {
-        var (user, rice, _, customer) = SeedAsync().GetAwaiter().GetResult();
+        var (user, rice, sugar, customer) = SeedAsync().GetAwaiter().GetResult();
         Ui.Run(async () =>
         {
             var (form, grid) = await OpenAsync(user);
@@ -131,6 +172,11 @@ public class BillingFormTests
             Press(form, Keys.F4);
             await Ui.Until(() => Ui.Messages.Contains("Bill held successfully."));
             Assert.Equal(0, BillLines(grid));
+            // A second held bill, of the sugar alone.
+            SearchAndAdd(form, sugar.BarcodeId);
+            await Ui.Until(() => BillLines(grid) == 1);
+            Press(form, Keys.F4);
+            await Ui.Until(() => Ui.Messages.Count(m => m == "Bill held successfully.") == 2);
 
             Ui.OnOpen<RecallBillsForm>(async recall =>
             {
@@ -140,7 +186,9 @@ public class BillingFormTests
                     .FirstOrDefault(r => ((string)r.Cells["CustomerName"].Value).StartsWith(customer.Name, StringComparison.Ordinal));
                 try
                 {
-                    await Ui.Until(() => Ours() != null);
+                    await Ui.Until(() => Ours() != null && held.Rows.Count == 2);
+                    // Sorted by customer the other way round from how the list loaded: ours changes row.
+                    held.Sort(held.Columns["CustomerName"], Ours()!.Index == 0 ? ListSortDirection.Descending : ListSortDirection.Ascending);
                     held.CurrentCell = Ours()!.Cells[0];
                     Find<Button>(recall, "btnRecall").PerformClick();
                 }
@@ -150,8 +198,35 @@ public class BillingFormTests
                 }
             });
             Press(form, Keys.F12);
-            await Ui.Until(() => BillLines(grid) == 1 && (customers.SelectedItem as Customer)?.CustomerId == customer.CustomerId);
-            Assert.Equal(rice.ProductId, grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["ProductId"].Value).OfType<int>().Single(id => id > 0));
+            await Ui.Until(() => BillLines(grid) == 1);
+            Assert.Equal(rice.ProductId, LineProducts(grid).Single());
+            await Ui.Until(() => (customers.SelectedItem as Customer)?.CustomerId == customer.CustomerId);
+        });
+    }
+
+    [Fact]
+    public void Coming_back_to_the_screen_keeps_the_open_bill_total()
+    {
+        var (user, rice, sugar, _) = SeedAsync().GetAwaiter().GetResult();
+        Ui.Run(async () =>
+        {
+            var (form, grid) = await OpenAsync(user);
+            using var _ = form;
+            var tabs = Find<TabControl>(form, "tabsBilling");
+            SearchAndAdd(form, rice.BarcodeId);
+            await Ui.Until(() => BillLines(grid) == 1);
+            Press(form, Keys.Control | Keys.N);
+            await Ui.Until(() => tabs.TabPages.Count == 2 && tabs.SelectedIndex == 1);
+            SearchAndAdd(tabs.SelectedTab!, sugar.BarcodeId);
+            await Ui.Until(() => BillLines(((BillingTabState)tabs.SelectedTab!.Tag).Grid!) == 1);
+            tabs.SelectedIndex = 0;
+            var total = Find<Label>(form, "lblTotal");
+            await Ui.Until(() => total.Text == 105m.ToString("N2"));
+
+            // Back from another window: the screen reloads its settings and recounts every open bill.
+            typeof(Form).GetMethod("OnActivated", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [EventArgs.Empty]);
+            await Task.Delay(2000);
+            Assert.Equal(105m.ToString("N2"), total.Text);
         });
     }
 
@@ -193,5 +268,18 @@ public class BillingFormTests
         });
 
         Assert.Equal("4000000000999", notFoundCode);
+    }
+
+    [Fact]
+    public void A_long_bill_preview_keeps_its_totals()
+    {
+        var req = new ThermalPrinterHelper.ThermalReceiptRequest
+        {
+            ShopName = "Test Shop", InvoiceNumber = "(Preview)", BillDate = DateTime.Now, FinalAmount = 1500m, ActualPaid = 1500m,
+            Lines = Enumerable.Range(1, 150).Select(i => new ThermalPrinterHelper.ThermalReceiptItemLine("Item " + i, "Nos", 1m, 10m, 10m, 10m)).ToList(),
+        };
+        using var preview = ThermalPrinterHelper.RenderPreviewBitmap(req);
+        // 150 items take two lines each: the receipt runs past the old fixed 3600 px canvas, down to its totals.
+        Assert.True(preview.Height > 3600, $"the preview is cut at {preview.Height} px");
     }
 }
