@@ -103,6 +103,44 @@ public class BillReportFormTests
     }
 
     [Fact]
+    public void The_bill_picked_after_sorting_the_list_by_amount_is_the_one_edited()
+    {
+        var (user, rice, sugar, customer) = SeedAsync().GetAwaiter().GetResult();
+        var older = Shop.SellAsync(rice, 2m, customer.CustomerId).GetAwaiter().GetResult(); // 210.00
+        Shop.Backdate(older.InvoiceId, DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd 10:00:00"));
+        var newer = Shop.SellAsync(sugar, 5m, customer.CustomerId).GetAwaiter().GetResult(); // 262.50, listed first
+        string? failure = null;
+        Ui.Run(async () =>
+        {
+            using var list = new BillReportForm(user);
+            list.Show();
+            var grid = Find<DataGridView>(list, "dgBills");
+            await Ui.Until(() => FormParts.Get<Label>(list, "lblSummary").Text.Length > 0); // the first page of Load is in
+            Find<DateTimePicker>(list, "dtFrom").Value = DateTime.Today.AddDays(-1);
+            var customers = Find<ComboBox>(list, "cmbCustomer");
+            customers.SelectedItem = customers.Items.OfType<Customer>().First(c => c.CustomerId == customer.CustomerId);
+            Find<Button>(list, "btnSearch").PerformClick();
+            await Ui.Until(() => grid.Rows.Count == 2 && RowOf(grid, "InvoiceNo", older.InvoiceNumber) >= 0);
+
+            // A click on the Amount header puts 210.00 before 262.50: the newer bill goes to the second row.
+            grid.Sort(grid.Columns["Amount"], System.ComponentModel.ListSortDirection.Ascending);
+            grid.CurrentCell = grid.Rows[RowOf(grid, "InvoiceNo", newer.InvoiceNumber)].Cells["InvoiceNo"];
+            SaveOnBillingScreen(f => failure = f);
+            Ui.OnOpen<EditInvoiceReasonForm>(reason =>
+            {
+                Find<TextBox>(reason, "txtReason").Text = "Sugar weighed again";
+                Find<Button>(reason, "btnOk").PerformClick();
+            });
+            Find<Button>(list, "btnEdit").PerformClick();
+            await Ui.Until(() => !Application.OpenForms.OfType<BillingForm>().Any());
+        });
+
+        Assert.Null(failure);
+        string Status(Invoice bill) => AppServices.InvoiceRepository.GetByIdAsync(bill.InvoiceId).GetAwaiter().GetResult()!.Status;
+        Assert.Equal(("Edited", "Paid"), (Status(newer), Status(older)));
+    }
+
+    [Fact]
     public void An_edit_without_a_reason_is_not_saved()
     {
         var (user, bill) = SavedBillAsync().GetAwaiter().GetResult();

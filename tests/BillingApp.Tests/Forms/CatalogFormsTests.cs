@@ -138,12 +138,18 @@ public class CatalogFormsTests
             var save = Get<Button>(dialog, "_btnSave");
             save.PerformClick();
             await Ui.Until(() => Ui.Messages.Count == 1);
-            // The name typed in Tanglish (a word the embedded engine spells) shows in Tamil.
+            // The name typed in Tanglish (a word the embedded engine spells) shows in Tamil, End before the space keeps the word.
             var name = Get<TextBox>(dialog, "_txtProductName");
             var tanglish = Get<CheckBox>(dialog, "_chkTanglish");
+            void Type(string keys)
+            {
+                foreach (var key in keys)
+                    typeof(Control).GetMethod("OnKeyPress", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(name, [new KeyPressEventArgs(key)]);
+            }
             tanglish.Checked = true;
-            foreach (var key in "maram ")
-                typeof(Control).GetMethod("OnKeyPress", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(name, [new KeyPressEventArgs(key)]);
+            Type("maram");
+            Press(name, Keys.End);
+            Type(" ");
             Assert.Equal("மரம் ", name.Text);
             string? engine = null;
             Ui.OnOpen<TanglishLetterMappingForm>(help =>
@@ -170,19 +176,25 @@ public class CatalogFormsTests
         Ui.Run(async () =>
         {
             var cat = await AppServices.CategoryRepository.InsertAsync(new Category { CategoryName = "Loose", CreatedDate = DateTime.Now });
-            var id = await AppServices.ProductRepository.InsertAsync(new Product
+            Task<int> LooseAsync(string code, string name) => AppServices.ProductRepository.InsertAsync(new Product
             {
-                ItemCode = "LOOSE-1", ProductName = "Loose jaggery", CategoryId = cat, MRP = 60, SellingPrice = 55,
+                ItemCode = code, ProductName = name, CategoryId = cat, MRP = 60, SellingPrice = 55,
                 StockQuantity = -1, CreatedDate = DateTime.Now, LastUpdated = DateTime.Now,
             });
+            var cardamom = await LooseAsync("LOOSE-0", "Loose cardamom");
+            var id = await LooseAsync("LOOSE-1", "Loose jaggery");
             using var form = new BarcodeGeneratorForm();
             form.Show();
             var products = Get<ComboBox>(form, "_cmbProduct");
-            await Ui.Until(() => products.Items.Count > 0);
-            products.SelectedItem = products.Items.Cast<Product>().Single(p => p.ProductId == id);
-            Get<Button>(form, "_btnGenerate").PerformClick();
             var grid = Get<DataGridView>(form, "_grid");
-            await Ui.Until(() => RowOf(grid, "BarcodeId", "P" + id) >= 0);
+            await Ui.Until(() => products.Items.Count > 0);
+            foreach (var product in new[] { cardamom, id }) // the jaggery's barcode is made last; it is listed below the cardamom's
+            {
+                products.SelectedItem = products.Items.Cast<Product>().Single(p => p.ProductId == product);
+                Get<Button>(form, "_btnGenerate").PerformClick();
+                await Ui.Until(() => RowOf(grid, "BarcodeId", "P" + product) >= 0);
+            }
+            Assert.Equal("P" + id, grid.CurrentRow?.Cells["BarcodeId"].Value); // the row Print takes
 
             var saved = await AppServices.ProductRepository.GetByIdAsync(id);
             Assert.Equal(("P" + id, true), (saved!.BarcodeId, saved.IsBarcodeGenerated));

@@ -36,6 +36,14 @@ public class CustomerFormsTests
             ClickCell(grid, "ColEdit", RowOf(grid, "Phone", "9840012345"));
             await Ui.Until(() => RowOf(grid, "Name", "Meena - C-7") > 0);
 
+            // Sorted by name (Z to A), the add row leaves the top: the edit icon of row 0 opens the customer shown there.
+            grid.Sort(grid.Columns["Name"], System.ComponentModel.ListSortDirection.Descending);
+            string? name = null;
+            Ui.OnOpen<CustomerEditForm>(f => { name = Get<TextBox>(f, "txtName").Text; f.Close(); });
+            ClickCell(grid, "ColEdit", 0);
+            await Ui.Until(() => name != null);
+            Assert.Equal((await AppServices.CustomerRepository.GetByIdAsync((int)grid.Rows[0].Cells["CustomerId"].Value))!.Name, name);
+
             var saved = await AppServices.CustomerRepository.GetByPhoneAsync("9840012345");
             Assert.Equal(("Meena", "C-7", 150m), (saved!.Name, saved.BlockNumber, saved.AmountDue));
         });
