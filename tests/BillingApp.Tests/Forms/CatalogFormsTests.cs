@@ -2,6 +2,7 @@ using System.Reflection;
 using BillingApp.Forms;
 using BillingApp.Helpers;
 using BillingApp.Models;
+using BillingApp.Reports;
 using BillingApp.Services;
 using ClosedXML.Excel;
 using static BillingApp.Tests.Forms.FormParts;
@@ -195,6 +196,11 @@ public class CatalogFormsTests
                 await Ui.Until(() => RowOf(grid, "BarcodeId", "P" + product) >= 0);
             }
             Assert.Equal("P" + id, grid.CurrentRow?.Cells["BarcodeId"].Value); // the row Print takes
+            string? previewed = null;
+            Ui.OnOpen<StickerPreviewForm>(preview => { previewed = Get<BarcodeStickerPayload>(preview, "_payload").BarcodeId; preview.Close(); });
+            Get<Button>(form, "_btnPrint").PerformClick();
+            await Ui.Until(() => previewed != null);
+            Assert.Equal("P" + id, previewed);
 
             var saved = await AppServices.ProductRepository.GetByIdAsync(id);
             Assert.Equal(("P" + id, true), (saved!.BarcodeId, saved.IsBarcodeGenerated));
