@@ -7,9 +7,9 @@ namespace BillingApp.Forms
 {
     public partial class BillingForm : Form
     {
-        private sealed partial class wx
+        private sealed partial class BillTabScope
         {
-            internal void OnGridCellBeginEdit(object? a, DataGridViewCellCancelEventArgs e)
+            internal void OnGridCellBeginEdit(object? sender, DataGridViewCellCancelEventArgs e)
             {
                 if (e.RowIndex < 0) return;
                 string col = dg!.Columns[e.ColumnIndex].Name;
@@ -20,14 +20,14 @@ namespace BillingApp.Forms
                     row.Cells[e.ColumnIndex].ReadOnly = false;
                     return;
                 }
-                if (col == SpSelectorMrp && !ijy!._allowMRPChange && !IsBillOnlyRow(row))
+                if (col == SpSelectorMrp && !form!._allowMRPChange && !IsBillOnlyRow(row))
                 {
                     e.Cancel = true; return;
                 }
-                if (col == "ProductName" && ijy!._showBillingSearchBox && !IsBillOnlyRow(row))
+                if (col == "ProductName" && form!._showBillingSearchBox && !IsBillOnlyRow(row))
                     e.Cancel = true;
             }
-            internal void OnGridEditingControlShowing(object? a, DataGridViewEditingControlShowingEventArgs ev)
+            internal void OnGridEditingControlShowing(object? sender, DataGridViewEditingControlShowingEventArgs ev)
             {
                 ev.Control.MouseWheel -= OnEditorMouseWheel;
                 ev.Control.MouseWheel += OnEditorMouseWheel;
@@ -47,16 +47,16 @@ namespace BillingApp.Forms
                     int rowIndex = editRow.Index;
                     qtyEditKeyDown = (s, e) =>
                     {
-                        if ((dg.CurrentRow == null || !IsBillOnlyRow(dg.CurrentRow)) && RowToIncludeInBillPopulateMethod(rowIndex)) return;
+                        if ((dg.CurrentRow == null || !IsBillOnlyRow(dg.CurrentRow)) && IsBillOnlyRowAt(rowIndex)) return;
                         if (e.KeyCode != Keys.Tab && e.KeyCode != Keys.Enter)
                             return;
-                        if ((dg.CurrentRow == null || !IsBillOnlyRow(dg.CurrentRow)) && !RowToIncludeInBillPopulateMethod(rowIndex)) return;
+                        if ((dg.CurrentRow == null || !IsBillOnlyRow(dg.CurrentRow)) && !IsBillOnlyRowAt(rowIndex)) return;
                         e.SuppressKeyPress = true;
                         e.Handled = true;
-                        ijy!.FocusBillingGridAfterBillOnlyResponse();
+                        form!.FocusBillingGridAfterBillOnlyResponse();
                     };
-                    tb.PreviewKeyDown -= ikb ??= OnQtyEditorPreviewKeyDown;
-                    tb.PreviewKeyDown += ikb;
+                    tb.PreviewKeyDown -= qtyEditorPreviewKeyDown ??= OnQtyEditorPreviewKeyDown;
+                    tb.PreviewKeyDown += qtyEditorPreviewKeyDown;
                     qtyEditHook.KeyDown += qtyEditKeyDown;
                     return;
                 }
@@ -70,10 +70,10 @@ namespace BillingApp.Forms
                             return;
                         e.SuppressKeyPress = true;
                         e.Handled = true;
-                        ijy!.FocusBillingGridAfterBillOnlyResponse();
+                        form!.FocusBillingGridAfterBillOnlyResponse();
                     };
-                    tb.PreviewKeyDown -= ikb ??= OnQtyEditorPreviewKeyDown;
-                    tb.PreviewKeyDown += ikb;
+                    tb.PreviewKeyDown -= qtyEditorPreviewKeyDown ??= OnQtyEditorPreviewKeyDown;
+                    tb.PreviewKeyDown += qtyEditorPreviewKeyDown;
                     qtyEditHook.KeyDown += qtyEditKeyDown;
                     return;
                 }
@@ -87,13 +87,13 @@ namespace BillingApp.Forms
                         return;
                     e.SuppressKeyPress = true;
                     e.Handled = true;
-                    ijy!.BeginInvoke(new Action(ijy.FocusBillingGridAfterBillOnlyResponse));
+                    form!.BeginInvoke(new Action(form.FocusBillingGridAfterBillOnlyResponse));
                 };
-                tb.PreviewKeyDown -= ikb ??= OnQtyEditorPreviewKeyDown;
-                tb.PreviewKeyDown += ikb;
+                tb.PreviewKeyDown -= qtyEditorPreviewKeyDown ??= OnQtyEditorPreviewKeyDown;
+                tb.PreviewKeyDown += qtyEditorPreviewKeyDown;
                 qtyEditHook.KeyDown += qtyEditKeyDown;
             }
-            internal async void OnGridCellEndEdit(object? a, DataGridViewCellEventArgs e)
+            internal async void OnGridCellEndEdit(object? sender, DataGridViewCellEventArgs e)
             {
                 if (qtyEditHook != null && qtyEditKeyDown != null)
                 {
@@ -112,7 +112,7 @@ namespace BillingApp.Forms
                         {
                             if (TryReadDecimalFromGridCell(dg, row.Cells[SpSelectorMrp], out decimal bmrp))
                                 row.Cells[SpSelectorMrp].Value = bmrp;
-                            ijy!.RecalcTabTotal(tab!);
+                            form!.RecalcTabTotal(tab!);
                         }
                         else
                         {
@@ -122,7 +122,7 @@ namespace BillingApp.Forms
                                 if (col == SpSelectorMrp && TryReadDecimalFromGridCell(dg, row.Cells[SpSelectorMrp], out decimal newMrp))
                                 {
                                     row.Cells[SpSelectorMrp].Value = newMrp;
-                                    if (ijy!.GetRowSpKey(row) == SpKeyMrp)
+                                    if (form!.GetRowSpKey(row) == SpKeyMrp)
                                         row.Cells["SpRate"].Value = newMrp;
                                     if (dg.Columns.Contains("Sp"))
                                         dg.InvalidateCell(row.Cells["Sp"]);
@@ -134,7 +134,7 @@ namespace BillingApp.Forms
                                     await AppServices.ProductRepository.UpdatePurchasePriceAsync(id, pp);
                                 }
                             }
-                            ijy!.RecalcTabTotal(tab!);
+                            form!.RecalcTabTotal(tab!);
                         }
                     }
                     else if (col == "Qty")
@@ -143,7 +143,7 @@ namespace BillingApp.Forms
                         {
                             if (!decimal.TryParse(row.Cells["Qty"].Value?.ToString(), NumberStyles.Any, CultureInfo.CurrentCulture, out decimal billOnlyQ) || billOnlyQ <= 0)
                                 row.Cells["Qty"].Value = 1m;
-                            ijy!.RecalcTabTotal(tab!);
+                            form!.RecalcTabTotal(tab!);
                         }
                         else
                         {
@@ -153,17 +153,17 @@ namespace BillingApp.Forms
                                 if (!decimal.TryParse(row.Cells["Qty"].Value?.ToString(), out decimal typed) || typed < 0)
                                 {
                                     row.Cells["Qty"].Value = 1m;
-                                    ijy!.RecalcTabTotal(tab!);
+                                    form!.RecalcTabTotal(tab!);
                                 }
                                 else
                                 {
-                                    decimal max = await ijy!.GetMaxSellableQtyForLineAsync(state!, id, e.RowIndex, dg);
+                                    decimal max = await form!.GetMaxSellableQtyForLineAsync(state!, id, e.RowIndex, dg);
                                     if (max < decimal.MaxValue && typed > max)
                                     {
                                         MessageBox.Show($"Maximum quantity for this line is {max} (stock limit).", "Stock", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                         row.Cells["Qty"].Value = max;
                                     }
-                                    ijy!.RecalcTabTotal(tab!);
+                                    form!.RecalcTabTotal(tab!);
                                 }
                             }
                         }
@@ -175,21 +175,21 @@ namespace BillingApp.Forms
                     {
                     }
                     else
-                        ijy!.RecalcTabTotal(tab!);
+                        form!.RecalcTabTotal(tab!);
                 }
                 finally
                 {
-                    if (ijy._showBillingSearchBox)
-                        ijy.BeginInvoke(new Action(FocusSearchBoxIfIdle));
-                    else if (!ijy._showBillingSearchBox)
-                        ijy.HideGridProductSuggestions(state!);
+                    if (form._showBillingSearchBox)
+                        form.BeginInvoke(new Action(FocusSearchBoxIfIdle));
+                    else if (!form._showBillingSearchBox)
+                        form.HideGridProductSuggestions(state!);
                 }
             }
             internal void FocusNextEntry()
             {
-                ijy!.FocusNextProductEntry(state!);
+                form!.FocusNextProductEntry(state!);
             }
-            internal void OnQtyEditorPreviewKeyDown(object? a, PreviewKeyDownEventArgs pe)
+            internal void OnQtyEditorPreviewKeyDown(object? sender, PreviewKeyDownEventArgs pe)
             {
                 bool inputKey = dg!.CurrentRow != null && IsBillOnlyRow(dg.CurrentRow) &&
                     pe.KeyCode is Keys.Tab or Keys.Return;
@@ -213,7 +213,7 @@ namespace BillingApp.Forms
                 if (next != firstRow)
                     dg.FirstDisplayedScrollingRowIndex = next;
             }
-            internal void OnGridKeyDown(object? a, KeyEventArgs e)
+            internal void OnGridKeyDown(object? sender, KeyEventArgs e)
             {
                 if (dg!.IsCurrentCellInEditMode || dg.CurrentCell == null) return;
                 if (dg.Columns[dg.CurrentCell!.ColumnIndex].Name != "Qty")
@@ -221,9 +221,9 @@ namespace BillingApp.Forms
                 if (e.KeyCode != Keys.Up && e.KeyCode != Keys.Down)
                     return;
                 e.Handled = true;
-                _ = ijy!.AdjustQtyByArrowKeyAsync(state!, dg, tab!, e.KeyCode == Keys.Up ? 1m : -1m);
+                _ = form!.AdjustQtyByArrowKeyAsync(state!, dg, tab!, e.KeyCode == Keys.Up ? 1m : -1m);
             }
-            internal void OnGridMouseDown(object? a, MouseEventArgs e)
+            internal void OnGridMouseDown(object? sender, MouseEventArgs e)
             {
                 if (e.Button != MouseButtons.Left) return;
                 DataGridView.HitTestInfo hit = dg!.HitTest(e.X, e.Y);
@@ -233,20 +233,20 @@ namespace BillingApp.Forms
                     !dg.Rows[hit.RowIndex].IsNewRow)
                 {
                     if (dg.Columns[hit.ColumnIndex].Name != "Sp" && state!.SpEditor?.Visible == true)
-                        ijy!.HideSpEditor(state, tab!);
+                        form!.HideSpEditor(state, tab!);
                     return;
                 }
                 if (state!.SpEditor?.Visible == true)
-                    ijy!.HideSpEditor(state, tab!);
-                if (ijy._showBillingSearchBox)
+                    form!.HideSpEditor(state, tab!);
+                if (form._showBillingSearchBox)
                 {
-                    ijy.BeginInvoke(new Action(() =>
+                    form.BeginInvoke(new Action(() =>
                     {
-                        ijy.FocusSearchBox();
+                        form.FocusSearchBox();
                     }));
                 }
             }
-            internal void OnGridMouseWheel(object? a, MouseEventArgs e)
+            internal void OnGridMouseWheel(object? sender, MouseEventArgs e)
             {
                 if (dg.Rows.Count == 0) return;
                 int firstRow = dg.FirstDisplayedScrollingRowIndex;
@@ -260,7 +260,7 @@ namespace BillingApp.Forms
                 if (e is HandledMouseEventArgs hme)
                     hme.Handled = true;
             }
-            internal void OnGridCellValueChanged(object? a, DataGridViewCellEventArgs e)
+            internal void OnGridCellValueChanged(object? sender, DataGridViewCellEventArgs e)
             {
                 if (e.RowIndex < 0) return;
                 if (state!.SpEditor?.Visible == true) return;
@@ -271,16 +271,16 @@ namespace BillingApp.Forms
                 {
                     object v = row.Cells["ProductId"].Value;
                     if (v is int id && id > 0)
-                        ijy!.ApplySpRateFromSelector(row, id);
+                        form!.ApplySpRateFromSelector(row, id);
                 }
-                ijy!.RecalcTabTotal(tab!);
+                form!.RecalcTabTotal(tab!);
             }
             internal void FocusSearchBoxIfIdle()
             {
-                if (ijy!._billOnlyTabFocusPending || state!.SpEditor?.Visible == true) return;
-                ijy.FocusSearchBox();
+                if (form!._billOnlyTabFocusPending || state!.SpEditor?.Visible == true) return;
+                form.FocusSearchBox();
             }
-            internal void OnSearchHostPaint(object? a, PaintEventArgs ev)
+            internal void OnSearchHostPaint(object? sender, PaintEventArgs ev)
             {
                 using Pen pen = new(BillingScreenTheme.BorderBlue, 1f);
                 Rectangle r = txtSearchHost!.ClientRectangle;
@@ -288,12 +288,12 @@ namespace BillingApp.Forms
                 r.Height -= 1;
                 ev.Graphics.DrawRectangle(pen, r);
             }
-            internal void OnSearchHostClick(object? a, EventArgs b)
+            internal void OnSearchHostClick(object? sender, EventArgs e)
             {
                 txtSearch!.Focus();
                 txtSearch.SelectionStart = txtSearch.Text.Length;
             }
-            internal void OnSuggestionDrawItem(object? a, DrawItemEventArgs de)
+            internal void OnSuggestionDrawItem(object? sender, DrawItemEventArgs de)
             {
                 if (de.Index < 0 || de.Index >= lstSuggestions!.Items.Count) return;
                 de.DrawBackground();
@@ -314,7 +314,7 @@ namespace BillingApp.Forms
                 else
                 {
                     string text = lstSuggestions.Items[de.Index]?.ToString() ?? "";
-                    Rectangle textRect = new(de.Bounds.Left + 10, de.Bounds.Top + 8, de.Bounds.Width - DefaultBillingSearchSuggestionVisibleRows, de.Bounds.Height - 16);
+                    Rectangle textRect = new(de.Bounds.Left + 10, de.Bounds.Top + 8, de.Bounds.Width - 20, de.Bounds.Height - 16);
                     TextRenderer.DrawText(de.Graphics, text, suggestionListFont!, textRect, mainColor, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
                 }
                 if (de.Index < lstSuggestions.Items.Count - 1)
@@ -324,23 +324,23 @@ namespace BillingApp.Forms
                 }
                 de.DrawFocusRectangle();
             }
-            internal async void OnAddSearchClick(object? a, EventArgs b)
+            internal async void OnAddSearchClick(object? sender, EventArgs e)
             {
-                if (ijy._allowBillOnlyProducts && ijy.TryAddSelectedSuggestion(tab!, state!, lstSuggestions!, txtSearch!))
+                if (form._allowBillOnlyProducts && form.TryAddSelectedSuggestion(tab!, state!, lstSuggestions!, txtSearch!))
                     return;
                 if (!string.IsNullOrWhiteSpace(txtSearch!.Text))
                 {
-                    ijy._billingProductSearchToken++;
+                    form._billingProductSearchToken++;
                     string scanText = txtSearch.Text.Trim();
                     txtSearch.Clear();
                     txtSearch.Focus();
                     lstSuggestions!.Visible = false;
-                    if (ijy._allowBillOnlyProducts)
-                        ijy.AddProductBySearch(tab!, scanText, state!);
+                    if (form._allowBillOnlyProducts)
+                        form.AddProductBySearch(tab!, scanText, state!);
                     else
-                        ijy.AddTypedCustomProduct(tab!, state!, scanText);
+                        form.AddTypedCustomProduct(tab!, state!, scanText);
                 }
-                ijy.ResetBillingSearchScannerDetect();
+                form.ResetBillingSearchScannerDetect();
             }
             internal async void OnSearchKeyDown(object? s, KeyEventArgs ev)
             {
@@ -348,7 +348,7 @@ namespace BillingApp.Forms
                 {
                     ev.SuppressKeyPress = true;
                     ev.Handled = true;
-                    _ = await ijy!.TryEnterAndReturnIgnoreSearchBox();
+                    _ = await form!.TryEnterAndReturnIgnoreSearchBox();
                     return;
                 }
                 if (ev.KeyCode == Keys.Down && lstSuggestions!.Visible && lstSuggestions.Items.Count > 0)
@@ -375,11 +375,11 @@ namespace BillingApp.Forms
                     lstSuggestions!.Visible = false;
                 }
             }
-            internal async void OnSearchTextChanged(object? a, EventArgs b)
+            internal async void OnSearchTextChanged(object? sender, EventArgs e)
             {
                 string text = txtSearch!.Text.Trim();
-                int searchToken = ++ijy!._billingProductSearchToken;
-                if (!ijy._allowBillOnlyProducts && !ijy._billingSearchLooksLikeScanner)
+                int searchToken = ++form!._billingProductSearchToken;
+                if (!form._allowBillOnlyProducts && !form._billingSearchLooksLikeScanner)
                 {
                     lstSuggestions!.Visible = false;
                     return;
@@ -389,7 +389,7 @@ namespace BillingApp.Forms
                     lstSuggestions!.Visible = false;
                     return;
                 }
-                if (ijy._billingSearchLooksLikeScanner)
+                if (form._billingSearchLooksLikeScanner)
                 {
                     lstSuggestions!.Visible = false;
                     return;
@@ -397,14 +397,14 @@ namespace BillingApp.Forms
 
                 string tamil = ProductTanglishSearch.ConvertTypedTextForNameSearch(text);
                 List<Product> products = await AppServices.ProductRepository.SearchAsync(text);
-                if (searchToken != ijy._billingProductSearchToken)
+                if (searchToken != form._billingProductSearchToken)
                     return;
                 if (!string.Equals(txtSearch.Text.Trim(), text, StringComparison.Ordinal))
                     return;
                 if (products.Count == 0 && !string.Equals(tamil, text, StringComparison.Ordinal) && !string.IsNullOrWhiteSpace(tamil))
                 {
                     products = await AppServices.ProductRepository.SearchAsync(tamil);
-                    if (searchToken != ijy._billingProductSearchToken)
+                    if (searchToken != form._billingProductSearchToken)
                         return;
                     if (!string.Equals(txtSearch.Text.Trim(), text, StringComparison.Ordinal))
                         return;
@@ -415,7 +415,7 @@ namespace BillingApp.Forms
                     return;
                 }
 
-                if (ijy._billingSearchLooksLikeScanner || searchToken != ijy._billingProductSearchToken)
+                if (form._billingSearchLooksLikeScanner || searchToken != form._billingProductSearchToken)
                 {
                     lstSuggestions!.Visible = false;
                     return;
@@ -427,26 +427,26 @@ namespace BillingApp.Forms
                 if (lstSuggestions.Items.Count > 0)
                     lstSuggestions.SelectedIndex = 0;
 
-                int visible = Math.Min(products.Count, ijy._billingSearchSuggestionVisibleRows);
+                int visible = Math.Min(products.Count, form._billingSearchSuggestionVisibleRows);
                 lstSuggestions.Height = 4 + (visible * lstSuggestions.ItemHeight);
                 PositionSearchUi(null, EventArgs.Empty);
                 lstSuggestions.BringToFront();
                 lstSuggestions.Visible = true;
             }
-            internal async void OnSuggestionMouseClick(object? a, MouseEventArgs e)
+            internal async void OnSuggestionMouseClick(object? sender, MouseEventArgs e)
             {
                 if (e.Button != MouseButtons.Left) return;
-                if (ijy!._allowBillOnlyProducts && ijy.TryAddSelectedSuggestion(tab!, state!, lstSuggestions!, txtSearch!))
+                if (form!._allowBillOnlyProducts && form.TryAddSelectedSuggestion(tab!, state!, lstSuggestions!, txtSearch!))
                     return;
-                ijy.ResetBillingSearchScannerDetect();
+                form.ResetBillingSearchScannerDetect();
             }
-            internal async void OnSuggestionKeyDown(object? a, KeyEventArgs ev)
+            internal async void OnSuggestionKeyDown(object? sender, KeyEventArgs ev)
             {
                 if (ev.KeyCode == Keys.Enter)
                 {
                     ev.SuppressKeyPress = true;
                     ev.Handled = true;
-                    if (ijy!._allowBillOnlyProducts && ijy.TryAddSelectedSuggestion(tab!, state!, lstSuggestions!, txtSearch!))
+                    if (form!._allowBillOnlyProducts && form.TryAddSelectedSuggestion(tab!, state!, lstSuggestions!, txtSearch!))
                         return;
                     return;
                 }
@@ -474,16 +474,16 @@ namespace BillingApp.Forms
                     txtSearch!.Clear();
                 }
             }
-            internal void PositionSearchUi(object? a, EventArgs __)
+            internal void PositionSearchUi(object? sender, EventArgs e)
             {
-                if (!ijy!._showBillingSearchBox) return;
+                if (!form!._showBillingSearchBox) return;
                 int th = searchPnl!.ClientSize.Width;
                 btnAddSearch!.Left = Math.Max(txtSearchHost!.Left + 200, th - btnAddSearch.Width - 12);
-                txtSearchHost.Width = Math.Max(220, btnAddSearch.Left - txtSearchHost.Left - DefaultBillingSearchSuggestionVisibleRows);
+                txtSearchHost.Width = Math.Max(220, btnAddSearch.Left - txtSearchHost.Left - 20);
                 lstSuggestions!.Width = txtSearchHost.Width;
                 lstSuggestions.Location = new Point(searchPnl.Left + txtSearchHost.Left, searchPnl.Top + txtSearchHost.Bottom + 2);
             }
-            internal void FocusGridSearchCell() => ijy!.FocusBillingGridSearchCell(state!);
+            internal void FocusGridSearchCell() => form!.FocusBillingGridSearchCell(state!);
         }
     }
 }

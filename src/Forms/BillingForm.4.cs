@@ -20,7 +20,7 @@ namespace BillingApp.Forms
 {
     public partial class BillingForm : Form
     {
-        private sealed partial class wx
+        private sealed partial class BillTabScope
         {
             internal async void SearchBox_KeyDown(object sender, KeyEventArgs ev)
             {
@@ -50,53 +50,53 @@ namespace BillingApp.Forms
 
                 if (!isNavigationKey)
                 {
-                    ijy.TrackBillingSearchScannerKey();
+                    form.TrackBillingSearchScannerKey();
                 }
 
                 if (ev.KeyCode == Keys.Return && !string.IsNullOrWhiteSpace(txtSearch.Text))
                 {
                     ev.SuppressKeyPress = true;
-                    bool isScannerEnter = ijy.IsLikelyBillingBarcodeScannerEnter();
-                    bool added = isScannerEnter && await ijy.TryAddExactBarcodeMatchAsync(tab, state, lstSuggestions, txtSearch);
+                    bool isScannerEnter = form.IsLikelyBillingBarcodeScannerEnter();
+                    bool added = isScannerEnter && await form.TryAddExactBarcodeMatchAsync(tab, state, lstSuggestions, txtSearch);
                     if (added)
                     {
-                        ijy.ResetBillingSearchScannerDetect();
+                        form.ResetBillingSearchScannerDetect();
                         return;
                     }
 
                     if (isScannerEnter)
                     {
-                        ijy._billingProductSearchToken++;
+                        form._billingProductSearchToken++;
                         lstSuggestions.Visible = false;
                         string code = txtSearch.Text.Trim();
                         txtSearch.Clear();
-                        ijy.AddProductBySearch(tab, code, state);
-                        ijy.ResetBillingSearchScannerDetect();
+                        form.AddProductBySearch(tab, code, state);
+                        form.ResetBillingSearchScannerDetect();
                         return;
                     }
 
-                    if (!ijy._allowBillOnlyProducts)
+                    if (!form._allowBillOnlyProducts)
                     {
-                        ijy._billingProductSearchToken++;
+                        form._billingProductSearchToken++;
                         string text = txtSearch.Text.Trim();
                         txtSearch.Clear();
                         lstSuggestions.Visible = false;
-                        ijy.AddTypedCustomProduct(tab, state, text);
-                        ijy.ResetBillingSearchScannerDetect();
+                        form.AddTypedCustomProduct(tab, state, text);
+                        form.ResetBillingSearchScannerDetect();
                         return;
                     }
 
-                    if (ijy.TryAddSelectedSuggestion(tab, state, lstSuggestions, txtSearch))
+                    if (form.TryAddSelectedSuggestion(tab, state, lstSuggestions, txtSearch))
                     {
-                        ijy.ResetBillingSearchScannerDetect();
+                        form.ResetBillingSearchScannerDetect();
                         return;
                     }
 
-                    ijy._billingProductSearchToken++;
-                    ijy.AddProductBySearch(tab, txtSearch.Text.Trim(), state);
+                    form._billingProductSearchToken++;
+                    form.AddProductBySearch(tab, txtSearch.Text.Trim(), state);
                     txtSearch.Clear();
                     lstSuggestions.Visible = false;
-                    ijy.ResetBillingSearchScannerDetect();
+                    form.ResetBillingSearchScannerDetect();
                 }
                 else if ((ev.KeyCode == Keys.Down || ev.KeyCode == Keys.Up) && lstSuggestions.Visible && lstSuggestions.Items.Count > 0)
                 {
@@ -122,17 +122,17 @@ namespace BillingApp.Forms
                     return;
                 }
 
-                ijy._billingProductSearchToken++;
-                await ijy.AddProductToGridAsync(tab, state, item);
+                form._billingProductSearchToken++;
+                await form.AddProductToGridAsync(tab, state, item);
                 lstSuggestions.Visible = false;
-                if (ijy._showBillingSearchBox)
+                if (form._showBillingSearchBox)
                 {
                     txtSearch.Clear();
                     txtSearch.Focus();
                 }
                 else
                 {
-                    ijy.FocusBillingGridSearchCell(state);
+                    form.FocusBillingGridSearchCell(state);
                 }
             }
 
@@ -141,31 +141,31 @@ namespace BillingApp.Forms
                 if (ev.KeyCode == Keys.Return && lstSuggestions.SelectedItem is Product item)
                 {
                     ev.SuppressKeyPress = true;
-                    ijy._billingProductSearchToken++;
-                    await ijy.AddProductToGridAsync(tab, state, item);
+                    form._billingProductSearchToken++;
+                    await form.AddProductToGridAsync(tab, state, item);
                     lstSuggestions.Visible = false;
-                    if (ijy._showBillingSearchBox)
+                    if (form._showBillingSearchBox)
                     {
                         txtSearch.Clear();
                         txtSearch.Focus();
                     }
                     else
                     {
-                        ijy.FocusBillingGridSearchCell(state);
+                        form.FocusBillingGridSearchCell(state);
                     }
                 }
                 else if (ev.KeyCode == Keys.Escape)
                 {
                     ev.SuppressKeyPress = true;
-                    ijy._billingProductSearchToken++;
+                    form._billingProductSearchToken++;
                     lstSuggestions.Visible = false;
-                    if (ijy._showBillingSearchBox)
+                    if (form._showBillingSearchBox)
                     {
                         txtSearch.Focus();
                     }
                     else
                     {
-                        ijy.FocusBillingGridSearchCell(state);
+                        form.FocusBillingGridSearchCell(state);
                     }
                 }
             }
@@ -177,7 +177,7 @@ namespace BillingApp.Forms
 
             public string clicked;
 
-            public wx owner;
+            public BillTabScope owner;
 
             public ClickedCellEditScope()
             {
@@ -209,7 +209,7 @@ namespace BillingApp.Forms
 
             public DataGridViewRow editRow;
 
-            public wx owner;
+            public BillTabScope owner;
 
             public EditBoxScope()
             {
@@ -223,50 +223,49 @@ namespace BillingApp.Forms
                     ke.Handled = true;
                     ke.SuppressKeyPress = true;
                     owner.dg.EndEdit();
-                    owner.ijy.BeginInvoke(new Action(OpenSpEditor));
+                    owner.form.BeginInvoke(new Action(OpenSpEditor));
                 }
             }
 
             internal void OpenSpEditor()
             {
-                owner.ijy.ShowSpEditor(owner.state, owner.tab, owner.dg, owner.dg.CurrentCell?.RowIndex ?? editRow.Index, focusRate: true, selectAllRate: true);
+                owner.form.ShowSpEditor(owner.state, owner.tab, owner.dg, owner.dg.CurrentCell?.RowIndex ?? editRow.Index, focusRate: true, selectAllRate: true);
             }
 
             internal void QtyBox_KeyDown(object _, KeyEventArgs ke)
             {
-                bool flag = owner.dg.CurrentRow != null && BillingForm.IsBillOnlyRow(owner.dg.CurrentRow);
-                if (flag)
+                bool billOnlyEnter = owner.dg.CurrentRow != null && BillingForm.IsBillOnlyRow(owner.dg.CurrentRow);
+                if (billOnlyEnter)
                 {
                     Keys keyCode = ke.KeyCode;
-                    bool flag3 = ((keyCode == Keys.Tab || keyCode == Keys.Return) ? true : false);
-                    flag = flag3;
+                    billOnlyEnter = keyCode == Keys.Tab || keyCode == Keys.Return;
                 }
 
-                if (flag)
+                if (billOnlyEnter)
                 {
                     ke.Handled = true;
                     ke.SuppressKeyPress = true;
-                    int num = owner.dg.CurrentCell?.RowIndex ?? owner.dg.CurrentRow.Index;
-                    if (decimal.TryParse(tb.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out var result) && result > 0m)
+                    int rowIndex = owner.dg.CurrentCell?.RowIndex ?? owner.dg.CurrentRow.Index;
+                    if (decimal.TryParse(tb.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out var qty) && qty > 0m)
                     {
-                        owner.dg.Rows[num].Cells["Qty"].Value = result;
+                        owner.dg.Rows[rowIndex].Cells["Qty"].Value = qty;
                     }
 
                     owner.dg.EndEdit();
-                    owner.ijy.BeginInvoke(new Action(owner.ikm));
+                    owner.form.BeginInvoke(new Action(owner.FocusNextEntryAfterBillOnlyQty));
                 }
 
                 else if (ke.KeyCode == Keys.Up || ke.KeyCode == Keys.Down)
                 {
                     ke.Handled = true;
                     ke.SuppressKeyPress = true;
-                    if (!decimal.TryParse(tb.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out var result2))
+                    if (!decimal.TryParse(tb.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out var qty))
                     {
-                        result2 = 1m;
+                        qty = 1m;
                     }
 
-                    decimal num2 = ((ke.KeyCode == Keys.Up) ? 1m : (-1m));
-                    decimal d = Math.Max(1m, result2 + num2);
+                    decimal step = ke.KeyCode == Keys.Up ? 1m : -1m;
+                    decimal d = Math.Max(1m, qty + step);
                     tb.Text = d.ToString("0.##", CultureInfo.CurrentCulture);
                     tb.SelectAll();
                 }
@@ -293,16 +292,16 @@ namespace BillingApp.Forms
 
                 ke.Handled = true;
                 ke.SuppressKeyPress = true;
-                string text2 = editScope.tb.Text.Trim();
-                editScope.owner.dg.Rows[rowIndex].Cells["ProductName"].Value = text2;
-                editScope.owner.dg.Rows[rowIndex].Cells["BaseProductName"].Value = text2;
+                string name = editScope.tb.Text.Trim();
+                editScope.owner.dg.Rows[rowIndex].Cells["ProductName"].Value = name;
+                editScope.owner.dg.Rows[rowIndex].Cells["BaseProductName"].Value = name;
                 editScope.owner.dg.EndEdit();
-                editScope.owner.ijy.BeginInvoke(new Action(FocusAfterName));
+                editScope.owner.form.BeginInvoke(new Action(FocusAfterName));
             }
 
             internal void FocusAfterName()
             {
-                editScope.owner.ijy.FocusAfterBillOnlyName(editScope.owner.state, editScope.owner.dg, rowIndex);
+                editScope.owner.form.FocusAfterBillOnlyName(editScope.owner.state, editScope.owner.dg, rowIndex);
             }
         }
 
@@ -445,9 +444,9 @@ namespace BillingApp.Forms
                 try
                 {
                     grid.Focus();
-                    DataGridViewCell dataGridViewCell = grid.Rows[rowIndex].Cells["ProductName"];
-                    dataGridViewCell.ReadOnly = false;
-                    grid.CurrentCell = dataGridViewCell;
+                    DataGridViewCell cell = grid.Rows[rowIndex].Cells["ProductName"];
+                    cell.ReadOnly = false;
+                    grid.CurrentCell = cell;
                     grid.BeginEdit(selectAll: true);
                     if (grid.EditingControl is TextBox textBox)
                     {

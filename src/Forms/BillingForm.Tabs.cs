@@ -26,15 +26,15 @@ public partial class BillingForm : Form
         public Pen pen;
     }
 
-    private sealed partial class wx
+    private sealed partial class BillTabScope
     {
-        internal PreviewKeyDownEventHandler? ikb;
+        internal PreviewKeyDownEventHandler? qtyEditorPreviewKeyDown;
 
         /// <summary>After a bill-only quantity: on to the next product entry.</summary>
-        internal void ikm() => FocusNextEntry();
+        internal void FocusNextEntryAfterBillOnlyQty() => FocusNextEntry();
 
         /// <summary>The edited row is still a bill-only line that goes on the bill.</summary>
-        private bool RowToIncludeInBillPopulateMethod(int rowIndex) =>
+        private bool IsBillOnlyRowAt(int rowIndex) =>
             rowIndex >= 0 && rowIndex < dg.Rows.Count && IsBillOnlyRow(dg.Rows[rowIndex]);
     }
 
@@ -111,9 +111,9 @@ public partial class BillingForm : Form
         state.SuggestionList = lstSuggestions;
         state.SearchPanel = searchPnl;
 
-        var w = new wx
+        var w = new BillTabScope
         {
-            ijy = this,
+            form = this,
             dg = grid,
             state = state,
             tab = page,

@@ -537,10 +537,10 @@ namespace BillingApp.Forms
             }
         }
 
-        private sealed partial class wx
+        private sealed partial class BillTabScope
         {
             public DataGridView dg = null!;
-            public BillingForm ijy = null!;
+            public BillingForm form = null!;
             public BillingTabState state = null!;
             public TabPage tab = null!;
             public TextBox? qtyEditHook;
@@ -560,7 +560,7 @@ namespace BillingApp.Forms
                 {
                     string columnName = dg.Columns[e.ColumnIndex].Name;
                     if (columnName == "ProductName")
-                        ijy.PaintProductNameCell(dg, e);
+                        form.PaintProductNameCell(dg, e);
                     else if (columnName == "Act")
                         PaintBillingActCell(dg, e);
                 }
@@ -581,7 +581,7 @@ namespace BillingApp.Forms
             {
                 bool billOnly = rowIndex >= 0 && rowIndex < dg.Rows.Count && IsBillOnlyRow(dg.Rows[rowIndex]);
                 if (billOnly)
-                    ijy._billOnlyTabFocusPending = true;
+                    form._billOnlyTabFocusPending = true;
                 try
                 {
                     if (dg.IsCurrentCellInEditMode)
@@ -604,7 +604,7 @@ namespace BillingApp.Forms
                     finally
                     {
                         if (billOnly)
-                            dg.BeginInvoke(new Action(() => ijy._billOnlyTabFocusPending = false));
+                            dg.BeginInvoke(new Action(() => form._billOnlyTabFocusPending = false));
                     }
                 }));
             }
@@ -616,7 +616,7 @@ namespace BillingApp.Forms
                 string clicked = dg.Columns[e.ColumnIndex].Name;
                 if (clicked == "Sp")
                 {
-                    ijy.ShowSpEditor(state, tab, dg, e.RowIndex, false, false);
+                    form.ShowSpEditor(state, tab, dg, e.RowIndex, false, false);
                     return;
                 }
                 if (!BillingCustomColumns.IsCustom(clicked) || IsBillingSearchRow(dg.Rows[e.RowIndex]))
@@ -642,7 +642,7 @@ namespace BillingApp.Forms
             internal void OnGridScroll(object? sender, ScrollEventArgs e)
             {
                 if (state.SpEditor?.Visible ?? false)
-                    ijy.HideSpEditor(state, tab);
+                    form.HideSpEditor(state, tab);
             }
 
             internal void OnGridLayoutChanged(object? sender, EventArgs e)
@@ -653,7 +653,7 @@ namespace BillingApp.Forms
             internal void OnColumnWidthChanged(object? sender, DataGridViewColumnEventArgs e)
             {
                 state.SpEditor?.Reposition();
-                ijy.OnBillingGridColumnResizedByUser(dg);
+                form.OnBillingGridColumnResizedByUser(dg);
             }
         }
     }
