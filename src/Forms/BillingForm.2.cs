@@ -448,7 +448,7 @@ public partial class BillingForm : Form
     {
         _billingColWidthSaveTimer ??= new System.Windows.Forms.Timer
         {
-            Interval = DoubleCtrlFocusSearchMaxMs
+            Interval = 450
         };
         _billingColWidthSaveTimer.Tick -= BillingColWidthSaveTimer_Tick;
         _billingColWidthSaveTimer.Tick += BillingColWidthSaveTimer_Tick;

@@ -159,7 +159,7 @@ namespace BillingApp.Forms
                 }
 
                 var totalBottom = drawTop - autoScrollY;
-                pnlPayment.AutoScrollMinSize = new Size(0, totalBottom + DefaultBillingSearchSuggestionVisibleRows);
+                pnlPayment.AutoScrollMinSize = new Size(0, totalBottom + 20);
                 pnlPayment.Invalidate();
             }
             finally

@@ -578,14 +578,14 @@ public class MainForm : Form
         AutoSize = true,
         AutoSizeMode = AutoSizeMode.GrowAndShrink,
         WrapContents = false,
-        BackColor = Color.FromArgb(18, NavBtnH, 72),
+        BackColor = Color.FromArgb(18, 36, 72),
         Margin = new Padding(0),
         Padding = new Padding(4)
     };
 
     private static Panel NewReportRow(string caption, string? shortcut, bool bold)
     {
-        var back = Color.FromArgb(18, NavBtnH, 72);
+        var back = Color.FromArgb(18, 36, 72);
         var hasKey = !string.IsNullOrWhiteSpace(shortcut);
         var w = Math.Max(280, TextRenderer.MeasureText(caption, new Font(bold ? "Segoe UI Semibold" : "Segoe UI", 9.5f,
             bold ? FontStyle.Bold : FontStyle.Regular)).Width + (hasKey ? 148 : 36));
@@ -628,7 +628,7 @@ public class MainForm : Form
 
         void SetBack(bool over)
         {
-            var c = over ? Color.FromArgb(30, 60, 120) : Color.FromArgb(18, NavBtnH, 72);
+            var c = over ? Color.FromArgb(30, 60, 120) : Color.FromArgb(18, 36, 72);
             row.BackColor = c;
             title.BackColor = c;
             key.BackColor = c;
@@ -652,7 +652,7 @@ public class MainForm : Form
         TextAlign = ContentAlignment.MiddleLeft,
         FlatStyle = FlatStyle.Flat,
         ForeColor = Color.White,
-        BackColor = Color.FromArgb(18, NavBtnH, 72),
+        BackColor = Color.FromArgb(18, 36, 72),
         Font = new Font(bold ? "Segoe UI Semibold" : "Segoe UI", 9.5f, bold ? FontStyle.Bold : FontStyle.Regular),
         Margin = new Padding(0),
         Padding = new Padding(12, 4, 16, 4),
@@ -824,7 +824,7 @@ public class MainForm : Form
             FormBorderStyle = FormBorderStyle.None;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.Manual;
-            BackColor = Color.FromArgb(18, NavBtnH, 72);
+            BackColor = Color.FromArgb(18, 36, 72);
             TopMost = true;
         }
 
@@ -1298,14 +1298,14 @@ public class MainForm : Form
 
     private static void StyleMenuItem(ToolStripMenuItem mi)
     {
-        mi.DropDown.BackColor = Color.FromArgb(18, NavBtnH, 72);
+        mi.DropDown.BackColor = Color.FromArgb(18, 36, 72);
         mi.DropDown.ForeColor = Color.White;
         foreach (ToolStripItem child in mi.DropDownItems)
         {
             child.ForeColor = Color.White;
             if (child is ToolStripMenuItem sub)
             {
-                sub.BackColor = Color.FromArgb(18, NavBtnH, 72);
+                sub.BackColor = Color.FromArgb(18, 36, 72);
                 if (sub.HasDropDownItems)
                     StyleMenuItem(sub);
             }

@@ -593,7 +593,7 @@ namespace BillingApp.Forms
             AddBillingShortcutChip(Keys.F9, "F9", "Clear", keyBlue);
             AddBillingShortcutChip(Keys.F11, "F11", "Note", keyPurple);
             _billOnlyChip = AddBillingShortcutChip(Keys.None, "Alt Alt", SpSelectorCustom,
-                Color.FromArgb(180, 110, DefaultBillingSearchSuggestionVisibleRows), BeginBillOnlyProductOnCurrentRow);
+                Color.FromArgb(180, 110, 20), BeginBillOnlyProductOnCurrentRow);
             _billOnlyChip.Visible = _allowBillOnlyProducts;
         }
     }

@@ -216,7 +216,7 @@ namespace BillingApp.Forms
             tlpRewardInner.SetColumnSpan(lblEarnThisBill, 2);
             lblEarnThisBill.Font = new Font("Segoe UI", 9.5F, FontStyle.Italic);
             lblEarnThisBill.ForeColor = Color.FromArgb(0, 110, 75);
-            lblEarnThisBill.Location = new Point(2, ProductSearchSuggestionRowHeight);
+            lblEarnThisBill.Location = new Point(2, 38);
             lblEarnThisBill.Margin = new Padding(0, 0, 0, 8);
             lblEarnThisBill.Name = "lblEarnThisBill";
             lblEarnThisBill.Size = new Size(154, 25);
@@ -233,7 +233,7 @@ namespace BillingApp.Forms
             lblRedeem.Location = new Point(2, 77);
             lblRedeem.Margin = new Padding(0, 6, 4, 0);
             lblRedeem.Name = "lblRedeem";
-            lblRedeem.Size = new Size(87, BillingToolbarTextHorizontalPad);
+            lblRedeem.Size = new Size(87, 36);
             lblRedeem.TabIndex = 2;
             lblRedeem.Text = "Redeem pts:";
             lblRedeem.TextAlign = ContentAlignment.MiddleLeft;
@@ -324,7 +324,7 @@ namespace BillingApp.Forms
             cmbDiscountMode.Location = new Point(2, 4);
             cmbDiscountMode.Margin = new Padding(4);
             cmbDiscountMode.Name = "cmbDiscountMode";
-            cmbDiscountMode.Size = new Size(106, BillingToolbarTextHorizontalPad);
+            cmbDiscountMode.Size = new Size(106, 36);
             cmbDiscountMode.TabIndex = 0;
             // 
             // numDiscountValue
@@ -450,7 +450,7 @@ namespace BillingApp.Forms
             cmbPaymentMode.Location = new Point(924, 156);
             cmbPaymentMode.Margin = new Padding(4);
             cmbPaymentMode.Name = "cmbPaymentMode";
-            cmbPaymentMode.Size = new Size(331, BillingToolbarTextHorizontalPad);
+            cmbPaymentMode.Size = new Size(331, 36);
             cmbPaymentMode.TabIndex = 13;
             // 
             // lblPaymentFee
@@ -471,7 +471,7 @@ namespace BillingApp.Forms
             chkCredit.Location = new Point(924, 62);
             chkCredit.Margin = new Padding(4);
             chkCredit.Name = "chkCredit";
-            chkCredit.Size = new Size(225, BillingToolbarTextHorizontalPad);
+            chkCredit.Size = new Size(225, 36);
             chkCredit.TabIndex = 15;
             chkCredit.Text = "Credit (Pay later)";
             chkCredit.UseVisualStyleBackColor = false;
@@ -497,7 +497,7 @@ namespace BillingApp.Forms
             cmbCustomer.Location = new Point(922, 294);
             cmbCustomer.Margin = new Padding(4);
             cmbCustomer.Name = "cmbCustomer";
-            cmbCustomer.Size = new Size(333, BillingToolbarTextHorizontalPad);
+            cmbCustomer.Size = new Size(333, 36);
             cmbCustomer.TabIndex = 17;
             // 
             // pnlRewardPayRow

@@ -302,7 +302,7 @@ public partial class BillingForm : Form
             Text     = "SMS app could not be opened automatically.\nPhone: " + phone + "\n\nCopy the message below and send manually:",
             AutoSize = true,
             Location = new System.Drawing.Point(12, 10),
-            MaximumSize = new System.Drawing.Size(DoubleCtrlFocusSearchMaxMs, 0),
+            MaximumSize = new System.Drawing.Size(450, 0),
             Font     = new System.Drawing.Font("Segoe UI", 9.5f)
         };
 
