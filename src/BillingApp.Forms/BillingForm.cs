@@ -577,9 +577,8 @@ public partial class BillingForm : Form
 
     private decimal GetAmountPerPoint()
     {
-        const decimal OneHundred = 100m;
-        const decimal DefaultPoints = 1500m;
-        decimal div = (_rewardAmountFor100Points > 0m ? _rewardAmountFor100Points : DefaultPoints) / OneHundred;
+        const decimal DefaultAmountFor100Points = 1500m;
+        decimal div = (_rewardAmountFor100Points > 0m ? _rewardAmountFor100Points : DefaultAmountFor100Points) / 100m;
         return div > 0m ? div : 1m;
     }
 

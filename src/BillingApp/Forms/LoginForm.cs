@@ -386,7 +386,7 @@ namespace BillingApp.Forms
             };
             lnkPortalApi.LinkClicked += LnkPortalApi_LinkClicked;
             lnkPortalApi.Location = new Point(
-                (360 - (int)lnkPortalApi.PreferredWidth) / 2,
+                (360 - lnkPortalApi.PreferredWidth) / 2,
                 359);
 
             var lnkRestore = new LinkLabel
@@ -399,7 +399,7 @@ namespace BillingApp.Forms
                 AutoSize = true,
                 TabStop = true,
             };
-            lnkRestore.Location = new Point((360 - (int)lnkRestore.PreferredWidth) / 2, 381);
+            lnkRestore.Location = new Point((360 - lnkRestore.PreferredWidth) / 2, 381);
             lnkRestore.LinkClicked += (_, _) =>
             {
                 using var f = new LoginRestoreForm();
@@ -440,7 +440,7 @@ namespace BillingApp.Forms
                 AutoSize = true,
                 TextAlign = ContentAlignment.MiddleCenter,
             };
-            helpLbl.Location = new Point((360 - (int)helpLbl.PreferredWidth) / 2, 433);
+            helpLbl.Location = new Point((360 - helpLbl.PreferredWidth) / 2, 433);
 
             rightInner.Controls.AddRange(new Control[] {
                 lblWelcome, lblSubtitle, lblUser, pnlUser, lblPass, pnlPass,

@@ -10,7 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using BillingApp;
-using ePrint = System.Drawing.Printing;
 
 namespace BillingApp.Reports;
 
@@ -125,11 +124,11 @@ public static class TamilInvoicePrinter
 			printerName = ThermalPrinterHelper.ResolvePrinterName(printerName);
 			using var rendered = Render(req, opt, paintBackground: opt.PrintBackgroundColour);
 			var bmp = rendered.Bitmap;
-			using var pd = new ePrint.PrintDocument { DocumentName = documentName };
+			using var pd = new PrintDocument { DocumentName = documentName };
 			if (!string.IsNullOrWhiteSpace(printerName))
 				pd.PrinterSettings.PrinterName = printerName.Trim();
 			pd.OriginAtMargins = false;
-			pd.DefaultPageSettings.Margins = new ePrint.Margins(0, 0, 0, 0);
+			pd.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
 
 			float sourceY = 0f; // next source pixel (rendered at RenderScale) to draw
 			pd.PrintPage += (_, e) =>
