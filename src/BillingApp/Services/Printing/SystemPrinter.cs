@@ -1,4 +1,0 @@
-namespace BillingApp.Repositories
-{
-    public sealed record SystemPrinter(string SystemName, string PrinterRole, string PrinterName);
-}
