@@ -288,7 +288,7 @@ public static class DorreviaPosApiClient
     }
 
     /// <summary>Admin only — uses license_key + api_secret + session token.</summary>
-    public static async Task<(bool Ok, string? Error, string? Message, string? RoleName, bool NeedsApproval)>
+    public static async Task<(bool Ok, string? Error, string? Message, string? RoleName, bool Approved)>
         PortalRegisterAsync(string apiBaseUrl, string licenseKey, string apiSecret,
             string username, string password, string role, CancellationToken ct = default)
     {
