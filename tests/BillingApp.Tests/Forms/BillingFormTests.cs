@@ -78,22 +78,13 @@ public class BillingFormTests
             using var _ = form;
             var suggestions = Find<ListBox>(form, "lstSuggestions");
 
-            // By the tag both names carry: the pick dialog lists both; the cashier sorts it by name and picks the sugar.
-            Ui.OnOpen<ProductPickForm>(pick =>
-            {
-                var matches = Find<DataGridView>(pick, "dgProducts");
-                matches.Sort(matches.Columns["ProductName"], ListSortDirection.Descending);
-                matches.CurrentCell = matches.Rows[RowOf(matches, "ProductName", sugar.ProductName)].Cells[0];
-                Find<Button>(pick, "btnSelect").PerformClick();
-            });
-            SearchAndAdd(form, sugar.ProductName.Split(' ').Last());
-            await Ui.Until(() => BillLines(grid) == 1);
-            Assert.Equal(sugar.ProductId, LineProducts(grid).Single());
-
             // By name: the suggestion list offers the product and Add takes it.
             Find<TextBox>(form, "txtSearch").Text = rice.ProductName;
             await Ui.Until(() => suggestions.Visible && suggestions.Items.Count > 0);
             Find<Button>(form, "btnAddSearch").PerformClick();
+            await Ui.Until(() => BillLines(grid) == 1);
+
+            SearchAndAdd(form, sugar.BarcodeId);
             await Ui.Until(() => BillLines(grid) == 2);
 
             // The customer owes 100 from before: the prior balance dialog takes 40 of it on this bill.
@@ -130,11 +121,12 @@ public class BillingFormTests
     }
 
     [Fact]
-    public void Two_products_without_a_barcode_go_on_two_lines()
+    public void Two_products_without_a_barcode_go_on_two_lines_and_the_one_picked_from_the_sorted_matches_is_billed()
     {
         var (user, _, _, _) = SeedAsync().GetAwaiter().GetResult();
-        var dal = Shop.ProductAsync(Shop.Unique("Toor Dal"), 140m, 20m, barcode: "").GetAwaiter().GetResult();
-        var oil = Shop.ProductAsync(Shop.Unique("Gingelly Oil"), 320m, 20m, barcode: "").GetAwaiter().GetResult();
+        var tag = Shop.Tag();
+        var dal = Shop.ProductAsync("Toor Dal " + tag, 140m, 20m, barcode: "").GetAwaiter().GetResult();
+        var oil = Shop.ProductAsync("Gingelly Oil " + tag, 320m, 20m, barcode: "").GetAwaiter().GetResult();
         Ui.Run(async () =>
         {
             var (form, grid) = await OpenAsync(user);
@@ -152,6 +144,18 @@ public class BillingFormTests
                 await Ui.Until(() => QtyOnBill() == before + 1);
             }
             Assert.Equal(new[] { dal.ProductId, oil.ProductId }, LineProducts(grid));
+
+            // By the tag both names carry: the pick dialog lists both; the cashier sorts it by name and picks the oil.
+            Ui.OnOpen<ProductPickForm>(pick =>
+            {
+                var matches = Find<DataGridView>(pick, "dgProducts");
+                matches.Sort(matches.Columns["ProductName"], ListSortDirection.Descending);
+                matches.CurrentCell = matches.Rows[RowOf(matches, "ProductName", oil.ProductName)].Cells[0];
+                Find<Button>(pick, "btnSelect").PerformClick();
+            });
+            SearchAndAdd(form, tag);
+            await Ui.Until(() => QtyOnBill() == 3);
+            Assert.Equal(2m, Shop.Number(grid.Rows[RowOf(grid, "ProductId", oil.ProductId.ToString())].Cells["Qty"].Value));
         });
     }
 
