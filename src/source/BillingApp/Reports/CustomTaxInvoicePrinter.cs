@@ -104,7 +104,7 @@ public static class CustomTaxInvoicePrinter
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
             g.SmoothingMode = SmoothingMode.HighQuality;
 
-            var margin = MarginPx(e, g);
+            RectangleF margin = e.MarginBounds;
             var req = Request;
             using var titleFont = new Font("Segoe UI", 13f, FontStyle.Bold, GraphicsUnit.Pixel);
             using var fontBold = new Font("Segoe UI", 9f, FontStyle.Bold, GraphicsUnit.Pixel);
@@ -624,15 +624,5 @@ public static class CustomTaxInvoicePrinter
         }
 
         private static string FormatQty(decimal q) => q == Math.Truncate(q) ? q.ToString("0", Inv) : q.ToString("0.##", Inv);
-
-        private static RectangleF MarginPx(PrintPageEventArgs e, Graphics g)
-        {
-            var m = e.MarginBounds;
-            return new RectangleF(
-                m.Left,
-                m.Top,
-                m.Width,
-                m.Height);
-        }
     }
 }
