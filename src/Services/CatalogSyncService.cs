@@ -33,7 +33,6 @@ public sealed partial class CatalogSyncService
         new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _serverSpecialPriceTypeSnapshotByCode =
         new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<(string Table, string KeyCol, int Key, string? Last)> _uploadedPendingRows = new();
     private static readonly JsonElement EmptyTableArray = JsonDocument.Parse("[]").RootElement.Clone();
 
     public async Task<CatalogSyncDirection> GetDirectionAsync()
@@ -503,12 +502,12 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
             ? (ExtractString(root, "server_time") ?? SyncTimeHelper.UtcNowString())
             : SyncTimeHelper.UtcNowString();
 
-        _uploadedPendingRows.Clear();
-        RememberSentRows("Categories", "CategoryId", "category_id", categories);
-        RememberSentRows("Products", "ProductId", "product_id", products);
-        RememberSentRows("SpecialPriceTypes", "Id", "id", specialPriceTypes);
-        RememberSentRows("ProductSpecialPrices", "Id", "id", productSpecialPrices);
-        await FinalizeSuccessfulUploadAsync(connection, serverTimeUtc, ct);
+        var sent = new List<(string Table, string KeyCol, int Key, string? Last)>();
+        AddSentRows(sent, "Categories", "CategoryId", "category_id", categories);
+        AddSentRows(sent, "Products", "ProductId", "product_id", products);
+        AddSentRows(sent, "SpecialPriceTypes", "Id", "id", specialPriceTypes);
+        AddSentRows(sent, "ProductSpecialPrices", "Id", "id", productSpecialPrices);
+        await FinalizeSuccessfulUploadAsync(connection, serverTimeUtc, sent, ct);
 
         return (pendingCount, serverTimeUtc);
     }
@@ -516,42 +515,34 @@ public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationT
     private async Task FinalizeSuccessfulUploadAsync(
         DbConnection connection,
         string serverTimeUtc,
+        List<(string Table, string KeyCol, int Key, string? Last)> sent,
         CancellationToken ct)
     {
         using DbTransaction tx = connection.BeginTransaction();
-        await MarkAllPendingSyncedAsync(connection, tx, ct);
+        await MarkAllPendingSyncedAsync(connection, tx, sent, ct);
         await AlignLocalCatalogTimestampsAsync(connection, tx, serverTimeUtc, ct);
         tx.Commit();
     }
 
-    private async Task MarkAllPendingSyncedAsync(DbConnection connection, DbTransaction tx, CancellationToken ct)
+    private static async Task MarkAllPendingSyncedAsync(DbConnection connection, DbTransaction tx,
+        List<(string Table, string KeyCol, int Key, string? Last)> sent, CancellationToken ct)
     {
-        string[] tables =
+        foreach (var row in sent)
         {
-            "Categories",
-            "Products",
-            "SpecialPriceTypes",
-            "ProductSpecialPrices"
-        };
-
-        foreach (string table in tables)
-        {
-            foreach (var sent in _uploadedPendingRows.Where(s => s.Table == table))
-            {
-                using DbCommand cmd = connection.CreateCommand();
-                cmd.Transaction = tx;
-                cmd.CommandText = $"UPDATE {table} SET sync_status = 'synced' WHERE {sent.KeyCol} = @Id AND (last_updated = @Last OR last_updated IS NULL) AND COALESCE(sync_status, 'pending') = 'pending'";
-                cmd.Parameters.AddWithValue("@Id", sent.Key);
-                cmd.Parameters.AddWithValue("@Last", (object?)sent.Last ?? DBNull.Value);
-                await cmd.ExecuteNonQueryAsync(ct);
-            }
+            using DbCommand cmd = connection.CreateCommand();
+            cmd.Transaction = tx;
+            cmd.CommandText = $"UPDATE {row.Table} SET sync_status = 'synced' WHERE {row.KeyCol} = @Id AND (last_updated = @Last OR last_updated IS NULL) AND COALESCE(sync_status, 'pending') = 'pending'";
+            cmd.Parameters.AddWithValue("@Id", row.Key);
+            cmd.Parameters.AddWithValue("@Last", (object?)row.Last ?? DBNull.Value);
+            await cmd.ExecuteNonQueryAsync(ct);
         }
     }
 
-    private void RememberSentRows(string table, string keyCol, string keyField, List<Dictionary<string, object?>> rows)
+    private static void AddSentRows(List<(string Table, string KeyCol, int Key, string? Last)> sent,
+        string table, string keyCol, string keyField, List<Dictionary<string, object?>> rows)
     {
         foreach (Dictionary<string, object?> row in rows)
-            _uploadedPendingRows.Add((table, keyCol, Convert.ToInt32(row[keyField]), row["last_updated"]?.ToString()));
+            sent.Add((table, keyCol, Convert.ToInt32(row[keyField]), row["last_updated"]?.ToString()));
     }
 
     /// <summary>
