@@ -33,6 +33,7 @@ public static class TanglishTextBoxBinder
         public readonly StringBuilder Roman = new();
         public readonly List<Segment> Committed = new();
         public string Prefix = "";
+        public string Suffix = "";
     }
 
     public static void Attach(TextBox textBox, CheckBox toggle, string? persistSettingKey = null)
@@ -68,6 +69,7 @@ public static class TanglishTextBoxBinder
                 {
                     var text = textBox.Text ?? "";
                     var start = textBox.SelectionStart;
+                    state.Suffix = "";
                     ApplyText(textBox, text.Remove(start, textBox.SelectionLength), start);
                     state.Committed.Clear();
                     state.Committed.Add(new Segment { Roman = "", Tamil = textBox.Text ?? "" });
@@ -242,6 +244,7 @@ public static class TanglishTextBoxBinder
             if (!toggle.Checked || BuildPrefix(state) != (textBox.Text ?? ""))
             {
                 state.Committed.Clear();
+                state.Suffix = "";
                 var current = textBox.Text ?? "";
                 if (current.Length > 0)
                     state.Committed.Add(new Segment { Roman = current, Tamil = current });
@@ -266,6 +269,7 @@ public static class TanglishTextBoxBinder
         state.Roman.Clear();
         state.Active = false;
         state.Committed.Clear();
+        state.Suffix = "";
 
         var tamil = displayName ?? "";
         var roman = string.IsNullOrWhiteSpace(englishName) ? tamil : englishName;
@@ -311,7 +315,7 @@ public static class TanglishTextBoxBinder
             state.Applying = true;
             try
             {
-                textBox.Text = state.Prefix;
+                textBox.Text = state.Prefix + state.Suffix;
                 textBox.SelectionStart = state.Prefix.Length;
                 textBox.SelectionLength = 0;
             }
@@ -343,7 +347,7 @@ public static class TanglishTextBoxBinder
             state.Applying = true;
             try
             {
-                textBox.Text = state.Prefix;
+                textBox.Text = state.Prefix + state.Suffix;
                 textBox.SelectionStart = state.Prefix.Length;
             }
             finally
@@ -393,7 +397,7 @@ public static class TanglishTextBoxBinder
             state.Applying = true;
             try
             {
-                textBox.Text = state.Prefix;
+                textBox.Text = state.Prefix + state.Suffix;
                 textBox.SelectionStart = state.Prefix.Length;
             }
             finally
@@ -583,7 +587,7 @@ public static class TanglishTextBoxBinder
 
         try
         {
-            textBox.Text = value;
+            textBox.Text = value + state?.Suffix;
             textBox.SelectionStart = Math.Clamp(caret, 0, value.Length);
             textBox.SelectionLength = 0;
         }
@@ -727,6 +731,8 @@ public static class TanglishTextBoxBinder
     {
         var text = textBox.Text ?? "";
         var caret = textBox.SelectionStart;
+        var hadSuffix = state.Suffix.Length > 0;
+        state.Suffix = "";
 
         if (textBox.SelectionLength > 0)
         {
@@ -734,12 +740,13 @@ public static class TanglishTextBoxBinder
             ApplyText(textBox, text, caret);
         }
 
-        if (caret < text.Length)
+        if (caret < text.Length || hadSuffix)
         {
             state.Committed.Clear();
             state.Committed.Add(new Segment { Roman = "", Tamil = text[..caret] });
         }
 
+        state.Suffix = text[caret..];
         state.Prefix = BuildPrefix(state);
         if (caret < text.Length)
             ApplyText(textBox, state.Prefix, state.Prefix.Length);

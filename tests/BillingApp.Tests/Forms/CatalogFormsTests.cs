@@ -152,6 +152,12 @@ public class CatalogFormsTests
             Press(name, Keys.End);
             Type(" ");
             Assert.Equal("மரம் ", name.Text);
+            // A word typed with the caret at the start goes in before the name and keeps it; taken back, the name stands.
+            name.SelectionStart = 0;
+            Type("maram");
+            Assert.Equal(("மரம்மரம் ", 4), (name.Text, name.SelectionStart));
+            Type("\b\b\b\b\b");
+            Assert.Equal("மரம் ", name.Text);
             string? engine = null;
             Ui.OnOpen<TanglishLetterMappingForm>(help =>
             {
