@@ -233,7 +233,7 @@ internal sealed class StickerTemplateEditDialog : Form
         _elements.Columns.Add(new DataGridViewComboBoxColumn { Name = "Align", HeaderText = "Align", DataSource = Aligns, Width = 80 });
         ManagementScreenTheme.StyleGrid(_elements);
 
-        var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, SplitterDistance = 700 };
+        var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical };
         split.Panel1.Controls.Add(_elements);
         split.Panel2.Controls.Add(_preview);
 
@@ -247,6 +247,7 @@ internal sealed class StickerTemplateEditDialog : Form
         Controls.Add(split);
         Controls.Add(fields);
         Controls.Add(bar);
+        split.SplitterDistance = 700;
         CancelButton = cancel;
         UITheme.ApplyForm(this);
 

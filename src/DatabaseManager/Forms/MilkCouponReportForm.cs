@@ -114,7 +114,6 @@ public class MilkCouponReportForm : Form
         {
             Dock = DockStyle.Fill,
             Orientation = Orientation.Horizontal,
-            SplitterDistance = 320,
             Panel1MinSize = 100,
             Panel2MinSize = 100
         };
@@ -153,6 +152,7 @@ public class MilkCouponReportForm : Form
 
         Controls.Add(split);
         Controls.Add(panel);
+        split.SplitterDistance = 320;
 
         ManagementScreenTheme.Apply(this);
         Load += async (_, _) => await ReloadFiltersAndReportAsync();

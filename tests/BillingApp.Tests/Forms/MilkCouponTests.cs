@@ -111,6 +111,8 @@ public class MilkCouponTests
         {
             using var form = new CouponCustomerBillsForm();
             form.Show();
+            // The coupons and deliveries above keep the height they are given; the bills take the rest.
+            Assert.Equal(260, All<SplitContainer>(form).Single(s => s.Orientation == Orientation.Horizontal).SplitterDistance);
             var customers = Field<ComboBox>(form, "Customer:");
             await Ui.Until(() => customers.Items.Cast<Customer>().Any(c => c.CustomerId == customer.CustomerId));
             customers.SelectedValue = customer.CustomerId;
