@@ -60,8 +60,8 @@ public static class DbProvider
             ConvertZeroDateTime = true,
             // Encrypt wire traffic when the server has TLS configured; allow plain fallback for non-TLS servers.
             SslMode = MySqlConnector.MySqlSslMode.Preferred,
-            // Lets caching_sha2_password authenticate when the connection is not encrypted.
-            AllowPublicKeyRetrieval = true,
+            // Never asks the server for its RSA key: an impostor server could send its own and read the password.
+            AllowPublicKeyRetrieval = false,
         }.ConnectionString;
     }
 
